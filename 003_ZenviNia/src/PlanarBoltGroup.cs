@@ -1,0 +1,119 @@
+using System.Collections.Generic;
+using System.Windows.Forms;
+
+using TSG = Tekla.Structures.Geometry3d;
+using TSD = Tekla.Structures.Drawing;
+using TSM = Tekla.Structures.Model;
+using TSMT = Tekla.Structures.Model.Templates;
+using TSMU = Tekla.Structures.Model.UI;
+using TSP = Tekla.Structures.Plugins;
+using System.ServiceModel;
+
+using Rhino;
+using Rhino.Geometry;
+
+using ZenviNia;
+using ZenviNia.Ifc;
+using ZenviNia.Structure;
+using ZenviNia.Structure.TEKLA;
+
+/// <summary>
+/// Bolt group laid out in a plane: each entry of Points is an offset along WorkPlane's X and Y
+/// axes, in model units that are scaled by 1000 when sent to the detailing model.
+/// </summary>
+internal class PlanarBoltGroup : TEKLABoltGroup
+{
+    internal Plane WorkPlane;
+    internal List<Point2d> Points = new List<Point2d>();
+    public PlanarBoltGroup() : base() { }
+    internal PlanarBoltGroup(Plane centre, List<Point2d> pts0, TEKLABoltProperties prop, TEKLABoltActive active, List<TEKLAPart> mems) : base(prop,active, mems) { WorkPlane = centre; Points = pts0; }
+    internal override TSM.BoltGroup __n5af0acca57065538ce20fc86(TSM.Part connectedPart, TEKLAPart.GenerateOptions opt)
+    {
+        Point3d o = WorkPlane.Origin;
+        // Only the origin is scaled by 1000; the axis vectors are directions, so their length does
+        // not change the plane that is built from them.
+        Transform t = Transform.Scale(Point3d.Origin, 1000);
+        o.Transform(t);
+        Vector3d x = WorkPlane.XAxis;
+        Vector3d y = WorkPlane.YAxis;
+        TSM.BoltXYList boltList = new TSM.BoltXYList();
+        if (bxl != null)
+            bxl.byc(boltList);
+
+        bxr(boltList, connectedPart, opt);
+        // The handler is first set back to the global plane, and the new plane is then given in
+        // global coordinates, so the origin and axes are read in world space.
+        opt.ccp.GetWorkPlaneHandler().SetCurrentTransformationPlane(new TSM.TransformationPlane());
+        bool set = opt.ccp.GetWorkPlaneHandler().SetCurrentTransformationPlane(new TSM.TransformationPlane(new TSG.Point(o.X, o.Y, o.Z), new TSG.Vector(x.X, x.Y, x.Z), new TSG.Vector(y.X, y.Y, y.Z)));
+        if (!set)
+            ggBasic.printMessage("Transform not set for boltGroup: "+ o.ToString() + " " +x.ToString() + " "+ y.ToString());
+        // In the local plane the group runs from the origin along +X, so each point's X and Y
+        // offsets become distances from the origin, e.g. (0.05, 0.1) becomes 50 and 100.
+        boltList.FirstPosition = new TSG.Point(0, 0, 0);
+        boltList.SecondPosition = new TSG.Point(100, 0, 0);
+        for(int i=0;i<Points.Count;i++)
+        {
+            Point2d pt = Points[i];
+            boltList.AddBoltDistX(pt.X * 1000);
+            boltList.AddBoltDistY(pt.Y * 1000);
+        }
+        // The success and failure counters are kept on StructureModel, so every bolt group that is
+        // tried adds to exactly one of them.
+        if (!boltList.Insert()) { ggBasic.printMessage("Failed to insert BoltGroup"); StructureModel.bdm++; }
+        else StructureModel.bdl++;
+
+        if (bxm != null && bxm.byp)
+        {
+            if (!boltList.SetUserProperty("TrueColor", "5000000"))
+                ggBasic.printMessage("Failed to set boltGroup UDA" );
+        }
+        return boltList;
+    }
+    public override string ToString()
+    {
+        string s = "plane=" + WorkPlane.ToString();
+        for (int i = 0; i < Points.Count; i++)
+            s += ", pt" + Points[i].ToString();
+        return s;
+    }
+    internal override List<Mesh> CreateSphereMeshes()
+    {
+        List<Mesh> meshes = new List<Mesh>();
+        if (bxm != null)
+        {
+            // The radius is half of byg after scaling to CAD units, so byg is taken as a diameter.
+            double r = bxm.byg * ZenviNia.GGRhino.GGRhino.mScaleToCAD/2;
+            for (int i = 0; i < Points.Count; i++)
+            {
+                // Markers are built in the design model's space and then moved by the CAD
+                // transform, unlike the insert path, which only scales by 1000.
+                Point3d ppp = WorkPlane.PointAt(Points[i].X, Points[i].Y);
+                ppp.Transform(ZenviNia.GGRhino.GGRhino.mXformToCAD);
+                meshes.Add(Mesh.CreateFromSphere(new Sphere(ppp, r), 6, 6));
+            }
+        }
+        return meshes;
+    }
+
+    internal override bool ExportFastenerToIfc(IfcProduct product, IfcElement el)
+    {
+        base.ExportFastenerToIfc(product, el);
+        DatabaseIfc db = el.csl;
+        List<IfcGeometricSetSelect> curves = new List<IfcGeometricSetSelect>();
+        // bxm is read here without a null check, unlike in the other members, so export needs bolt
+        // properties to be set.
+        double z = bxm.byi;
+        for (int i = 0; i < Points.Count; i++)
+        {
+            Point2d p = Points[i];
+            // Each bolt becomes a vertical line from the plane to height byi, drawn at its 2D
+            // offset without WorkPlane applied; the placement is the shared XY plane.
+            IfcPolyline line = new IfcPolyline(db, new Line(new Point3d(p.X, p.Y, 0), new Point3d(p.X, p.Y, z)), new List<int>());
+            curves.Add(line);
+        }
+        IfcGeometricCurveSet gcs = new IfcGeometricCurveSet(curves);
+        IfcMechanicalFastener fasten =  new IfcMechanicalFastener(product, new IfcLocalPlacement((IfcAxis2Placement) db.Factory.XYPlanePlacement), IfcProductDefinitionShape.fpe(gcs, new List<int>()));
+        fasten.setRelatingType(bxm.byq);
+        return true;
+    }
+}
