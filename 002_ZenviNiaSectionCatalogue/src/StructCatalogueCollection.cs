@@ -36,27 +36,5 @@ namespace ZenviNia.SectionCatalogue
             }
         }
         #endregion
-
-        /// <summary>
-        /// The three-level title list is built, but the string is local and is lost on return.
-        /// </summary>
-        public void getTitles()
-        {
-            String str = "";
-            if (_catalogue == null)
-                fillCatalogueCollection();
-            foreach (StructRegCollection cat in _catalogue.Values)
-            {
-                // Region titles sit flush left; family titles get three spaces and section titles
-                // five.
-                str += cat.mStrTitle + "\r\n";
-                foreach (StructPropCollection pc in cat.profileList.Values)
-                {
-                    str += "   " + pc.mStrTitle + "\r\n";
-                    foreach (Structure.Props.StructBaseProperties prop in pc.mSectLib.Values)
-                        str += "     " + prop.Title + "\r\n";
-                }
-            }
-        }
     }
 }

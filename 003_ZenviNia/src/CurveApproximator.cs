@@ -67,8 +67,8 @@ internal static partial class CurveApproximator
         for ( var index = 0 ; index < polyCurve.SegmentCount ; index++ )
         {
           var segment = polyCurve.SegmentCurve( index ) ;
-          // Segments whose amk is below minimumLength are dropped from the polyline.
-          if ( CurveApproximator.amk( segment , tolerance ) < minimumLength )
+          // Segments whose ShortLineLength is below minimumLength are dropped from the polyline.
+          if ( CurveApproximator.ShortLineLength( segment , tolerance ) < minimumLength )
             continue ;
           var segmentPolyline = new Polyline ( ) ;
           segmentPolyline.Add( segment.PointAtStart );
@@ -83,7 +83,7 @@ internal static partial class CurveApproximator
       CurveApproximator.aku( curve , polyline , tolerance , minimumLength , angleTolerance , curve.Domain.Min , curve.Domain.Max , curve.PointAtStart , curve.PointAtEnd ) ;
       return new PolylineCurve ( polyline ) ;
     }
-    if ( CurveApproximator.akp( curve , tolerance , out var fittedArc ) )
+    if ( CurveApproximator.TryFitArc( curve , tolerance , out var fittedArc ) )
     {
       if ( !double.IsNaN( maxRadius ) && fittedArc.Radius > maxRadius )
         return CurveApproximator.akj( curve , tolerance , maxRadius ) ;
@@ -269,7 +269,7 @@ internal static partial class CurveApproximator
     var fittedArc = Arc.Unset ;
     // Once the span is narrower than two steps, an arc is accepted regardless of fit. This is what
     // ends the recursion.
-    if ( CurveApproximator.akp( trimmed , tolerance , out fittedArc ) || t1 - t0 < 2.0 * step )
+    if ( CurveApproximator.TryFitArc( trimmed , tolerance , out fittedArc ) || t1 - t0 < 2.0 * step )
     {
       if ( result.SegmentCount > 0 )
       {
@@ -334,11 +334,11 @@ internal static partial class CurveApproximator
     for ( var index = 0 ; index < polyCurve.SegmentCount ; index++ )
     {
       var segment = polyCurve.SegmentCurve( index ) ;
-      if ( !( CurveApproximator.amk( segment , tolerance ) > minimumLength ) )
+      if ( !( CurveApproximator.ShortLineLength( segment , tolerance ) > minimumLength ) )
         continue ;
       segments.Add( segment ) ;
     }
-    // With fewer than three kept segments, the input is returned unchanged. Segments with amk not
+    // With fewer than three kept segments, the input is returned unchanged. Segments with ShortLineLength not
     // above minimumLength are left out of the result.
     if ( segments.Count < 3 )
       return polyCurve ;
@@ -488,7 +488,7 @@ internal static partial class CurveApproximator
         var arc = Arc.Unset;
         ArcCurve mergedArc = null;
 
-        if ( CurveApproximator.akp(segment, tolerance, out arc) )
+        if ( CurveApproximator.TryFitArc(segment, tolerance, out arc) )
         {
           // The arc is rebuilt so that it begins at the running point, which keeps the chain
           // connected.
@@ -497,7 +497,7 @@ internal static partial class CurveApproximator
           var arcChain = new PolyCurve();
           arcChain.Append(arc);
           var next = index + 1;
-          while(CurveApproximator.akp(segments[next], tolerance, out arc))
+          while(CurveApproximator.TryFitArc(segments[next], tolerance, out arc))
           {
             var tangent = arc.TangentAt(0.0);
             if(tangent.IsParallelTo(previousArc.TangentAt(previousArc.EndAngle), angleTolerance) != 1)

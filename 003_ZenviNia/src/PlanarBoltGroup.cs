@@ -98,7 +98,7 @@ internal class PlanarBoltGroup : TEKLABoltGroup
     internal override bool ExportFastenerToIfc(IfcProduct product, IfcElement el)
     {
         base.ExportFastenerToIfc(product, el);
-        DatabaseIfc db = el.csl;
+        DatabaseIfc db = el.Database;
         List<IfcGeometricSetSelect> curves = new List<IfcGeometricSetSelect>();
         // bxm is read here without a null check, unlike in the other members, so export needs bolt
         // properties to be set.

@@ -27,7 +27,7 @@ namespace ZenviNia
             {
                 case LicenseManager.LicenseState.Valid:
                     return new ExportBuilder(options).BuildDatabase(karambaModel as Karamba.GHopper.Models.GH_Model);
-                case LicenseManager.LicenseState.Error:
+                case LicenseManager.LicenseState.Failed:
                     throw new Exception(message);
                 default:
                     throw new Exception(message + ResourceStringLoader.Lookup(21876) + MessageText.Contact + ResourceStringLoader.Lookup(20569));
@@ -44,10 +44,12 @@ namespace ZenviNia
             {
                 case LicenseManager.LicenseState.Valid:
                     break;
-                case LicenseManager.LicenseState.Error:
-                    throw new Exception(message);
+                case LicenseManager.LicenseState.Failed:
+                    log = message;
+                    return false;
                 default:
-                    throw new Exception(message + ResourceStringLoader.Lookup(23559) + MessageText.Contact + ResourceStringLoader.Lookup(23657));
+                    log = message + ResourceStringLoader.Lookup(23559) + MessageText.Contact + ResourceStringLoader.Lookup(23657);
+                    return false;
             }
             // A non-compliant IFC model is built first, and then parts are generated from it.
             DatabaseIfc m = exportKaramba(karambaModel, new ExportOptions() { Compliant = false });

@@ -144,7 +144,7 @@ namespace ZenviNia.Ifc
 		}
 		protected IfcProfileDef getAreaProfile(DatabaseIfc db, string name, Polyline p, double offset, bool forceUp, Vector3d guidance, List<int> genData, ref Plane pln)
 		{
-			Plane v = CurveApproximator.alk(p, csl.Tolerance);
+			Plane v = CurveApproximator.GetPlane(p, csl.Tolerance);
             pln = v;
             // Only a mostly downward normal is flipped: (0,0,-1) becomes (0,0,1), but (0.9,0,-0.4)
             // stays because its Z is within 0.5. Negating Y reverses the normal while keeping X.

@@ -255,7 +255,7 @@ namespace ZenviNia.Ifc
             List<IfcVertexPoint> ifcVertices = new List<IfcVertexPoint>();
             foreach (Point3d p3d in verts)
             {
-                if (ocTree.Get(p3d) == null)
+                if (ocTree.FindEqual(p3d) == null)
                 {
                     IfcVertexPoint point = new IfcVertexPoint(db, p3d, entities);
                     ifcVertices.Add(point);
@@ -273,25 +273,25 @@ namespace ZenviNia.Ifc
                 PolyCurve pc = curve as PolyCurve;
                 if (pc != null)
                 {
-                    TreeNode<int, PointLocation> node = ocTree.Get(pc.PointAtStart);
+                    TreeNode<int, PointLocation> node = ocTree.FindEqual(pc.PointAtStart);
                     if (node == null)
                     {
                         IfcVertexPoint pt = new IfcVertexPoint(db, pc.PointAtStart, entities);
                         ifcVertices.Add(pt);
                         node = ocTree.Add(pt.StepId, pc.PointAtStart);
                     }
-                    IfcVertexPoint start = db[node.Tag] as IfcVertexPoint;
+                    IfcVertexPoint start = db[node.Index] as IfcVertexPoint;
                     for (int i = 0; i < pc.SegmentCount; i++)
                     {
                         Curve seg = pc.SegmentCurve(i);
-                        node = ocTree.Get(seg.PointAtEnd);
+                        node = ocTree.FindEqual(seg.PointAtEnd);
                         if (node == null)
                         {
                             IfcVertexPoint pt = new IfcVertexPoint(db, seg.PointAtEnd, entities);
                             ifcVertices.Add(pt);
                             node = ocTree.Add(pt.StepId, pc.PointAtEnd);
                         }
-                        IfcVertexPoint end = db[node.Tag] as IfcVertexPoint;
+                        IfcVertexPoint end = db[node.Index] as IfcVertexPoint;
                         // Edges here are keyed by end vertex step id. Keys in the general branch
                         // are edge indices, and faces look edges up by edge index.
                         edgeCurves[end.StepId] = new IfcEdgeCurve(start, end, curve, op, entities);
@@ -301,7 +301,7 @@ namespace ZenviNia.Ifc
                 else
                 {
                     IfcVertexPoint start = null, end = null;
-                    TreeNode<int, PointLocation> node = ocTree.Get(curve.PointAtStart);
+                    TreeNode<int, PointLocation> node = ocTree.FindEqual(curve.PointAtStart);
                     if (node == null)
                     {
                         start = new IfcVertexPoint(db, curve.PointAtStart, entities);
@@ -309,8 +309,8 @@ namespace ZenviNia.Ifc
                         node = ocTree.Add(start.StepId, curve.PointAtStart);
                     }
                     else
-                        start = db[node.Tag] as IfcVertexPoint;
-                    node = ocTree.Get(curve.PointAtEnd);
+                        start = db[node.Index] as IfcVertexPoint;
+                    node = ocTree.FindEqual(curve.PointAtEnd);
                     if (node == null)
                     {
                         end = new IfcVertexPoint(db, curve.PointAtEnd, entities);
@@ -318,7 +318,7 @@ namespace ZenviNia.Ifc
                         node = ocTree.Add(end.StepId, curve.PointAtStart);
                     }
                     else
-                        end = db[node.Tag] as IfcVertexPoint;
+                        end = db[node.Index] as IfcVertexPoint;
 
                     edgeCurves[0] = new IfcEdgeCurve(start, end, curve, op, entities);
 
@@ -333,8 +333,8 @@ namespace ZenviNia.Ifc
                     // and are left out of the loop.
                     if (c == null || c.GetLength() < tol)
                         continue;
-                    TreeNode<int, PointLocation> node = ocTree.Get(c.PointAtStart);
-                    TreeNode<int, PointLocation> nodeE = ocTree.Get(c.PointAtEnd);
+                    TreeNode<int, PointLocation> node = ocTree.FindEqual(c.PointAtStart);
+                    TreeNode<int, PointLocation> nodeE = ocTree.FindEqual(c.PointAtEnd);
                     if (node == null)
                     {
                         IfcVertexPoint start = new IfcVertexPoint(db, c.PointAtStart, entities);
@@ -345,7 +345,7 @@ namespace ZenviNia.Ifc
                         IfcVertexPoint end = new IfcVertexPoint(db, c.PointAtEnd, entities);
                         nodeE = ocTree.Add(end.StepId, c.PointAtStart);
                     }
-                    IfcVertexPoint st = db[node.Tag] as IfcVertexPoint, en = db[nodeE.Tag] as IfcVertexPoint;
+                    IfcVertexPoint st = db[node.Index] as IfcVertexPoint, en = db[nodeE.Index] as IfcVertexPoint;
                     // A smaller valid edge tolerance is used for this edge alone and then reset to
                     // tol.
                     if (e.Tolerance > 1e-8 && e.Tolerance < tol)
@@ -489,7 +489,7 @@ namespace ZenviNia.Ifc
                         if (edge == null)
                             continue;
                         Point3d pt = edge.PointAtStart;
-                        lpts.Add(pts[ocTree.Get(pt).Tag]);
+                        lpts.Add(pts[ocTree.FindEqual(pt).Index]);
                     }
                     IfcPolyLoop ifcLoop = new IfcPolyLoop(lpts);
                     entities.Add(ifcLoop.StepId);
@@ -640,17 +640,17 @@ namespace ZenviNia.Ifc
                             Interval i0 = face.Domain(dir);
                             Arc arc = Arc.Unset;
                             Curve c = face.IsoCurve(dir, i0.Min);
-                            if (!CurveApproximator.IsNearlyLinear(c, deviationTol) && !CurveApproximator.TryGetArc(c, deviationTol, out arc))
+                            if (!CurveApproximator.IsNearlyLinear(c, deviationTol) && !CurveApproximator.TryFitArc(c, deviationTol, out arc))
                                 return null;
                             c = face.IsoCurve(dir, i0.Max);
-                            if (!CurveApproximator.IsNearlyLinear(c, deviationTol) && !CurveApproximator.TryGetArc(c, deviationTol, out arc))
+                            if (!CurveApproximator.IsNearlyLinear(c, deviationTol) && !CurveApproximator.TryFitArc(c, deviationTol, out arc))
                                 return null;
                             double inc = i0.Length / 10;
                             double t = i0.Min + inc;
                             while (t < i0.Max)
                             {
                                 c = face.IsoCurve(dir, t);
-                                if (!CurveApproximator.IsNearlyLinear(c, deviationTol) && !CurveApproximator.TryGetArc(c, deviationTol, out arc))
+                                if (!CurveApproximator.IsNearlyLinear(c, deviationTol) && !CurveApproximator.TryFitArc(c, deviationTol, out arc))
                                     return null;
                                 t = t + inc;
                             }
@@ -1624,7 +1624,7 @@ namespace ZenviNia.Ifc
             {
                 foreach (Point3d pt in item.GetVertices(tol))
                 {
-                    if (ocTree.Get(pt) == null)
+                    if (ocTree.FindEqual(pt) == null)
                     {
                         ocTree.Add(vertices.Count, pt);
                         vertices.Add(pt);
@@ -1636,7 +1636,7 @@ namespace ZenviNia.Ifc
         {
             // The mesh is rebuilt and the original topology and faces are recorded once, before
             // optimizing, so they survive later runs.
-            CreateMesh(new MeshingParameters() { Tolerance = options.DeviationTolerance });
+            ToMesh(new MeshingParameters() { Tolerance = options.DeviationTolerance });
             if (mOriginalBrep == null)
             {
                 mOriginalBrep = new BrepTopology(this);
@@ -1673,7 +1673,7 @@ namespace ZenviNia.Ifc
             List<List<Curve>> list = new List<List<Curve>>(mCfsFaces.Count);
             foreach (var face in CfsFaces)
             {
-                list.Add(face.Bounds.ToList().ConvertAll<Curve>(x => x.Bound.ToCurve3D(tol)));
+                list.Add(face.Bounds.ToList().ConvertAll<Curve>(x => x.Bound.ToCurve(tol)));
             }
             return list;
         }
@@ -1915,7 +1915,7 @@ namespace ZenviNia.Ifc
             }
             return null;
         }
-        internal Mesh GenerateMesh(IfcRepresentationItem.GeometryGenerateOptions options)
+        internal new Mesh GenerateMesh(IfcRepresentationItem.GeometryGenerateOptions options)
         {
             double tol = options.Tolerance;
             Mesh mesh = new Mesh();
@@ -1949,9 +1949,9 @@ namespace ZenviNia.Ifc
                         List<int> addMesh = new List<int>();
                         foreach (Point3d p in pl.Take(pl.Count - 1))
                         {
-                            TreeNode<int, PointLocation> tn = ocTree.Get(p);
+                            TreeNode<int, PointLocation> tn = ocTree.FindEqual(p);
                             if (tn != null)
-                                addMesh.Add(tn.Tag);
+                                addMesh.Add(tn.Index);
                             else
                             {
                                 ocTree.Add(ocTree.Empty + 1, p);

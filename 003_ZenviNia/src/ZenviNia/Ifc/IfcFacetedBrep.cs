@@ -72,14 +72,14 @@ namespace ZenviNia.Ifc
             if (refs != null)
                 refs.Add(StepId);
         }
-        internal override Brep ToBrep(IfcRepresentationItem.GeometryGenerateOptions options)
+        internal override Brep GenerateBrep(IfcRepresentationItem.GeometryGenerateOptions options)
         {
             // Faces are built one by one and joined first. The base conversion is used when that
             // yields null or an invalid Brep.
             Brep ret = CreateBrepFromFaces(options);
             if (ret != null && ret.IsValid)
                 return ret;
-            return base.ToBrep(options);
+            return base.GenerateBrep(options);
         }
         private Brep CreateBrepFromFaces(IfcRepresentationItem.GeometryGenerateOptions options)
         {
@@ -99,7 +99,7 @@ namespace ZenviNia.Ifc
                 List<Tuple<int, List<int>>> degenPlanarDefs = new List<Tuple<int, List<int>>>();
                 foreach (IfcFace face in faces)
                 {
-                    List<IfcFaceBound> bounds = face.eiu();
+                    List<IfcFaceBound> bounds = face.GetBounds();
                     if (bounds.Count < 1)
                         return null;
                     IfcPolyLoop pl = bounds[0].Bound as IfcPolyLoop;// Outer bound
@@ -119,16 +119,16 @@ namespace ZenviNia.Ifc
                         if (!uniquePts.TryGetValue(cp.StepId, out pt))
                         {
                             pt = cp.Location;
-                            TreeNode<int, ZenviNia.Geometry.PointLocation> node = octree.arq(pt);
+                            TreeNode<int, ZenviNia.Geometry.PointLocation> node = octree.FindEqual(pt);
                             if (node == null)
                             {
                                 uniquePts[cp.StepId] = pt;
-                                octree.arp(ptId, pt);
+                                octree.Add(ptId, pt);
                             }
                             else
                             {
-                                ptId = node.atd;
-                                pt = node.ate.Location;
+                                ptId = node.Index;
+                                pt = node.Value.Location;
                             }
                         }
                         // An id that repeats within the loop, such as a closing copy or a merged
@@ -143,7 +143,7 @@ namespace ZenviNia.Ifc
                     // conversion.
                     if (faceDef.Count > 2)
                     {
-                        Plane plane = CurveApproximator.alk(ply, tolerance);
+                        Plane plane = CurveApproximator.GetPlane(ply, tolerance);
                         if (plane.IsValid)
                         {
                             // A single-bound face whose points have no valid fit plane is deferred
@@ -166,7 +166,7 @@ namespace ZenviNia.Ifc
                                         int ptId = cp.StepId;
                                         if (!uniquePts.TryGetValue(cp.StepId, out pt))
                                         {
-                                            TreeNode<int, ZenviNia.Geometry.PointLocation> node = octree.arq(pt);
+                                            TreeNode<int, ZenviNia.Geometry.PointLocation> node = octree.FindEqual(pt);
                                             if (node == null)
                                             {
                                                 pt = cp.Location;
@@ -174,15 +174,15 @@ namespace ZenviNia.Ifc
                                             }
                                             else
                                             {
-                                                ptId = node.atd;
-                                                pt = node.ate.Location;
+                                                ptId = node.Index;
+                                                pt = node.Value.Location;
                                             }
                                         }
                                         if (ptHash.Add(ptId))
                                         {
                                             // Inner-loop points must lie on the outer loop's plane
                                             // within tolerance, otherwise the whole conversion
-                                            // returns null and ToBrep falls back to the base
+                                            // returns null and GenerateBrep falls back to the base
                                             // geometry.
                                             if (plane.ClosestPoint(pt).DistanceTo(pt) > tolerance)
                                                 return null;
@@ -352,7 +352,7 @@ namespace ZenviNia.Ifc
                         {
                             Polyline pl = new Polyline(pts);
                             pl.Add(pts[0]);
-                            Brep[] planarTRp = BrepBuilder.ahu(new PolylineCurve(pl), tolerance);
+                            Brep[] planarTRp = BrepBuilder.CreatePlanarBreps(new PolylineCurve(pl), tolerance);
                             if (planarTRp == null || planarTRp.Length != 1)
                                 return null;
                             brep = planarTRp[0];
@@ -371,7 +371,7 @@ namespace ZenviNia.Ifc
                             pl.Add(pts[0]);
                             crvs.Add(new PolylineCurve(pl));
                         }
-                        Brep[] breps2 = BrepBuilder.ahw(crvs, tolerance);
+                        Brep[] breps2 = BrepBuilder.CreatePlanarBreps(crvs, tolerance);
                         if (breps2 == null || breps2.Length != 1)
                             return null;
                         brep = breps2[0];
@@ -413,7 +413,7 @@ namespace ZenviNia.Ifc
                     return mesh;
                 }
                 MeshingParameters mp = new MeshingParameters() { Tolerance = options.Tolerance };
-                mesh = ghh(mp);
+                mesh = ToMesh(mp);
                 if (mesh != null)
                     return mesh;
             }
@@ -425,7 +425,7 @@ namespace ZenviNia.Ifc
             BoundingBox bb = BoundingBox.Empty;
             foreach (IfcFace face in Outer.CfsFaces)
             {
-                List<IfcFaceBound> loops = face.eiu();
+                List<IfcFaceBound> loops = face.GetBounds();
                 // Only the first bound of each face is measured, and each face is assumed to have
                 // at least one bound.
                 bb.Union(loops[0].GetBoundingBox(false, tol));
@@ -437,7 +437,7 @@ namespace ZenviNia.Ifc
             BoundingBox bb = BoundingBox.Empty;
             foreach (IfcFace face in Outer.CfsFaces)
             {
-                List<IfcFaceBound> loops = face.eiu();
+                List<IfcFaceBound> loops = face.GetBounds();
                 bb.Union(loops[0].GetBoundingBox(plane, false, tol));
             }
             return bb;
@@ -451,7 +451,7 @@ namespace ZenviNia.Ifc
             List<IfcCartesianPoint> pts = new List<IfcCartesianPoint>();
             foreach (IfcFace face in Outer.CfsFaces)
             {
-                List<IfcFaceBound> bounds = face.eiu();
+                List<IfcFaceBound> bounds = face.GetBounds();
                 foreach (IfcFaceBound fb in bounds)
                 {
                     if (fb.Bound is IfcPolyLoop pl)
@@ -468,19 +468,19 @@ namespace ZenviNia.Ifc
                 }
             }
             for (int i = 0; i < pts.Count; i++)
-                pts[i].dop(transform);
+                pts[i].ApplyTransform(new PointTransformer(transform));
         }
 
-        internal override List<IfcRepresentationItem> Optimize(IfcRepresentationItem.GeometryOptimizeOptions options)
+        internal override List<IfcRepresentationItem> OptimizeGeometryWorker(IfcRepresentationItem.GeometryOptimizeOptions options)
         {
-            Mesh m = Outer.ghh(new MeshingParameters() { Tolerance = options.DeviationTolerance });
+            Mesh m = Outer.ToMesh(new MeshingParameters() { Tolerance = options.DeviationTolerance });
             if (m != null && m.IsValid)
             {
                 IEnumerable<IfcGeometricRepresentationItem> items = IfcSolidModel.gqy(csl, m, new IfcRepresentationItem.GeometryToIfcOptions(options.DeviationTolerance, csl), new List<int>());
                 if (items != null && items.Count() > 0)
                     return items.Select<IfcGeometricRepresentationItem, IfcRepresentationItem>(x => x).ToList();
             }
-            Outer.ghf(options);
+            Outer.OptimizeGeometry(options);
             return (new BrepTopology(Outer)).avh(csl, options);
         }
         public void RemoveDegenerate(double tol)
@@ -496,7 +496,7 @@ namespace ZenviNia.Ifc
             // and its reverse are kept only once.
             foreach (IfcFace face in css.CfsFaces.ToList())
             {
-                List<IfcFaceBound> bnds = face.eiu();
+                List<IfcFaceBound> bnds = face.GetBounds();
                 // Faces with no bounds are removed at once. Faces whose first bound is not a poly
                 // loop are left untouched.
                 if (bnds.Count < 1)
@@ -515,15 +515,15 @@ namespace ZenviNia.Ifc
                     IfcCartesianPoint cp;
                     if (!points.TryGetValue(cpOrig.StepId, out cp))
                     {
-                        TreeNode<int, ZenviNia.Geometry.PointLocation> node = octree.arq(cpOrig.Location);
+                        TreeNode<int, ZenviNia.Geometry.PointLocation> node = octree.FindEqual(cpOrig.Location);
                         if (node == null)
                         {
                             cp = cpOrig;
-                            octree.arp(cpOrig.StepId, cpOrig.Location);
+                            octree.Add(cpOrig.StepId, cpOrig.Location);
                             points[cpOrig.StepId] = cp;
                         }
                         else
-                            cp = points[node.atd];
+                            cp = points[node.Index];
                     }
                     uniquePts.Add(cp);
                     Line ln = new Line(firstPt, cp.Location);
@@ -560,9 +560,9 @@ namespace ZenviNia.Ifc
                         // from and to are positions along ply. Ceiling turns a position into the
                         // polygon index that follows it.
                         if (CurveApproximator.akn(ply, ln.From, tol, out from))
-                            fromCp = points[octree.arq(ln.From).atd];
+                            fromCp = points[octree.FindEqual(ln.From).Index];
                         if (CurveApproximator.akn(ply, ln.To, tol, out to))
-                            toCp = points[octree.arq(ln.To).atd];
+                            toCp = points[octree.FindEqual(ln.To).Index];
                         if (fromCp != null)
                         {
                             if (toCp != null)

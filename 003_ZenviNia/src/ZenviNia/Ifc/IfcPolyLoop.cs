@@ -262,7 +262,7 @@ namespace ZenviNia.Ifc
 			}
 			return box;
 		}
-		internal override GeometryBase mGeometry(IfcRepresentationItem.GeometryGenerateOptions opts)
+		internal override GeometryBase GenerateGeometry(IfcRepresentationItem.GeometryGenerateOptions opts)
 		{
 			return new PolylineCurve(Polyline(opts.Tolerance));
 		}

@@ -21,7 +21,7 @@ namespace ZenviNia.Ifc
    ///  IfcRepresentationItem is the generalization of possible sources of geometrical representation. The most wide spread one is geometry.
    /// </remarks>
    [System.Serializable]	
-   public abstract class IfcRepresentationItem : BaseClassIfc, IfcLayeredItem //IFC4 ABSTRACT SUPERTYPE
+   public abstract partial class IfcRepresentationItem : BaseClassIfc, IfcLayeredItem //IFC4 ABSTRACT SUPERTYPE
    {    /// <summary>
         /// REVERSE  or INVERSE LayeredOn) : SET (0:?) OF IfcPresentationLayerAssignment;    
         /// </summary>
@@ -105,10 +105,10 @@ namespace ZenviNia.Ifc
          base.ParseJSON(jsonObject);
          // Each layer assignment is linked from its own side by adding this item to its
          // AssignedItems.
-         foreach (IfcPresentationLayerAssignment i in csl.cui<IfcPresentationLayerAssignment>(jsonObject.GetValue(ResourceStringLoader.Lookup(41930), System.StringComparison.InvariantCultureIgnoreCase) as Newtonsoft.Json.Linq.JArray))
+         foreach (IfcPresentationLayerAssignment i in csl.cui<IfcPresentationLayerAssignment>(jsonObject.GetValue(ResourceStringLoader.Lookup(44914), System.StringComparison.InvariantCultureIgnoreCase) as Newtonsoft.Json.Linq.JArray))
             i.AssignedItems.Add(this);
 
-         Newtonsoft.Json.Linq.JObject jsonItem = jsonObject.GetValue(ResourceStringLoader.Lookup(41526), System.StringComparison.InvariantCultureIgnoreCase) as Newtonsoft.Json.Linq.JObject;
+         Newtonsoft.Json.Linq.JObject jsonItem = jsonObject.GetValue(ResourceStringLoader.Lookup(44897), System.StringComparison.InvariantCultureIgnoreCase) as Newtonsoft.Json.Linq.JObject;
          if (jsonItem != null)
             StyledByItem = csl.ParseJObject<IfcStyledItem>(jsonItem);
       }
@@ -130,7 +130,7 @@ namespace ZenviNia.Ifc
             string sName = xmlNode.Name;
             // Element names are compared case-sensitively, and children with other names are
             // ignored.
-            if (string.Compare(sName, ResourceStringLoader.Lookup(44884)) == 0)
+            if (string.Compare(sName, ResourceStringLoader.Lookup(43452)) == 0)
             {
                foreach (System.Xml.XmlNode sub3 in xmlNode.ChildNodes)
                {
@@ -140,7 +140,7 @@ namespace ZenviNia.Ifc
                }
                continue;
             }
-            if (string.Compare(sName, ResourceStringLoader.Lookup(44984)) == 0)
+            if (string.Compare(sName, ResourceStringLoader.Lookup(43395)) == 0)
             {
                foreach (System.Xml.XmlNode sub4 in xmlNode.ChildNodes)
                {
@@ -189,7 +189,7 @@ namespace ZenviNia.Ifc
          // license message.
          string message = "";
          if (LicenseManager.ReadLicenseState(ref message) != LicenseManager.LicenseState.Valid)
-            throw new Exception(message + ResourceStringLoader.Lookup(43510) + MessageText.afw + ResourceStringLoader.Lookup(43543));
+            throw new Exception(message + ResourceStringLoader.Lookup(43510) + MessageText.Contact + ResourceStringLoader.Lookup(43543));
          return GenerateBrep(options);
       }
       /// <summary>
@@ -201,7 +201,7 @@ namespace ZenviNia.Ifc
       /// Returns replacement items, or null when nothing simpler is found. Every result gets a copy
       /// of this item's style and joins this item's layer assignment.
       /// </summary>
-      internal List<IfcRepresentationItem> OptimizeGeometry(GeometryOptimizeOptions options)
+      internal virtual List<IfcRepresentationItem> OptimizeGeometry(GeometryOptimizeOptions options)
       {
          List<IfcRepresentationItem> list = new List<IfcRepresentationItem>();
          // A shell model with exactly one shell holding exactly one advanced face is tested
@@ -320,7 +320,7 @@ namespace ZenviNia.Ifc
          List<IfcIndexedPolygonalFace> polygonalFaces = new List<IfcIndexedPolygonalFace>();
          foreach (IfcFace face in faces)
          {
-            List<IfcFaceBound> loops = face.eiu();
+            List<IfcFaceBound> loops = face.GetBounds();
             List<int> outer = new List<int>();
             IfcPolyLoop loop = loops[0].Bound as IfcPolyLoop;
             if (loop == null)
@@ -855,14 +855,14 @@ namespace ZenviNia.Ifc
                return result;
             // A different point entity lying within the tolerance of an earlier one reuses that
             // earlier index, so near-coincident vertices merge into one.
-            ZenviNia.Geometry.TreeNode<int, ZenviNia.Geometry.PointLocation> node = mOctree.arq(point.Location);
+            ZenviNia.Geometry.TreeNode<int, ZenviNia.Geometry.PointLocation> node = mOctree.FindEqual(point.Location);
             if(node != null)
-               return mIndices[point.StepId] = node.atd;
+               return mIndices[point.StepId] = node.Index;
             points.Add(point.Location);
             // Indices are 1-based because they are the point count after the add. The first
             // distinct point gets 1 and the next gets 2, as the IFC indexed face sets expect.
             result = points.Count;
-            mOctree.arp(result, point.Location);
+            mOctree.Add(result, point.Location);
             mIndices[point.StepId] =result;
             return result;
          }
@@ -883,7 +883,7 @@ namespace ZenviNia.Ifc
             location.Transform(transformation);
             // The point entity is changed in place, so every item that refers to it sees the new
             // location.
-            point.onm = location;
+            point.Location = location;
             mTransformedPoints[point.StepId] = point;
          }
          internal void TransformPointList(IfcCartesianPointList3D pointList)

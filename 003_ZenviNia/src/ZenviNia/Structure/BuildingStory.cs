@@ -2,6 +2,7 @@ using Rhino.Geometry;
 using Rhino.DocObjects;
 
 using Tekla.Structures.Model;
+using Plane = Rhino.Geometry.Plane;
 
 using ZenviNia.GGRhino;
 using ZenviNia.Ifc;

@@ -74,7 +74,7 @@ namespace ZenviNia.Structure
         internal Guid uuid = Guid.Empty;
         internal Guid altUuid = Guid.Empty ;
         internal bool dummy = false;
-        internal StructureModel structureModel = PartKinds.msmActive;
+        internal StructureModel structureModel = StructureModel.msmActive;
         public Guid Uuid { get { return uuid; } set { uuid = value; } }
         public bool Dummy { get { return dummy; } set { dummy = value; } }
         public Color Color { get { return color; } set { color = value; } }

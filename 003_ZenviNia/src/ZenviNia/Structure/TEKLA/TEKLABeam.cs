@@ -58,7 +58,7 @@ namespace ZenviNia.Structure.TEKLA
 			Props.StructPropSec section = model.mStructProps.getByName(b.Profile.ProfileString);
 			if (section == null)
             {
-				section = new TeklaProfile(b.Profile.ProfileString, b.Material.MaterialString, "", b.Class, TeklaType.BEAM, b.CastUnitType, Ifc.IfcCardinalPointReference.DEFAULT);
+				section = new TeklaProfile(b.Profile.ProfileString, b.Material.MaterialString, b.Class, "", TeklaType.BEAM, (CastUnitTypeEnum)b.CastUnitType, Ifc.IfcCardinalPointReference.DEFAULT);
 				section.mGuid = model.mStructProps.getHashGuid(1);
 				model.mStructProps.Add(section);
             }
@@ -455,7 +455,7 @@ namespace ZenviNia.Structure.TEKLA
 			Props.StructPropSec ps = null;
 			if (mSectionID == 0)
 			{
-				foreach (Props.StructPropSec sec in building.mDatabase.mSections)
+				foreach (Props.StructPropSec sec in building.Database.mSections)
 				{
 					if (string.Compare(sec.mName, mSectionName, true) == 0 && string.Compare(mMaterialName, sec.mMaterialName, true) == 0 && sec.mClass == mClass && sec.mMaterialLink == mMaterialLink && mReferenceLine == sec.mReferenceLine)
 					{
@@ -466,11 +466,11 @@ namespace ZenviNia.Structure.TEKLA
 				if (ps == null)
 				{
                     ps = new TeklaProfile(mSectionName, mMaterialName, mClass, mMaterialLink, BeamType, TEKLAPart.CastUnitTypeEnum.CAST_IN_PLACE, mReferenceLine);
-					ps.setSectionFromDB(building.mDatabase, materials, new List<int>());
+					ps.setSectionFromDB(building.Database, materials, new List<int>());
                 }		
 			}
 			else
-				ps = building.mDatabase.mSections[mSectionID];
+				ps = building.Database.mSections[mSectionID];
 			if (ps == null)
 				return null;
 			GeomArc arc;
@@ -484,11 +484,11 @@ namespace ZenviNia.Structure.TEKLA
 				gaCurve.Reverse();
 			// Arcs and straight lines become standard-case beams; end offsets are applied only to
 			// straight members, and any other curve is passed as a general curve.
-			if (gaCurve.TryGetArc(out arc, building.mDatabase.Tolerance))
+			if (gaCurve.TryGetArc(out arc, building.Database.Tolerance))
 			{
-				beam = new Ifc.IfcBeamStandardCase(se, ps.mElement, arc, mOrientation, refLine, mLayerID, new List<int>());
+				beam = new Ifc.IfcBeamStandardCase(se, ps.mElement, arc, mOrientation, refLine, mCutPlanes, new List<int>());
 			}
-			else if (gaCurve.IsLinear(building.mDatabase.Tolerance))
+			else if (gaCurve.IsLinear(building.Database.Tolerance))
 			{
 				GeomVector3d startDelta = GeomVector3d.Zero, endDelta = GeomVector3d.Zero;
 				if (mAxisOffset != null)
@@ -498,10 +498,10 @@ namespace ZenviNia.Structure.TEKLA
 					if (mAxisOffset[1].IsValid)
 						endDelta = mAxisOffset[1];
 				}
-				beam = new Ifc.IfcBeamStandardCase(se, ps.mElement, new GeomLine(gaCurve.PointAtStart + startDelta, gaCurve.PointAtEnd + endDelta), mOrientation, refLine, mLayerID, new List<int>());
+				beam = new Ifc.IfcBeamStandardCase(se, ps.mElement, new GeomLine(gaCurve.PointAtStart + startDelta, gaCurve.PointAtEnd + endDelta), mOrientation, refLine, mCutPlanes, new List<int>());
 			}
 			else
-				beam = new Ifc.IfcBeam(se, ps.mElement, gaCurve, mOrientation, refLine, mLayerID, building.mDatabase.Tolerance, new List<int>());
+				beam = new Ifc.IfcBeam(se, ps.mElement, gaCurve, mOrientation, refLine, mCutPlanes, building.Database.Tolerance, new List<int>());
 			if (beam != null)
 				processBasics(building, beam, materials);
 			if (mGuidModel != Guid.Empty)

@@ -38,7 +38,7 @@ namespace ZenviNia.Structure.TEKLA
                 // leave the default untouched.
                 if (System.Enum.TryParse(color.Name, out res))
                     cc.Color = res;
-                cc.Extension = Extension;
+                cc.Extension = Extension * 1000;
                 cc.Insert();
             }
             else
@@ -52,7 +52,7 @@ namespace ZenviNia.Structure.TEKLA
                 ControlCircle.ControlCircleColorEnum res = default(ControlCircle.ControlCircleColorEnum);
                 if (System.Enum.TryParse(color.Name, out res))
                     cc.Color = res;
-                cc.Extension = Extension;
+                cc.Extension = Extension * 1000;
                 cc.Modify();
             }
             return true;

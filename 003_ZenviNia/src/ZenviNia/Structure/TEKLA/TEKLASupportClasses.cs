@@ -67,7 +67,7 @@ namespace ZenviNia.Structure.TEKLA
         internal virtual bool AddIfcClassification(IfcProduct product, IfcElement el)
         {
             // prop is used without a null check here, although CreateWeld allows it to be null.
-            prop.AddIfcFastenerType(el.csl);
+            prop.AddIfcFastenerType(el.Database);
             return true;
         }
 
@@ -407,8 +407,8 @@ namespace ZenviNia.Structure.TEKLA
                 TSM.ControlLine controlLine = options.ccr.bde[uuid];
                 controlLine.Line = new TSG.LineSegment(new TSG.Point(Segment.FromX * 1000, Segment.FromY * 1000, Segment.FromZ * 1000),
                     new TSG.Point(Segment.ToX * 1000, Segment.ToY * 1000, Segment.ToZ * 1000));
-                // The identifier is only replaced when name is null or empty.
-                if (string.IsNullOrEmpty(name))
+                // An empty name keeps the current identifier on update.
+                if (!string.IsNullOrEmpty(name))
                     controlLine.Identifier = new Tekla.Structures.Identifier(name);
                 TSM.ControlLine.ControlLineColorEnum enumValue = new TSM.ControlLine.ControlLineColorEnum();
                 // The colour is set only when the color's Name parses as a member of the enum;

@@ -1,0 +1,139 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using ZenviNia.STEP;
+
+namespace ZenviNia.Ifc
+{
+    [Serializable]
+    public abstract class IfcProperty : BaseClassIfc
+    {
+        internal string mName = "";
+        internal string mDescription;
+        public string Name { get { return mName; } set { mName = value; } }
+        protected IfcProperty() : base() { }
+        protected IfcProperty(DatabaseIfc db, string name) : base(db) { mName = name; }
+        protected override string BuildStringSTEP(ReleaseVersion release)
+        {
+            return ParserSTEP.StringToString(mName) + "," + ParserSTEP.StringToString(mDescription);
+        }
+        internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
+        {
+            base.ReadStepAttributes(str, ref pos, release, len, dictionary);
+            mName = ParserSTEP.StripString(str, ref pos, len);
+            mDescription = ParserSTEP.StripString(str, ref pos, len);
+        }
+    }
+
+    [Serializable]
+    public abstract class IfcSimpleProperty : IfcProperty
+    {
+        protected IfcSimpleProperty() : base() { }
+        protected IfcSimpleProperty(DatabaseIfc db, string name) : base(db, name) { }
+    }
+
+    [Serializable]
+    public class IfcPropertySingleValue : IfcSimpleProperty
+    {
+        internal IfcValue mNominalValue;
+        internal IfcUnit mUnit;
+        public IfcValue NominalValue { get { return mNominalValue; } set { mNominalValue = value; } }
+        public IfcUnit Unit { get { return mUnit; } set { mUnit = value; } }
+        internal IfcPropertySingleValue() : base() { }
+        public IfcPropertySingleValue(DatabaseIfc db, string name, IfcValue value) : base(db, name) { mNominalValue = value; }
+        protected override string BuildStringSTEP(ReleaseVersion release)
+        {
+            return base.BuildStringSTEP(release) + "," + (mNominalValue == null ? "$" : mNominalValue.ValueString) + "," + ParserSTEP.LinkToString(mUnit as BaseClassIfc);
+        }
+        internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
+        {
+            base.ReadStepAttributes(str, ref pos, release, len, dictionary);
+            mNominalValue = IfcMeasureValue.Parse(ParserSTEP.StripField(str, ref pos, len));
+            mUnit = StepFields.StripLink<IfcUnit>(str, ref pos, len, dictionary);
+        }
+    }
+
+    [Serializable]
+    public abstract class IfcPropertySetDefinition : IfcRoot
+    {
+        internal IfcRelDefinesByProperties mDefinesOccurrence;
+        protected IfcPropertySetDefinition() : base() { }
+        protected IfcPropertySetDefinition(DatabaseIfc db) : base(db) { }
+        // One relationship per set collects every object the set describes.
+        public void RelateObjectDefinition(IfcObjectDefinition obj)
+        {
+            if (mDefinesOccurrence == null)
+                mDefinesOccurrence = new IfcRelDefinesByProperties(obj, this);
+            else if (!mDefinesOccurrence.mRelatedObjects.Contains(obj))
+                mDefinesOccurrence.mRelatedObjects.Add(obj);
+        }
+    }
+
+    [Serializable]
+    public class IfcPropertySet : IfcPropertySetDefinition
+    {
+        internal List<IfcProperty> mHasProperties = new List<IfcProperty>();
+        public List<IfcProperty> HasProperties { get { return mHasProperties; } }
+        internal IfcPropertySet() : base() { }
+        public IfcPropertySet(string name, List<IfcProperty> properties) : base(properties[0].Database)
+        {
+            Name = name;
+            mHasProperties.AddRange(properties);
+        }
+        protected override string BuildStringSTEP(ReleaseVersion release)
+        {
+            return base.BuildStringSTEP(release) + "," + ParserSTEP.ListLinksToString(mHasProperties);
+        }
+        internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
+        {
+            base.ReadStepAttributes(str, ref pos, release, len, dictionary);
+            mHasProperties = StepFields.StripLinks<IfcProperty>(str, ref pos, len, dictionary);
+        }
+        protected override List<T> Extract<T>(Type type)
+        {
+            List<T> result = base.Extract<T>(type);
+            foreach (IfcProperty property in mHasProperties)
+                result.AddRange(property.Extract<T>());
+            return result;
+        }
+    }
+
+    // IFC4 sets of properties attached to a resource (a profile or a material) rather than an object.
+    [Serializable]
+    public abstract class IfcExtendedProperties : BaseClassIfc
+    {
+        internal string mName;
+        internal string mDescription;
+        internal List<IfcProperty> mProperties = new List<IfcProperty>();
+        public string Name { get { return mName; } set { mName = value; } }
+        public List<IfcProperty> Properties { get { return mProperties; } }
+        protected IfcExtendedProperties() : base() { }
+        protected IfcExtendedProperties(DatabaseIfc db, string name) : base(db) { mName = name; }
+        internal void AddProperty(IfcProperty property, List<int> genData)
+        {
+            mProperties.Add(property);
+            genData.Add(property.StepId);
+        }
+        protected override string BuildStringSTEP(ReleaseVersion release)
+        {
+            if (release < ReleaseVersion.IFC4 || mProperties.Count == 0)
+                return "";
+            return ParserSTEP.StringToString(mName) + "," + ParserSTEP.StringToString(mDescription) + "," + ParserSTEP.ListLinksToString(mProperties);
+        }
+        internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
+        {
+            base.ReadStepAttributes(str, ref pos, release, len, dictionary);
+            mName = ParserSTEP.StripString(str, ref pos, len);
+            mDescription = ParserSTEP.StripString(str, ref pos, len);
+            mProperties = StepFields.StripLinks<IfcProperty>(str, ref pos, len, dictionary);
+        }
+        protected override List<T> Extract<T>(Type type)
+        {
+            List<T> result = base.Extract<T>(type);
+            foreach (IfcProperty property in mProperties)
+                result.AddRange(property.Extract<T>());
+            return result;
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace ZenviNia.Structure.Elements
+{
+    public interface IStructBeam : IStructObj
+    {
+    }
+}
