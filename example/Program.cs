@@ -48,6 +48,7 @@ namespace ZenviNia.Example
             map.Solve();
             Print(map);
 
+            HashSet<string> seen = new HashSet<string>(export.RuntimeMessages(GH_RuntimeMessageLevel.Error));
             string folder = Path.GetDirectoryName(Path.GetFullPath(args[0]));
             string name = Path.GetFileNameWithoutExtension(args[0]);
             foreach (string item in new[] { "Export to IFC4", "Export to IFC2x3" })
@@ -62,7 +63,9 @@ namespace ZenviNia.Example
                 {
                     Console.WriteLine("  exception: " + e.Message);
                 }
-                Print(export);
+                foreach (string message in export.RuntimeMessages(GH_RuntimeMessageLevel.Error))
+                    if (!seen.Contains(message))
+                        Console.WriteLine("  Error: " + message);
             }
             return 0;
         }

@@ -180,7 +180,7 @@ internal static partial class CurveApproximator
   internal static bool alg( Polyline closed , Point3d point , double tolerance )
   {
     double position ;
-    if ( CurveApproximator.akn( closed , point , tolerance , out position ) )
+    if ( CurveApproximator.akn( closed , point , tolerance , out position ) || closed.Any( x => x.DistanceTo( point ) <= tolerance ) )
       return true ;
     var points = CurveApproximator.DistinctPoints( closed , tolerance ) ;
     if ( points.Count < 3 )
@@ -200,8 +200,9 @@ internal static partial class CurveApproximator
     return inside ;
   }
 
-  // Whether point lies within tolerance of the polyline; position is the polyline parameter
-  // (segment index plus the fraction along it) of the nearest such place.
+  // Whether point lies within tolerance of a segment of the polyline away from its corners (a
+  // point at a corner gives false); position is the polyline parameter (segment index plus the
+  // fraction along it), so its ceiling is the index of the next corner.
   internal static bool akn( Polyline polyline , Point3d point , double tolerance , out double position )
   {
     position = double.NaN ;
@@ -210,6 +211,8 @@ internal static partial class CurveApproximator
     {
       double fraction ;
       var distance = CurveApproximator.SegmentDistance( point , polyline[ index ] , polyline[ index + 1 ] , out fraction ) ;
+      if ( point.DistanceTo( polyline[ index ] ) <= tolerance || point.DistanceTo( polyline[ index + 1 ] ) <= tolerance )
+        return false ;
       if ( distance <= tolerance && distance < best )
       {
         best = distance ;

@@ -263,7 +263,7 @@ namespace Rhino.Geometry
             {
                 List<Curve> loop = loops[i].Where(c => c.GetLength() > tolerance || loops[i].Count == 1).Select(c => c.DuplicateCurve()).ToList();
                 List<Point3d> pts = LoopPoints(loop);
-                if (pts.Any(p => Math.Abs(frame.DistanceTo(p)) > tolerance))
+                if (loop.Count == 0 || pts.Any(p => Math.Abs(frame.DistanceTo(p)) > tolerance))
                     return null;
                 if (i > 0 && Plane.NewellNormal(pts) * z > 0)
                 {

@@ -415,7 +415,6 @@ namespace Rhino.Geometry
             mLine = line;
             mDomain = domain;
         }
-        public Line Line => mLine;
         public override bool IsValid => mLine.IsValid && mDomain.T0 < mDomain.T1;
         public override bool IsClosed => false;
         internal override List<Curve> Pieces() => new List<Curve> { this };
@@ -578,8 +577,6 @@ namespace Rhino.Geometry
             mParameters = parameters;
             mDomain = new Interval(parameters[0], parameters[parameters.Count - 1]);
         }
-        public int PointCount => mPoints.Count;
-        public Polyline ToPolyline() => new Polyline(mPoints);
         public override bool IsValid => mPoints.Count >= 2 && mDomain.T0 < mDomain.T1 && mPoints.All(x => x.IsValid);
         public override bool IsClosed => mPoints.Count >= 4 && mPoints[0].DistanceTo(mPoints[mPoints.Count - 1]) <= 1e-8;
         internal override void SetDomain(Interval domain)

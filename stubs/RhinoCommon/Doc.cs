@@ -151,7 +151,5 @@ namespace Rhino.Display
 {
     public class DisplayMaterial
     {
-        public DisplayMaterial(Color diffuse) => Diffuse = diffuse;
-        public Color Diffuse { get; set; }
     }
 }

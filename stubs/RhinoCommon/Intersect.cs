@@ -26,7 +26,6 @@ namespace Rhino.Geometry.Intersect
         private readonly List<IntersectionEvent> mEvents;
         internal CurveIntersections(List<IntersectionEvent> events) => mEvents = events;
         public int Count => mEvents.Count;
-        public IntersectionEvent this[int index] => mEvents[index];
         public IEnumerator<IntersectionEvent> GetEnumerator() => mEvents.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -16,14 +16,10 @@ namespace Rhino.Geometry
         internal List<Point3d> mVertices = new List<Point3d>();
         internal List<MeshFace> mFaces = new List<MeshFace>();
         internal List<int[]> mNgons = new List<int[]>();
-        internal List<Vector3d> mNormals = new List<Vector3d>();
-        internal List<Vector3d> mFaceNormals = new List<Vector3d>();
         public Mesh() { }
         public MeshVertexList Vertices => new MeshVertexList(this);
         public MeshFaceList Faces => new MeshFaceList(this);
         public MeshNgonList Ngons => new MeshNgonList(this);
-        public MeshVertexNormalList Normals => new MeshVertexNormalList(this);
-        public MeshFaceNormalList FaceNormals => new MeshFaceNormalList(this);
         public override bool IsValid
         {
             get
@@ -60,10 +56,6 @@ namespace Rhino.Geometry
                 for (int i = 0; i < mFaces.Count; i++)
                     mFaces[i] = Reversed(mFaces[i]);
             }
-            if (vertexNormals)
-                mNormals = mNormals.Select(n => -n).ToList();
-            if (faceNormals)
-                mFaceNormals = mFaceNormals.Select(n => -n).ToList();
         }
         private static MeshFace Reversed(MeshFace f) => f.IsQuad ? new MeshFace(f.A, f.D, f.C, f.B) : new MeshFace(f.A, f.C, f.B);
         public int UnifyNormals()
@@ -145,8 +137,6 @@ namespace Rhino.Geometry
                     mFaces[faces[i]] = ids.Length == 4 ? new MeshFace(ids[0], ids[1], ids[2], ids[3]) : new MeshFace(ids[0], ids[1], ids[2]);
                 }
             }
-            if (modifyNormals || mNormals.Count > 0)
-                Normals.ComputeNormals();
         }
         public Mesh DuplicateMesh()
         {
@@ -160,11 +150,6 @@ namespace Rhino.Geometry
             mVertices.AddRange(other.mVertices);
             mFaces.AddRange(other.mFaces.Select(f => f.IsQuad ? new MeshFace(f.A + offset, f.B + offset, f.C + offset, f.D + offset) : new MeshFace(f.A + offset, f.B + offset, f.C + offset)));
             mNgons.AddRange(other.mNgons.Select(n => n.Select(i => i + faceOffset).ToArray()));
-            if (other.mNormals.Count == other.mVertices.Count && mNormals.Count == offset)
-                mNormals.AddRange(other.mNormals);
-            else
-                mNormals.Clear();
-            mFaceNormals.Clear();
         }
         public bool Compact()
         {
@@ -177,9 +162,6 @@ namespace Rhino.Geometry
         {
             for (int i = 0; i < mVertices.Count; i++)
                 mVertices[i] = xform.Apply(mVertices[i]);
-            if (mNormals.Count > 0)
-                Normals.ComputeNormals();
-            mFaceNormals.Clear();
             return true;
         }
         public override BoundingBox GetBoundingBox(Plane plane)
@@ -441,19 +423,15 @@ namespace Rhino.Geometry.Collections
             }
             int[] map = new int[used.Length];
             List<Point3d> kept = new List<Point3d>();
-            List<Vector3d> normals = new List<Vector3d>();
             for (int i = 0; i < used.Length; i++)
             {
                 map[i] = used[i] ? kept.Count : -1;
                 if (!used[i])
                     continue;
                 kept.Add(mMesh.mVertices[i]);
-                if (mMesh.mNormals.Count == used.Length)
-                    normals.Add(mMesh.mNormals[i]);
             }
             int removed = used.Length - kept.Count;
             mMesh.mVertices = kept;
-            mMesh.mNormals = normals;
             mMesh.mFaces = mMesh.mFaces.Select(f => f.IsQuad ? new MeshFace(map[f.A], map[f.B], map[f.C], map[f.D]) : new MeshFace(map[f.A], map[f.B], map[f.C])).ToList();
             return removed;
         }
@@ -464,7 +442,6 @@ namespace Rhino.Geometry.Collections
         private readonly Mesh mMesh;
         internal MeshFaceList(Mesh mesh) => mMesh = mesh;
         public int Count => mMesh.mFaces.Count;
-        public MeshFace this[int index] => mMesh.mFaces[index];
         public int AddFace(int vertex1, int vertex2, int vertex3)
         {
             mMesh.mFaces.Add(new MeshFace(vertex1, vertex2, vertex3));
@@ -475,11 +452,6 @@ namespace Rhino.Geometry.Collections
             mMesh.mFaces.Add(new MeshFace(vertex1, vertex2, vertex3, vertex4));
             return mMesh.mFaces.Count - 1;
         }
-        public int AddFace(MeshFace face)
-        {
-            mMesh.mFaces.Add(face);
-            return mMesh.mFaces.Count - 1;
-        }
         public MeshFace GetFace(int index) => mMesh.mFaces[index];
     }
 
@@ -487,7 +459,6 @@ namespace Rhino.Geometry.Collections
     {
         private readonly Mesh mMesh;
         internal MeshNgonList(Mesh mesh) => mMesh = mesh;
-        public int Count => mMesh.mNgons.Count;
         public void Clear() => mMesh.mNgons.Clear();
         public int AddPlanarNgons(double coplanarTolerance)
         {
@@ -542,39 +513,6 @@ namespace Rhino.Geometry.Collections
                 added++;
             }
             return added;
-        }
-    }
-
-    public class MeshVertexNormalList
-    {
-        private readonly Mesh mMesh;
-        internal MeshVertexNormalList(Mesh mesh) => mMesh = mesh;
-        public int Count => mMesh.mNormals.Count;
-        public Vector3d this[int index] => mMesh.mNormals[index];
-        public bool ComputeNormals()
-        {
-            Vector3d[] sums = new Vector3d[mMesh.mVertices.Count];
-            foreach (MeshFace f in mMesh.mFaces)
-            {
-                Vector3d n = Plane.NewellNormal(f.Indices.Select(i => mMesh.mVertices[i]).ToList());
-                foreach (int i in f.Indices)
-                    sums[i] = sums[i] + n;
-            }
-            mMesh.mNormals = sums.Select(v => v.Unit()).ToList();
-            return true;
-        }
-    }
-
-    public class MeshFaceNormalList
-    {
-        private readonly Mesh mMesh;
-        internal MeshFaceNormalList(Mesh mesh) => mMesh = mesh;
-        public int Count => mMesh.mFaceNormals.Count;
-        public Vector3d this[int index] => mMesh.mFaceNormals[index];
-        public bool ComputeFaceNormals()
-        {
-            mMesh.mFaceNormals = mMesh.mFaces.Select(mMesh.FaceNormal).ToList();
-            return true;
         }
     }
 }

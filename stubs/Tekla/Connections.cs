@@ -191,17 +191,79 @@ namespace Tekla.Structures.Model
 
     public abstract class BoltGroup : ModelObject
     {
+        // The group's Y axis in the work plane it was read in; until then the work plane's Z turned onto the group's X.
+        private Vector mAxisY;
+        private readonly List<Part> mOtherPartsToBolt = new List<Part>();
+
         public Point FirstPosition { get; set; } = new Point();
         public Point SecondPosition { get; set; } = new Point();
+        public Part PartToBoltTo { get; set; }
+        public Part PartToBeBolted { get; set; }
+        public string BoltStandard { get; set; } = "";
+        public double BoltSize { get; set; }
+        public double Tolerance { get; set; }
+        public bool Bolt { get; set; } = true;
+        public bool Washer1 { get; set; }
+        public bool Washer2 { get; set; }
+        public bool Washer3 { get; set; }
+        public bool Nut1 { get; set; }
+        public bool Nut2 { get; set; }
 
+        // Bolt positions in the work plane of the group's points: each offset pair is taken along the group's X (first to second position) and Y.
+        public ArrayList BoltPositions
+        {
+            get
+            {
+                ArrayList positions = new ArrayList();
+                Vector x = Point.Subtract(SecondPosition, FirstPosition).GetNormal() ?? new Vector(1, 0, 0);
+                Vector y = AxisY(x);
+                foreach (double[] offset in GetOffsets())
+                    positions.Add(Point.Add(Point.Add(FirstPosition, x, offset[0]), y, offset[1]));
+                return positions;
+            }
+        }
+
+        public bool AddOtherPartToBolt(Part part)
+        {
+            if (part == null)
+                return false;
+            mOtherPartsToBolt.Add(part);
+            return true;
+        }
+
+        internal abstract List<double[]> GetOffsets();
+        internal bool Bolts(Part part)
+        {
+            if (part.IsSameAs(PartToBoltTo) || part.IsSameAs(PartToBeBolted))
+                return true;
+            foreach (Part other in mOtherPartsToBolt)
+            {
+                if (part.IsSameAs(other))
+                    return true;
+            }
+            return false;
+        }
+        private Vector AxisY(Vector x)
+        {
+            Vector y = mAxisY ?? new Vector(0, 0, 1).Cross(x);
+            Vector square = Point.Subtract(Point.Add(y, x, -y.Dot(x)), new Point()).GetNormal();
+            return square ?? new Vector(0, 1, 0);
+        }
         internal override Point[] GetPoints()
         {
-            return new Point[] { FirstPosition, SecondPosition };
+            Vector x = Point.Subtract(SecondPosition, FirstPosition).GetNormal() ?? new Vector(1, 0, 0);
+            return new Point[] { FirstPosition, SecondPosition, Point.Add(FirstPosition, AxisY(x), 1) };
         }
         internal override void SetPoints(Point[] points)
         {
             FirstPosition = points[0];
             SecondPosition = points[1];
+            mAxisY = Point.Subtract(points[2], points[0]);
+        }
+        // A bolt group belongs to the part it bolts to.
+        public override bool Insert()
+        {
+            return PartToBoltTo != null && base.Insert();
         }
     }
 
@@ -219,6 +281,13 @@ namespace Tekla.Structures.Model
         {
             mDistY.Add(y);
             return true;
+        }
+        internal override List<double[]> GetOffsets()
+        {
+            List<double[]> offsets = new List<double[]>();
+            for (int i = 0; i < mDistX.Count && i < mDistY.Count; i++)
+                offsets.Add(new double[] { mDistX[i], mDistY[i] });
+            return offsets;
         }
         // Each bolt needs one X and one Y distance.
         public override bool Insert()

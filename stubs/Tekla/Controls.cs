@@ -87,6 +87,16 @@ namespace Tekla.Structures.Model
         public Point Origin { get; set; } = new Point();
         public Vector AxisX { get; set; } = new Vector(1, 0, 0);
         public Vector AxisY { get; set; } = new Vector(0, 1, 0);
+
+        // The axes travel as their tip points, so they turn with the work plane but keep their length.
+        internal Point[] GetPoints()
+        {
+            return new Point[] { Origin, Point.Add(Origin, AxisX, 1), Point.Add(Origin, AxisY, 1) };
+        }
+        internal static Plane FromPoints(Point[] points)
+        {
+            return new Plane { Origin = points[0], AxisX = Point.Subtract(points[1], points[0]), AxisY = Point.Subtract(points[2], points[0]) };
+        }
     }
 
     public class ControlPlane : ModelObject
@@ -94,14 +104,13 @@ namespace Tekla.Structures.Model
         public Plane Plane { get; set; } = new Plane();
         public bool IsMagnetic { get; set; }
 
-        // The axes travel as their tip points, so they turn with the work plane but keep their length.
         internal override Point[] GetPoints()
         {
-            return new Point[] { Plane.Origin, Point.Add(Plane.Origin, Plane.AxisX, 1), Point.Add(Plane.Origin, Plane.AxisY, 1) };
+            return Plane.GetPoints();
         }
         internal override void SetPoints(Point[] points)
         {
-            Plane = new Plane { Origin = points[0], AxisX = Point.Subtract(points[1], points[0]), AxisY = Point.Subtract(points[2], points[0]) };
+            Plane = Plane.FromPoints(points);
         }
     }
 }

@@ -80,6 +80,10 @@ namespace Tekla.Structures.Model
         {
             return mWorkPlaneHandler;
         }
+        public ModelObjectSelector GetModelObjectSelector()
+        {
+            return new ModelObjectSelector(this);
+        }
         public bool CommitChanges()
         {
             Commits++;

@@ -1,5 +1,6 @@
 // Stand-in for Tekla Structures (Tekla.Structures.Model): model objects and parts kept in the current Model with their points in global coordinates, written for ZenviNia's calls.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using Tekla.Structures.Geometry3d;
@@ -8,7 +9,17 @@ namespace Tekla.Structures.Model
 {
     public abstract class ModelObject
     {
+        public enum ModelObjectEnum
+        {
+            BEAM,
+            CONTROL_POINT,
+            CONTROL_LINE,
+            CONTROL_CIRCLE,
+            CONTROL_PLANE
+        }
+
         private Dictionary<string, object> mUserProperties = new Dictionary<string, object>();
+        private Phase mPhase;
 
         public Identifier Identifier { get; set; } = new Identifier();
         // The object's points in global coordinates as last inserted or modified; null while not in the model.
@@ -154,6 +165,22 @@ namespace Tekla.Structures.Model
             value = (T)stored;
             return true;
         }
+        public bool SetPhase(Phase phase)
+        {
+            if (phase == null)
+                return false;
+            mPhase = phase;
+            return true;
+        }
+        public bool GetPhase(out Phase phase)
+        {
+            phase = mPhase;
+            return phase != null;
+        }
+        internal bool IsSameAs(ModelObject other)
+        {
+            return other != null && (other == this || (Identifier != null && Identifier.Matches(other.Identifier)));
+        }
         // Report properties are read from the user properties, as text.
         public bool GetReportProperty(string name, ref string value)
         {
@@ -178,6 +205,7 @@ namespace Tekla.Structures.Model
         // Local Y axis of the part in the work plane it was built or read in.
         private Vector mAxisY = new Vector(0, 1, 0);
 
+        public string Name { get; set; } = "";
         public Profile Profile { get; set; } = new Profile();
         public Material Material { get; set; } = new Material();
         public string Class { get; set; } = "";
@@ -194,6 +222,32 @@ namespace Tekla.Structures.Model
             mStartPoint = points[0];
             mEndPoint = points[1];
             mAxisY = Point.Subtract(points[2], points[0]);
+        }
+
+        // Cut planes and cutting parts in the model whose father is this part.
+        public ModelObjectEnumerator GetBooleans()
+        {
+            List<ModelObject> found = new List<ModelObject>();
+            foreach (ModelObject o in Model.Running.Objects)
+            {
+                CutPlane cut = o as CutPlane;
+                BooleanPart bp = o as BooleanPart;
+                if ((cut != null && IsSameAs(cut.Father)) || (bp != null && IsSameAs(bp.Father)))
+                    found.Add(o);
+            }
+            return new ModelObjectEnumerator(found);
+        }
+        // Bolt groups in the model that bolt this part.
+        public ModelObjectEnumerator GetBolts()
+        {
+            List<ModelObject> found = new List<ModelObject>();
+            foreach (ModelObject o in Model.Running.Objects)
+            {
+                BoltGroup bg = o as BoltGroup;
+                if (bg != null && bg.Bolts(this))
+                    found.Add(o);
+            }
+            return new ModelObjectEnumerator(found);
         }
 
         // Origin at the start point, X along the part, Y the part's local Y made square to X; in the current work plane.
@@ -355,18 +409,109 @@ namespace Tekla.Structures.Model
         public string Name { get; set; } = "";
     }
 
-    public class ModelObjectEnumerator
+    // Each object is read again from the model, in the current work plane, as the enumeration reaches it.
+    public class ModelObjectEnumerator : IEnumerator
     {
         private readonly List<ModelObject> mObjects;
+        private int mIndex = -1;
 
         internal ModelObjectEnumerator(List<ModelObject> objects)
         {
             mObjects = objects;
         }
 
+        public ModelObject Current
+        {
+            get { return mIndex >= 0 && mIndex < mObjects.Count ? mObjects[mIndex] : null; }
+        }
+        object IEnumerator.Current
+        {
+            get { return Current; }
+        }
         public int GetSize()
         {
             return mObjects.Count;
         }
+        public bool MoveNext()
+        {
+            if (mIndex < mObjects.Count)
+                mIndex++;
+            if (mIndex >= mObjects.Count)
+                return false;
+            mObjects[mIndex].Select();
+            return true;
+        }
+        public void Reset()
+        {
+            mIndex = -1;
+        }
+    }
+
+    public class ModelObjectSelector
+    {
+        private readonly Model mModel;
+
+        internal ModelObjectSelector(Model model)
+        {
+            mModel = model;
+        }
+
+        public ModelObjectEnumerator GetAllObjectsWithType(ModelObject.ModelObjectEnum type)
+        {
+            List<ModelObject> found = new List<ModelObject>();
+            foreach (ModelObject o in mModel.Objects)
+            {
+                if (OfType(o, type))
+                    found.Add(o);
+            }
+            return new ModelObjectEnumerator(found);
+        }
+        private static bool OfType(ModelObject o, ModelObject.ModelObjectEnum type)
+        {
+            switch (type)
+            {
+                case ModelObject.ModelObjectEnum.BEAM:
+                    return o is Beam;
+                case ModelObject.ModelObjectEnum.CONTROL_POINT:
+                    return o is ControlPoint;
+                case ModelObject.ModelObjectEnum.CONTROL_LINE:
+                    return o is ControlLine;
+                case ModelObject.ModelObjectEnum.CONTROL_CIRCLE:
+                    return o is ControlCircle;
+                default:
+                    return o is ControlPlane;
+            }
+        }
+    }
+
+    public class Phase
+    {
+        public int PhaseNumber { get; private set; }
+
+        public Phase(int phaseNumber)
+        {
+            PhaseNumber = phaseNumber;
+        }
+    }
+
+    public class CutPlane : ModelObject
+    {
+        public ModelObject Father { get; set; }
+        public Plane Plane { get; set; } = new Plane();
+
+        internal override Point[] GetPoints()
+        {
+            return Plane.GetPoints();
+        }
+        internal override void SetPoints(Point[] points)
+        {
+            Plane = Plane.FromPoints(points);
+        }
+    }
+
+    public class BooleanPart : ModelObject
+    {
+        public ModelObject Father { get; set; }
+        public Part OperativePart { get; set; }
     }
 }

@@ -20,8 +20,8 @@ namespace ZenviNia
     }
     public static class MessageText
     {
-        public static readonly string Contact = "ZenviNia support";
-        public static readonly string SupportNote = "Please send this message to ZenviNia support.";
+        public static readonly string Contact = "support@vendor.example";
+        public static readonly string SupportNote = "Please send this message to " + Contact + ".";
     }
     public static class TagNames
     {

@@ -45,11 +45,9 @@ namespace ZenviNia
                 case LicenseManager.LicenseState.Valid:
                     break;
                 case LicenseManager.LicenseState.Failed:
-                    log = message;
-                    return false;
+                    throw new Exception(message);
                 default:
-                    log = message + ResourceStringLoader.Lookup(23559) + MessageText.Contact + ResourceStringLoader.Lookup(23657);
-                    return false;
+                    throw new Exception(message + ResourceStringLoader.Lookup(23559) + MessageText.Contact + ResourceStringLoader.Lookup(23657));
             }
             // A non-compliant IFC model is built first, and then parts are generated from it.
             DatabaseIfc m = exportKaramba(karambaModel, new ExportOptions() { Compliant = false });

@@ -186,7 +186,7 @@ namespace ZenviNia.Ifc
 
         /// <summary>
         /// The replacement takes this entity's step id and its place in the database and in any
-        /// shape representation holding this item.
+        /// shape representation holding this item; links to this entity then write the replacement.
         /// </summary>
         internal void ReplaceDatabase(BaseClassIfc replacement)
         {
@@ -198,7 +198,6 @@ namespace ZenviNia.Ifc
             replacement.mDatabase = db;
             replacement.mStepId = mStepId;
             db.SetEntity(mStepId, replacement);
-            mStepId = 0;
             IfcRepresentationItem item = this as IfcRepresentationItem, other = replacement as IfcRepresentationItem;
             if (item != null && other != null)
             {

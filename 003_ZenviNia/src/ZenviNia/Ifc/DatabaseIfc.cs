@@ -117,7 +117,7 @@ namespace ZenviNia.Ifc
             if (extension == ".ifcxml")
                 XmlDocument().Save(fileName);
             else if (extension == ".ifcjson")
-                File.WriteAllText(fileName, JsonDocument().ToString(Formatting.Indented));
+                File.WriteAllText(fileName, JsonDocument().ToString(Newtonsoft.Json.Formatting.Indented));
             else
                 File.WriteAllText(fileName, StepText(Path.GetFileName(fileName)));
             return true;
@@ -506,7 +506,12 @@ namespace ZenviNia.Ifc
             for (Type t = type; t != null && constructor == null; t = t.BaseType)
                 constructor = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new Type[] { typeof(DatabaseIfc), t, typeof(DuplicateOptions) }, null);
             if (constructor == null)
+            {
+                // Within one database an entity that cannot be copied is shared.
+                if (entity.mDatabase == mDatabase)
+                    return entity;
                 throw new Exception("No duplicate constructor for " + type.Name);
+            }
             try
             {
                 result = constructor.Invoke(new object[] { mDatabase, entity, options }) as BaseClassIfc;

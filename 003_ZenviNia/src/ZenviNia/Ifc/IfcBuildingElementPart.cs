@@ -11,7 +11,7 @@ namespace ZenviNia.Ifc
         /// <summary>
         /// Validated against the database release, or against IFC4X3 when no database is set.
         /// </summary>
-        public IfcBuildingElementPartTypeEnum PredefinedType { get { return mPredefinedType; } set { mPredefinedType = validPredefinedType(value, (csl == null ? ReleaseVersion.IFC4X3 : csl.Release)); } }
+        public IfcBuildingElementPartTypeEnum PredefinedType { get { return mPredefinedType; } set { mPredefinedType = validPredefinedType(value, (Database == null ? ReleaseVersion.IFC4X3 : Database.Release)); } }
         internal IfcBuildingElementPart() : base() { }
         /// <summary>
         /// Copying through the setter validates the type against the target database.

@@ -8,7 +8,7 @@ namespace ZenviNia.Ifc
     public class IfcBuildingElementPartType : IfcElementComponentType
     {
         private IfcBuildingElementPartTypeEnum mPredefinedType;
-        public IfcBuildingElementPartTypeEnum PredefinedType { get { return mPredefinedType; } set { mPredefinedType = validPredefinedType(value, (csl == null ? ReleaseVersion.IFC4X3 : csl.Release)); } }
+        public IfcBuildingElementPartTypeEnum PredefinedType { get { return mPredefinedType; } set { mPredefinedType = validPredefinedType(value, (Database == null ? ReleaseVersion.IFC4X3 : Database.Release)); } }
         internal IfcBuildingElementPartType() : base() { }
         internal IfcBuildingElementPartType(DatabaseIfc db, IfcBuildingElementPartType e, DuplicateOptions options) : base(db, e, options) { PredefinedType = e.PredefinedType; }
         public IfcBuildingElementPartType(DatabaseIfc db, string name, IfcBuildingElementPartTypeEnum type) : base(db)

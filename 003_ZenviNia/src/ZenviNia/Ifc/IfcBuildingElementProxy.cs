@@ -13,7 +13,7 @@ namespace ZenviNia.Ifc
     public class IfcBuildingElementProxy : IfcBuiltElement
     {
         private IfcBuildingElementProxyTypeEnum mPredefinedType;
-        public IfcBuildingElementProxyTypeEnum PredefinedType { get { return mPredefinedType; } set { mPredefinedType = validPredefinedType(value, (csl == null ? ReleaseVersion.IFC4X3 : csl.Release)); } }
+        public IfcBuildingElementProxyTypeEnum PredefinedType { get { return mPredefinedType; } set { mPredefinedType = validPredefinedType(value, (Database == null ? ReleaseVersion.IFC4X3 : Database.Release)); } }
         public override string Name
         {
             get { return base.Name; }
@@ -41,25 +41,25 @@ namespace ZenviNia.Ifc
             if (field.StartsWith("."))
                 Enum.TryParse<IfcBuildingElementProxyTypeEnum>(field.Replace(".", ""), true, out mPredefinedType);
         }
-        internal override void ReadXmlAttributes(XmlElement n)
+        internal override void ParseXml(XmlElement n)
         {
-            base.ReadXmlAttributes(n);
-             // Either attribute casing is accepted, the capitalised one first; here the parse is
-             // case-sensitive.
+            base.ParseXml(n);
+             // Either attribute casing is accepted, the capitalised one first; the lower-case
+             // values written below are parsed ignoring case.
              if (n.HasAttribute("PredefinedType"))
-                Enum.TryParse<IfcBuildingElementProxyTypeEnum>(n.Attributes["PredefinedType"].Value, out mPredefinedType);
+                Enum.TryParse<IfcBuildingElementProxyTypeEnum>(n.Attributes["PredefinedType"].Value, true, out mPredefinedType);
             else if(n.HasAttribute("predefinedType"))
-                Enum.TryParse<IfcBuildingElementProxyTypeEnum>(n.Attributes["predefinedType"].Value, out mPredefinedType);
+                Enum.TryParse<IfcBuildingElementProxyTypeEnum>(n.Attributes["predefinedType"].Value, true, out mPredefinedType);
         }
-        internal override void __nff8c0dca41cfb35f2bafe21d(System.Xml.XmlElement n, BaseClassIfc b, Dictionary<string, XmlElement> xd)
+        internal override void WriteXml(System.Xml.XmlElement n, BaseClassIfc b, Dictionary<string, XmlElement> xd)
         {
-            base.__nff8c0dca41cfb35f2bafe21d(n, b, xd);
+            base.WriteXml(n, b, xd);
 			// NOTDEFINED writes no attribute.
 			if (mPredefinedType != IfcBuildingElementProxyTypeEnum.NOTDEFINED)
 			{
 				// From IFC4 the attribute is lower camel case; earlier releases use the
 				// capitalised name and only the three legacy values. Values are lowercased.
-				if (csl.Release >= ReleaseVersion.IFC4)
+				if (Database.Release >= ReleaseVersion.IFC4)
 					n.SetAttribute("predefinedType", mPredefinedType.ToString().ToLower());
 				else if (mPredefinedType == IfcBuildingElementProxyTypeEnum.COMPLEX || mPredefinedType == IfcBuildingElementProxyTypeEnum.ELEMENT || mPredefinedType == IfcBuildingElementProxyTypeEnum.PARTIAL)
 					n.SetAttribute("PredefinedType", mPredefinedType.ToString().ToLower());

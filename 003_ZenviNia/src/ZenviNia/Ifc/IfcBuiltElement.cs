@@ -77,12 +77,12 @@ namespace ZenviNia.Ifc
                             }
                             if (!string.IsNullOrEmpty(name))
                             {
-                                IfcRepresentationItem.GeometryOptimizeOptions gor = new IfcRepresentationItem.GeometryOptimizeOptions(csl);
+                                IfcRepresentationItem.GeometryOptimizeOptions gor = new IfcRepresentationItem.GeometryOptimizeOptions(Database);
                                 // A name not found in the catalogue still goes ahead, just without
                                 // a nominated profile.
                                 ZenviNia.Structure.Props.StructBaseProperties ssd = ZenviNia.Structure.StructureModel.mCatalogue.azm(name);
                                 if (ssd != null)
-                                    gor.NominatedProfile = ssd.__nd22ac7780c3e6822dc147a2d(csl, name, csl.ScaleSI, new List<int>());
+                                    gor.NominatedProfile = ssd.__nd22ac7780c3e6822dc147a2d(Database, name, Database.ScaleSI, new List<int>());
                                 // Only a single brep is replaced, and only by the first optimized
                                 // item when that item is a geometric representation item.
                                 if (lifb.Count == 1)
@@ -144,7 +144,7 @@ namespace ZenviNia.Ifc
 		}
 		protected IfcProfileDef getAreaProfile(DatabaseIfc db, string name, Polyline p, double offset, bool forceUp, Vector3d guidance, List<int> genData, ref Plane pln)
 		{
-			Plane v = CurveApproximator.GetPlane(p, csl.Tolerance);
+			Plane v = CurveApproximator.GetPlane(p, Database.Tolerance);
             pln = v;
             // Only a mostly downward normal is flipped: (0,0,-1) becomes (0,0,1), but (0.9,0,-0.4)
             // stays because its Z is within 0.5. Negating Y reverses the normal while keeping X.
@@ -165,7 +165,7 @@ namespace ZenviNia.Ifc
 			Polyline pl = new Polyline(p);
 			// The change of basis uses the plane before the offset below is applied.
 			pl.Transform(Transform.ChangeBasis(Plane.WorldXY, pln));
-			if (Math.Abs(offset) > csl.Tolerance)
+			if (Math.Abs(offset) > Database.Tolerance)
 			{
 				Vector3d v1 = pln.ZAxis;
 				v1.Unitize();
@@ -256,11 +256,11 @@ namespace ZenviNia.Ifc
 					}
 					// Clips nest, each wrapping the previous result; three planes give three
 					// chained clipping results.
-					IfcBooleanClippingResult curr = new IfcBooleanClippingResult(body1, new IfcHalfSpaceSolid(csl, lp[0], false, genData));
+					IfcBooleanClippingResult curr = new IfcBooleanClippingResult(body1, new IfcHalfSpaceSolid(Database, lp[0], false, genData));
 					genData.Add(curr.StepId);
 					for (int i = 1; i < lp.Count; i++)
 					{
-						curr = new IfcBooleanClippingResult(curr, new IfcHalfSpaceSolid(csl, lp[i], false, genData));
+						curr = new IfcBooleanClippingResult(curr, new IfcHalfSpaceSolid(Database, lp[i], false, genData));
 						genData.Add(curr.StepId);
 					}
 					IfcShapeRepresentation sr = new IfcShapeRepresentation(curr);
@@ -291,7 +291,7 @@ namespace ZenviNia.Ifc
 				iop.Dispose(true);
 			}
 			IfcProduct host = efj();
-			ObjectPlacement = host == null ? new IfcLocalPlacement(new IfcAxis2Placement3D(csl, pln, genData), genData) : host.fob(pln, genData);
+			ObjectPlacement = host == null ? new IfcLocalPlacement(new IfcAxis2Placement3D(Database, pln, genData), genData) : host.fob(pln, genData);
 		}
 		protected void setStandardCase(IfcProfileDef pd, IfcBuiltElementType type, double offset, bool positive, Plane pln, List<Plane> clippings, List<int> genData)
 		{
@@ -335,7 +335,7 @@ namespace ZenviNia.Ifc
                     IfcProductDefinitionShape ipds = Representation;
                     if (ipds != null)
                     {
-                        ipds.fpf(new IfcRepresentationItem.GeometryOptimizeOptions(csl.Tolerance, csl.Tolerance, csl.ToleranceAngleRadians) { ExtrusionFaceBased = oou });
+                        ipds.fpf(new IfcRepresentationItem.GeometryOptimizeOptions(Database.Tolerance, Database.Tolerance, Database.ToleranceAngleRadians) { ExtrusionFaceBased = oou });
                         b = fny(ref pln, ref sas, ibo);
                     }
                 }

@@ -51,9 +51,9 @@ namespace ZenviNia.Ifc
                 extracted.AddRange(c.Extract<T>());
             return extracted;
         }
-        internal override void ReadJson(JObject obj)
+        internal override void ParseJSON(JObject obj)
         {
-            base.ReadJson(obj);
+            base.ParseJSON(obj);
             CfsFaces.AddRange(Database.ExtractJArray<IfcFace>(obj.GetValue("CfsFaces", System.StringComparison.InvariantCultureIgnoreCase) as JArray));
         }
         protected override void setJSON(Newtonsoft.Json.Linq.JObject obj, BaseClassIfc host, BaseClassIfc.SetJsonOptions options)
@@ -65,9 +65,9 @@ namespace ZenviNia.Ifc
         {
             if (mCfsFaces.Count == 0)
                 return "";
-            return STEPstart + string.Join(",", CfsFaces.ConvertAll<string>(x => "#" + x.StepId.ToString())) + ");";
+            return "(" + string.Join(",", CfsFaces.ConvertAll<string>(x => "#" + x.StepId.ToString())) + ")";
         }
-        internal override void ParseStep(string str, ref int pos, ReleaseVersion release, int nestedIdIncrement
+        internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int nestedIdIncrement
             , ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             List<int> items = ParserSTEP.StripListLink(str, ref pos, nestedIdIncrement);
@@ -75,9 +75,9 @@ namespace ZenviNia.Ifc
         }
 
         #region Xml
-        internal override void ReadXml(XmlElement elem)
+        internal override void ParseXml(XmlElement elem)
         {
-            base.ReadXml(elem);
+            base.ParseXml(elem);
             foreach (XmlNode n in elem.ChildNodes)
             {
                 if (string.Compare(n.Name, "CfsFaces") == 0)
@@ -91,13 +91,13 @@ namespace ZenviNia.Ifc
                 }
             }
         }
-        internal override void writeXml(XmlElement elem, BaseClassIfc host, Dictionary<string, XmlElement> dictionary)
+        internal override void WriteXml(XmlElement elem, BaseClassIfc host, Dictionary<string, XmlElement> dictionary)
         {
-            base.writeXml(elem, host, dictionary);
+            base.WriteXml(elem, host, dictionary);
             XmlElement domFaces = elem.OwnerDocument.CreateElement("CfsFaces", Database.mXmlNamespace);
             elem.AppendChild(domFaces);
             foreach (var item in CfsFaces)
-                domFaces.AppendChild(item.getXml(elem.OwnerDocument, "", host, dictionary));
+                domFaces.AppendChild(item.getXML(elem.OwnerDocument, "", host, dictionary));
         }
         #endregion
 
@@ -105,7 +105,7 @@ namespace ZenviNia.Ifc
         /// Equivalent when the counts match and each face matches a distinct face of b within tol.
         /// Matched faces are removed, so a duplicate cannot match twice.
         /// </summary>
-        internal override bool IsEquivalent(BaseClassIfc b, double tol)
+        internal override bool IsEquivalentTo(BaseClassIfc b, double tol)
         {
             IfcConnectedFaceSet si = b as IfcConnectedFaceSet;
             if (si == null || mCfsFaces.Count != si.mCfsFaces.Count)
@@ -116,7 +116,7 @@ namespace ZenviNia.Ifc
                 bool matched = false;
                 for (int i = 0; i < cfsFaces.Count; i++)
                 {
-                    if (faceA.IsEquivalent(cfsFaces[i], tol))
+                    if (faceA.IsEquivalentTo(cfsFaces[i], tol))
                     {
                         matched = true;
                         cfsFaces.RemoveAt(i);
@@ -126,7 +126,7 @@ namespace ZenviNia.Ifc
                 if (!matched)
                     return false;
             }
-            return base.IsEquivalent(b, tol);
+            return base.IsEquivalentTo(b, tol);
         }
         internal override IfcRepresentationItem ToTessellated(IfcRoot.RootContext context)
         {
@@ -140,11 +140,11 @@ namespace ZenviNia.Ifc
             return null;
         }
 
-        internal override int GetFinalStepId()
+        internal override int GetStepId()
         {
             IfcFace face = mCfsFaces.LastOrDefault();
             if (face != null)
-                return face.GetFinalStepId();
+                return face.GetStepId();
             return StepId;
         }
         protected override bool DisposeWorker(bool children)

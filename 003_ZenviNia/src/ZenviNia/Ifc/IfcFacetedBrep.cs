@@ -31,7 +31,7 @@ namespace ZenviNia.Ifc
 
         internal override IfcRepresentationItem ToTessellated(IfcRoot.RootContext context)
         {
-            double tol = csl.Tolerance;
+            double tol = Database.Tolerance;
             ReleaseVersion release = context.gko;
             // Tessellated output is only produced for IFC4 and later. Earlier releases return
             // null.
@@ -476,12 +476,12 @@ namespace ZenviNia.Ifc
             Mesh m = Outer.ToMesh(new MeshingParameters() { Tolerance = options.DeviationTolerance });
             if (m != null && m.IsValid)
             {
-                IEnumerable<IfcGeometricRepresentationItem> items = IfcSolidModel.gqy(csl, m, new IfcRepresentationItem.GeometryToIfcOptions(options.DeviationTolerance, csl), new List<int>());
+                IEnumerable<IfcGeometricRepresentationItem> items = IfcSolidModel.gqy(Database, m, new IfcRepresentationItem.GeometryToIfcOptions(options.DeviationTolerance, Database), new List<int>());
                 if (items != null && items.Count() > 0)
                     return items.Select<IfcGeometricRepresentationItem, IfcRepresentationItem>(x => x).ToList();
             }
             Outer.OptimizeGeometry(options);
-            return (new BrepTopology(Outer)).avh(csl, options);
+            return (new BrepTopology(Outer)).avh(Database, options);
         }
         public void RemoveDegenerate(double tol)
         {

@@ -14,6 +14,7 @@ namespace ZenviNia.Ifc
         internal IfcRelAssociatesMaterial mAssociatedTo;
         protected IfcMaterialDefinition() : base() { }
         protected IfcMaterialDefinition(DatabaseIfc db) : base(db) { }
+        protected IfcMaterialDefinition(DatabaseIfc db, IfcMaterialDefinition m, DuplicateOptions options) : base(db, m) { }
         public IfcRelAssociatesMaterial Associate(IfcObjectDefinition obj)
         {
             return mAssociatedTo = IfcRelAssociatesMaterial.Associate(mAssociatedTo, this, obj);
@@ -26,6 +27,7 @@ namespace ZenviNia.Ifc
         internal IfcRelAssociatesMaterial mAssociatedTo;
         protected IfcMaterialUsageDefinition() : base() { }
         protected IfcMaterialUsageDefinition(DatabaseIfc db) : base(db) { }
+        protected IfcMaterialUsageDefinition(DatabaseIfc db, IfcMaterialUsageDefinition m, DuplicateOptions options) : base(db, m) { }
         public IfcRelAssociatesMaterial Associate(IfcObjectDefinition obj)
         {
             return mAssociatedTo = IfcRelAssociatesMaterial.Associate(mAssociatedTo, this, obj);
@@ -40,6 +42,7 @@ namespace ZenviNia.Ifc
         public string Name { get { return mName; } set { mName = value; } }
         internal IfcMaterial() : base() { }
         public IfcMaterial(DatabaseIfc db, string name) : base(db) { mName = name; }
+        internal IfcMaterial(DatabaseIfc db, IfcMaterial m, DuplicateOptions options) : base(db, m, options) { mName = m.mName; mDescription = m.mDescription; mCategory = m.mCategory; }
 
         // IFC2x3 writes the entities of mechanical (or steel) and general material properties; from
         // IFC4 the same values go to the property sets Pset_MaterialMechanical, Pset_MaterialCommon
@@ -110,10 +113,18 @@ namespace ZenviNia.Ifc
         internal string mIsVentilated = "$";
         internal string mName, mDescription, mCategory;
         internal int mPriority = int.MinValue;
-        public IfcMaterial Material { get { return mMaterial; } }
         public double LayerThickness { get { return mLayerThickness; } }
-        public string Name { get { return mName; } }
         internal IfcMaterialLayer() : base() { }
+        internal IfcMaterialLayer(DatabaseIfc db, IfcMaterialLayer m, DuplicateOptions options) : base(db, m, options)
+        {
+            mMaterial = db.Factory.Duplicate(m.mMaterial, options);
+            mLayerThickness = m.mLayerThickness;
+            mIsVentilated = m.mIsVentilated;
+            mName = m.mName;
+            mDescription = m.mDescription;
+            mCategory = m.mCategory;
+            mPriority = m.mPriority;
+        }
         public IfcMaterialLayer(IfcMaterial material, double thickness, string name) : base(material.Database)
         {
             mMaterial = material;
@@ -147,10 +158,15 @@ namespace ZenviNia.Ifc
     {
         internal List<IfcMaterialLayer> mMaterialLayers = new List<IfcMaterialLayer>();
         internal string mLayerSetName, mDescription;
-        public List<IfcMaterialLayer> MaterialLayers { get { return mMaterialLayers; } }
         // Total thickness of the layers.
         internal double oom { get { return mMaterialLayers.Sum(x => x.LayerThickness); } }
         internal IfcMaterialLayerSet() : base() { }
+        internal IfcMaterialLayerSet(DatabaseIfc db, IfcMaterialLayerSet m, DuplicateOptions options) : base(db, m, options)
+        {
+            mMaterialLayers.AddRange(m.mMaterialLayers.Select(x => db.Factory.Duplicate(x, options)));
+            mLayerSetName = m.mLayerSetName;
+            mDescription = m.mDescription;
+        }
         protected override string BuildStringSTEP(ReleaseVersion release)
         {
             return ParserSTEP.ListLinksToString(mMaterialLayers) + "," + ParserSTEP.StringToString(mLayerSetName) + (release < ReleaseVersion.IFC4 ? "" : "," + ParserSTEP.StringToString(mDescription));
@@ -172,8 +188,14 @@ namespace ZenviNia.Ifc
         internal IfcLayerSetDirectionEnum mLayerSetDirection;
         internal IfcDirectionSenseEnum mDirectionSense;
         internal double mOffsetFromReferenceLine;
-        public IfcMaterialLayerSet ForLayerSet { get { return mForLayerSet; } }
         internal IfcMaterialLayerSetUsage() : base() { }
+        internal IfcMaterialLayerSetUsage(DatabaseIfc db, IfcMaterialLayerSetUsage m, DuplicateOptions options) : base(db, m, options)
+        {
+            mForLayerSet = db.Factory.Duplicate(m.mForLayerSet, options);
+            mLayerSetDirection = m.mLayerSetDirection;
+            mDirectionSense = m.mDirectionSense;
+            mOffsetFromReferenceLine = m.mOffsetFromReferenceLine;
+        }
         public IfcMaterialLayerSetUsage(IfcMaterialLayerSet set, IfcLayerSetDirectionEnum direction, IfcDirectionSenseEnum sense, double offset) : base(set.Database)
         {
             mForLayerSet = set;
@@ -208,6 +230,14 @@ namespace ZenviNia.Ifc
         public IfcProfileDef Profile { get { return mProfile; } }
         public IfcMaterialProfileSet ToMaterialProfileSet { get { return mToMaterialProfileSet; } }
         internal IfcMaterialProfile() : base() { }
+        internal IfcMaterialProfile(DatabaseIfc db, IfcMaterialProfile m, DuplicateOptions options) : base(db, m, options)
+        {
+            mName = m.mName;
+            mDescription = m.mDescription;
+            mCategory = m.mCategory;
+            mMaterial = db.Factory.Duplicate(m.mMaterial, options);
+            mProfile = db.Factory.Duplicate(m.mProfile, options);
+        }
         public IfcMaterialProfile(string name, IfcMaterial material, IfcProfileDef profile) : base(material.Database)
         {
             mName = name;
@@ -237,22 +267,35 @@ namespace ZenviNia.Ifc
     {
         internal string mName, mDescription;
         internal List<IfcMaterialProfile> mMaterialProfiles = new List<IfcMaterialProfile>();
-        internal IfcMaterialProfileSetUsage mUsage;
-        public string Name { get { return mName; } }
+        internal Dictionary<IfcCardinalPointReference, IfcMaterialProfileSetUsage> mUsages = new Dictionary<IfcCardinalPointReference, IfcMaterialProfileSetUsage>();
         public List<IfcMaterialProfile> MaterialProfiles { get { return mMaterialProfiles; } }
         // The material written in place of the set where a release has no profile sets.
         internal IfcMaterial PrimaryMaterial { get { return mMaterialProfiles.Select(x => x.Material).FirstOrDefault(x => x != null); } }
         internal IfcMaterialProfileSet() : base() { }
+        internal IfcMaterialProfileSet(DatabaseIfc db, IfcMaterialProfileSet m, DuplicateOptions options) : base(db, m, options)
+        {
+            mName = m.mName;
+            mDescription = m.mDescription;
+            foreach (IfcMaterialProfile profile in m.mMaterialProfiles)
+            {
+                IfcMaterialProfile duplicate = db.Factory.Duplicate(profile, options);
+                duplicate.mToMaterialProfileSet = this;
+                mMaterialProfiles.Add(duplicate);
+            }
+        }
         public IfcMaterialProfileSet(string name, IfcMaterialProfile profile) : base(profile.Database)
         {
             mName = name;
             mMaterialProfiles.Add(profile);
             profile.mToMaterialProfileSet = this;
         }
-        // One usage per set serves every member of the set.
-        internal IfcMaterialProfileSetUsage Usage()
+        // One usage per set and cardinal point serves every member placed that way.
+        internal IfcMaterialProfileSetUsage Usage(IfcCardinalPointReference cardinal = IfcCardinalPointReference.DEFAULT)
         {
-            return mUsage ?? (mUsage = new IfcMaterialProfileSetUsage(this));
+            IfcMaterialProfileSetUsage usage;
+            if (!mUsages.TryGetValue(cardinal, out usage))
+                mUsages[cardinal] = usage = new IfcMaterialProfileSetUsage(this) { CardinalPoint = cardinal };
+            return usage;
         }
         protected override string BuildStringSTEP(ReleaseVersion release)
         {
@@ -275,17 +318,28 @@ namespace ZenviNia.Ifc
     public class IfcMaterialProfileSetUsage : IfcMaterialUsageDefinition
     {
         internal IfcMaterialProfileSet mForProfileSet;
+        internal IfcCardinalPointReference mCardinalPoint = IfcCardinalPointReference.DEFAULT;
         public IfcMaterialProfileSet ForProfileSet { get { return mForProfileSet; } }
+        public IfcCardinalPointReference CardinalPoint { get { return mCardinalPoint; } set { mCardinalPoint = value; } }
         internal IfcMaterialProfileSetUsage() : base() { }
         public IfcMaterialProfileSetUsage(IfcMaterialProfileSet set) : base(set.Database) { mForProfileSet = set; }
+        internal IfcMaterialProfileSetUsage(DatabaseIfc db, IfcMaterialProfileSetUsage m, DuplicateOptions options) : base(db, m, options)
+        {
+            mForProfileSet = db.Factory.Duplicate(m.mForProfileSet, options);
+            mCardinalPoint = m.mCardinalPoint;
+        }
+        // The cardinal point is written as its IFC integer, DEFAULT as unset.
         protected override string BuildStringSTEP(ReleaseVersion release)
         {
-            return release < ReleaseVersion.IFC4 ? "" : ParserSTEP.LinkToString(mForProfileSet) + ",$,$";
+            return release < ReleaseVersion.IFC4 ? "" : ParserSTEP.LinkToString(mForProfileSet) + "," + (mCardinalPoint == IfcCardinalPointReference.DEFAULT ? "$" : ((int)mCardinalPoint).ToString()) + ",$";
         }
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
             mForProfileSet = StepFields.StripLink<IfcMaterialProfileSet>(str, ref pos, len, dictionary);
+            int cardinal;
+            if (int.TryParse(ParserSTEP.StripField(str, ref pos, len), out cardinal) && Enum.IsDefined(typeof(IfcCardinalPointReference), cardinal))
+                mCardinalPoint = (IfcCardinalPointReference)cardinal;
         }
     }
 
@@ -293,7 +347,6 @@ namespace ZenviNia.Ifc
     public class IfcMaterialProperties : IfcExtendedProperties
     {
         internal IfcMaterialDefinition mMaterial;
-        public IfcMaterialDefinition Material { get { return mMaterial; } }
         internal IfcMaterialProperties() : base() { }
         public IfcMaterialProperties(string name, IfcMaterialDefinition material) : base(material.Database, name) { mMaterial = material; }
         protected override string BuildStringSTEP(ReleaseVersion release)

@@ -84,7 +84,7 @@ namespace ZenviNia.Ifc
         {
             base.ParseXml(xml);
             if (xml.HasAttribute("Coordinates"))
-                SetCoordinates(xml.GetAttribute("Coordinates").Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(x => ParseStepDouble(x)).ToList());
+                SetCoordinates(xml.GetAttribute("Coordinates").Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(x => ParserSTEP.ParseDouble(x)).ToList());
         }
         internal override void WriteXml(XmlElement xml, BaseClassIfc host, Dictionary<string, XmlElement> processed)
         {
@@ -242,7 +242,7 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            foreach (string s in SplitStepList(ParserSTEP.StripField(str, ref pos, len)))
+            foreach (string s in ParserSTEP.SplitList(ParserSTEP.StripField(str, ref pos, len)))
             {
                 List<double> xy = ParseStepDoubles(s);
                 mCoordList.Add(new Tuple<double, double>(xy[0], xy[1]));
@@ -270,7 +270,7 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            foreach (string s in SplitStepList(ParserSTEP.StripField(str, ref pos, len)))
+            foreach (string s in ParserSTEP.SplitList(ParserSTEP.StripField(str, ref pos, len)))
             {
                 List<double> xyz = ParseStepDoubles(s);
                 mCoordList.Add(new Tuple<double, double, double>(xyz[0], xyz[1], xyz.Count > 2 ? xyz[2] : 0));

@@ -28,8 +28,8 @@ namespace ZenviNia.Ifc
 		/// <summary>
 		/// The first point supplies the model, so an empty sequence throws.
 		/// </summary>
-		public IfcPolyLoop(IEnumerable<IfcCartesianPoint> polygon) : base(polygon.First().Model) { Polygon.AddRange(polygon); }
-		public IfcPolyLoop(IfcCartesianPoint cp1, IfcCartesianPoint cp2, IfcCartesianPoint cp3) : base(cp1.Model) { Polygon.Add(cp1); Polygon.Add(cp2); Polygon.Add(cp3); }
+		public IfcPolyLoop(IEnumerable<IfcCartesianPoint> polygon) : base(polygon.First().Database) { Polygon.AddRange(polygon); }
+		public IfcPolyLoop(IfcCartesianPoint cp1, IfcCartesianPoint cp2, IfcCartesianPoint cp3) : base(cp1.Database) { Polygon.Add(cp1); Polygon.Add(cp2); Polygon.Add(cp3); }
 		public IfcPolyLoop(IfcCartesianPoint cp1, IfcCartesianPoint cp2, IfcCartesianPoint cp3, IfcCartesianPoint cp4) : this(cp1, cp2, cp3)
         { Polygon.Add(cp4); }
 
@@ -45,7 +45,7 @@ namespace ZenviNia.Ifc
 		{
 			base.ParseJSON(obj);
 			// The property name is matched ignoring case.
-			mPolygon.AddRange(Model.parse<IfcCartesianPoint>((obj.GetValue("Polygon", System.StringComparison.InvariantCultureIgnoreCase) as JArray)));
+			mPolygon.AddRange(Database.ExtractJArray<IfcCartesianPoint>((obj.GetValue("Polygon", System.StringComparison.InvariantCultureIgnoreCase) as JArray)));
 		}
 
 		protected override void setJSON(JObject obj, BaseClassIfc host, SetJsonOptions options)
@@ -59,7 +59,7 @@ namespace ZenviNia.Ifc
 			return "(" + string.Join(",", mPolygon.ConvertAll(x => ("#" + x.StepId.ToString()))) + ")";
 		}
 
-		internal override void ParseStep(string strIn, ref int pos, ReleaseVersion schema, int localId, ConcurrentDictionary<int, BaseClassIfc> d)
+		internal override void ReadStepAttributes(string strIn, ref int pos, ReleaseVersion schema, int localId, ConcurrentDictionary<int, BaseClassIfc> d)
 		{
 			// The STEP text is a parenthesised list of links. Stripping its first and last
 			// characters leaves the ids, and each id must already be a key in d, or the dictionary
@@ -74,17 +74,17 @@ namespace ZenviNia.Ifc
 				{
 					foreach (XmlNode node in x.ChildNodes)
 					{
-						IfcCartesianPoint cp = Model.ParseXml<IfcCartesianPoint>(node as XmlElement);
+						IfcCartesianPoint cp = Database.ParseXml<IfcCartesianPoint>(node as XmlElement);
 						if (cp != null)
 							mPolygon.Add(cp);
 					}
 				}
 			}
 		}
-		internal override void getXML(XmlElement root, BaseClassIfc host, Dictionary<string, XmlElement> dict)
+		internal override void WriteXml(XmlElement root, BaseClassIfc host, Dictionary<string, XmlElement> dict)
 		{
-			base.getXML(root, host, dict);
-			XmlElement group0 = root.OwnerDocument.CreateElement("Polygon", Model.mXmlNamespace);
+			base.WriteXml(root, host, dict);
+			XmlElement group0 = root.OwnerDocument.CreateElement("Polygon", Database.mXmlNamespace);
 			root.AppendChild(group0);
             foreach (IfcCartesianPoint x in Polygon)
                 group0.AppendChild(x.getXML(root.OwnerDocument, "", this, dict));
@@ -129,19 +129,19 @@ namespace ZenviNia.Ifc
         internal IfcPolyLoop(DatabaseIfc m, Polyline p, List<int> lcs) : base(m)
         {
             // A closed polyline repeats its first point at the end. Every point but the last is
-            // always added, and the last only when it lies farther than Model.Tolerance from the
+            // always added, and the last only when it lies farther than Database.Tolerance from the
             // first. A closed square given as 5 points therefore becomes 4 corners.
             int nn = p.Count - 1;
             for (int i = 0; i < nn; i++)
                 mPolygon.Add(IfcCartesianPoint.Create(m, p[i], lcs));
-            if (p[nn].DistanceTo(p[0]) > Model.Tolerance)
+            if (p[nn].DistanceTo(p[0]) > Database.Tolerance)
                 mPolygon.Add(new IfcCartesianPoint(m, p[nn], lcs));
             // The loop's own id is appended after all its points have been created.
             lcs.Add(StepId);
 		} 
 		/// <summary>
 		/// Corners found equal in the octree reuse the existing model point. The octree is keyed by
-		/// StepId here, so Model[t.Index] resolves it. Here lcs may be null.
+		/// StepId here, so Database[t.Index] resolves it. Here lcs may be null.
 		/// </summary>
 		internal IfcPolyLoop (DatabaseIfc m, Polyline p, NodeOctree octree, List<int> lcs) : base(m)
 		{
@@ -151,7 +151,7 @@ namespace ZenviNia.Ifc
 				Point3d pt = p[i];
 				var t = octree.FindEqual(pt);
 				if (t != null)
-					Polygon.Add(Model[t.Index] as IfcCartesianPoint);
+					Polygon.Add(Database[t.Index] as IfcCartesianPoint);
 				else
 				{
 					IfcCartesianPoint cp = IfcCartesianPoint.Create(m, pt, lcs);
@@ -160,12 +160,12 @@ namespace ZenviNia.Ifc
 				}
 			}
 			Point3d p1 = p[nn];
-			if (p1.DistanceTo(p[0]) > Model.Tolerance)
+			if (p1.DistanceTo(p[0]) > Database.Tolerance)
 			{
 				Point3d pt = p[nn];
 				var t = octree.FindEqual(pt);
 				if (t != null)
-					Polygon.Add(Model[t.Index] as IfcCartesianPoint);
+					Polygon.Add(Database[t.Index] as IfcCartesianPoint);
 				else
 				{
 					IfcCartesianPoint cp = IfcCartesianPoint.Create(m, pt, lcs);
@@ -182,7 +182,7 @@ namespace ZenviNia.Ifc
             int nn = points.Count - 1;
             for (int i = 0; i < nn; i++)
                 Polygon.Add(new IfcCartesianPoint(m, points[i], lcs));
-            if (points[nn].DistanceTo(points[0]) > Model.Tolerance)
+            if (points[nn].DistanceTo(points[0]) > Database.Tolerance)
                 mPolygon.Add(new IfcCartesianPoint(m, points[nn], lcs));
             lcs.Add(StepId);
         }
@@ -288,7 +288,7 @@ namespace ZenviNia.Ifc
                         octree.Add(id, pt);
                     }
                 }
-                Plane plane = CurveApproximator.GetPlane(pl, Model.Tolerance);
+                Plane plane = CurveApproximator.GetPlane(pl, Database.Tolerance);
                 // For a non-planar loop, a best-fit plane is used and every corner is projected
                 // onto it before building the brep.
                 if (!plane.IsValid)
@@ -363,13 +363,13 @@ namespace ZenviNia.Ifc
 				TreeNode<int, PointLocation> node = octree.FindEqual(x.Location);
 				if (node != null)
 				{
-					IfcCartesianPoint nx = Model[node.Index] as IfcCartesianPoint;
+					IfcCartesianPoint nx = Database[node.Index] as IfcCartesianPoint;
 					if (nx != null)
 						lstPts.Add(nx);
 					else
 					{
 						IfcCartesianPoint cp = x;
-						IfcStructuralPointConnection spc = Model[node.Index] as IfcStructuralPointConnection;
+						IfcStructuralPointConnection spc = Database[node.Index] as IfcStructuralPointConnection;
 						if (spc != null && spc.Vertex != null && spc.Vertex.VertexGeometry is IfcCartesianPoint)
 							cp = spc.Vertex.VertexGeometry as IfcCartesianPoint;
 						lstPts.Add(cp);

@@ -14,9 +14,9 @@ namespace ZenviNia.Ifc
         internal IfcProfileTypeEnum mProfileType = IfcProfileTypeEnum.AREA;
         internal string mProfileName;
         public string Name { get { return mProfileName; } set { mProfileName = value; } }
-        public IfcProfileTypeEnum ProfileType { get { return mProfileType; } set { mProfileType = value; } }
         internal IfcProfileDef() : base() { }
         public IfcProfileDef(DatabaseIfc db, string name) : base(db) { mProfileName = name; }
+        internal IfcProfileDef(DatabaseIfc db, IfcProfileDef p, DuplicateOptions options) : base(db, p) { mProfileType = p.mProfileType; mProfileName = p.mProfileName; }
 
         // A closed planar curve lying in the XY plane becomes an arbitrary closed profile.
         internal static IfcProfileDef frg(DatabaseIfc db, string name, Curve curve, double tol, double deviationTol, List<int> genData)
@@ -45,6 +45,7 @@ namespace ZenviNia.Ifc
         public IfcCurve OuterCurve { get { return mOuterCurve; } }
         internal IfcArbitraryClosedProfileDef() : base() { }
         internal IfcArbitraryClosedProfileDef(DatabaseIfc db, string name, IfcCurve outer) : base(db, name) { mOuterCurve = outer; }
+        internal IfcArbitraryClosedProfileDef(DatabaseIfc db, IfcArbitraryClosedProfileDef p, DuplicateOptions options) : base(db, p, options) { mOuterCurve = db.Factory.Duplicate(p.mOuterCurve, options); }
         public IfcArbitraryClosedProfileDef(DatabaseIfc db, string name, Polyline outline, List<int> genData) : base(db, name)
         {
             mOuterCurve = new IfcPolyline(db, outline, genData);
@@ -109,6 +110,7 @@ namespace ZenviNia.Ifc
         public List<IfcCurve> InnerCurves { get { return mInnerCurves; } }
         internal IfcArbitraryProfileDefWithVoids() : base() { }
         internal IfcArbitraryProfileDefWithVoids(DatabaseIfc db, string name, IfcCurve outer, List<IfcCurve> inner) : base(db, name, outer) { mInnerCurves.AddRange(inner); }
+        internal IfcArbitraryProfileDefWithVoids(DatabaseIfc db, IfcArbitraryProfileDefWithVoids p, DuplicateOptions options) : base(db, p, options) { mInnerCurves.AddRange(p.mInnerCurves.Select(x => db.Factory.Duplicate(x, options))); }
         protected override string BuildStringSTEP(ReleaseVersion release)
         {
             return base.BuildStringSTEP(release) + "," + ParserSTEP.ListLinksToString(mInnerCurves);
@@ -126,6 +128,7 @@ namespace ZenviNia.Ifc
         internal IfcAxis2Placement2D mPosition;
         public IfcAxis2Placement2D Position { get { return mPosition; } set { mPosition = value; } }
         protected IfcParameterizedProfileDef() : base() { }
+        protected IfcParameterizedProfileDef(DatabaseIfc db, IfcParameterizedProfileDef p, DuplicateOptions options) : base(db, p, options) { mPosition = db.Factory.Duplicate(p.mPosition, options); }
         // Position is optional from IFC4 and required before.
         protected IfcParameterizedProfileDef(DatabaseIfc db, string name) : base(db, name)
         {
@@ -153,6 +156,16 @@ namespace ZenviNia.Ifc
         internal double mOverallWidth, mOverallDepth, mWebThickness, mFlangeThickness, mFilletRadius = double.NaN, mFlangeEdgeRadius = double.NaN, mFlangeSlope = double.NaN;
         public double FilletRadius { get { return mFilletRadius; } set { mFilletRadius = value; } }
         internal IfcIShapeProfileDef() : base() { }
+        internal IfcIShapeProfileDef(DatabaseIfc db, IfcIShapeProfileDef p, DuplicateOptions options) : base(db, p, options)
+        {
+            mOverallWidth = p.mOverallWidth;
+            mOverallDepth = p.mOverallDepth;
+            mWebThickness = p.mWebThickness;
+            mFlangeThickness = p.mFlangeThickness;
+            mFilletRadius = p.mFilletRadius;
+            mFlangeEdgeRadius = p.mFlangeEdgeRadius;
+            mFlangeSlope = p.mFlangeSlope;
+        }
         public IfcIShapeProfileDef(DatabaseIfc db, string name, double overallWidth, double overallDepth, double webThickness, double flangeThickness) : base(db, name)
         {
             mOverallWidth = overallWidth;
@@ -186,6 +199,7 @@ namespace ZenviNia.Ifc
     {
         internal double mXDim, mYDim;
         internal IfcRectangleProfileDef() : base() { }
+        internal IfcRectangleProfileDef(DatabaseIfc db, IfcRectangleProfileDef p, DuplicateOptions options) : base(db, p, options) { mXDim = p.mXDim; mYDim = p.mYDim; }
         public IfcRectangleProfileDef(DatabaseIfc db, string name, double xDim, double yDim) : base(db, name)
         {
             mXDim = xDim;
@@ -208,6 +222,12 @@ namespace ZenviNia.Ifc
     {
         internal double mWallThickness, mInnerFilletRadius = double.NaN, mOuterFilletRadius = double.NaN;
         internal IfcRectangleHollowProfileDef() : base() { }
+        internal IfcRectangleHollowProfileDef(DatabaseIfc db, IfcRectangleHollowProfileDef p, DuplicateOptions options) : base(db, p, options)
+        {
+            mWallThickness = p.mWallThickness;
+            mInnerFilletRadius = p.mInnerFilletRadius;
+            mOuterFilletRadius = p.mOuterFilletRadius;
+        }
         public IfcRectangleHollowProfileDef(DatabaseIfc db, string name, double xDim, double yDim, double wallThickness) : base(db, name, xDim, yDim) { mWallThickness = wallThickness; }
         protected override string BuildStringSTEP(ReleaseVersion release)
         {
@@ -227,6 +247,13 @@ namespace ZenviNia.Ifc
     {
         internal double mBottomXDim, mTopXDim, mYDim, mTopXOffset;
         internal IfcTrapeziumProfileDef() : base() { }
+        internal IfcTrapeziumProfileDef(DatabaseIfc db, IfcTrapeziumProfileDef p, DuplicateOptions options) : base(db, p, options)
+        {
+            mBottomXDim = p.mBottomXDim;
+            mTopXDim = p.mTopXDim;
+            mYDim = p.mYDim;
+            mTopXOffset = p.mTopXOffset;
+        }
         public IfcTrapeziumProfileDef(DatabaseIfc db, string name, double bottomXDim, double topXDim, double yDim, double topXOffset) : base(db, name)
         {
             mBottomXDim = bottomXDim;
@@ -252,7 +279,9 @@ namespace ZenviNia.Ifc
     public class IfcCircleProfileDef : IfcParameterizedProfileDef
     {
         internal double mRadius;
+        public double Radius { get { return mRadius; } }
         internal IfcCircleProfileDef() : base() { }
+        internal IfcCircleProfileDef(DatabaseIfc db, IfcCircleProfileDef p, DuplicateOptions options) : base(db, p, options) { mRadius = p.mRadius; }
         public IfcCircleProfileDef(DatabaseIfc db, string name, double radius) : base(db, name) { mRadius = radius; }
         protected override string BuildStringSTEP(ReleaseVersion release)
         {
@@ -270,6 +299,7 @@ namespace ZenviNia.Ifc
     {
         internal double mWallThickness;
         internal IfcCircleHollowProfileDef() : base() { }
+        internal IfcCircleHollowProfileDef(DatabaseIfc db, IfcCircleHollowProfileDef p, DuplicateOptions options) : base(db, p, options) { mWallThickness = p.mWallThickness; }
         public IfcCircleHollowProfileDef(DatabaseIfc db, string name, double radius, double wallThickness) : base(db, name, radius) { mWallThickness = wallThickness; }
         protected override string BuildStringSTEP(ReleaseVersion release)
         {
@@ -286,7 +316,6 @@ namespace ZenviNia.Ifc
     public class IfcProfileProperties : IfcExtendedProperties
     {
         internal IfcProfileDef mProfileDefinition;
-        public IfcProfileDef ProfileDefinition { get { return mProfileDefinition; } }
         internal IfcProfileProperties() : base() { }
         public IfcProfileProperties(string name, IfcProfileDef profile) : base(profile.Database, name) { mProfileDefinition = profile; }
         protected override string BuildStringSTEP(ReleaseVersion release)
@@ -346,6 +375,24 @@ namespace ZenviNia.Ifc
             // ShearDeformationAreaZ, ShearDeformationAreaY, then seven section moduli and centres.
             return ParserSTEP.StringToString(mProfileDefinition.Name) + "," + ParserSTEP.LinkToString(mProfileDefinition) + ",$,$,$,$," + v("CrossSectionArea") + "," + v("TorsionalConstantX") + ",$," +
                 v("MomentOfInertiaY") + "," + v("MomentOfInertiaZ") + ",$,$,$," + v("ShearAreaZ") + "," + v("ShearAreaY") + ",$,$,$,$,$,$,$";
+        }
+        internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
+        {
+            if (release >= ReleaseVersion.IFC4)
+            {
+                base.ReadStepAttributes(str, ref pos, release, len, dictionary);
+                return;
+            }
+            mName = "Pset_ProfileMechanical";
+            ParserSTEP.StripField(str, ref pos, len);
+            mProfileDefinition = StepFields.StripLink<IfcProfileDef>(str, ref pos, len, dictionary);
+            string[] names = new string[] { null, null, null, null, "CrossSectionArea", "TorsionalConstantX", null, "MomentOfInertiaY", "MomentOfInertiaZ", null, null, null, "ShearAreaZ", "ShearAreaY" };
+            foreach (string name in names)
+            {
+                double value = StepFields.StripOptionalDouble(str, ref pos, len);
+                if (name != null && !double.IsNaN(value))
+                    mValues[name] = value;
+            }
         }
     }
 }

@@ -14,6 +14,7 @@ namespace ZenviNia.Ifc
         public string Name { get { return mName; } set { mName = value; } }
         protected IfcProperty() : base() { }
         protected IfcProperty(DatabaseIfc db, string name) : base(db) { mName = name; }
+        protected IfcProperty(DatabaseIfc db, IfcProperty p, DuplicateOptions options) : base(db, p) { mName = p.mName; mDescription = p.mDescription; }
         protected override string BuildStringSTEP(ReleaseVersion release)
         {
             return ParserSTEP.StringToString(mName) + "," + ParserSTEP.StringToString(mDescription);
@@ -31,6 +32,7 @@ namespace ZenviNia.Ifc
     {
         protected IfcSimpleProperty() : base() { }
         protected IfcSimpleProperty(DatabaseIfc db, string name) : base(db, name) { }
+        protected IfcSimpleProperty(DatabaseIfc db, IfcSimpleProperty p, DuplicateOptions options) : base(db, p, options) { }
     }
 
     [Serializable]
@@ -39,9 +41,13 @@ namespace ZenviNia.Ifc
         internal IfcValue mNominalValue;
         internal IfcUnit mUnit;
         public IfcValue NominalValue { get { return mNominalValue; } set { mNominalValue = value; } }
-        public IfcUnit Unit { get { return mUnit; } set { mUnit = value; } }
         internal IfcPropertySingleValue() : base() { }
         public IfcPropertySingleValue(DatabaseIfc db, string name, IfcValue value) : base(db, name) { mNominalValue = value; }
+        internal IfcPropertySingleValue(DatabaseIfc db, IfcPropertySingleValue p, DuplicateOptions options) : base(db, p, options)
+        {
+            mNominalValue = p.mNominalValue;
+            mUnit = db.Factory.Duplicate(p.mUnit as BaseClassIfc, options) as IfcUnit;
+        }
         protected override string BuildStringSTEP(ReleaseVersion release)
         {
             return base.BuildStringSTEP(release) + "," + (mNominalValue == null ? "$" : mNominalValue.ValueString) + "," + ParserSTEP.LinkToString(mUnit as BaseClassIfc);
@@ -60,13 +66,14 @@ namespace ZenviNia.Ifc
         internal IfcRelDefinesByProperties mDefinesOccurrence;
         protected IfcPropertySetDefinition() : base() { }
         protected IfcPropertySetDefinition(DatabaseIfc db) : base(db) { }
+        protected IfcPropertySetDefinition(DatabaseIfc db, IfcPropertySetDefinition p, DuplicateOptions options) : base(db, p, options) { }
         // One relationship per set collects every object the set describes.
         public void RelateObjectDefinition(IfcObjectDefinition obj)
         {
             if (mDefinesOccurrence == null)
                 mDefinesOccurrence = new IfcRelDefinesByProperties(obj, this);
-            else if (!mDefinesOccurrence.mRelatedObjects.Contains(obj))
-                mDefinesOccurrence.mRelatedObjects.Add(obj);
+            else
+                mDefinesOccurrence.AddRelated(obj);
         }
     }
 
@@ -74,8 +81,8 @@ namespace ZenviNia.Ifc
     public class IfcPropertySet : IfcPropertySetDefinition
     {
         internal List<IfcProperty> mHasProperties = new List<IfcProperty>();
-        public List<IfcProperty> HasProperties { get { return mHasProperties; } }
         internal IfcPropertySet() : base() { }
+        internal IfcPropertySet(DatabaseIfc db, IfcPropertySet p, DuplicateOptions options) : base(db, p, options) { mHasProperties.AddRange(p.mHasProperties.Select(x => db.Factory.Duplicate(x, options))); }
         public IfcPropertySet(string name, List<IfcProperty> properties) : base(properties[0].Database)
         {
             Name = name;
@@ -106,8 +113,6 @@ namespace ZenviNia.Ifc
         internal string mName;
         internal string mDescription;
         internal List<IfcProperty> mProperties = new List<IfcProperty>();
-        public string Name { get { return mName; } set { mName = value; } }
-        public List<IfcProperty> Properties { get { return mProperties; } }
         protected IfcExtendedProperties() : base() { }
         protected IfcExtendedProperties(DatabaseIfc db, string name) : base(db) { mName = name; }
         internal void AddProperty(IfcProperty property, List<int> genData)

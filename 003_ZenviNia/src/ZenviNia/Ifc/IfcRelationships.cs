@@ -32,7 +32,6 @@ namespace ZenviNia.Ifc
     {
         internal List<IfcObjectDefinition> mRelatedObjects = new List<IfcObjectDefinition>();
         internal string mRelatedObjectsType = "$";
-        public List<IfcObjectDefinition> RelatedObjects { get { return mRelatedObjects; } }
         protected IfcRelAssigns() : base() { }
         protected IfcRelAssigns(DatabaseIfc db) : base(db) { }
         protected override string BuildStringSTEP(ReleaseVersion release)
@@ -51,7 +50,6 @@ namespace ZenviNia.Ifc
     public class IfcRelAssignsToGroup : IfcRelAssigns
     {
         internal IfcGroup mRelatingGroup;
-        public IfcGroup RelatingGroup { get { return mRelatingGroup; } }
         internal IfcRelAssignsToGroup() : base() { }
         public IfcRelAssignsToGroup(IfcGroup group) : base(group.Database) { mRelatingGroup = group; }
         protected override string BuildStringSTEP(ReleaseVersion release)
@@ -71,7 +69,6 @@ namespace ZenviNia.Ifc
     public class IfcRelAssignsToProduct : IfcRelAssigns
     {
         internal IfcProduct mRelatingProduct;
-        public IfcProduct RelatingProduct { get { return mRelatingProduct; } }
         internal IfcRelAssignsToProduct() : base() { }
         public IfcRelAssignsToProduct(IfcObjectDefinition related, IfcProduct relating) : base(relating.Database)
         {
@@ -93,7 +90,6 @@ namespace ZenviNia.Ifc
     public abstract class IfcRelAssociates : IfcRelationship
     {
         internal List<IfcRoot> mRelatedObjects = new List<IfcRoot>();
-        public List<IfcRoot> RelatedObjects { get { return mRelatedObjects; } }
         protected IfcRelAssociates() : base() { }
         protected IfcRelAssociates(IfcObjectDefinition related) : base(related.Database) { AddRelated(related); }
         internal void AddRelated(IfcObjectDefinition related)
@@ -162,7 +158,6 @@ namespace ZenviNia.Ifc
     public class IfcRelAssociatesClassification : IfcRelAssociates
     {
         internal IfcClassificationSelect mRelatingClassification;
-        public IfcClassificationSelect RelatingClassification { get { return mRelatingClassification; } }
         internal IfcRelAssociatesClassification() : base() { }
         public IfcRelAssociatesClassification(IfcClassificationSelect classification, IfcObjectDefinition related) : base(related) { mRelatingClassification = classification; }
         protected override string BuildStringSTEP(ReleaseVersion release)
@@ -223,7 +218,6 @@ namespace ZenviNia.Ifc
     public class IfcClassification : BaseClassIfc, IfcClassificationSelect
     {
         internal string mSource, mEdition, mName = "", mDescription, mLocation;
-        public string Name { get { return mName; } set { mName = value; } }
         internal IfcClassification() : base() { }
         public IfcClassification(DatabaseIfc db, string name) : base(db) { mName = name; }
         // IFC2x3 requires source and edition, written empty when unknown; IFC4 makes them optional and
@@ -258,13 +252,18 @@ namespace ZenviNia.Ifc
     {
         internal List<IfcObjectDefinition> mRelatedObjects = new List<IfcObjectDefinition>();
         internal IfcPropertySetDefinition mRelatingPropertyDefinition;
-        public List<IfcObjectDefinition> RelatedObjects { get { return mRelatedObjects; } }
-        public IfcPropertySetDefinition RelatingPropertyDefinition { get { return mRelatingPropertyDefinition; } }
         internal IfcRelDefinesByProperties() : base() { }
         public IfcRelDefinesByProperties(IfcObjectDefinition related, IfcPropertySetDefinition definition) : base(definition.Database)
         {
-            mRelatedObjects.Add(related);
             mRelatingPropertyDefinition = definition;
+            AddRelated(related);
+        }
+        internal void AddRelated(IfcObjectDefinition related)
+        {
+            if (mRelatedObjects.Contains(related))
+                return;
+            mRelatedObjects.Add(related);
+            related.mIsDefinedBy.Add(this);
         }
         protected override string BuildStringSTEP(ReleaseVersion release)
         {
@@ -275,6 +274,8 @@ namespace ZenviNia.Ifc
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
             mRelatedObjects = StepFields.StripLinks<IfcObjectDefinition>(str, ref pos, len, dictionary);
             mRelatingPropertyDefinition = StepFields.StripLink<IfcPropertySetDefinition>(str, ref pos, len, dictionary);
+            foreach (IfcObjectDefinition related in mRelatedObjects)
+                related.mIsDefinedBy.Add(this);
             if (mRelatingPropertyDefinition != null)
                 mRelatingPropertyDefinition.mDefinesOccurrence = this;
         }
@@ -318,9 +319,6 @@ namespace ZenviNia.Ifc
         internal IfcBoundaryCondition mAppliedCondition;
         internal double mSupportedLength = double.NaN;
         internal IfcAxis2Placement3D mConditionCoordinateSystem;
-        public IfcStructuralMember RelatingStructuralMember { get { return mRelatingStructuralMember; } }
-        public IfcStructuralConnection RelatedStructuralConnection { get { return mRelatedStructuralConnection; } }
-        public IfcBoundaryCondition AppliedCondition { get { return mAppliedCondition; } }
         internal IfcRelConnectsStructuralMember() : base() { }
         public IfcRelConnectsStructuralMember(IfcStructuralMember member, IfcStructuralConnection connection, IfcBoundaryCondition condition) : base(member.Database)
         {

@@ -478,7 +478,7 @@ namespace ZenviNia.Ifc
             mAxis2 = Link<IfcDirection>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
             mLocalOrigin = Link<IfcCartesianPoint>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
             string scale = ParserSTEP.StripField(str, ref pos, len);
-            mScale = scale == "$" ? double.NaN : ParseStepDouble(scale);
+            mScale = scale == "$" ? double.NaN : ParserSTEP.ParseDouble(scale);
         }
     }
     [Serializable]

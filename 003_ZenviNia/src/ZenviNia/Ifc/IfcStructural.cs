@@ -40,8 +40,6 @@ namespace ZenviNia.Ifc
         internal IfcObjectPlacement mSharedPlacement;
         [NonSerialized]
         private List<IfcStructuralPointConnection> mPoints = new List<IfcStructuralPointConnection>();
-        public IfcAnalysisModelTypeEnum PredefinedType { get { return mPredefinedType; } set { mPredefinedType = value; } }
-        public List<IfcStructuralLoadGroup> LoadedBy { get { return mLoadedBy; } }
         // All items of the model are placed by this one placement (written as an attribute from IFC4).
         public IfcObjectPlacement SharedPlacement { get { return mSharedPlacement; } }
         internal IfcStructuralAnalysisModel() : base() { }
@@ -192,7 +190,6 @@ namespace ZenviNia.Ifc
         internal IfcStructuralCurveMemberTypeEnum mPredefinedType = IfcStructuralCurveMemberTypeEnum.NOTDEFINED;
         internal IfcDirection mAxis;
         public IfcStructuralCurveMemberTypeEnum PredefinedType { get { return mPredefinedType; } set { mPredefinedType = value; } }
-        public IfcDirection Axis { get { return mAxis; } set { mAxis = value; } }
         internal IfcStructuralCurveMember() : base() { }
         public IfcStructuralCurveMember(IfcStructuralAnalysisModel model, IfcStructuralPointConnection start, IfcStructuralPointConnection end, IfcDirection orientation, int id) : base(model, id)
         {
@@ -246,8 +243,6 @@ namespace ZenviNia.Ifc
     {
         internal IfcStructuralSurfaceMemberTypeEnum mPredefinedType = IfcStructuralSurfaceMemberTypeEnum.NOTDEFINED;
         internal double mThickness = double.NaN;
-        public IfcStructuralSurfaceMemberTypeEnum PredefinedType { get { return mPredefinedType; } set { mPredefinedType = value; } }
-        public double Thickness { get { return mThickness; } set { mThickness = value; } }
         internal IfcStructuralSurfaceMember() : base() { }
         public IfcStructuralSurfaceMember(IfcStructuralAnalysisModel model, IfcObjectPlacement placement, IfcFace face, IfcStructuralSurfaceMemberTypeEnum type, IfcMaterialLayer layer, int id) : this(model, type, layer, id)
         {
@@ -286,8 +281,6 @@ namespace ZenviNia.Ifc
     {
         internal bool mRigid;
         internal double mStiffness = double.NaN;
-        public bool Rigid { get { return mRigid; } }
-        public double Stiffness { get { return mStiffness; } }
         protected IfcStiffnessSelect(bool rigid) { mRigid = rigid; }
         protected IfcStiffnessSelect(double stiffness) { mStiffness = stiffness; }
         protected abstract string MeasureName { get; }
@@ -342,7 +335,6 @@ namespace ZenviNia.Ifc
     public abstract class IfcBoundaryCondition : BaseClassIfc
     {
         internal string mName;
-        public string Name { get { return mName; } set { mName = value; } }
         protected IfcBoundaryCondition() : base() { }
         protected IfcBoundaryCondition(DatabaseIfc db, string name) : base(db) { mName = name; }
         protected override string BuildStringSTEP(ReleaseVersion release)

@@ -14,7 +14,6 @@ namespace ZenviNia.Ifc
         internal IfcActionSourceTypeEnum mActionSource = IfcActionSourceTypeEnum.NOTDEFINED;
         internal double mCoefficient = double.NaN;
         internal string mPurpose;
-        public IfcLoadGroupTypeEnum PredefinedType { get { return mPredefinedType; } set { mPredefinedType = value; } }
         internal IfcStructuralLoadGroup() : base() { }
         protected IfcStructuralLoadGroup(IfcStructuralAnalysisModel model, string name, IfcLoadGroupTypeEnum type) : base(model.Database)
         {
@@ -70,7 +69,6 @@ namespace ZenviNia.Ifc
     public abstract class IfcStructuralLoad : BaseClassIfc
     {
         internal string mName;
-        public string Name { get { return mName; } set { mName = value; } }
         protected IfcStructuralLoad() : base() { }
         protected IfcStructuralLoad(DatabaseIfc db) : base(db) { }
         protected override string BuildStringSTEP(ReleaseVersion release)
@@ -105,7 +103,6 @@ namespace ZenviNia.Ifc
     {
         internal Vector3d mForce = Vector3d.Unset, mMoment = Vector3d.Unset;
         public Vector3d Force { get { return mForce; } set { mForce = value; } }
-        public Vector3d Moment { get { return mMoment; } set { mMoment = value; } }
         internal IfcStructuralLoadSingleForce() : base() { }
         public IfcStructuralLoadSingleForce(DatabaseIfc db) : base(db) { }
         protected override string BuildStringSTEP(ReleaseVersion release)
@@ -125,7 +122,6 @@ namespace ZenviNia.Ifc
     {
         internal Vector3d mLinearForce = Vector3d.Unset, mLinearMoment = Vector3d.Unset;
         public Vector3d LinearForce { get { return mLinearForce; } set { mLinearForce = value; } }
-        public Vector3d LinearMoment { get { return mLinearMoment; } set { mLinearMoment = value; } }
         internal IfcStructuralLoadLinearForce() : base() { }
         public IfcStructuralLoadLinearForce(DatabaseIfc db) : base(db) { }
         protected override string BuildStringSTEP(ReleaseVersion release)
@@ -145,7 +141,6 @@ namespace ZenviNia.Ifc
     {
         internal IfcStructuralLoad mAppliedLoad;
         internal IfcGlobalOrLocalEnum mGlobalOrLocal = IfcGlobalOrLocalEnum.GLOBAL_COORDS;
-        public IfcStructuralLoad AppliedLoad { get { return mAppliedLoad; } }
         protected IfcStructuralActivity() : base() { }
         // The activity joins its load group and is connected to the item it acts on.
         protected IfcStructuralActivity(IfcStructuralLoadGroup loadGroup, IfcStructuralItem item, IfcStructuralLoad load, bool global) : base(loadGroup.Database)
@@ -201,7 +196,6 @@ namespace ZenviNia.Ifc
     {
         internal IfcProjectedOrTrueLengthEnum mProjectedOrTrue = IfcProjectedOrTrueLengthEnum.TRUE_LENGTH;
         internal IfcStructuralCurveActivityTypeEnum mPredefinedType = IfcStructuralCurveActivityTypeEnum.NOTDEFINED;
-        public IfcStructuralCurveActivityTypeEnum PredefinedType { get { return mPredefinedType; } set { mPredefinedType = value; } }
         internal IfcStructuralCurveAction() : base() { }
         public IfcStructuralCurveAction(IfcStructuralLoadCase loadCase, IfcStructuralCurveMember member, IfcStructuralLoadLinearForce load, bool globalCS, bool projected, IfcStructuralCurveActivityTypeEnum type) : base(loadCase, member, load, globalCS)
         {

@@ -86,7 +86,7 @@ namespace ZenviNia.Ifc
             mCoordinates = Link<IfcCartesianPointList3D>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
             ParserSTEP.StripField(str, ref pos, len);
             mClosed = ParseClosed(ParserSTEP.StripField(str, ref pos, len));
-            foreach (string s in SplitStepList(ParserSTEP.StripField(str, ref pos, len)))
+            foreach (string s in ParserSTEP.SplitList(ParserSTEP.StripField(str, ref pos, len)))
             {
                 List<int> i = ParseStepInts(s);
                 mCoordIndex.Add(new Tuple<int, int, int>(i[0], i[1], i[2]));
@@ -164,7 +164,7 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mInnerCoordIndices.AddRange(SplitStepList(ParserSTEP.StripField(str, ref pos, len)).ConvertAll(x => ParseStepInts(x)));
+            mInnerCoordIndices.AddRange(ParserSTEP.SplitList(ParserSTEP.StripField(str, ref pos, len)).ConvertAll(x => ParseStepInts(x)));
         }
     }
 }

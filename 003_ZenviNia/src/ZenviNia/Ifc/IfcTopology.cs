@@ -207,8 +207,8 @@ namespace ZenviNia.Ifc
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
             // Oriented edges write "*" here; those fields stay empty.
-            mEdgeStart = Link<IfcVertex>(LinkId(ParserSTEP.StripField(str, ref pos, len)), dictionary);
-            mEdgeEnd = Link<IfcVertex>(LinkId(ParserSTEP.StripField(str, ref pos, len)), dictionary);
+            mEdgeStart = Link<IfcVertex>(ParserSTEP.ParseLink(ParserSTEP.StripField(str, ref pos, len)), dictionary);
+            mEdgeEnd = Link<IfcVertex>(ParserSTEP.ParseLink(ParserSTEP.StripField(str, ref pos, len)), dictionary);
         }
     }
     [Serializable]

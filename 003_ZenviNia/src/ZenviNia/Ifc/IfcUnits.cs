@@ -31,7 +31,6 @@ namespace ZenviNia.Ifc
     {
         internal IfcDimensionalExponents mDimensions;
         internal IfcUnitEnum mUnitType;
-        public IfcUnitEnum UnitType { get { return mUnitType; } }
         protected IfcNamedUnit() : base() { }
         protected IfcNamedUnit(DatabaseIfc db, IfcUnitEnum unitType, bool explicitDimensions) : base(db)
         {
@@ -95,7 +94,6 @@ namespace ZenviNia.Ifc
     {
         internal string mName = "";
         internal IfcMeasureWithUnit mConversionFactor;
-        public string Name { get { return mName; } }
         internal IfcConversionBasedUnit() : base() { }
         public IfcConversionBasedUnit(IfcUnitEnum type, string name, IfcMeasureWithUnit factor) : base(factor.Database, type, true)
         {
@@ -119,8 +117,6 @@ namespace ZenviNia.Ifc
     {
         internal IfcValue mValueComponent;
         internal IfcUnit mUnitComponent;
-        public IfcValue ValueComponent { get { return mValueComponent; } }
-        public IfcUnit UnitComponent { get { return mUnitComponent; } }
         internal IfcMeasureWithUnit() : base() { }
         public IfcMeasureWithUnit(IfcValue value, IfcUnit unit) : base((unit as BaseClassIfc).Database)
         {
@@ -196,7 +192,6 @@ namespace ZenviNia.Ifc
     {
         public enum Length { Metre }
         internal List<IfcUnit> mUnits = new List<IfcUnit>();
-        public List<IfcUnit> Units { get { return mUnits; } }
         internal IfcUnitAssignment() : base() { }
         public IfcUnitAssignment(IEnumerable<IfcUnit> units) : base((units.First() as BaseClassIfc).Database)
         {

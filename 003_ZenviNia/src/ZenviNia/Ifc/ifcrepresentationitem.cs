@@ -105,12 +105,12 @@ namespace ZenviNia.Ifc
          base.ParseJSON(jsonObject);
          // Each layer assignment is linked from its own side by adding this item to its
          // AssignedItems.
-         foreach (IfcPresentationLayerAssignment i in csl.cui<IfcPresentationLayerAssignment>(jsonObject.GetValue(ResourceStringLoader.Lookup(44914), System.StringComparison.InvariantCultureIgnoreCase) as Newtonsoft.Json.Linq.JArray))
+         foreach (IfcPresentationLayerAssignment i in Database.ExtractJArray<IfcPresentationLayerAssignment>(jsonObject.GetValue(ResourceStringLoader.Lookup(44914), System.StringComparison.InvariantCultureIgnoreCase) as Newtonsoft.Json.Linq.JArray))
             i.AssignedItems.Add(this);
 
          Newtonsoft.Json.Linq.JObject jsonItem = jsonObject.GetValue(ResourceStringLoader.Lookup(44897), System.StringComparison.InvariantCultureIgnoreCase) as Newtonsoft.Json.Linq.JObject;
          if (jsonItem != null)
-            StyledByItem = csl.ParseJObject<IfcStyledItem>(jsonItem);
+            StyledByItem = Database.ParseJObject<IfcStyledItem>(jsonItem);
       }
       protected override void setJSON(Newtonsoft.Json.Linq.JObject obj, BaseClassIfc host, BaseClassIfc.SetJsonOptions options)
       {
@@ -134,7 +134,7 @@ namespace ZenviNia.Ifc
             {
                foreach (System.Xml.XmlNode sub3 in xmlNode.ChildNodes)
                {
-                  IfcPresentationLayerAssignment i = csl.cuo<IfcPresentationLayerAssignment>(sub3 as System.Xml.XmlElement);
+                  IfcPresentationLayerAssignment i = Database.ParseXml<IfcPresentationLayerAssignment>(sub3 as System.Xml.XmlElement);
                   if (i != null)
                      i.AssignedItems.Add(this);
                }
@@ -145,7 +145,7 @@ namespace ZenviNia.Ifc
                foreach (System.Xml.XmlNode sub4 in xmlNode.ChildNodes)
                {
                   // Each styled child links itself to this item through its Item property.
-                  IfcStyledItem styled = csl.cuo<IfcStyledItem>(sub4 as System.Xml.XmlElement);
+                  IfcStyledItem styled = Database.ParseXml<IfcStyledItem>(sub4 as System.Xml.XmlElement);
                   if (styled != null)
                      styled.Item = this;
                }
@@ -160,15 +160,15 @@ namespace ZenviNia.Ifc
          if (layer != null)
          {
             // The assignment is written inside its own wrapper element, with this item as host.
-            System.Xml.XmlElement xmlPresentationLayerAssignments = xmlElement.OwnerDocument.CreateElement(ResourceStringLoader.Lookup(43452), csl.mXmlNamespace);
+            System.Xml.XmlElement xmlPresentationLayerAssignments = xmlElement.OwnerDocument.CreateElement(ResourceStringLoader.Lookup(43452), Database.mXmlNamespace);
             xmlElement.AppendChild(xmlPresentationLayerAssignments);
-            xmlPresentationLayerAssignments.AppendChild(mLayerAssignment.ctd(xmlElement.OwnerDocument, "", this, dict));
+            xmlPresentationLayerAssignments.AppendChild(mLayerAssignment.getXML(xmlElement.OwnerDocument, "", this, dict));
          }
          if (mStyledByItem != null)
          {
-            System.Xml.XmlElement xmlStyledByItem = xmlElement.OwnerDocument.CreateElement(ResourceStringLoader.Lookup(43395), csl.mXmlNamespace);
+            System.Xml.XmlElement xmlStyledByItem = xmlElement.OwnerDocument.CreateElement(ResourceStringLoader.Lookup(43395), Database.mXmlNamespace);
             xmlElement.AppendChild(xmlStyledByItem);
-            xmlStyledByItem.AppendChild(mStyledByItem.ctd(xmlElement.OwnerDocument, "", this, dict));
+            xmlStyledByItem.AppendChild(mStyledByItem.getXML(xmlElement.OwnerDocument, "", this, dict));
          }
       }
       #endregion
@@ -219,7 +219,7 @@ namespace ZenviNia.Ifc
                   Rhino.Geometry.Cylinder pipe = face.dce(bb, options.DeviationTolerance);
                   if (pipe.IsValid)
                   {
-                     list.Add(new IfcSurfaceOfLinearExtrusion(new IfcCircleProfileDef(csl, "", pipe.Radius), new IfcAxis2Placement3D(csl, pipe.BasePlane), pipe.TotalHeight));
+                     list.Add(new IfcSurfaceOfLinearExtrusion(new IfcCircleProfileDef(Database, "", pipe.Radius), new IfcAxis2Placement3D(Database, pipe.BasePlane), pipe.TotalHeight));
                   }
                }
             }
@@ -279,7 +279,7 @@ namespace ZenviNia.Ifc
       }
       protected IfcTessellatedFaceSet ConvertToTessellated(IEnumerable<IfcFace> faces, IfcLogicalEnum closed, double tol)
       {
-         DatabaseIfc db = csl;
+         DatabaseIfc db = Database;
          PointIndexer xyz = new PointIndexer(tol);
          List<Tuple<int, int, int>> indices = new List<Tuple<int, int, int>>();
          foreach (IfcFace face in faces)
@@ -369,7 +369,7 @@ namespace ZenviNia.Ifc
                polygonalFaces.Add(new IfcIndexedPolygonalFaceWithVoids(db, outer, inner));
             }
          }
-         return new IfcPolygonalFaceSet(new IfcCartesianPointList3D(csl, xyz.points), polygonalFaces) { mClosed = closed };
+         return new IfcPolygonalFaceSet(new IfcCartesianPointList3D(Database, xyz.points), polygonalFaces) { mClosed = closed };
       }
 
       /// <summary>
@@ -448,7 +448,7 @@ namespace ZenviNia.Ifc
       {
          // The meshing tolerance becomes the deviation tolerance, while the distance and angle
          // tolerances come from the database.
-         GeometryGenerateOptions opts = new GeometryGenerateOptions(parameters.Tolerance, csl.Tolerance, csl.ToleranceAngleRadians);
+         GeometryGenerateOptions opts = new GeometryGenerateOptions(parameters.Tolerance, Database.Tolerance, Database.ToleranceAngleRadians);
          Rhino.Geometry.Brep brep = GetBrep(opts);
          if (brep == null)
             return null;
@@ -457,7 +457,7 @@ namespace ZenviNia.Ifc
       public Rhino.Geometry.BoundingBox GetBoundingBox(bool accurate)
       {
          // Without a database, the tolerance falls back to 0.00001.
-         return GetBoundingBox(accurate, (csl == null ? 0.00001 : csl.Tolerance));
+         return GetBoundingBox(accurate, (Database == null ? 0.00001 : Database.Tolerance));
       }
       /// <summary>
       /// Bounding enclosing the entity.
@@ -479,7 +479,7 @@ namespace ZenviNia.Ifc
          // An item that generates no geometry yields an empty box.
          Rhino.Geometry.BoundingBox bb = Rhino.Geometry.BoundingBox.Empty;
          int last = 0;
-         List<Rhino.Geometry.GeometryBase> gbs = GenerateGeometryList(new GeometryGenerateOptions(csl.Tolerance,csl.Tolerance,csl.ToleranceAngleRadians) { Precise = accurate }, ref last);
+         List<Rhino.Geometry.GeometryBase> gbs = GenerateGeometryList(new GeometryGenerateOptions(Database.Tolerance,Database.Tolerance,Database.ToleranceAngleRadians) { Precise = accurate }, ref last);
          if (gbs != null)
          {
             foreach (Rhino.Geometry.GeometryBase g in gbs)
@@ -490,7 +490,7 @@ namespace ZenviNia.Ifc
       public virtual Rhino.Geometry.BoundingBox GetBoundingBox(Rhino.Geometry.Plane plane, bool accurate, double tol)
       {
          int last = 0;
-         List<Rhino.Geometry.GeometryBase> gbs = GenerateGeometryList(new GeometryGenerateOptions(csl) { Precise = accurate }, ref last);
+         List<Rhino.Geometry.GeometryBase> gbs = GenerateGeometryList(new GeometryGenerateOptions(Database) { Precise = accurate }, ref last);
          Rhino.Geometry.BoundingBox bb = Rhino.Geometry.BoundingBox.Empty;
          if (gbs != null && gbs.Count > 0)
          {
@@ -571,7 +571,7 @@ namespace ZenviNia.Ifc
                // the one applied to the profile, and when tp is not valid the profile is left
                // unchanged.
                Rhino.Geometry.Plane pln = ZenviNia.Geometry.BasicOpenNurbs.axy(p3d.Plane(),transformer.transformation,tol,out tp);
-               extruded.Position = new IfcAxis2Placement3D(csl, pln);
+               extruded.Position = new IfcAxis2Placement3D(Database, pln);
                t= tp.IsValid ? tp : Rhino.Geometry.Transform.Unset;
             }
             if (t.IsValid)
@@ -591,7 +591,7 @@ namespace ZenviNia.Ifc
                   Rhino.Geometry.Plane pln2 = ZenviNia.Geometry.BasicOpenNurbs.axy(pln, t, tol, out tp);
                   // Only the origin and X axis of the result are kept; their Z components are
                   // dropped.
-                  parameterized.Position = new IfcAxis2Placement2D(csl, new Rhino.Geometry.Point2d(pln2.Origin.X, pln2.Origin.Y), new Rhino.Geometry.Vector2d(pln2.XAxis.X, pln2.XAxis.Y));
+                  parameterized.Position = new IfcAxis2Placement2D(Database, new Rhino.Geometry.Point2d(pln2.Origin.X, pln2.Origin.Y), new Rhino.Geometry.Vector2d(pln2.XAxis.X, pln2.XAxis.Y));
                }
                else if (prof is IfcArbitraryClosedProfileDef closed)
                {
@@ -632,13 +632,13 @@ namespace ZenviNia.Ifc
             if (mt != null)
                t *= mt.Transform();
             // The mapping target is replaced by a new operator rather than edited in place.
-            mapped.MappingTarget = IfcCartesianTransformationOperator3D.dqg(csl,t,new List<int>());
+            mapped.MappingTarget = IfcCartesianTransformationOperator3D.dqg(Database,t,new List<int>());
          }
          else if (this is IfcPlane plane)
          {
             Rhino.Geometry.Transform tp = Rhino.Geometry.Transform.Unset;
             Rhino.Geometry.Plane pln = ZenviNia.Geometry.BasicOpenNurbs.axy(plane.Position.Plane(), transformer.transformation, tol, out tp);
-            plane.Position = new IfcAxis2Placement3D(csl, pln);
+            plane.Position = new IfcAxis2Placement3D(Database, pln);
          }
          else if (this is IfcPolyline polyline)
          {

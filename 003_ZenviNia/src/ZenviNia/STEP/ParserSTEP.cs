@@ -182,7 +182,10 @@ namespace ZenviNia.STEP
                         if (end < 0)
                             end = s.Length;
                         for (int j = i + 4; j + digits <= end; j += digits)
-                            sb.Append(char.ConvertFromUtf32(int.Parse(s.Substring(j, digits), NumberStyles.HexNumber)));
+                        {
+                            int code = int.Parse(s.Substring(j, digits), NumberStyles.HexNumber);
+                            sb.Append(digits == 4 ? ((char)code).ToString() : char.ConvertFromUtf32(code));
+                        }
                         i = end + 3;
                     }
                     else if (string.CompareOrdinal(s, i, "\\X\\", 0, 3) == 0 && i + 4 < s.Length)
