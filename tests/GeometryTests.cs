@@ -62,52 +62,47 @@ namespace ZenviNia.Tests
         }
 
         [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void ToTessellatedSharesPointsFromIfc4(bool merge)
+        [InlineData(ReleaseVersion.IFC4, true, typeof(IfcPolygonalFaceSet))]
+        [InlineData(ReleaseVersion.IFC4, false, typeof(IfcTriangulatedFaceSet))]
+        [InlineData(ReleaseVersion.IFC2x3, true, null)]
+        public void ToTessellatedGivesFaceSetOnSharedPointsFromIfc4(ReleaseVersion release, bool merge, Type expected)
         {
-            DatabaseIfc db = new DatabaseIfc(true, ReleaseVersion.IFC4);
+            DatabaseIfc db = new DatabaseIfc(true, release);
             IfcFacetedBrep brep = BoxBrep(db, merge);
             int stepId = brep.StepId;
 
-            IfcRepresentationItem item = brep.ToTessellated(new IfcRoot.RootContext(ReleaseVersion.IFC4, new DuplicateOptions(db.Tolerance)));
+            IfcRepresentationItem item = brep.ToTessellated(new IfcRoot.RootContext(release, new DuplicateOptions(db.Tolerance)));
 
-            IfcTessellatedFaceSet tessellated = Assert.IsAssignableFrom<IfcTessellatedFaceSet>(item);
+            if (expected == null)
+            {
+                Assert.Null(item);
+                return;
+            }
+            Assert.IsType(expected, item);
+            Assert.Same(item, db[stepId]);
+            IfcTessellatedFaceSet tessellated = (IfcTessellatedFaceSet)item;
             Assert.Equal(8, tessellated.Coordinates.CoordList.Count);
-            Assert.Same(tessellated, db[stepId]);
-            if (merge)
-            {
-                IfcPolygonalFaceSet polygonal = Assert.IsType<IfcPolygonalFaceSet>(tessellated);
-                Assert.Equal(6, polygonal.Faces.Count);
-                Assert.All(polygonal.Faces, f => Assert.Equal(4, f.CoordIndex.Distinct().Count()));
-            }
-            else
-            {
-                IfcTriangulatedFaceSet triangulated = Assert.IsType<IfcTriangulatedFaceSet>(tessellated);
-                Assert.Equal(12, triangulated.CoordIndex.Count);
-                Assert.Equal(Enumerable.Range(1, 8), triangulated.CoordIndex.SelectMany(t => new[] { t.Item1, t.Item2, t.Item3 }).Distinct().OrderBy(x => x));
-            }
+            List<List<int>> faces = tessellated is IfcPolygonalFaceSet polygonal
+                ? polygonal.Faces.Select(f => f.CoordIndex).ToList()
+                : ((IfcTriangulatedFaceSet)tessellated).CoordIndex.Select(t => new List<int> { t.Item1, t.Item2, t.Item3 }).ToList();
+            Assert.Equal(merge ? 6 : 12, faces.Count);
+            Assert.All(faces, f => Assert.Equal(merge ? 4 : 3, f.Distinct().Count()));
+            Assert.Equal(Enumerable.Range(1, 8), faces.SelectMany(f => f).Distinct().OrderBy(x => x));
         }
 
-        [Fact]
-        public void ToTessellatedGivesNullBeforeIfc4()
-        {
-            DatabaseIfc db = new DatabaseIfc(true, ReleaseVersion.IFC2x3);
-            IfcFacetedBrep brep = BoxBrep(db);
-
-            Assert.Null(brep.ToTessellated(new IfcRoot.RootContext(ReleaseVersion.IFC2x3, new DuplicateOptions(db.Tolerance))));
-            Assert.Same(brep, db[brep.StepId]);
-        }
-
-        [Fact]
-        public void RemoveDegenerateDropsFacesWithoutArea()
+        // Corners of the added face: 0 and 1 are two box corners, 2 and 3 copies of them moved by a tenth of the tolerance.
+        [Theory]
+        [InlineData(new[] { 0, 2, 2 })]
+        [InlineData(new[] { 0, 1, 3, 2 })]
+        [InlineData(new[] { 0, 1, 2 })]
+        public void RemoveDegenerateDropsFacesWithoutArea(int[] corners)
         {
             DatabaseIfc db = new DatabaseIfc(true, ReleaseVersion.IFC4);
             IfcFacetedBrep brep = BoxBrep(db);
-            List<IfcCartesianPoint> corner = Loops(brep)[0].Polygon.Take(2).ToList();
-            // A sliver back and forth along one box edge, its third point a copy of the first.
-            IfcCartesianPoint copy = new IfcCartesianPoint(db, corner[0].Location, null);
-            brep.Outer.CfsFaces.Add(new IfcFace(new IfcFaceOuterBound(new IfcPolyLoop(corner[0], corner[1], copy), true)));
+            List<IfcCartesianPoint> edge = Loops(brep)[0].Polygon.Take(2).ToList();
+            Vector3d shift = new Vector3d(db.Tolerance / 10, 0, 0);
+            edge.AddRange(edge.Select(p => new IfcCartesianPoint(db, p.Location + shift, null)).ToList());
+            brep.Outer.CfsFaces.Add(new IfcFace(new IfcFaceOuterBound(new IfcPolyLoop(corners.Select(i => edge[i])), true)));
 
             brep.RemoveDegenerate(db.Tolerance);
 

@@ -5,102 +5,24 @@ using Tekla.Structures.Geometry3d;
 
 namespace Tekla.Structures.Model
 {
-    // The enum values follow ZenviNia's own weld enums, which are cast to these by number.
+    // ZenviNia casts its own weld enums to these by number; no member is named.
     public abstract class BaseWeld : ModelObject
     {
-        public enum WeldTypeEnum
-        {
-            NONE,
-            EDGE_FLANGE,
-            SQUARE_GROOVE_SQUARE_BUTT,
-            BEVEL_GROOVE_SINGLE_V_BUTT,
-            BEVEL_GROOVE_SINGLE_BEVEL_BUTT,
-            SINGLE_V_BUTT_WITH_BROAD_ROOT_FACE,
-            SINGLE_BEVEL_BUTT_WITH_BROAD_ROOT_FACE,
-            U_GROOVE_SINGLE_U_BUTT,
-            J_GROOVE_J_BUTT,
-            BEVEL_BACKING,
-            FILLET,
-            PLUG,
-            SPOT,
-            SEAM,
-            SLOT,
-            FLARE_BEVEL_GROOVE,
-            FLARE_V_GROOVE,
-            CORNER_FLANGE,
-            PARTIAL_PENETRATION_SINGLE_BEVEL_BUTT_PLUS_FILLET,
-            PARTIAL_PENETRATION_SQUARE_GROOVE_PLUS_FILLET,
-            MELT_THROUGH,
-            STEEP_FLANKED_BEVEL_GROOVE_SINGLE_V_BUTT,
-            STEEP_FLANKED_BEVEL_GROOVE_SINGLE_BEVEL_BUTT,
-            EDGE,
-            ISO_SURFACING,
-            FOLD,
-            INCLINED
-        }
-        public enum WeldContourEnum
-        {
-            NONE,
-            FLUSH,
-            CONVEX,
-            CONCAVE
-        }
-        public enum WeldFinishEnum
-        {
-            NONE,
-            GRIND,
-            MACHINE,
-            CHIP,
-            FINISHED_WELD,
-            SMOOTH_TRANSITION
-        }
-        public enum WeldNDTInspectionEnum
-        {
-            NONE,
-            A,
-            B,
-            C,
-            D,
-            E
-        }
-        public enum WeldElectrodeClassificationEnum
-        {
-            NONE,
-            ELECTRODE_35,
-            ELECTRODE_42,
-            ELECTRODE_50,
-            ELECTRODE_E60XX,
-            ELECTRODE_E70XX,
-            ELECTRODE_E80XX,
-            ELECTRODE_E90XX
-        }
-        public enum WeldProcessTypeEnum
-        {
-            NONE,
-            SMAW,
-            SAW,
-            GMAW,
-            FCAW,
-            ESW,
-            EGW
-        }
+        public enum WeldTypeEnum { }
+        public enum WeldContourEnum { }
+        public enum WeldFinishEnum { }
+        public enum WeldNDTInspectionEnum { }
+        public enum WeldElectrodeClassificationEnum { }
+        public enum WeldProcessTypeEnum { }
     }
 
     public class Weld : BaseWeld
     {
-        public enum WeldPositionEnum
-        {
-            PLUS_X = 1,
-            MINUS_X = 2,
-            PLUS_Y = 3,
-            MINUS_Y = 4,
-            PLUS_Z = 5,
-            MINUS_Z = 6
-        }
+        public enum WeldPositionEnum { }
 
         public ModelObject MainObject { get; set; }
         public ModelObject SecondaryObject { get; set; }
-        public WeldPositionEnum Position { get; set; } = WeldPositionEnum.PLUS_X;
+        public WeldPositionEnum Position { get; set; }
         public string PrefixAboveLine { get; set; } = "";
         public string PrefixBelowLine { get; set; } = "";
         public double SizeAbove { get; set; }

@@ -98,7 +98,7 @@ namespace Tekla.Structures.Model
         {
             for (int i = 0; i < Objects.Count; i++)
             {
-                if (Objects[i].Identifier != null && Objects[i].Identifier.Matches(identifier))
+                if (Objects[i].StoredIdentifier.Matches(identifier))
                     return i;
             }
             return -1;

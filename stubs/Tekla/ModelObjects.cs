@@ -22,6 +22,8 @@ namespace Tekla.Structures.Model
         private Phase mPhase;
 
         public Identifier Identifier { get; set; } = new Identifier();
+        // The identifier the model knows the object by, apart from the one a caller may set later.
+        internal Identifier StoredIdentifier { get; private set; }
         // The object's points in global coordinates as last inserted or modified; null while not in the model.
         public Point[] GlobalPoints { get; private set; }
 
@@ -69,6 +71,7 @@ namespace Tekla.Structures.Model
             if (Identifier.GUID == Guid.Empty)
                 Identifier.GUID = Guid.NewGuid();
             Identifier.ID = model.NextId();
+            StoredIdentifier = new Identifier { GUID = Identifier.GUID, ID = Identifier.ID };
             Store(model);
             model.Objects.Add(this);
             model.Inserted.Add(this);
@@ -83,7 +86,7 @@ namespace Tekla.Structures.Model
             ModelObject stored = model.Objects[index];
             if (stored != this)
             {
-                Identifier = stored.Identifier;
+                TakeIdentifier(stored);
                 foreach (KeyValuePair<string, object> pair in stored.mUserProperties)
                 {
                     if (!mUserProperties.ContainsKey(pair.Key))
@@ -101,9 +104,10 @@ namespace Tekla.Structures.Model
             int index = model.IndexOf(Identifier);
             if (index < 0)
                 return false;
+            model.Objects[index].GlobalPoints = null;
+            model.Objects[index].StoredIdentifier = null;
             model.Objects.RemoveAt(index);
             model.Deleted.Add(this);
-            GlobalPoints = null;
             return true;
         }
         // Reads the stored object back, its points given in the current work plane.
@@ -118,12 +122,26 @@ namespace Tekla.Structures.Model
             {
                 if (stored.GetType() != GetType())
                     return false;
-                Identifier = stored.Identifier;
+                TakeIdentifier(stored);
                 GlobalPoints = stored.GlobalPoints;
                 mUserProperties = stored.mUserProperties;
             }
             SetPoints(GetModelPoints());
             return true;
+        }
+
+        // Reads an object of the model store again, as an enumeration hands it out.
+        internal void Refresh()
+        {
+            if (StoredIdentifier == null)
+                return;
+            TakeIdentifier(this);
+            SetPoints(GetModelPoints());
+        }
+        private void TakeIdentifier(ModelObject stored)
+        {
+            StoredIdentifier = stored.StoredIdentifier;
+            Identifier = new Identifier { GUID = StoredIdentifier.GUID, ID = StoredIdentifier.ID };
         }
 
         public bool SetUserProperty(string name, string value)
@@ -179,7 +197,7 @@ namespace Tekla.Structures.Model
         }
         internal bool IsSameAs(ModelObject other)
         {
-            return other != null && (other == this || (Identifier != null && Identifier.Matches(other.Identifier)));
+            return other != null && (other == this || (StoredIdentifier != null && StoredIdentifier.Matches(other.StoredIdentifier)));
         }
         // Report properties are read from the user properties, as text.
         public bool GetReportProperty(string name, ref string value)
@@ -438,7 +456,7 @@ namespace Tekla.Structures.Model
                 mIndex++;
             if (mIndex >= mObjects.Count)
                 return false;
-            mObjects[mIndex].Select();
+            mObjects[mIndex].Refresh();
             return true;
         }
         public void Reset()

@@ -16,8 +16,8 @@ namespace ZenviNia.Ifc
         /// For the part kinds asked, each beam, column and member of the project becomes a part
         /// of the options' Tekla model through a TEKLABeam: its axis in metres, the profile and
         /// material of its material profile (the profile renamed by the mapping where the mapping
-        /// has that name), its cardinal point, orientation and GUID. Elements without an axis or a
-        /// profile are reported and left out.
+        /// has that name), its cardinal point, orientation and GUID. Elements without an axis (as
+        /// those shorter than the tolerance) or a profile are counted as filtered and left out.
         /// </summary>
         public void CreateObjects(PartKinds kinds, TEKLAPart.GenerateOptions options)
         {
@@ -41,6 +41,7 @@ namespace ZenviNia.Ifc
                 if (axis == null || !axis.gzw.IsValid || string.IsNullOrEmpty(profile))
                 {
                     ggBasic.printMessage("No axis or profile for " + element.Name + " : " + element.GlobalId);
+                    StructureModel.sCountFilteredComponents++;
                     continue;
                 }
                 string material = materialProfile.Material == null ? "" : materialProfile.Material.Name, mapped;

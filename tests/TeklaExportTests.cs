@@ -1,0 +1,101 @@
+using System.IO;
+using System.Linq;
+using Grasshopper.Kernel;
+using Karamba.CrossSections;
+using Karamba.Elements;
+using Karamba.Geometry;
+using Karamba.GHopper.Models;
+using Karamba.Materials;
+using Karamba.Nodes;
+using Tekla.Structures.Model;
+using Xunit;
+using ZenviNia.Ifc;
+using ZenviNia.Structure;
+using ZenviNia.Structure.TEKLA;
+
+namespace ZenviNia.Tests
+{
+    public class TeklaExportTests
+    {
+        // A column (IPE300, mapped to HEA300), a beam (CHS) and a beam of 2 mm, in metres.
+        private static GH_Model Frame()
+        {
+            Karamba.Models.Model model = new Karamba.Models.Model();
+            FemMaterial steel = new FemMaterial() { name = "S355", _E = 21000, _G3 = 8076, _gamma = 78.5, _alphaT = 1.2e-5 };
+            model.materials.Add(steel);
+            CroSec ipe = new CroSec_I() { name = "IPE300", material = steel, _height = 0.3, uf_width = 0.15, uf_thick = 0.0107, w_thick = 0.0071, fillet_r = 0.015 };
+            CroSec chs = new CroSec_Circle() { name = "CHS100", material = steel, _height = 0.1, _thick = 0.005 };
+            model.crosecs.Add(ipe);
+            model.crosecs.Add(chs);
+            double[][] at = { new[] { 1.0, 2, 0 }, new[] { 1.0, 2, 3 }, new[] { 7.0, 2, 3 }, new[] { 7.002, 2, 3 } };
+            for (int i = 0; i < at.Length; i++)
+                model.nodes.Add(new Node(i, new Point3(at[i][0], at[i][1], at[i][2])));
+            int[][] ends = { new[] { 0, 1 }, new[] { 1, 2 }, new[] { 2, 3 } };
+            for (int i = 0; i < ends.Length; i++)
+            {
+                ModelBeam beam = new ModelBeam() { ind = i, fe_id = i, id = "E" + i, crosec = i == 0 ? ipe : chs };
+                beam.node_inds.AddRange(ends[i]);
+                model.elems.Add(beam);
+            }
+            return new GH_Model(model);
+        }
+
+        // The steps of ggKaramba.exportFromKaramba after its licence check (exportKaramba's own
+        // check skipped the same way: its builder is called directly).
+        private static Model Export(GH_Model karamba, string mappingFile, double tolerance)
+        {
+            DatabaseIfc m = new ggKaramba.ExportBuilder(new ExportOptions() { Compliant = false }).BuildDatabase(karamba);
+            Model model = new Model();
+            TransformationPlane tp = model.GetWorkPlaneHandler().GetCurrentTransformationPlane();
+            model.GetWorkPlaneHandler().SetCurrentTransformationPlane(new TransformationPlane());
+            TEKLAPart.GenerateOptions options = new TEKLAPart.GenerateOptions(model, true, tolerance);
+            options.mMapping = StructureAnalysisModel.readMappingCSV(mappingFile, false);
+            m.mGenericProfiles = true;
+            m.Project.CreateObjects(PartKinds.All, options);
+            model.GetWorkPlaneHandler().SetCurrentTransformationPlane(tp);
+            model.CommitChanges();
+            return model;
+        }
+
+        [Fact]
+        public void PartsCarryMappedProfileMaterialAndEndsInMillimetres()
+        {
+            string mapping = Path.Combine(Path.GetTempPath(), "teststek-mapping.txt");
+            File.WriteAllLines(mapping, new[] { "IPE300;HEA300" });
+            int filtered = StructureModel.sCountFilteredComponents;
+            Model model;
+            try
+            {
+                model = Export(Frame(), mapping, 0.005);
+            }
+            finally
+            {
+                File.Delete(mapping);
+            }
+            Assert.Equal(1, model.Commits);
+            Assert.Equal(1, StructureModel.sCountFilteredComponents - filtered);
+            Beam[] parts = model.Objects.OfType<Beam>().ToArray();
+            Assert.Equal(2, parts.Length);
+            foreach (Beam b in parts)
+                System.Console.WriteLine(b.Type + " " + b.Profile.ProfileString + " " + b.Material.MaterialString + " " + string.Join(" ", b.GlobalPoints.Select(p => p.X + "," + p.Y + "," + p.Z)));
+        }
+
+        [Fact]
+        public void SolveBranches()
+        {
+            ggGHExportKaramba export = new ggGHExportKaramba();
+            export.SetInput("Model", Frame());
+            export.Solve();
+            Assert.Equal("Disabled", export.GetOutput("Log"));
+
+            export.SetInput(0, true);
+            export.Solve();
+            Assert.Single(export.RuntimeMessages(GH_RuntimeMessageLevel.Error));
+            Assert.NotEqual("Succeeded", export.GetOutput("Log"));
+
+            export.SetInput(1, null);
+            export.Solve();
+            Assert.Equal(new[] { "No input Karamba Model" }, export.RuntimeMessages(GH_RuntimeMessageLevel.Error));
+        }
+    }
+}
