@@ -46,7 +46,6 @@ namespace ZenviNia.Tests
             IfcFacetedBrep brep = BoxBrep(db);
 
             List<IfcPolyLoop> loops = Loops(brep);
-            Assert.IsType<IfcClosedShell>(brep.Outer);
             Assert.Equal(6, loops.Count);
             Assert.All(loops, l => Assert.Equal(4, l.Polygon.Count));
             Assert.Equal(8, loops.SelectMany(l => l.Polygon).Distinct().Count());

@@ -1,6 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using Grasshopper.Kernel;
 using Karamba.CrossSections;
 using Karamba.Elements;
 using Karamba.Geometry;
@@ -12,13 +15,14 @@ using Karamba.Models;
 using Karamba.Nodes;
 using Karamba.Supports;
 using Xunit;
-using ZenviNia.Ifc;
 using ZenviNia.Structure;
 
 namespace ZenviNia.Tests
 {
     public class KarambaIfcExportTests
     {
+        // A column from node 0 up to node 1 and a beam on to node 2, one IPE in steel (kN, m),
+        // fixed at node 0, a point load at node 2, a uniform load on the beam and gravity.
         private static GH_Model Frame()
         {
             Model model = new Model();
@@ -31,7 +35,7 @@ namespace ZenviNia.Tests
             model.nodes.Add(new Node(2, new Point3(6, 0, 3)));
             for (int i = 0; i < 2; i++)
             {
-                ModelBeam e = new ModelBeam() { ind = i, fe_id = i, id = i == 0 ? "C1" : "B1", crosec = ipe };
+                ModelBeam e = new ModelBeam() { ind = i, fe_id = i, id = "E" + i, crosec = ipe };
                 e.node_inds.AddRange(new[] { i, i + 1 });
                 model.elems.Add(e);
             }
@@ -45,10 +49,10 @@ namespace ZenviNia.Tests
             return new GH_Model(model);
         }
 
-        private static string Export(GH_Model model, bool ifc4)
+        // Writes through the save dialog, as the menu does.
+        private static string Export(GH_Model model, ExportOptions options)
         {
-            ExportOptions options = new ExportOptions() { IFC4 = ifc4, GenerateVerticalColumns = true };
-            DatabaseIfc db = new ggKaramba.ExportBuilder(options).BuildDatabase(model);
+            Ifc.DatabaseIfc db = new ggKaramba.ExportBuilder(options).BuildDatabase(model);
             string path = Path.Combine(Path.GetTempPath(), "zenvinia-" + Guid.NewGuid().ToString("N") + ".ifc");
             try
             {
@@ -63,31 +67,161 @@ namespace ZenviNia.Tests
             }
         }
 
+        private static string[] Records(string text, string name)
+        {
+            return Regex.Matches(text, "#\\d+=" + name + "\\([^;]*\\);").Cast<Match>().Select(m => m.Value).ToArray();
+        }
+
+        private static string Id(string record)
+        {
+            return record.Substring(0, record.IndexOf('='));
+        }
+
+        [Theory]
+        [InlineData(true, "IFC4", "IFCBEAMSTANDARDCASE", "IFCCOLUMNSTANDARDCASE", "IFCSTRUCTURALLOADCASE", "IFCSTRUCTURALCURVEACTION")]
+        [InlineData(false, "IFC2X3", "IFCBEAM", "IFCCOLUMN", "IFCSTRUCTURALLOADGROUP", "IFCSTRUCTURALLINEARACTION")]
+        public void ExportWritesTheFrameInTheChosenRelease(bool ifc4, string schema, string beam, string column, string loadCase, string curveAction)
+        {
+            string text = Export(Frame(), new ExportOptions() { IFC4 = ifc4, GenerateVerticalColumns = true });
+
+            Assert.Contains("FILE_SCHEMA(('" + schema + "'));", text);
+            Assert.Equal(3, Records(text, "IFCSTRUCTURALPOINTCONNECTION").Length);
+            Assert.Contains("=IFCCARTESIANPOINT((0.,0.,3.));", text);
+            Assert.Contains("=IFCCARTESIANPOINT((6.,0.,3.));", text);
+            string condition = Id(Assert.Single(Records(text, "IFCBOUNDARYNODECONDITION")));
+            Assert.Single(Records(text, "IFCSTRUCTURALPOINTCONNECTION"), r => Regex.IsMatch(r, condition + "[,)]"));
+            Assert.Equal(2, Records(text, "IFCSTRUCTURALCURVEMEMBER").Length);
+            Assert.Single(Records(text, beam));
+            Assert.Single(Records(text, column));
+            Assert.Single(Records(text, "IFCBEAMTYPE"));
+            Assert.Single(Records(text, "IFCCOLUMNTYPE"));
+            Assert.Matches("=IFCMATERIAL\\('S235'", text);
+            Assert.Contains("21000000.", text);
+            Assert.Matches("=IFCISHAPEPROFILEDEF\\(\\.AREA\\.,'IPE300',[^,]*,0\\.15,0\\.3,0\\.0071,0\\.0107,0\\.015[,)]", text);
+            Assert.Equal(ifc4, text.Contains("=IFCMATERIALPROFILESET("));
+            Assert.Equal(ifc4, text.Contains("=IFCMATERIALPROFILESETUSAGE("));
+
+            string lc = Assert.Single(Records(text, loadCase));
+            Assert.Contains("'LC1'", lc);
+            Assert.Equal(ifc4, lc.EndsWith(",(0.,0.,-1.));"));
+            string point = Id(Assert.Single(Records(text, "IFCSTRUCTURALPOINTACTION")));
+            string curve = Id(Assert.Single(Records(text, curveAction)));
+            Assert.Matches("=IFCSTRUCTURALLOADSINGLEFORCE\\(\\$,0\\.,0\\.,-10000\\.,", text);
+            Assert.Matches("=IFCSTRUCTURALLOADLINEARFORCE\\(\\$,0\\.,0\\.,-2500\\.,", text);
+            Assert.Single(Records(text, "IFCRELASSIGNSTOGROUP"), r => r.EndsWith(",(" + point + "," + curve + "),$," + Id(lc) + ");"));
+        }
+
+        [Fact]
+        public void ImperialSettingWritesImperialUnitsAndUnscaledLoads()
+        {
+            Karamba.Utilities.INIReader.Instance().Settings["unit_system"] = "imperial";
+            string text;
+            try
+            {
+                text = Export(Frame(), new ExportOptions());
+            }
+            finally
+            {
+                Karamba.Utilities.INIReader.Instance().Settings.Remove("unit_system");
+            }
+            string units = Assert.Single(Records(text, "IFCUNITASSIGNMENT"));
+            string foot = Assert.Single(Records(text, "IFCCONVERSIONBASEDUNIT"), r => r.Contains(".LENGTHUNIT.,'foot',"));
+            string kip = Assert.Single(Records(text, "IFCCONVERSIONBASEDUNIT"), r => r.Contains(".FORCEUNIT.,'kip',"));
+            Assert.Contains(Id(foot) + ",", units);
+            Assert.Contains(Id(kip) + ",", units);
+            Assert.DoesNotContain(Records(text, "IFCSIUNIT"), r => r.Contains(".LENGTHUNIT.") && units.Contains(Id(r) + ","));
+            Assert.Matches("=IFCSTRUCTURALLOADSINGLEFORCE\\(\\$,0\\.,0\\.,-10\\.,", text);
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void Dump(bool ifc4)
+        public void ShellsBecomeSurfaceMembers(bool compliant)
         {
-            Karamba.Utilities.INIReader.Instance().Settings["unit_system"] = "imperial";
-            try { File.WriteAllText("/tmp/zb/testsexp-imp" + ifc4 + ".ifc", Export(Frame(), ifc4)); }
-            finally { Karamba.Utilities.INIReader.Instance().Settings.Remove("unit_system"); }
-            foreach (bool compliant in new[] { true, false })
+            GH_Model model = Frame();
+            Model km = model.Model;
+            km.nodes.Add(new Node(3, new Point3(0, 4, 3)));
+            km.nodes.Add(new Node(4, new Point3(6, 4, 3)));
+            CroSec_Shell slab = new CroSec_Shell() { name = "Slab", material = km.materials[0], _height = 0.2 };
+            km.crosecs.Add(slab);
+            km.elems.Add(new ModelShell() { ind = 2, fe_id = 2, id = "S", crosec = slab });
+            feb.Node a = new feb.Node(1, 0, 0, 3), b = new feb.Node(2, 6, 0, 3), c = new feb.Node(3, 0, 4, 3), d = new feb.Node(4, 6, 4, 3);
+            feb.ShellMesh mesh = new feb.ShellMesh();
+            mesh.elems.Add(new feb.TriMembrane3D(a, b, c));
+            mesh.elems.Add(new feb.TriMembrane3D(b, d, c));
+            km.febmodel.ShellMeshes[2] = mesh;
+
+            string text = Export(model, new ExportOptions() { Compliant = compliant });
+
+            string[] members = Records(text, "IFCSTRUCTURALSURFACEMEMBER");
+            Assert.All(members, r => Assert.EndsWith(",.SHELL.,0.2);", r));
+            Assert.Matches("=IFCMATERIALLAYER\\(#\\d+,0\\.2,\\$,'Slab',", text);
+            if (compliant)
             {
-                GH_Model m = Frame();
-                Model km = m.Model;
-                CroSec_Shell cs = new CroSec_Shell() { name = "Slab", material = km.materials[0], _height = 0.2 };
-                km.crosecs.Add(cs);
-                ModelShell sh = new ModelShell() { ind = 2, fe_id = 2, id = "S1", crosec = cs };
-                km.elems.Add(sh);
-                feb.ShellMesh mesh = new feb.ShellMesh();
-                feb.Node a = new feb.Node(0, 0, 0, 3), b = new feb.Node(1, 0, 4, 3), c = new feb.Node(2, 6, 0, 3), d = new feb.Node(3, 6, 4, 3);
-                mesh.elems.Add(new feb.TriMembrane3D(a, c, b));
-                mesh.elems.Add(new feb.TriMembrane3D(c, d, b));
-                km.febmodel.ShellMeshes[2] = mesh;
-                ExportOptions options = new ExportOptions() { IFC4 = ifc4, Compliant = compliant };
-                DatabaseIfc db = new ggKaramba.ExportBuilder(options).BuildDatabase(m);
-                db.WriteFile("/tmp/zb/testsexp-sh" + ifc4 + compliant + ".ifc");
+                // One face per triangle on the nodes' own points: the frame's three and two more.
+                Assert.Equal(2, members.Length);
+                Assert.Equal(2, Records(text, "IFCFACE").Length);
+                Assert.Equal(5, Records(text, "IFCSTRUCTURALPOINTCONNECTION").Length);
+                Assert.Empty(Records(text, "IFCTRIANGULATEDFACESET"));
             }
+            else
+            {
+                Assert.Single(members);
+                Assert.Empty(Records(text, "IFCFACE"));
+                Assert.Contains("=IFCCARTESIANPOINTLIST3D(((0.,0.,3.),(6.,0.,3.),(0.,4.,3.),(6.,4.,3.)));", text);
+                Assert.Matches("=IFCTRIANGULATEDFACESET\\(#\\d+,\\$,\\$,\\(\\(1,2,3\\),\\(2,4,3\\)\\),", text);
+            }
+        }
+
+        [Fact]
+        public void ExportRefusesWithoutLicence()
+        {
+            string message = "";
+            Assert.NotEqual(LicenseManager.LicenseState.Valid, LicenseManager.ReadLicenseState(ref message));
+            Exception e = Assert.Throws<Exception>(() => ggKaramba.exportKaramba(Frame(), new ExportOptions()));
+            Assert.NotEmpty(message);
+            Assert.StartsWith(message, e.Message);
+        }
+
+        [Fact]
+        public void MenuWithoutSolvedModelReportsIt()
+        {
+            // Detection runs again now that the Karamba stand-in is loaded.
+            Assert.NotNull(typeof(GH_Model).Assembly);
+            typeof(ggKarambaDetect).GetField("mCheckedVersion", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            ggGHExportKaramba export = new ggGHExportKaramba();
+            Assert.True(export.ClickMenuItem("Export to IFC4"));
+            Assert.Equal(new[] { "Can't detect Karamba Model" }, export.RuntimeMessages(GH_RuntimeMessageLevel.Error));
+        }
+
+        // A fresh application domain has never loaded the Karamba stand-in, so detection finds none.
+        [Fact]
+        public void MenuWithoutKarambaReportsIt()
+        {
+            AppDomain domain = AppDomain.CreateDomain("no-karamba", null, new AppDomainSetup() { ApplicationBase = Path.GetDirectoryName(typeof(MenuProbe).Assembly.Location) });
+            try
+            {
+                MenuProbe probe = (MenuProbe)domain.CreateInstanceAndUnwrap(typeof(MenuProbe).Assembly.FullName, typeof(MenuProbe).FullName);
+                File.WriteAllText("/tmp/zb/testsexp-asm0.txt", probe.Loaded());
+                string[] errors = probe.ClickExport();
+                Assert.StartsWith("Can't locate Karamba Installation", Assert.Single(errors));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+    }
+
+    public class MenuProbe : MarshalByRefObject
+    {
+        public string Loaded() { return string.Join(" ", AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetName().Name)); }
+        public string[] ClickExport()
+        {
+            System.IO.File.WriteAllText("/tmp/zb/testsexp-asm.txt", AppDomain.CurrentDomain.FriendlyName + "\n" + string.Join("\n", AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetName().Name)));
+            ggGHExportKaramba export = new ggGHExportKaramba();
+            export.ClickMenuItem("Export to IFC4");
+            return export.RuntimeMessages(GH_RuntimeMessageLevel.Error).ToArray();
         }
     }
 }

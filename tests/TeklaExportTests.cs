@@ -66,6 +66,7 @@ namespace ZenviNia.Tests
             Model model;
             try
             {
+                // 5 mm: the 2 mm beam is shorter and filtered.
                 model = Export(Frame(), mapping, 0.005);
             }
             finally
@@ -76,8 +77,22 @@ namespace ZenviNia.Tests
             Assert.Equal(1, StructureModel.sCountFilteredComponents - filtered);
             Beam[] parts = model.Objects.OfType<Beam>().ToArray();
             Assert.Equal(2, parts.Length);
-            foreach (Beam b in parts)
-                System.Console.WriteLine(b.Type + " " + b.Profile.ProfileString + " " + b.Material.MaterialString + " " + string.Join(" ", b.GlobalPoints.Select(p => p.X + "," + p.Y + "," + p.Z)));
+            AssertPart(parts.Single(b => b.Type == Beam.BeamTypeEnum.COLUMN), "HEA300", 1000, 2000, 0, 1000, 2000, 3000);
+            AssertPart(parts.Single(b => b.Type == Beam.BeamTypeEnum.BEAM), "CHS100", 1000, 2000, 3000, 7000, 2000, 3000);
+        }
+
+        private static void AssertPart(Beam part, string profile, params double[] ends)
+        {
+            Assert.Equal(profile, part.Profile.ProfileString);
+            Assert.Equal("S355", part.Material.MaterialString);
+            string xguid = "";
+            Assert.True(part.GetUserProperty("XGUID", ref xguid) && xguid.Length > 0);
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.Equal(ends[3 * i], part.GlobalPoints[i].X, 6);
+                Assert.Equal(ends[3 * i + 1], part.GlobalPoints[i].Y, 6);
+                Assert.Equal(ends[3 * i + 2], part.GlobalPoints[i].Z, 6);
+            }
         }
 
         [Fact]
@@ -88,10 +103,23 @@ namespace ZenviNia.Tests
             export.Solve();
             Assert.Equal("Disabled", export.GetOutput("Log"));
 
+            // Enabled: the mapping lines go to the shared temp file, and the licence refusal
+            // becomes the runtime error.
+            string mapping = Path.Combine(Path.GetTempPath(), "ggGHTeklaMapping.txt");
             export.SetInput(0, true);
-            export.Solve();
-            Assert.Single(export.RuntimeMessages(GH_RuntimeMessageLevel.Error));
-            Assert.NotEqual("Succeeded", export.GetOutput("Log"));
+            export.SetInputList("Mapping", new[] { "IPE300;HEA300" });
+            try
+            {
+                export.Solve();
+                Assert.Equal(new[] { "IPE300;HEA300" }, File.ReadAllLines(mapping));
+            }
+            finally
+            {
+                File.Delete(mapping);
+            }
+            string refusal = ResourceStringLoader.Lookup(23559) + MessageText.Contact + ResourceStringLoader.Lookup(23657);
+            Assert.EndsWith(refusal, export.RuntimeMessages(GH_RuntimeMessageLevel.Error).Single());
+            Assert.Null(export.GetOutput("Log"));
 
             export.SetInput(1, null);
             export.Solve();

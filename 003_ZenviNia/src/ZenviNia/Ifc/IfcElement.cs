@@ -54,7 +54,7 @@ namespace ZenviNia.Ifc
         /// <summary>
         /// Placed at the start of the path with Z along its first segment and Y towards the
         /// orientation; the body extrudes the type's first material profile along each segment.
-        /// The cardinal point is not applied to the geometry.
+        /// The cardinal point goes to the associated profile set usage, not into the geometry.
         /// </summary>
         private IfcElement(IfcObjectDefinition host, IfcTypeProduct type, List<Point3d> path, Vector3d orientation, IfcCardinalPointReference cardinal, List<Plane> clippings, List<int> genData)
             : base(host, placementAt(host, axisPlane(path[0], path[path.Count - 1] - path[0], path.Count > 1 ? path[1] - path[0] : Vector3d.ZAxis, orientation), genData), null)
@@ -65,7 +65,7 @@ namespace ZenviNia.Ifc
             IfcProfileDef profile = set == null ? null : set.MaterialProfiles.Select(x => x.Profile).FirstOrDefault(x => x != null);
             if (profile == null)
                 return;
-            set.Usage().Associate(this);
+            set.Usage(cardinal).Associate(this);
             Transform toLocal = Transform.ChangeBasis(Plane.WorldXY, mObjectPlacement.GlobalPlane());
             List<Point3d> local = path.Select(x => { Point3d p = x; p.Transform(toLocal); return p; }).ToList();
             List<Plane> cuts = clippings == null ? new List<Plane>() : clippings.Select(x => IfcObjectPlacement.TransformPlane(x, toLocal)).ToList();

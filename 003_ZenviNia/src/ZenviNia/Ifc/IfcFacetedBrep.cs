@@ -535,6 +535,7 @@ namespace ZenviNia.Ifc
                         }
                     if (ln.IsValid)
                         currentLns.Add(ln);
+                    firstPt = cp.Location;
                 }
                 unprocessedLoops.Add(pl);
                 unprocessedFaces.Add(face);
@@ -631,6 +632,8 @@ namespace ZenviNia.Ifc
                                 break;
                         }
                     }
+                    if (pl.Polygon.Count > 1 && pl.Polygon[0].StepId == pl.Polygon[pl.Polygon.Count - 1].StepId)
+                        pl.Polygon.RemoveAt(pl.Polygon.Count - 1);
                     // Loops left with fewer than three points cannot bound a face, so the face is
                     // removed.
                     if (pl.Polygon.Count < 3)
