@@ -251,6 +251,8 @@ namespace ZenviNia.Ifc
                 mDecomposes.mRelatedObjects.Remove(this);
             foreach (IfcRelAssociates associates in mHasAssociations)
                 associates.mRelatedObjects.Remove(this);
+            foreach (IfcRelDefinesByProperties definition in mIsDefinedBy.OfType<IfcRelDefinesByProperties>())
+                definition.mRelatedObjects.Remove(this);
             if (children)
                 foreach (IfcRelAggregates aggregates in mIsDecomposedBy)
                     foreach (IfcObjectDefinition part in aggregates.mRelatedObjects.ToList())
