@@ -7,7 +7,7 @@ if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null; then
     apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete xvfb xauth >/dev/null
 fi
 dotnet build ZenviNia.slnx -c Release -nologo -v q
-runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
+runner=$(ls ${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
 set +e
 MONO_IOMAP=all xvfb-run -a mono "$runner" tests/bin/Release/net48/ZenviNia.Tests.dll -noshadow -xml /tmp/zenvinia-tests.xml 2>&1 | tee /tmp/zenvinia-tests.log
 status=${PIPESTATUS[0]}
