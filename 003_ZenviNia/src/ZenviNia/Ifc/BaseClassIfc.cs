@@ -35,12 +35,12 @@ namespace ZenviNia.Ifc
                 return "";
             return "#" + mStepId + "=" + StepClassName(release) + "(" + attributes + ");";
         }
-        internal static T Lookup<T>(ConcurrentDictionary<int, BaseClassIfc> dictionary, int id) where T : BaseClassIfc
+        internal static T Lookup<T>(ConcurrentDictionary<int, BaseClassIfc> dictionary, int id) where T : class
         {
             BaseClassIfc result;
             return id > 0 && dictionary.TryGetValue(id, out result) ? result as T : null;
         }
-        internal static List<T> Lookup<T>(ConcurrentDictionary<int, BaseClassIfc> dictionary, List<int> ids) where T : BaseClassIfc
+        internal static List<T> Lookup<T>(ConcurrentDictionary<int, BaseClassIfc> dictionary, List<int> ids) where T : class
         {
             return ids.Select(x => Lookup<T>(dictionary, x)).Where(x => x != null).ToList();
         }

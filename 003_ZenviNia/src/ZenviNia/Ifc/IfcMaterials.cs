@@ -140,14 +140,14 @@ namespace ZenviNia.Ifc
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
             mMaterial = StepFields.StripLink<IfcMaterial>(str, ref pos, len, dictionary);
-            mLayerThickness = StepFields.StripOptionalDouble(str, ref pos, len);
+            mLayerThickness = ParserSTEP.StripDouble(str, ref pos, len);
             mIsVentilated = ParserSTEP.StripField(str, ref pos, len);
             if (release >= ReleaseVersion.IFC4)
             {
                 mName = ParserSTEP.StripString(str, ref pos, len);
                 mDescription = ParserSTEP.StripString(str, ref pos, len);
                 mCategory = ParserSTEP.StripString(str, ref pos, len);
-                double priority = StepFields.StripOptionalDouble(str, ref pos, len);
+                double priority = ParserSTEP.StripDouble(str, ref pos, len);
                 mPriority = double.IsNaN(priority) ? int.MinValue : (int)priority;
             }
         }
@@ -213,7 +213,7 @@ namespace ZenviNia.Ifc
             mForLayerSet = StepFields.StripLink<IfcMaterialLayerSet>(str, ref pos, len, dictionary);
             mLayerSetDirection = StepFields.StripEnum(str, ref pos, len, mLayerSetDirection);
             mDirectionSense = StepFields.StripEnum(str, ref pos, len, mDirectionSense);
-            mOffsetFromReferenceLine = StepFields.StripOptionalDouble(str, ref pos, len);
+            mOffsetFromReferenceLine = ParserSTEP.StripDouble(str, ref pos, len);
         }
     }
 
@@ -388,11 +388,11 @@ namespace ZenviNia.Ifc
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
             mMaterial = StepFields.StripLink<IfcMaterial>(str, ref pos, len, dictionary);
-            mDynamicViscosity = StepFields.StripOptionalDouble(str, ref pos, len);
-            mYoungModulus = StepFields.StripOptionalDouble(str, ref pos, len);
-            mShearModulus = StepFields.StripOptionalDouble(str, ref pos, len);
-            mPoissonRatio = StepFields.StripOptionalDouble(str, ref pos, len);
-            mThermalExpansionCoefficient = StepFields.StripOptionalDouble(str, ref pos, len);
+            mDynamicViscosity = ParserSTEP.StripDouble(str, ref pos, len);
+            mYoungModulus = ParserSTEP.StripDouble(str, ref pos, len);
+            mShearModulus = ParserSTEP.StripDouble(str, ref pos, len);
+            mPoissonRatio = ParserSTEP.StripDouble(str, ref pos, len);
+            mThermalExpansionCoefficient = ParserSTEP.StripDouble(str, ref pos, len);
         }
     }
 
@@ -418,7 +418,7 @@ namespace ZenviNia.Ifc
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
             for (int i = 0; i < mSteel.Length; i++)
-                mSteel[i] = StepFields.StripOptionalDouble(str, ref pos, len);
+                mSteel[i] = ParserSTEP.StripDouble(str, ref pos, len);
         }
     }
 
@@ -443,9 +443,9 @@ namespace ZenviNia.Ifc
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
             mMaterial = StepFields.StripLink<IfcMaterial>(str, ref pos, len, dictionary);
-            mMolecularWeight = StepFields.StripOptionalDouble(str, ref pos, len);
-            mPorosity = StepFields.StripOptionalDouble(str, ref pos, len);
-            mMassDensity = StepFields.StripOptionalDouble(str, ref pos, len);
+            mMolecularWeight = ParserSTEP.StripDouble(str, ref pos, len);
+            mPorosity = ParserSTEP.StripDouble(str, ref pos, len);
+            mMassDensity = ParserSTEP.StripDouble(str, ref pos, len);
         }
     }
 }

@@ -38,7 +38,7 @@ namespace ZenviNia.Ifc
                 int pos = 0;
                 return new IfcLabel(ParserSTEP.StripString(inner, ref pos, inner.Length));
             }
-            return Activator.CreateInstance(type, StepFields.ToDouble(inner)) as IfcValue;
+            return Activator.CreateInstance(type, ParserSTEP.ParseDouble(inner)) as IfcValue;
         }
     }
 

@@ -126,7 +126,7 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mLocation = Link<IfcCartesianPoint>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
+            mLocation = Lookup<IfcCartesianPoint>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
         }
     }
     [Serializable]
@@ -181,8 +181,8 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mAxis = Link<IfcDirection>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
-            mRefDirection = Link<IfcDirection>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
+            mAxis = Lookup<IfcDirection>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
+            mRefDirection = Lookup<IfcDirection>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
         }
     }
     [Serializable]
@@ -216,7 +216,7 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mRefDirection = Link<IfcDirection>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
+            mRefDirection = Lookup<IfcDirection>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
         }
     }
     [Serializable]
@@ -397,7 +397,7 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mPoints = Link<IfcCartesianPointList>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
+            mPoints = Lookup<IfcCartesianPointList>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
             mSegments = ParserSTEP.StripField(str, ref pos, len);
             mSelfIntersect = ParserSTEP.StripField(str, ref pos, len);
         }

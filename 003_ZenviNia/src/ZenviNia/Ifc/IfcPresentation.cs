@@ -59,8 +59,8 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            Item = Link<IfcRepresentationItem>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
-            mStyles.AddRange(ParserSTEP.StripListLink(str, ref pos, len).Select(x => Link<BaseClassIfc>(x, dictionary)).Where(x => x != null));
+            Item = Lookup<IfcRepresentationItem>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
+            mStyles.AddRange(Lookup<BaseClassIfc>(dictionary, ParserSTEP.StripListLink(str, ref pos, len)));
             mName = ParserSTEP.StripString(str, ref pos, len) ?? "";
         }
         internal override void ParseJSON(JObject obj)
@@ -143,7 +143,7 @@ namespace ZenviNia.Ifc
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
             mName = ParserSTEP.StripString(str, ref pos, len) ?? "";
             mDescription = ParserSTEP.StripString(str, ref pos, len) ?? "";
-            mAssignedItems.AddRange(ParserSTEP.StripListLink(str, ref pos, len).Select(x => IfcRepresentationItem.Link<IfcLayeredItem>(x, dictionary)).Where(x => x != null));
+            mAssignedItems.AddRange(Lookup<IfcLayeredItem>(dictionary, ParserSTEP.StripListLink(str, ref pos, len)));
             mIdentifier = ParserSTEP.StripString(str, ref pos, len) ?? "";
         }
         // Items hold their layer, so the assigned items are not repeated in JSON and XML.

@@ -181,15 +181,15 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mOverallWidth = StepFields.StripOptionalDouble(str, ref pos, len);
-            mOverallDepth = StepFields.StripOptionalDouble(str, ref pos, len);
-            mWebThickness = StepFields.StripOptionalDouble(str, ref pos, len);
-            mFlangeThickness = StepFields.StripOptionalDouble(str, ref pos, len);
-            mFilletRadius = StepFields.StripOptionalDouble(str, ref pos, len);
+            mOverallWidth = ParserSTEP.StripDouble(str, ref pos, len);
+            mOverallDepth = ParserSTEP.StripDouble(str, ref pos, len);
+            mWebThickness = ParserSTEP.StripDouble(str, ref pos, len);
+            mFlangeThickness = ParserSTEP.StripDouble(str, ref pos, len);
+            mFilletRadius = ParserSTEP.StripDouble(str, ref pos, len);
             if (release >= ReleaseVersion.IFC4)
             {
-                mFlangeEdgeRadius = StepFields.StripOptionalDouble(str, ref pos, len);
-                mFlangeSlope = StepFields.StripOptionalDouble(str, ref pos, len);
+                mFlangeEdgeRadius = ParserSTEP.StripDouble(str, ref pos, len);
+                mFlangeSlope = ParserSTEP.StripDouble(str, ref pos, len);
             }
         }
     }
@@ -212,8 +212,8 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mXDim = StepFields.StripOptionalDouble(str, ref pos, len);
-            mYDim = StepFields.StripOptionalDouble(str, ref pos, len);
+            mXDim = ParserSTEP.StripDouble(str, ref pos, len);
+            mYDim = ParserSTEP.StripDouble(str, ref pos, len);
         }
     }
 
@@ -236,9 +236,9 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mWallThickness = StepFields.StripOptionalDouble(str, ref pos, len);
-            mInnerFilletRadius = StepFields.StripOptionalDouble(str, ref pos, len);
-            mOuterFilletRadius = StepFields.StripOptionalDouble(str, ref pos, len);
+            mWallThickness = ParserSTEP.StripDouble(str, ref pos, len);
+            mInnerFilletRadius = ParserSTEP.StripDouble(str, ref pos, len);
+            mOuterFilletRadius = ParserSTEP.StripDouble(str, ref pos, len);
         }
     }
 
@@ -268,10 +268,10 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mBottomXDim = StepFields.StripOptionalDouble(str, ref pos, len);
-            mTopXDim = StepFields.StripOptionalDouble(str, ref pos, len);
-            mYDim = StepFields.StripOptionalDouble(str, ref pos, len);
-            mTopXOffset = StepFields.StripOptionalDouble(str, ref pos, len);
+            mBottomXDim = ParserSTEP.StripDouble(str, ref pos, len);
+            mTopXDim = ParserSTEP.StripDouble(str, ref pos, len);
+            mYDim = ParserSTEP.StripDouble(str, ref pos, len);
+            mTopXOffset = ParserSTEP.StripDouble(str, ref pos, len);
         }
     }
 
@@ -290,7 +290,7 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mRadius = StepFields.StripOptionalDouble(str, ref pos, len);
+            mRadius = ParserSTEP.StripDouble(str, ref pos, len);
         }
     }
 
@@ -308,7 +308,7 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mWallThickness = StepFields.StripOptionalDouble(str, ref pos, len);
+            mWallThickness = ParserSTEP.StripDouble(str, ref pos, len);
         }
     }
 
@@ -389,7 +389,7 @@ namespace ZenviNia.Ifc
             string[] names = new string[] { null, null, null, null, "CrossSectionArea", "TorsionalConstantX", null, "MomentOfInertiaY", "MomentOfInertiaZ", null, null, null, "ShearAreaZ", "ShearAreaY" };
             foreach (string name in names)
             {
-                double value = StepFields.StripOptionalDouble(str, ref pos, len);
+                double value = ParserSTEP.StripDouble(str, ref pos, len);
                 if (name != null && !double.IsNaN(value))
                     mValues[name] = value;
             }

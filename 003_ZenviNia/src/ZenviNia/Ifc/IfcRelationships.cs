@@ -338,7 +338,7 @@ namespace ZenviNia.Ifc
             mRelatedStructuralConnection = StepFields.StripLink<IfcStructuralConnection>(str, ref pos, len, dictionary);
             mAppliedCondition = StepFields.StripLink<IfcBoundaryCondition>(str, ref pos, len, dictionary);
             ParserSTEP.StripField(str, ref pos, len);
-            mSupportedLength = StepFields.StripOptionalDouble(str, ref pos, len);
+            mSupportedLength = ParserSTEP.StripDouble(str, ref pos, len);
             mConditionCoordinateSystem = StepFields.StripLink<IfcAxis2Placement3D>(str, ref pos, len, dictionary);
         }
     }
@@ -426,9 +426,9 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mEccentricityInX = StepFields.StripOptionalDouble(str, ref pos, len);
-            mEccentricityInY = StepFields.StripOptionalDouble(str, ref pos, len);
-            mEccentricityInZ = StepFields.StripOptionalDouble(str, ref pos, len);
+            mEccentricityInX = ParserSTEP.StripDouble(str, ref pos, len);
+            mEccentricityInY = ParserSTEP.StripDouble(str, ref pos, len);
+            mEccentricityInZ = ParserSTEP.StripDouble(str, ref pos, len);
         }
     }
 }

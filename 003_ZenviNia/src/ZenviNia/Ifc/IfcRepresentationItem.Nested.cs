@@ -32,11 +32,6 @@ namespace ZenviNia.Ifc
         }
 
         #region STEP lists
-        internal static T Link<T>(int id, System.Collections.Concurrent.ConcurrentDictionary<int, BaseClassIfc> dictionary) where T : class
-        {
-            BaseClassIfc result;
-            return id > 0 && dictionary.TryGetValue(id, out result) ? result as T : null;
-        }
         internal static List<double> ParseStepDoubles(string field) { return ParserSTEP.SplitList(field).ConvertAll(x => ParserSTEP.ParseDouble(x)); }
         internal static List<int> ParseStepInts(string field) { return ParserSTEP.SplitList(field).ConvertAll(x => int.Parse(x, CultureInfo.InvariantCulture)); }
         internal static string StepList(IEnumerable<string> values) { return "(" + string.Join(",", values) + ")"; }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Globalization;
 using ZenviNia.STEP;
 
 namespace ZenviNia.Ifc
@@ -24,47 +23,13 @@ namespace ZenviNia.Ifc
                 return result;
             return fallback;
         }
-        internal static double StripOptionalDouble(string str, ref int pos, int len)
-        {
-            return ToDouble(ParserSTEP.StripField(str, ref pos, len));
-        }
-        internal static double ToDouble(string field)
-        {
-            double d;
-            if (double.TryParse(field.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out d))
-                return d;
-            return double.NaN;
-        }
-        internal static T Link<T>(ConcurrentDictionary<int, BaseClassIfc> dictionary, int id) where T : class
-        {
-            BaseClassIfc result;
-            if (id > 0 && dictionary.TryGetValue(id, out result))
-                return result as T;
-            return null;
-        }
         internal static T StripLink<T>(string str, ref int pos, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary) where T : class
         {
-            return Link<T>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
+            return BaseClassIfc.Lookup<T>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
         }
         internal static List<T> StripLinks<T>(string str, ref int pos, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary) where T : class
         {
-            List<T> result = new List<T>();
-            string field = ParserSTEP.StripField(str, ref pos, len);
-            if (field.StartsWith("("))
-            {
-                foreach (string s in field.Trim('(', ')').Split(','))
-                {
-                    int id;
-                    T t;
-                    if (s.Trim().StartsWith("#") && int.TryParse(s.Trim().Substring(1), out id) && (t = Link<T>(dictionary, id)) != null)
-                        result.Add(t);
-                }
-            }
-            return result;
-        }
-        internal static string EnumString<T>(T value) where T : struct
-        {
-            return "." + value.ToString() + ".";
+            return BaseClassIfc.Lookup<T>(dictionary, ParserSTEP.StripListLink(str, ref pos, len));
         }
     }
 }

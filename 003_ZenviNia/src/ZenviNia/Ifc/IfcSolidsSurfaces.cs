@@ -56,7 +56,7 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mOuter = Link<IfcClosedShell>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
+            mOuter = Lookup<IfcClosedShell>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
         }
         internal override void ParseJSON(JObject obj)
         {
@@ -112,8 +112,8 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mSweptArea = Link<IfcProfileDef>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
-            mPosition = Link<IfcAxis2Placement3D>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
+            mSweptArea = Lookup<IfcProfileDef>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
+            mPosition = Lookup<IfcAxis2Placement3D>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
         }
     }
     [Serializable]
@@ -151,7 +151,7 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mExtrudedDirection = Link<IfcDirection>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
+            mExtrudedDirection = Lookup<IfcDirection>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
             mDepth = ParserSTEP.StripDouble(str, ref pos, len);
         }
     }
@@ -175,7 +175,7 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mBaseSurface = Link<IfcSurface>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
+            mBaseSurface = Lookup<IfcSurface>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
             mAgreementFlag = ParserSTEP.StripBool(str, ref pos, len);
         }
     }
@@ -201,8 +201,8 @@ namespace ZenviNia.Ifc
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
             ParserSTEP.StripField(str, ref pos, len);
-            mFirstOperand = Link<IfcBooleanOperand>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
-            mSecondOperand = Link<IfcBooleanOperand>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
+            mFirstOperand = Lookup<IfcBooleanOperand>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
+            mSecondOperand = Lookup<IfcBooleanOperand>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
         }
     }
     [Serializable]
@@ -226,7 +226,7 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mCorner = Link<IfcCartesianPoint>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
+            mCorner = Lookup<IfcCartesianPoint>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
             mXDim = ParserSTEP.StripDouble(str, ref pos, len);
             mYDim = ParserSTEP.StripDouble(str, ref pos, len);
             mZDim = ParserSTEP.StripDouble(str, ref pos, len);
@@ -265,7 +265,7 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mElements.AddRange(ParserSTEP.StripListLink(str, ref pos, len).Select(x => Link<IfcGeometricSetSelect>(x, dictionary)).Where(x => x != null));
+            mElements.AddRange(Lookup<IfcGeometricSetSelect>(dictionary, ParserSTEP.StripListLink(str, ref pos, len)));
         }
     }
     [Serializable]
@@ -308,7 +308,7 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mPosition = Link<IfcAxis2Placement3D>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
+            mPosition = Lookup<IfcAxis2Placement3D>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
         }
     }
     [Serializable]
@@ -344,9 +344,9 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mSweptCurve = Link<IfcProfileDef>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
-            mPosition = Link<IfcAxis2Placement3D>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
-            mExtrudedDirection = Link<IfcDirection>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
+            mSweptCurve = Lookup<IfcProfileDef>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
+            mPosition = Lookup<IfcAxis2Placement3D>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
+            mExtrudedDirection = Lookup<IfcDirection>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
             mDepth = ParserSTEP.StripDouble(str, ref pos, len);
         }
     }
@@ -372,7 +372,7 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mSbsmBoundary.AddRange(ParserSTEP.StripListLink(str, ref pos, len).Select(x => Link<IfcShell>(x, dictionary)).Where(x => x != null));
+            mSbsmBoundary.AddRange(Lookup<IfcShell>(dictionary, ParserSTEP.StripListLink(str, ref pos, len)));
         }
     }
     [Serializable]
@@ -411,8 +411,8 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mMappingSource = Link<IfcRepresentationMap>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
-            mMappingTarget = Link<IfcCartesianTransformationOperator>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
+            mMappingSource = Lookup<IfcRepresentationMap>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
+            mMappingTarget = Lookup<IfcCartesianTransformationOperator>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
         }
     }
     [Serializable]
@@ -433,8 +433,8 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mMappingOrigin = IfcRepresentationItem.Link<IfcAxis2Placement>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
-            mMappedRepresentation = IfcRepresentationItem.Link<IfcShapeModel>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
+            mMappingOrigin = Lookup<IfcAxis2Placement>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
+            mMappedRepresentation = Lookup<IfcShapeModel>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
         }
     }
     [Serializable]
@@ -474,9 +474,9 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mAxis1 = Link<IfcDirection>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
-            mAxis2 = Link<IfcDirection>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
-            mLocalOrigin = Link<IfcCartesianPoint>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
+            mAxis1 = Lookup<IfcDirection>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
+            mAxis2 = Lookup<IfcDirection>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
+            mLocalOrigin = Lookup<IfcCartesianPoint>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
             string scale = ParserSTEP.StripField(str, ref pos, len);
             mScale = scale == "$" ? double.NaN : ParserSTEP.ParseDouble(scale);
         }
@@ -520,7 +520,7 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mAxis3 = Link<IfcDirection>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
+            mAxis3 = Lookup<IfcDirection>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
         }
     }
 }

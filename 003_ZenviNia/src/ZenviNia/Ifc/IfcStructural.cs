@@ -272,7 +272,7 @@ namespace ZenviNia.Ifc
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
             mPredefinedType = StepFields.StripEnum(str, ref pos, len, IfcStructuralSurfaceMemberTypeEnum.NOTDEFINED);
-            mThickness = StepFields.StripOptionalDouble(str, ref pos, len);
+            mThickness = ParserSTEP.StripDouble(str, ref pos, len);
         }
     }
 
@@ -305,7 +305,7 @@ namespace ZenviNia.Ifc
                 return true;
             }
             int open = field.IndexOf('(');
-            stiffness = StepFields.ToDouble(open < 0 ? field : field.Substring(open + 1).TrimEnd(')'));
+            stiffness = ParserSTEP.ParseDouble(open < 0 ? field : field.Substring(open + 1).TrimEnd(')'));
             if (open < 0 && (stiffness == -1 || stiffness == 0))
             {
                 rigid = stiffness == -1;

@@ -31,7 +31,7 @@ namespace ZenviNia.Ifc
             mPredefinedType = StepFields.StripEnum(str, ref pos, len, IfcLoadGroupTypeEnum.NOTDEFINED);
             mActionType = StepFields.StripEnum(str, ref pos, len, IfcActionTypeEnum.NOTDEFINED);
             mActionSource = StepFields.StripEnum(str, ref pos, len, IfcActionSourceTypeEnum.NOTDEFINED);
-            mCoefficient = StepFields.StripOptionalDouble(str, ref pos, len);
+            mCoefficient = ParserSTEP.StripDouble(str, ref pos, len);
             mPurpose = ParserSTEP.StripString(str, ref pos, len);
         }
     }
@@ -61,7 +61,7 @@ namespace ZenviNia.Ifc
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
             string[] values = ParserSTEP.StripField(str, ref pos, len).Trim('(', ')').Split(',');
             if (values.Length == 3)
-                mSelfWeightCoefficients = new Vector3d(StepFields.ToDouble(values[0]), StepFields.ToDouble(values[1]), StepFields.ToDouble(values[2]));
+                mSelfWeightCoefficients = new Vector3d(ParserSTEP.ParseDouble(values[0]), ParserSTEP.ParseDouble(values[1]), ParserSTEP.ParseDouble(values[2]));
         }
     }
 
@@ -86,7 +86,7 @@ namespace ZenviNia.Ifc
         }
         internal static Vector3d StripComponents(string str, ref int pos, int len)
         {
-            double x = StepFields.StripOptionalDouble(str, ref pos, len), y = StepFields.StripOptionalDouble(str, ref pos, len), z = StepFields.StripOptionalDouble(str, ref pos, len);
+            double x = ParserSTEP.StripDouble(str, ref pos, len), y = ParserSTEP.StripDouble(str, ref pos, len), z = ParserSTEP.StripDouble(str, ref pos, len);
             return double.IsNaN(x) && double.IsNaN(y) && double.IsNaN(z) ? Vector3d.Unset : new Vector3d(double.IsNaN(x) ? 0 : x, double.IsNaN(y) ? 0 : y, double.IsNaN(z) ? 0 : z);
         }
     }

@@ -83,7 +83,7 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mCoordinates = Link<IfcCartesianPointList3D>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
+            mCoordinates = Lookup<IfcCartesianPointList3D>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
             ParserSTEP.StripField(str, ref pos, len);
             mClosed = ParseClosed(ParserSTEP.StripField(str, ref pos, len));
             foreach (string s in ParserSTEP.SplitList(ParserSTEP.StripField(str, ref pos, len)))
@@ -119,7 +119,7 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mCoordinates = Link<IfcCartesianPointList3D>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
+            mCoordinates = Lookup<IfcCartesianPointList3D>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
             mClosed = ParseClosed(ParserSTEP.StripField(str, ref pos, len));
             mFaces.AddRange(ParserSTEP.StripListLink(str, ref pos, len).ConvertAll(x => dictionary[x] as IfcIndexedPolygonalFace));
             ParserSTEP.StripField(str, ref pos, len);

@@ -174,7 +174,7 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mVertexGeometry = Link<IfcPoint>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
+            mVertexGeometry = Lookup<IfcPoint>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
         }
     }
     [Serializable]
@@ -207,8 +207,8 @@ namespace ZenviNia.Ifc
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
             // Oriented edges write "*" here; those fields stay empty.
-            mEdgeStart = Link<IfcVertex>(ParserSTEP.ParseLink(ParserSTEP.StripField(str, ref pos, len)), dictionary);
-            mEdgeEnd = Link<IfcVertex>(ParserSTEP.ParseLink(ParserSTEP.StripField(str, ref pos, len)), dictionary);
+            mEdgeStart = Lookup<IfcVertex>(dictionary, ParserSTEP.ParseLink(ParserSTEP.StripField(str, ref pos, len)));
+            mEdgeEnd = Lookup<IfcVertex>(dictionary, ParserSTEP.ParseLink(ParserSTEP.StripField(str, ref pos, len)));
         }
     }
     [Serializable]
@@ -270,7 +270,7 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mEdgeGeometry = Link<IfcCurve>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
+            mEdgeGeometry = Lookup<IfcCurve>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
             mSameSense = ParserSTEP.StripBool(str, ref pos, len);
         }
     }
@@ -297,7 +297,7 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mEdgeElement = Link<IfcEdge>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
+            mEdgeElement = Lookup<IfcEdge>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
             mOrientation = ParserSTEP.StripBool(str, ref pos, len);
         }
     }
@@ -342,7 +342,7 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mBound = Link<IfcLoop>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
+            mBound = Lookup<IfcLoop>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
             mOrientation = ParserSTEP.StripBool(str, ref pos, len);
         }
         internal override void ParseJSON(JObject obj)
@@ -593,7 +593,7 @@ namespace ZenviNia.Ifc
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
             base.ReadStepAttributes(str, ref pos, release, len, dictionary);
-            mFaceSurface = Link<IfcSurface>(ParserSTEP.StripLink(str, ref pos, len), dictionary);
+            mFaceSurface = Lookup<IfcSurface>(dictionary, ParserSTEP.StripLink(str, ref pos, len));
             mSameSense = ParserSTEP.StripBool(str, ref pos, len);
         }
     }
