@@ -891,14 +891,14 @@ internal static class LicenseManager
                             string probe = n.InnerText;
                             // This marker means no expiry. It stays valid for a day before the
                             // next re-check.
-                            if (string.Compare(probe, ResourceStringLoader.Lookup(17888), true) == 0)
+                            if (string.Compare(probe, ResourceStringLoader.Lookup(29450), true) == 0)
                             {
                                 licenseState = LicenseState.Valid;
                                 NextCheck = now.AddDays(1);
                                 return LicenseState.Valid;
                             }
-                            string[] parts = probe.Split(ResourceStringLoader.Lookup(23524).ToCharArray());
-                            string[] date = parts[0].Split(ResourceStringLoader.Lookup(23506).ToCharArray());
+                            string[] parts = probe.Split(ResourceStringLoader.Lookup(29531).ToCharArray());
+                            string[] date = parts[0].Split(ResourceStringLoader.Lookup(29628).ToCharArray());
                             ggBasic.parseSSIDate(date[1], ref time11);
                             TimeSpan icm = time11 - now;
                             // TimeSpan.Days truncates toward zero, which adds a grace period. For

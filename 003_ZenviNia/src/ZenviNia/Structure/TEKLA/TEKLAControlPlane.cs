@@ -36,7 +36,7 @@ namespace ZenviNia.Structure.TEKLA
             {
                 ControlPlane cc = new ControlPlane();
                 // The GUID user property is set only on insert, as the uuid string.
-                cc.SetUserProperty(ResourceStringLoader.Lookup(16674), s);
+                cc.SetUserProperty("GUID", s);
                 cc.Plane = pts;
                 cc.Identifier = new Tekla.Structures.Identifier(uuid);
                 cc.IsMagnetic = IsMagnetic;
