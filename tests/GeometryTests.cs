@@ -60,6 +60,20 @@ namespace ZenviNia.Tests
             Assert.Equal(new Point3d(2, 3, 4), box.Max);
         }
 
+        [Fact]
+        public void PolyCurveWithArcAboveMaxRadiusKeepsAllItsSegments()
+        {
+            PolyCurve curve = new PolyCurve();
+            curve.Append(new Line(new Point3d(-1, 0, 0), new Point3d(0, 0, 0)));
+            curve.Append(new Arc(new Point3d(0, 0, 0), new Point3d(1, 1, 0), new Point3d(2, 0, 0)));
+            curve.Append(new Line(new Point3d(2, 0, 0), new Point3d(3, 0, 0)));
+
+            Curve simplified = CurveApproximator.SimplifyCurveWithMaxRadius(curve, 0.01, 0.001, 0.01, false, 0.5);
+
+            Assert.Equal(new Point3d(-1, 0, 0), simplified.PointAtStart);
+            Assert.Equal(new Point3d(3, 0, 0), simplified.PointAtEnd);
+        }
+
         [Theory]
         [InlineData(ReleaseVersion.IFC4, true, typeof(IfcPolygonalFaceSet))]
         [InlineData(ReleaseVersion.IFC4, false, typeof(IfcTriangulatedFaceSet))]

@@ -117,9 +117,9 @@ internal static partial class CurveApproximator
         {
           var arc = new Arc ( currentPoint , segment.PointAt( segment.Domain.Mid ) , segment.PointAtEnd ) ;
           if ( !double.IsNaN( maxRadius ) && arc.Radius > maxRadius )
-            return CurveApproximator.akj( segment , tolerance , maxRadius ) ;
-
-          pieces.Add( new ArcCurve ( arc ) ) ;
+            pieces.AddRange( CurveApproximator.akj( segment , tolerance , maxRadius ).Explode( ) ) ;
+          else
+            pieces.Add( new ArcCurve ( arc ) ) ;
           currentPoint = segment.PointAtEnd ;
           continue ;
         }
@@ -192,11 +192,12 @@ internal static partial class CurveApproximator
         // is found, no split happens here.
         while ( chordLength < tolerance )
         {
-          if ( !curve.GetNextDiscontinuity( Continuity.C1_continuous , discontinuity + step , t1 , out discontinuity ) )
+          if ( !curve.GetNextDiscontinuity( Continuity.C1_continuous , discontinuity + step , t1 , out var next ) )
           {
             found = false ;
             break ;
           }
+          discontinuity = next ;
           piece = curve.DuplicateCurve( ).Trim( t0 , discontinuity ) ;
           if ( piece == null )
           {
