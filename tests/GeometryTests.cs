@@ -119,5 +119,43 @@ namespace ZenviNia.Tests
             Exception e = Assert.ThrowsAny<Exception>(() => brep.GetBrep(new IfcRepresentationItem.GeometryGenerateOptions(db)));
             Assert.Contains(ResourceStringLoader.Lookup(43510) + MessageText.Contact + ResourceStringLoader.Lookup(43543), e.Message);
         }
+
+        [Fact]
+        public void FacetedBrepKeepsHoleOfFaceWithInnerLoop()
+        {
+            DatabaseIfc db = new DatabaseIfc(true, ReleaseVersion.IFC4);
+            IfcFacetedBrep brep = BoxBrep(db);
+            // The bottom face gets a square hole whose points no face has used yet.
+            IfcFace bottom = brep.Outer.CfsFaces.Single(f => ((IfcPolyLoop)f.Bounds.Single().Bound).Polygon.All(p => p.Location.Z == 0));
+            IEnumerable<Point3d> hole = new[] { new Point3d(0.5, 1, 0), new Point3d(1.5, 1, 0), new Point3d(1.5, 2, 0), new Point3d(0.5, 2, 0) };
+            bottom.Bounds.Add(new IfcFaceBound(new IfcPolyLoop(hole.Select(p => new IfcCartesianPoint(db, p, null))), true));
+
+            Brep geometry = Assert.IsType<Brep>(Assert.Single(brep.GetGeometry(new IfcRepresentationItem.GeometryGenerateOptions(db))));
+
+            Assert.Equal(6, geometry.Faces.Count);
+            Assert.Contains(geometry.Faces, f => f.Loops.Count == 2);
+        }
+
+        [Fact]
+        public void RemoveDegenerateInsertsTouchingCornersInOrderAndCutsSpikes()
+        {
+            DatabaseIfc db = new DatabaseIfc(true, ReleaseVersion.IFC4);
+            Point3d[] expected = { new Point3d(0, 0, 0), new Point3d(1, 0, 0), new Point3d(2, 0, 0), new Point3d(2, 2, 0), new Point3d(1, 2, 0), new Point3d(0, 2, 0) };
+            IfcCartesianPoint[] cp = expected.Select(p => new IfcCartesianPoint(db, p, null)).ToArray();
+            IfcCartesianPoint spike = new IfcCartesianPoint(db, new Point3d(3, 3, 0), null);
+            // A square with a spike at its corner 3; two triangles each put a corner on one of its edges.
+            IfcPolyLoop square = new IfcPolyLoop(new[] { cp[0], cp[2], cp[3], spike, cp[3], cp[5] });
+            IfcFace[] faces =
+            {
+                new IfcFace(new IfcFaceOuterBound(square, true)),
+                new IfcFace(new IfcFaceOuterBound(new IfcPolyLoop(cp[0], cp[1], new IfcCartesianPoint(db, new Point3d(0.5, -1, 0), null)), true)),
+                new IfcFace(new IfcFaceOuterBound(new IfcPolyLoop(cp[3], cp[4], new IfcCartesianPoint(db, new Point3d(1.5, 3, 0), null)), true))
+            };
+            IfcFacetedBrep brep = new IfcFacetedBrep(new IfcClosedShell(faces));
+
+            brep.RemoveDegenerate(db.Tolerance);
+
+            Assert.Equal(expected, square.Polygon.Select(p => p.Location));
+        }
     }
 }

@@ -166,11 +166,12 @@ namespace ZenviNia.Ifc
                                         int ptId = cp.StepId;
                                         if (!uniquePts.TryGetValue(cp.StepId, out pt))
                                         {
+                                            pt = cp.Location;
                                             TreeNode<int, ZenviNia.Geometry.PointLocation> node = octree.FindEqual(pt);
                                             if (node == null)
                                             {
-                                                pt = cp.Location;
                                                 uniquePts[cp.StepId] = pt;
+                                                octree.Add(ptId, pt);
                                             }
                                             else
                                             {
@@ -553,7 +554,7 @@ namespace ZenviNia.Ifc
                     css.CfsFaces.Remove(face);
                 else
                 {
-                    Dictionary<int, int> indexedPts = new Dictionary<int, int>();
+                    Dictionary<int, double> indexedPts = new Dictionary<int, double>();
                     foreach (Line ln in currentLns)
                     {
                         double from = 0, to = 0;
@@ -602,19 +603,22 @@ namespace ZenviNia.Ifc
                                 break;
                             }
                             else
-                                indexedPts[fromCp.StepId] = (int)Math.Ceiling(from);
+                                indexedPts[fromCp.StepId] = from;
                         }
                         else if (toCp != null)
-                            indexedPts[toCp.StepId] = (int)Math.Ceiling(to);
+                            indexedPts[toCp.StepId] = to;
                     }
                     // Points that lie on a line at only one end are inserted into the loop at
-                    // their positions.
-                    foreach (KeyValuePair<int, int> kvp in indexedPts)
-                        pl.Polygon.Insert(kvp.Value, points[kvp.Key]);
-                    // Scanning from the end, when two consecutive entries share an id, the second
-                    // of them and the entry after it are removed.
-                    for (int i=pl.Polygon.Count-1; i >1;i--)
-                        if (pl.Polygon[i - 2].StepId == pl.Polygon[i - 1].StepId)
+                    // their positions, the farthest along first so earlier positions still hold.
+                    foreach (KeyValuePair<int, double> kvp in indexedPts.OrderByDescending(x => x.Value))
+                        pl.Polygon.Insert((int)Math.Ceiling(kvp.Value), points[kvp.Key]);
+                    // Scanning from the end, an entry sharing the id of the one before it is
+                    // removed, and a spike (an id that comes back after one entry) loses its tip
+                    // and the repeat, as across the wrap point below.
+                    for (int i=pl.Polygon.Count-1; i >0;i--)
+                        if (pl.Polygon[i - 1].StepId == pl.Polygon[i].StepId)
+                            pl.Polygon.RemoveAt(i);
+                        else if (i > 1 && pl.Polygon[i - 2].StepId == pl.Polygon[i].StepId)
                         {
                             pl.Polygon.RemoveAt(i);
                             pl.Polygon.RemoveAt(i - 1);
