@@ -306,10 +306,10 @@ namespace ZenviNia.Ifc
                             }
                             else
                             {
-                                pl.RemoveAt(removeLow);
-                                pl.RemoveAt(removeHigh);
-                                faceDef.RemoveAt(removeLow);
-                                faceDef.RemoveAt(removeHigh);
+                                pl.RemoveAt(Math.Max(removeLow, removeHigh));
+                                pl.RemoveAt(Math.Min(removeLow, removeHigh));
+                                faceDef.RemoveAt(Math.Max(removeLow, removeHigh));
+                                faceDef.RemoveAt(Math.Min(removeLow, removeHigh));
                             }
                         }
                         else
