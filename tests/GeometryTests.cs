@@ -157,5 +157,29 @@ namespace ZenviNia.Tests
 
             Assert.Equal(expected, square.Polygon.Select(p => p.Location));
         }
+
+        [Fact]
+        public void BoundingBoxOfItemWithoutDatabase()
+        {
+            DatabaseIfc db = new DatabaseIfc(true, ReleaseVersion.IFC4);
+            IfcPolyline line = new IfcPolyline();
+            line.Points.Add(new IfcCartesianPoint(db, new Point3d(1, 2, 3), null));
+            line.Points.Add(new IfcCartesianPoint(db, new Point3d(4, 6, 8), null));
+
+            BoundingBox box = line.GetBoundingBox(false);
+
+            Assert.Equal(new Point3d(1, 2, 3), box.Min);
+            Assert.Equal(new Point3d(4, 6, 8), box.Max);
+        }
+
+        [Fact]
+        public void CloneOfFlagOptionsKeepsFlags()
+        {
+            IfcRepresentationItem.GeometryOptionsWithFlags options = new IfcRepresentationItem.GeometryOptionsWithFlags(0.01, 0.001, 0.1) { FlagThree = false };
+
+            IfcRepresentationItem.GeometryOptionsWithFlags clone = Assert.IsType<IfcRepresentationItem.GeometryOptionsWithFlags>(options.Clone());
+
+            Assert.False(clone.FlagThree);
+        }
     }
 }
