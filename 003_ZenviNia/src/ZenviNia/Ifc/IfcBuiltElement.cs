@@ -177,8 +177,10 @@ namespace ZenviNia.Ifc
 		}
 		protected IfcProfileDef getAreaProfile(DatabaseIfc db, string name, Curve c, double offset, string nature, double tol, List<int> genData, ref Plane pln)
 		{
-			// The returned bool is not checked, so pln is used as TryGetPlane leaves it.
-			c.TryGetPlane(out pln, tol);
+			// The curve must be planar within tol; the nature text only names the input in the
+			// exception.
+			if (!c.TryGetPlane(out pln, tol))
+				throw new Exception(nature + " must be a planar curve");
             Vector3d vz = pln.ZAxis;
             // Any negative Z flips the plane here, with no 0.5 threshold as in the polyline
             // overload.

@@ -347,6 +347,8 @@ namespace ZenviNia.Ifc
 			{
 				if (pts[j].DistanceTo(prev) < tol)
 					Polygon.RemoveAt(j);
+				else
+					prev = pts[j];
 			}
 			return base.OptimizeGeometryWorker(options);
 		}
