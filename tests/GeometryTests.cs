@@ -119,5 +119,20 @@ namespace ZenviNia.Tests
             Exception e = Assert.ThrowsAny<Exception>(() => brep.GetBrep(new IfcRepresentationItem.GeometryGenerateOptions(db)));
             Assert.Contains(ResourceStringLoader.Lookup(43510) + MessageText.Contact + ResourceStringLoader.Lookup(43543), e.Message);
         }
+
+        [Fact]
+        public void BrepToFacesTakesDiscBoundedByOneClosedEdge()
+        {
+            DatabaseIfc db = new DatabaseIfc(true, ReleaseVersion.IFC4);
+            Brep disc = Brep.CreatePlanarBreps(new Curve[] { new ArcCurve(new Arc(new Circle(Plane.WorldXY, 2), 2 * Math.PI)) }, db.Tolerance)[0];
+            List<int> entities = new List<int>();
+
+            IfcFace face = Assert.Single(IfcConnectedFaceSet.BrepToFaces(db, disc, new IfcRepresentationItem.GeometryToIfcOptions(db.Tolerance, db), entities));
+
+            IfcEdgeLoop loop = Assert.IsType<IfcEdgeLoop>(Assert.Single(face.Bounds).Bound);
+            IfcEdgeCurve edge = Assert.IsType<IfcEdgeCurve>(Assert.Single(loop.EdgeList).EdgeElement);
+            Assert.Same(edge.EdgeStart, edge.EdgeEnd);
+            Assert.Contains(face.StepId, entities);
+        }
     }
 }

@@ -210,8 +210,7 @@ namespace ZenviNia.Ifc
             NodeOctree edgeTree = new NodeOctree(tol);
             List<IfcFace> facesOut = new List<IfcFace>();
             // Builds a single-face brep from its adjacent edges in order. Each edge is flipped so
-            // it starts nearest the previous edge's end. This needs at least two edges, because
-            // curves[1] is read.
+            // it starts nearest the previous edge's end.
             if (b.Faces.Count == 1)
             {
 
@@ -225,7 +224,7 @@ namespace ZenviNia.Ifc
                     bool start2End = true;
                     if (j == 0)
                     {
-                        Curve curve2 = curves[1], clast = curves[curves.Count - 1];
+                        Curve clast = curves[curves.Count - 1];
                         Point3d sc = cj.PointAtStart, ec = cj.PointAtEnd, sp = clast.PointAtStart, ep = clast.PointAtEnd;
                         // The first edge keeps its direction if its start is closer to the last
                         // edge than its end is.
