@@ -134,5 +134,23 @@ namespace ZenviNia.Tests
             Assert.Same(edge.EdgeStart, edge.EdgeEnd);
             Assert.Contains(face.StepId, entities);
         }
+
+        [Fact]
+        public void MeshToFacesRecordsEachFaceOnce()
+        {
+            DatabaseIfc db = new DatabaseIfc(true, ReleaseVersion.IFC4);
+            Mesh mesh = new Mesh();
+            foreach (Point3d p in Corners)
+                mesh.Vertices.Add(p);
+            for (int i = 0; i < Triangles.GetLength(0); i++)
+                mesh.Faces.AddFace(Triangles[i, 0], Triangles[i, 1], Triangles[i, 2]);
+            List<int> entities = new List<int>();
+
+            List<IfcFace> faces = IfcConnectedFaceSet.MeshToIfcFaces(db, mesh, new IfcRepresentationItem.GeometryToIfcOptions(db.Tolerance, db) { MergeMeshCoPlanarFaces = false }, entities);
+
+            Assert.Equal(12, faces.Count);
+            Assert.Equal(entities.Count, entities.Distinct().Count());
+            Assert.All(faces, f => Assert.Contains(f.StepId, entities));
+        }
     }
 }

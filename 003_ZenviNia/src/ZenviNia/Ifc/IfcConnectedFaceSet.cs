@@ -1760,7 +1760,9 @@ namespace ZenviNia.Ifc
                     }
                 }
                 catch (Exception)
-                { }
+                {
+                    faces.Clear();
+                }
             }
             m = m.DuplicateMesh();
             m.Vertices.CullUnused();
@@ -1789,7 +1791,7 @@ namespace ZenviNia.Ifc
                             loop = new IfcPolyLoop(vertices[face.A], vertices[face.B], vertices[face.C], vertices[face.D]);
                         else
                         {
-                            if (pt1p1.DistanceTo(pt1p3) < pt1p2.DistanceTo(pt1p4))
+                            if (pt1p1.DistanceTo(pt1p3) > pt1p2.DistanceTo(pt1p4))
                             {
                                 IfcPolyLoop loop1 = new IfcPolyLoop(vertices[face.A], vertices[face.B], vertices[face.D]);
                                 IfcFaceOuterBound outer1 = new IfcFaceOuterBound(loop1, true);
@@ -1826,9 +1828,6 @@ namespace ZenviNia.Ifc
                     {
                         entities.Add(loop.StepId);
                         entities.Add(outer.StepId);
-                        // Every face collected so far is added again on each pass, so entities
-                        // gets repeated ids.
-                        entities.AddRange(faces.ConvertAll<int>(x => x.StepId));
                     }
                 }
                 catch
@@ -1836,6 +1835,8 @@ namespace ZenviNia.Ifc
                     entities = null;
                 }
             }
+            if (entities != null)
+                entities.AddRange(faces.ConvertAll<int>(x => x.StepId));
             return faces;
         }
         #region BooleanClippingResult
