@@ -238,7 +238,6 @@ namespace ZenviNia.Ifc
                     entities.Add(ooEdge.StepId);
                     ooEdges.Add(ooEdge);
                 }
-                entities.AddRange(ooEdges.Select(x => x.StepId));
                 IfcEdgeLoop loop = new IfcEdgeLoop(ooEdges);
                 entities.Add(loop.StepId);
                 IfcFaceOuterBound outerBound = new IfcFaceOuterBound(loop, true);
@@ -262,7 +261,8 @@ namespace ZenviNia.Ifc
                 }
             }
 
-            Dictionary<int, IfcEdgeCurve> edgeCurves = new Dictionary<int, IfcEdgeCurve>();
+            // Each brep edge index maps to its edge curves in edge direction.
+            Dictionary<int, List<IfcEdgeCurve>> edgeCurves = new Dictionary<int, List<IfcEdgeCurve>>();
             IfcRepresentationItem.ConversionOptions op = new IfcRepresentationItem.ConversionOptions(options) { ClosedShell = true, IsClosed = false };
             // A brep with one 3D curve is handled as a closed loop. A polycurve gets one edge per
             // segment, with vertices chained end to start.
@@ -280,6 +280,7 @@ namespace ZenviNia.Ifc
                         node = ocTree.Add(pt.StepId, pc.PointAtStart);
                     }
                     IfcVertexPoint start = db[node.Index] as IfcVertexPoint;
+                    edgeCurves[0] = new List<IfcEdgeCurve>();
                     for (int i = 0; i < pc.SegmentCount; i++)
                     {
                         Curve seg = pc.SegmentCurve(i);
@@ -288,12 +289,10 @@ namespace ZenviNia.Ifc
                         {
                             IfcVertexPoint pt = new IfcVertexPoint(db, seg.PointAtEnd, entities);
                             ifcVertices.Add(pt);
-                            node = ocTree.Add(pt.StepId, pc.PointAtEnd);
+                            node = ocTree.Add(pt.StepId, seg.PointAtEnd);
                         }
                         IfcVertexPoint end = db[node.Index] as IfcVertexPoint;
-                        // Edges here are keyed by end vertex step id. Keys in the general branch
-                        // are edge indices, and faces look edges up by edge index.
-                        edgeCurves[end.StepId] = new IfcEdgeCurve(start, end, curve, op, entities);
+                        edgeCurves[0].Add(new IfcEdgeCurve(start, end, seg, op, entities));
                         start = end;
                     }
                 }
@@ -314,12 +313,12 @@ namespace ZenviNia.Ifc
                     {
                         end = new IfcVertexPoint(db, curve.PointAtEnd, entities);
                         ifcVertices.Add(end);
-                        node = ocTree.Add(end.StepId, curve.PointAtStart);
+                        node = ocTree.Add(end.StepId, curve.PointAtEnd);
                     }
                     else
                         end = db[node.Index] as IfcVertexPoint;
 
-                    edgeCurves[0] = new IfcEdgeCurve(start, end, curve, op, entities);
+                    edgeCurves[0] = new List<IfcEdgeCurve> { new IfcEdgeCurve(start, end, curve, op, entities) };
 
                 }
             }
@@ -342,14 +341,14 @@ namespace ZenviNia.Ifc
                     if (nodeE == null)
                     {
                         IfcVertexPoint end = new IfcVertexPoint(db, c.PointAtEnd, entities);
-                        nodeE = ocTree.Add(end.StepId, c.PointAtStart);
+                        nodeE = ocTree.Add(end.StepId, c.PointAtEnd);
                     }
                     IfcVertexPoint st = db[node.Index] as IfcVertexPoint, en = db[nodeE.Index] as IfcVertexPoint;
                     // A smaller valid edge tolerance is used for this edge alone and then reset to
                     // tol.
                     if (e.Tolerance > 1e-8 && e.Tolerance < tol)
                         op.Tolerance = e.Tolerance;
-                    edgeCurves[e.EdgeIndex] = new IfcEdgeCurve(st, en, c, op, entities);
+                    edgeCurves[e.EdgeIndex] = new List<IfcEdgeCurve> { new IfcEdgeCurve(st, en, c, op, entities) };
                     op.Tolerance = tol;
                 }
             }
@@ -364,10 +363,10 @@ namespace ZenviNia.Ifc
                         BrepEdge bre = t.Edge;
                         if(bre != null)
                         {
-                            IfcEdgeCurve edge = null;
+                            List<IfcEdgeCurve> edge = null;
                             if(edgeCurves.TryGetValue(bre.EdgeIndex, out edge))
                             {
-                                edges.Add(new IfcOrientedEdge(edge, !t.IsReversed()));
+                                edges.AddRange((t.IsReversed() ? Enumerable.Reverse(edge) : edge).Select(x => new IfcOrientedEdge(x, !t.IsReversed())));
                             }
                         }
                     }
@@ -389,15 +388,16 @@ namespace ZenviNia.Ifc
                                 BrepEdge bre = t.Edge;
                                 if (bre != null)
                                 {
-                                    IfcEdgeCurve edge = null;
+                                    List<IfcEdgeCurve> edge = null;
                                     if (edgeCurves.TryGetValue(bre.EdgeIndex, out edge))
                                     {
-                                        edges.Add(new IfcOrientedEdge(edge, !t.IsReversed()));
+                                        edges.AddRange((t.IsReversed() ? Enumerable.Reverse(edge) : edge).Select(x => new IfcOrientedEdge(x, !t.IsReversed())));
                                     }
                                 }
                             }
                             if (edges.Count == 0)
                                 continue;
+                            entities.AddRange(edges.ConvertAll<int>(x => x.StepId));
                             loop = new IfcEdgeLoop(edges);
                             entities.Add(loop.StepId);
                             IfcFaceBound innerBound = new IfcFaceBound(loop, true);
@@ -410,7 +410,6 @@ namespace ZenviNia.Ifc
                             IfcSurface ifcS = IfcSurface.Create(db, surface, options, entities);
                             IfcAdvancedFace advFace = new IfcAdvancedFace(bounds, ifcS, !face.OrientationIsReversed);
                             entities.Add(advFace.StepId);
-                            entities.AddRange(edges.ConvertAll<int>(x => x.StepId));
                             facesOut.Add(advFace);
 
                         }
