@@ -152,5 +152,18 @@ namespace ZenviNia.Tests
             Assert.Equal(entities.Count, entities.Distinct().Count());
             Assert.All(faces, f => Assert.Contains(f.StepId, entities));
         }
+
+        [Fact]
+        public void CurvedFaceFanLinksEachEdgeToItsFaces()
+        {
+            // Warped by 0.04: flat for the brep's tolerance of 0.1, curved at 0.001, so it is fanned.
+            Polyline pentagon = new Polyline { new Point3d(0, 0, 0), new Point3d(4, 0, 0), new Point3d(5, 3, 0.04), new Point3d(2, 5, 0), new Point3d(-1, 3, -0.04), new Point3d(0, 0, 0) };
+            Brep brep = Brep.CreatePlanarBreps(new Curve[] { new PolylineCurve(pentagon) }, 0.1)[0];
+
+            var topology = IfcConnectedFaceSet.BuildBrepTopology(brep, new IfcRepresentationItem.GeometryGenerateOptions(0.01, 0.001, 0.01));
+
+            Assert.Equal(3, topology.faces.Count);
+            Assert.All(topology.faces.Values, f => Assert.All(f.loops.Single().edges, e => Assert.True(e.prev == f || e.next == f)));
+        }
     }
 }

@@ -821,7 +821,7 @@ namespace ZenviNia.Ifc
                     // A start side with several segments has those intermediate points added into
                     // the first strip face's loop, just after its first point. That keeps the loop
                     // matching the neighbour's subdivision.
-                    if (startSide.Count > 1)
+                    if (i == 0 && startSide.Count > 1)
                     {
                         BrepFaceRecord f = stripFaces[0];
                         FaceLoop bl = f.loops[0];
@@ -854,7 +854,7 @@ namespace ZenviNia.Ifc
                     }
                     // The same is done for a subdivided end side on the last strip face. Points go
                     // in before the last loop point.
-                    if (endSide.Count > 1)
+                    if (i == n - 1 && endSide.Count > 1)
                     {
                         BrepFaceRecord f = stripFaces[stripFaces.Count - 1];
                         FaceLoop bl = f.loops[0];
@@ -916,7 +916,8 @@ namespace ZenviNia.Ifc
                 if (i + 1 < n)
                     current = new EdgeUse(host, nB, pptB);
                 Plane pln = new Plane(pB.loc, nB.loc, pptB.loc);
-                Point3d ptCheck = pln.ClosestPoint(nptB.loc);
+                Point3d ptCheck = Point3d.Unset;
+                pln.RemapToPlaneSpace(nptB.loc, out ptCheck);
                 if (Math.Abs(ptCheck.Z) > tol)
                 {
                     if (i < half)
@@ -1208,7 +1209,6 @@ namespace ZenviNia.Ifc
                 Point3d prevE2 = prevPt == null ? Point3d.Unset : (prevE ? prevPt.oEnd.loc : prevPt.oBegin.loc);
                 Point3d nextS2 = nextPt == null ? Point3d.Unset : (nextE ? nextPt.oBegin.loc : nextPt.oEnd.loc);
                 Point3d ptC = Point3d.Unset;
-                loopS.next = innerFace;
                 // A quad is used when the far points of both neighbours lie in the plane of the
                 // current edge within tol. Otherwise a single triangle is cut.
                 if (prevE2.IsValid && nextS2.IsValid && (prevE2.DistanceTo(nextS2) > tol))
@@ -1282,6 +1282,7 @@ namespace ZenviNia.Ifc
                             }
                         }
                         pl.Add(pl[0]);
+                        innerLoopRE[0].next = innerFace;
                         innerFace.loops.Add(new FaceLoop(innerFace, indexes, innerLoopRE, pl));
                         isOuter = true;
                         continue;
@@ -1367,6 +1368,7 @@ namespace ZenviNia.Ifc
                     }
                 }
                 pl.Add(pl[0]);
+                innerLoopRE[0].next = innerFace;
                 innerFace.loops.Add(new FaceLoop(innerFace, indexes, innerLoopRE, pl));
                 isOuter = true;
             }
@@ -1552,7 +1554,7 @@ namespace ZenviNia.Ifc
                                         loopIndexes.Add(vertex.index);
                                         start = vertex;
                                     }
-                                    edges.Add(new EdgeUse(planeHost, start, data.vertices[seam.EndVertex.VertexIndex]));
+                                    edges.Add(new EdgeUse(planeHost, start, data.vertices[fromStart ? seam.StartVertex.VertexIndex : seam.EndVertex.VertexIndex]));
                                     // The whole circle is stored under the first edge. The other
                                     // loop edges get empty lists, so later lookups find them but
                                     // add no extra segments.
