@@ -519,8 +519,7 @@ namespace ZenviNia.Ifc
         #region Brep Creation
         /// <summary>
         /// Splits curved edges at their midpoints until all edges are linear, then returns the copy
-        /// only if every face is planar, otherwise null. The recursion passes tol as the angle
-        /// tolerance.
+        /// only if every face is planar, otherwise null.
         /// </summary>
         internal static Brep PlanarizeBrep(Brep b, double tol, double angleTol)
         {
@@ -534,7 +533,7 @@ namespace ZenviNia.Ifc
                     Brep bb = copy.DuplicateBrep();
                     BrepEdgeList ell = bb.Edges;
                     ell.SplitEdgeAtParameters(e.EdgeIndex, new List<double>() { e.Domain.Mid });
-                    return PlanarizeBrep(bb, tol, tol);
+                    return PlanarizeBrep(bb, tol, angleTol);
                 }
             }
             for (int i = 0; i < copy.Faces.Count; i++)
