@@ -195,5 +195,51 @@ namespace ZenviNia.Tests
 
             Assert.False(clone.FlagThree);
         }
+
+        [Fact]
+        public void BrepToFacesTakesDiscBoundedByOneClosedEdge()
+        {
+            DatabaseIfc db = new DatabaseIfc(true, ReleaseVersion.IFC4);
+            Brep disc = Brep.CreatePlanarBreps(new Curve[] { new ArcCurve(new Arc(new Circle(Plane.WorldXY, 2), 2 * Math.PI)) }, db.Tolerance)[0];
+            List<int> entities = new List<int>();
+
+            IfcFace face = Assert.Single(IfcConnectedFaceSet.BrepToFaces(db, disc, new IfcRepresentationItem.GeometryToIfcOptions(db.Tolerance, db), entities));
+
+            IfcEdgeLoop loop = Assert.IsType<IfcEdgeLoop>(Assert.Single(face.Bounds).Bound);
+            IfcEdgeCurve edge = Assert.IsType<IfcEdgeCurve>(Assert.Single(loop.EdgeList).EdgeElement);
+            Assert.Same(edge.EdgeStart, edge.EdgeEnd);
+            Assert.Contains(face.StepId, entities);
+        }
+
+        [Fact]
+        public void MeshToFacesRecordsEachFaceOnce()
+        {
+            DatabaseIfc db = new DatabaseIfc(true, ReleaseVersion.IFC4);
+            Mesh mesh = new Mesh();
+            foreach (Point3d p in Corners)
+                mesh.Vertices.Add(p);
+            for (int i = 0; i < Triangles.GetLength(0); i++)
+                mesh.Faces.AddFace(Triangles[i, 0], Triangles[i, 1], Triangles[i, 2]);
+            List<int> entities = new List<int>();
+
+            List<IfcFace> faces = IfcConnectedFaceSet.MeshToIfcFaces(db, mesh, new IfcRepresentationItem.GeometryToIfcOptions(db.Tolerance, db) { MergeMeshCoPlanarFaces = false }, entities);
+
+            Assert.Equal(12, faces.Count);
+            Assert.Equal(entities.Count, entities.Distinct().Count());
+            Assert.All(faces, f => Assert.Contains(f.StepId, entities));
+        }
+
+        [Fact]
+        public void CurvedFaceFanLinksEachEdgeToItsFaces()
+        {
+            // Warped by 0.04: flat for the brep's tolerance of 0.1, curved at 0.001, so it is fanned.
+            Polyline pentagon = new Polyline { new Point3d(0, 0, 0), new Point3d(4, 0, 0), new Point3d(5, 3, 0.04), new Point3d(2, 5, 0), new Point3d(-1, 3, -0.04), new Point3d(0, 0, 0) };
+            Brep brep = Brep.CreatePlanarBreps(new Curve[] { new PolylineCurve(pentagon) }, 0.1)[0];
+
+            var topology = IfcConnectedFaceSet.BuildBrepTopology(brep, new IfcRepresentationItem.GeometryGenerateOptions(0.01, 0.001, 0.01));
+
+            Assert.Equal(3, topology.faces.Count);
+            Assert.All(topology.faces.Values, f => Assert.All(f.loops.Single().edges, e => Assert.True(e.prev == f || e.next == f)));
+        }
     }
 }

@@ -210,8 +210,7 @@ namespace ZenviNia.Ifc
             NodeOctree edgeTree = new NodeOctree(tol);
             List<IfcFace> facesOut = new List<IfcFace>();
             // Builds a single-face brep from its adjacent edges in order. Each edge is flipped so
-            // it starts nearest the previous edge's end. This needs at least two edges, because
-            // curves[1] is read.
+            // it starts nearest the previous edge's end.
             if (b.Faces.Count == 1)
             {
 
@@ -225,7 +224,7 @@ namespace ZenviNia.Ifc
                     bool start2End = true;
                     if (j == 0)
                     {
-                        Curve curve2 = curves[1], clast = curves[curves.Count - 1];
+                        Curve clast = curves[curves.Count - 1];
                         Point3d sc = cj.PointAtStart, ec = cj.PointAtEnd, sp = clast.PointAtStart, ep = clast.PointAtEnd;
                         // The first edge keeps its direction if its start is closer to the last
                         // edge than its end is.
@@ -239,7 +238,6 @@ namespace ZenviNia.Ifc
                     entities.Add(ooEdge.StepId);
                     ooEdges.Add(ooEdge);
                 }
-                entities.AddRange(ooEdges.Select(x => x.StepId));
                 IfcEdgeLoop loop = new IfcEdgeLoop(ooEdges);
                 entities.Add(loop.StepId);
                 IfcFaceOuterBound outerBound = new IfcFaceOuterBound(loop, true);
@@ -263,7 +261,8 @@ namespace ZenviNia.Ifc
                 }
             }
 
-            Dictionary<int, IfcEdgeCurve> edgeCurves = new Dictionary<int, IfcEdgeCurve>();
+            // Each brep edge index maps to its edge curves in edge direction.
+            Dictionary<int, List<IfcEdgeCurve>> edgeCurves = new Dictionary<int, List<IfcEdgeCurve>>();
             IfcRepresentationItem.ConversionOptions op = new IfcRepresentationItem.ConversionOptions(options) { ClosedShell = true, IsClosed = false };
             // A brep with one 3D curve is handled as a closed loop. A polycurve gets one edge per
             // segment, with vertices chained end to start.
@@ -281,6 +280,7 @@ namespace ZenviNia.Ifc
                         node = ocTree.Add(pt.StepId, pc.PointAtStart);
                     }
                     IfcVertexPoint start = db[node.Index] as IfcVertexPoint;
+                    edgeCurves[0] = new List<IfcEdgeCurve>();
                     for (int i = 0; i < pc.SegmentCount; i++)
                     {
                         Curve seg = pc.SegmentCurve(i);
@@ -289,12 +289,10 @@ namespace ZenviNia.Ifc
                         {
                             IfcVertexPoint pt = new IfcVertexPoint(db, seg.PointAtEnd, entities);
                             ifcVertices.Add(pt);
-                            node = ocTree.Add(pt.StepId, pc.PointAtEnd);
+                            node = ocTree.Add(pt.StepId, seg.PointAtEnd);
                         }
                         IfcVertexPoint end = db[node.Index] as IfcVertexPoint;
-                        // Edges here are keyed by end vertex step id. Keys in the general branch
-                        // are edge indices, and faces look edges up by edge index.
-                        edgeCurves[end.StepId] = new IfcEdgeCurve(start, end, curve, op, entities);
+                        edgeCurves[0].Add(new IfcEdgeCurve(start, end, seg, op, entities));
                         start = end;
                     }
                 }
@@ -315,12 +313,12 @@ namespace ZenviNia.Ifc
                     {
                         end = new IfcVertexPoint(db, curve.PointAtEnd, entities);
                         ifcVertices.Add(end);
-                        node = ocTree.Add(end.StepId, curve.PointAtStart);
+                        node = ocTree.Add(end.StepId, curve.PointAtEnd);
                     }
                     else
                         end = db[node.Index] as IfcVertexPoint;
 
-                    edgeCurves[0] = new IfcEdgeCurve(start, end, curve, op, entities);
+                    edgeCurves[0] = new List<IfcEdgeCurve> { new IfcEdgeCurve(start, end, curve, op, entities) };
 
                 }
             }
@@ -343,14 +341,14 @@ namespace ZenviNia.Ifc
                     if (nodeE == null)
                     {
                         IfcVertexPoint end = new IfcVertexPoint(db, c.PointAtEnd, entities);
-                        nodeE = ocTree.Add(end.StepId, c.PointAtStart);
+                        nodeE = ocTree.Add(end.StepId, c.PointAtEnd);
                     }
                     IfcVertexPoint st = db[node.Index] as IfcVertexPoint, en = db[nodeE.Index] as IfcVertexPoint;
                     // A smaller valid edge tolerance is used for this edge alone and then reset to
                     // tol.
                     if (e.Tolerance > 1e-8 && e.Tolerance < tol)
                         op.Tolerance = e.Tolerance;
-                    edgeCurves[e.EdgeIndex] = new IfcEdgeCurve(st, en, c, op, entities);
+                    edgeCurves[e.EdgeIndex] = new List<IfcEdgeCurve> { new IfcEdgeCurve(st, en, c, op, entities) };
                     op.Tolerance = tol;
                 }
             }
@@ -365,10 +363,10 @@ namespace ZenviNia.Ifc
                         BrepEdge bre = t.Edge;
                         if(bre != null)
                         {
-                            IfcEdgeCurve edge = null;
+                            List<IfcEdgeCurve> edge = null;
                             if(edgeCurves.TryGetValue(bre.EdgeIndex, out edge))
                             {
-                                edges.Add(new IfcOrientedEdge(edge, !t.IsReversed()));
+                                edges.AddRange((t.IsReversed() ? Enumerable.Reverse(edge) : edge).Select(x => new IfcOrientedEdge(x, !t.IsReversed())));
                             }
                         }
                     }
@@ -390,15 +388,16 @@ namespace ZenviNia.Ifc
                                 BrepEdge bre = t.Edge;
                                 if (bre != null)
                                 {
-                                    IfcEdgeCurve edge = null;
+                                    List<IfcEdgeCurve> edge = null;
                                     if (edgeCurves.TryGetValue(bre.EdgeIndex, out edge))
                                     {
-                                        edges.Add(new IfcOrientedEdge(edge, !t.IsReversed()));
+                                        edges.AddRange((t.IsReversed() ? Enumerable.Reverse(edge) : edge).Select(x => new IfcOrientedEdge(x, !t.IsReversed())));
                                     }
                                 }
                             }
                             if (edges.Count == 0)
                                 continue;
+                            entities.AddRange(edges.ConvertAll<int>(x => x.StepId));
                             loop = new IfcEdgeLoop(edges);
                             entities.Add(loop.StepId);
                             IfcFaceBound innerBound = new IfcFaceBound(loop, true);
@@ -411,7 +410,6 @@ namespace ZenviNia.Ifc
                             IfcSurface ifcS = IfcSurface.Create(db, surface, options, entities);
                             IfcAdvancedFace advFace = new IfcAdvancedFace(bounds, ifcS, !face.OrientationIsReversed);
                             entities.Add(advFace.StepId);
-                            entities.AddRange(edges.ConvertAll<int>(x => x.StepId));
                             facesOut.Add(advFace);
 
                         }
@@ -521,8 +519,7 @@ namespace ZenviNia.Ifc
         #region Brep Creation
         /// <summary>
         /// Splits curved edges at their midpoints until all edges are linear, then returns the copy
-        /// only if every face is planar, otherwise null. The recursion passes tol as the angle
-        /// tolerance.
+        /// only if every face is planar, otherwise null.
         /// </summary>
         internal static Brep PlanarizeBrep(Brep b, double tol, double angleTol)
         {
@@ -536,7 +533,7 @@ namespace ZenviNia.Ifc
                     Brep bb = copy.DuplicateBrep();
                     BrepEdgeList ell = bb.Edges;
                     ell.SplitEdgeAtParameters(e.EdgeIndex, new List<double>() { e.Domain.Mid });
-                    return PlanarizeBrep(bb, tol, tol);
+                    return PlanarizeBrep(bb, tol, angleTol);
                 }
             }
             for (int i = 0; i < copy.Faces.Count; i++)
@@ -823,7 +820,7 @@ namespace ZenviNia.Ifc
                     // A start side with several segments has those intermediate points added into
                     // the first strip face's loop, just after its first point. That keeps the loop
                     // matching the neighbour's subdivision.
-                    if (startSide.Count > 1)
+                    if (i == 0 && startSide.Count > 1)
                     {
                         BrepFaceRecord f = stripFaces[0];
                         FaceLoop bl = f.loops[0];
@@ -856,7 +853,7 @@ namespace ZenviNia.Ifc
                     }
                     // The same is done for a subdivided end side on the last strip face. Points go
                     // in before the last loop point.
-                    if (endSide.Count > 1)
+                    if (i == n - 1 && endSide.Count > 1)
                     {
                         BrepFaceRecord f = stripFaces[stripFaces.Count - 1];
                         FaceLoop bl = f.loops[0];
@@ -918,7 +915,8 @@ namespace ZenviNia.Ifc
                 if (i + 1 < n)
                     current = new EdgeUse(host, nB, pptB);
                 Plane pln = new Plane(pB.loc, nB.loc, pptB.loc);
-                Point3d ptCheck = pln.ClosestPoint(nptB.loc);
+                Point3d ptCheck = Point3d.Unset;
+                pln.RemapToPlaneSpace(nptB.loc, out ptCheck);
                 if (Math.Abs(ptCheck.Z) > tol)
                 {
                     if (i < half)
@@ -1210,7 +1208,6 @@ namespace ZenviNia.Ifc
                 Point3d prevE2 = prevPt == null ? Point3d.Unset : (prevE ? prevPt.oEnd.loc : prevPt.oBegin.loc);
                 Point3d nextS2 = nextPt == null ? Point3d.Unset : (nextE ? nextPt.oBegin.loc : nextPt.oEnd.loc);
                 Point3d ptC = Point3d.Unset;
-                loopS.next = innerFace;
                 // A quad is used when the far points of both neighbours lie in the plane of the
                 // current edge within tol. Otherwise a single triangle is cut.
                 if (prevE2.IsValid && nextS2.IsValid && (prevE2.DistanceTo(nextS2) > tol))
@@ -1284,6 +1281,7 @@ namespace ZenviNia.Ifc
                             }
                         }
                         pl.Add(pl[0]);
+                        innerLoopRE[0].next = innerFace;
                         innerFace.loops.Add(new FaceLoop(innerFace, indexes, innerLoopRE, pl));
                         isOuter = true;
                         continue;
@@ -1369,6 +1367,7 @@ namespace ZenviNia.Ifc
                     }
                 }
                 pl.Add(pl[0]);
+                innerLoopRE[0].next = innerFace;
                 innerFace.loops.Add(new FaceLoop(innerFace, indexes, innerLoopRE, pl));
                 isOuter = true;
             }
@@ -1554,7 +1553,7 @@ namespace ZenviNia.Ifc
                                         loopIndexes.Add(vertex.index);
                                         start = vertex;
                                     }
-                                    edges.Add(new EdgeUse(planeHost, start, data.vertices[seam.EndVertex.VertexIndex]));
+                                    edges.Add(new EdgeUse(planeHost, start, data.vertices[fromStart ? seam.StartVertex.VertexIndex : seam.EndVertex.VertexIndex]));
                                     // The whole circle is stored under the first edge. The other
                                     // loop edges get empty lists, so later lookups find them but
                                     // add no extra segments.
@@ -1761,7 +1760,9 @@ namespace ZenviNia.Ifc
                     }
                 }
                 catch (Exception)
-                { }
+                {
+                    faces.Clear();
+                }
             }
             m = m.DuplicateMesh();
             m.Vertices.CullUnused();
@@ -1790,7 +1791,7 @@ namespace ZenviNia.Ifc
                             loop = new IfcPolyLoop(vertices[face.A], vertices[face.B], vertices[face.C], vertices[face.D]);
                         else
                         {
-                            if (pt1p1.DistanceTo(pt1p3) < pt1p2.DistanceTo(pt1p4))
+                            if (pt1p1.DistanceTo(pt1p3) > pt1p2.DistanceTo(pt1p4))
                             {
                                 IfcPolyLoop loop1 = new IfcPolyLoop(vertices[face.A], vertices[face.B], vertices[face.D]);
                                 IfcFaceOuterBound outer1 = new IfcFaceOuterBound(loop1, true);
@@ -1827,9 +1828,6 @@ namespace ZenviNia.Ifc
                     {
                         entities.Add(loop.StepId);
                         entities.Add(outer.StepId);
-                        // Every face collected so far is added again on each pass, so entities
-                        // gets repeated ids.
-                        entities.AddRange(faces.ConvertAll<int>(x => x.StepId));
                     }
                 }
                 catch
@@ -1837,6 +1835,8 @@ namespace ZenviNia.Ifc
                     entities = null;
                 }
             }
+            if (entities != null)
+                entities.AddRange(faces.ConvertAll<int>(x => x.StepId));
             return faces;
         }
         #region BooleanClippingResult
