@@ -519,7 +519,8 @@ namespace ZenviNia.Ifc
         #region Brep Creation
         /// <summary>
         /// Splits curved edges at their midpoints until all edges are linear, then returns the copy
-        /// only if every face is planar, otherwise null.
+        /// only if every face is planar, otherwise null. The recursion passes tol as the angle
+        /// tolerance.
         /// </summary>
         internal static Brep PlanarizeBrep(Brep b, double tol, double angleTol)
         {
@@ -533,7 +534,7 @@ namespace ZenviNia.Ifc
                     Brep bb = copy.DuplicateBrep();
                     BrepEdgeList ell = bb.Edges;
                     ell.SplitEdgeAtParameters(e.EdgeIndex, new List<double>() { e.Domain.Mid });
-                    return PlanarizeBrep(bb, tol, angleTol);
+                    return PlanarizeBrep(bb, tol, tol);
                 }
             }
             for (int i = 0; i < copy.Faces.Count; i++)
