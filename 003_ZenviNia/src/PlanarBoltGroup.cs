@@ -106,13 +106,13 @@ internal class PlanarBoltGroup : TEKLABoltGroup
         for (int i = 0; i < Points.Count; i++)
         {
             Point2d p = Points[i];
-            // Each bolt becomes a vertical line from the plane to height byi, drawn at its 2D
-            // offset without WorkPlane applied; the placement is the shared XY plane.
+            // Each bolt becomes a line from the plane to height byi along its normal, drawn at its
+            // 2D offset in WorkPlane, which is the placement of the fastener.
             IfcPolyline line = new IfcPolyline(db, new Line(new Point3d(p.X, p.Y, 0), new Point3d(p.X, p.Y, z)), new List<int>());
             curves.Add(line);
         }
         IfcGeometricCurveSet gcs = new IfcGeometricCurveSet(curves);
-        IfcMechanicalFastener fasten =  new IfcMechanicalFastener(product, new IfcLocalPlacement((IfcAxis2Placement) db.Factory.XYPlanePlacement), IfcProductDefinitionShape.fpe(gcs, new List<int>()));
+        IfcMechanicalFastener fasten =  new IfcMechanicalFastener(product, new IfcLocalPlacement(new IfcAxis2Placement3D(db, WorkPlane)), IfcProductDefinitionShape.fpe(gcs, new List<int>()));
         fasten.setRelatingType(bxm.byq);
         return true;
     }
