@@ -210,12 +210,12 @@ namespace ZenviNia.Structure.TEKLA
 					if (!hasBooleans())
 						return ps.getExtrusion(ln, mAxisCurve.PointAtStart + vZero + baseVec, 0, Guid.Empty, att, mCardinalPoint);
 					Rhino.Geometry.LineCurve lc = new Rhino.Geometry.LineCurve(mAxisCurve.PointAtStart + vZero, mAxisCurve.PointAtEnd + vOne);
-					b = ps.getSweep(lc, mAxisCurve.PointAtStart + vZero + baseVec, 0, Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, mCardinalPoint, true);
+					b = ps.getSweep(lc, mAxisCurve.PointAtStart + vZero + baseVec, 0, absoluteTolerance, mCardinalPoint, true);
 				}
 				else
 				{
 					Rhino.Geometry.Curve c = mAxisCurve;
-					b = ps.getSweep(c, mAxisCurve.PointAtStart + vZero + baseVec, 0, Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, mCardinalPoint, true);
+					b = ps.getSweep(c, mAxisCurve.PointAtStart + vZero + baseVec, 0, absoluteTolerance, mCardinalPoint, true);
 					if (b == null)
 						return Guid.Empty;
 					// The faces are duplicated and joined again so a swept curved member comes
@@ -444,6 +444,7 @@ namespace ZenviNia.Structure.TEKLA
 			{
 				part.StartPointOffset = new Tekla.Structures.Model.Offset();
 				part.EndPointOffset = new Tekla.Structures.Model.Offset();
+				part.Modify();
 			}
 			StructureModel.sCountModelEntities++;
 			return part;
@@ -491,12 +492,14 @@ namespace ZenviNia.Structure.TEKLA
 			else if (gaCurve.IsLinear(building.Database.Tolerance))
 			{
 				GeomVector3d startDelta = GeomVector3d.Zero, endDelta = GeomVector3d.Zero;
+				// A reversed channel axis starts at the part's end, so it takes the end offset first.
+				int first = ps.mShape is Props.StructChannelProperties ? 1 : 0;
 				if (mAxisOffset != null)
 				{
-					if (mAxisOffset[0].IsValid)
-						startDelta = mAxisOffset[0];
-					if (mAxisOffset[1].IsValid)
-						endDelta = mAxisOffset[1];
+					if (mAxisOffset[first].IsValid)
+						startDelta = mAxisOffset[first];
+					if (mAxisOffset[1 - first].IsValid)
+						endDelta = mAxisOffset[1 - first];
 				}
 				beam = new Ifc.IfcBeamStandardCase(se, ps.mElement, new GeomLine(gaCurve.PointAtStart + startDelta, gaCurve.PointAtEnd + endDelta), mOrientation, refLine, mCutPlanes, new List<int>());
 			}
