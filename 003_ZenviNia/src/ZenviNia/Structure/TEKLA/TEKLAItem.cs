@@ -42,7 +42,8 @@ namespace ZenviNia.Structure.TEKLA
             Tekla.Structures.Geometry3d.Vector ktVec1 = new Tekla.Structures.Geometry3d.Vector(vec1.X, vec1.Y, vec1.Z);
             Tekla.Structures.Geometry3d.Vector ktVec2 = new Tekla.Structures.Geometry3d.Vector(vec2.X, vec2.Y, vec2.Z);
             if (!a.model.GetWorkPlaneHandler().SetCurrentTransformationPlane(new TransformationPlane(p1, ktVec1, ktVec2)))
-                brep.StartPoint = new Tekla.Structures.Geometry3d.Point(0,0,0);
+                ggBasic.printMessage("An error exists with the current transformation plane");
+            brep.StartPoint = new Tekla.Structures.Geometry3d.Point(0,0,0);
             // An end point 1000 along local X orients the part along the plane's X axis.
             brep.EndPoint = new Tekla.Structures.Geometry3d.Point(1000, 0, 0);
             this.setPartAttributes(brep);
