@@ -51,9 +51,9 @@ namespace ZenviNia.Structure.TEKLA
             }
             foreach (Guid id in this.RhinoIds)
                 Rhino.RhinoDoc.ActiveDoc.Objects.Select(id);
-            // The path is quoted so that a temp path with spaces reaches SaveAs as a single
-            // argument.
-            Rhino.RhinoApp.RunScript("_SaveAs \"" + filename + "\"", false);
+            // Export writes only the selected objects and leaves the active document as it is; the
+            // path is quoted so that a temp path with spaces reaches it as a single argument.
+            Rhino.RhinoApp.RunScript("_-Export \"" + filename + "\" _Enter", false);
             // Only the temporary Breps are deleted here, and the objects in RhinoIds stay in the
             // document.
             foreach (Guid id in ids)
