@@ -35,12 +35,13 @@ namespace ZenviNia.Structure.TEKLA
             if (!op.ccr.bdf.ContainsKey(uuid))
             {
                 ControlPlane cc = new ControlPlane();
-                // The GUID user property is set only on insert, as the uuid string.
-                cc.SetUserProperty("GUID", s);
                 cc.Plane = pts;
                 cc.Identifier = new Tekla.Structures.Identifier(uuid);
                 cc.IsMagnetic = IsMagnetic;
                 cc.Insert();
+                // The GUID user property is set only on insert, as the uuid string, once the
+                // plane exists in the model.
+                cc.SetUserProperty("GUID", s);
             }
             else
             {

@@ -66,8 +66,9 @@ namespace ZenviNia.Structure.TEKLA
 
         internal virtual bool AddIfcClassification(IfcProduct product, IfcElement el)
         {
-            // prop is used without a null check here, although CreateWeld allows it to be null.
-            prop.AddIfcFastenerType(el.Database);
+            // A weld without properties, which CreateWeld allows, has no fastener type.
+            if (prop != null)
+                prop.AddIfcFastenerType(el.Database);
             return true;
         }
 
@@ -263,9 +264,7 @@ namespace ZenviNia.Structure.TEKLA
             {
                 weld.Standard = Standard;
                 weld.ReferenceText = ReferenceText;
-                // AroundWeld is stored inverted relative to the model's flag: a true value here is
-                // written as false.
-                weld.AroundWeld = !AroundWeld;
+                weld.AroundWeld = AroundWeld;
                 weld.ShopWeld = ShopWeld;
                 weld.ConnectAssemblies = ConnectAssemblies;
                 weld.ElectrodeStrength = ElectrodeStrength;
@@ -376,9 +375,9 @@ namespace ZenviNia.Structure.TEKLA
             {
                 TSM.ControlPoint controlPoint = new TSM.ControlPoint();
                 controlPoint.Point = new TSG.Point(Location.X * 1000, Location.Y * 1000, Location.Z * 1000);
-                controlPoint.SetUserProperty(ResourceStringLoader.Lookup(16674), id);
                 controlPoint.Identifier = new Tekla.Structures.Identifier(uuid);
                 controlPoint.Insert();
+                controlPoint.SetUserProperty(ResourceStringLoader.Lookup(16674), id);
             }
             return true;
         }
