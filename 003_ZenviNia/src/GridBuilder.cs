@@ -26,15 +26,15 @@ internal class GridBuilder : ZenviNia.Structure.StructObj
         // Coordinates are written in millimetres, each followed by a semicolon, so [0, 6.5]
         // becomes "0;6500;". An empty list gives an empty string.
         for (int i = 0; i < CoordinatesX.Count; i++)
-            s += (CoordinatesX[i] * 1000).ToString() + ";";
+            s += (CoordinatesX[i] * 1000).ToString(ZenviNia.ggBasic.ni) + ";";
         g.CoordinateX = s;
         s = "";
         for (int i = 0; i < CoordinatesY.Count; i++)
-            s += (CoordinatesY[i] * 1000).ToString() + ";";
+            s += (CoordinatesY[i] * 1000).ToString(ZenviNia.ggBasic.ni) + ";";
         g.CoordinateY = s;
         s = "";
         for (int i = 0; i < CoordinatesZ.Count; i++)
-            s += (CoordinatesZ[i] * 1000).ToString() + ";";
+            s += (CoordinatesZ[i] * 1000).ToString(ZenviNia.ggBasic.ni) + ";";
         g.CoordinateZ = s;
 
         // Extensions are scaled component by component from metres to millimetres.
