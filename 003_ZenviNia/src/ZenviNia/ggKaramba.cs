@@ -54,19 +54,26 @@ namespace ZenviNia
             StructureAnalysisModel sam = new StructureAnalysisModel();
             Tekla.Structures.Model.Model model = new Tekla.Structures.Model.Model();
             // The current work plane is saved and replaced by a default plane while parts are
-            // created. It is restored before commit so the user's plane is unchanged.
+            // created. It is restored before commit, also when that fails, so the user's plane is
+            // unchanged.
             Tekla.Structures.Model.TransformationPlane tp = model.GetWorkPlaneHandler().GetCurrentTransformationPlane();
             Tekla.Structures.Model.TransformationPlane tpLocal = new Tekla.Structures.Model.TransformationPlane();
             model.GetWorkPlaneHandler().SetCurrentTransformationPlane(tpLocal);
-            double length_tolerance = 0.0001;
-            Structure.TEKLA.TEKLAPart.GenerateOptions options = new Structure.TEKLA.TEKLAPart.GenerateOptions(model, true, length_tolerance);
-            // A mapping file is read only when a name is given; otherwise the default mapping
-            // applies.
-            if (!string.IsNullOrEmpty(mappingFileName))
-                options.mMapping = StructureAnalysisModel.readMappingCSV(mappingFileName, false);
-            m.mGenericProfiles = true;
-            m.Project.CreateObjects(PartKinds.All, options);
-            model.GetWorkPlaneHandler().SetCurrentTransformationPlane(tp);
+            try
+            {
+                double length_tolerance = 0.0001;
+                Structure.TEKLA.TEKLAPart.GenerateOptions options = new Structure.TEKLA.TEKLAPart.GenerateOptions(model, true, length_tolerance);
+                // A mapping file is read only when a name is given; otherwise the default mapping
+                // applies.
+                if (!string.IsNullOrEmpty(mappingFileName))
+                    options.mMapping = StructureAnalysisModel.readMappingCSV(mappingFileName, false);
+                m.mGenericProfiles = true;
+                m.Project.CreateObjects(PartKinds.All, options);
+            }
+            finally
+            {
+                model.GetWorkPlaneHandler().SetCurrentTransformationPlane(tp);
+            }
             model.CommitChanges();
             return true;
         }

@@ -30,9 +30,9 @@ namespace ZenviNia.Structure
         }
         internal BuildingStory(int iD, string name, double zElevation) : base(iD, name)
         {
-            // NaN elevation is stored as 0, but the plane still uses the raw value.
+            // NaN elevation is stored as 0, and the plane goes through the stored elevation.
             mElevation = (double.IsNaN(zElevation) ? 0 : zElevation);
-            mPlane = new Plane(new Point3d(0, 0, zElevation), new Vector3d(1, 0, 0), new Vector3d(0, 1, 0));
+            mPlane = new Plane(new Point3d(0, 0, mElevation), new Vector3d(1, 0, 0), new Vector3d(0, 1, 0));
         }
     }
 }

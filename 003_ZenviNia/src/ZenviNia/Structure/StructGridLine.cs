@@ -26,11 +26,12 @@ namespace ZenviNia.Structure
             mCurve = curve;
         }
         /// <summary>
-        /// Works on a duplicate so scaling never alters the stored curve; throws if no curve is
-        /// set.
+        /// Works on a duplicate so scaling never alters the stored curve; null if no curve is set.
         /// </summary>
         public Curve getCurve(bool scale)
         {
+            if (mCurve == null)
+                return null;
             Curve c = mCurve.DuplicateCurve();
             if (scale)
                 c.Scale(GGRhino.GGRhino.mScaleToCAD);
