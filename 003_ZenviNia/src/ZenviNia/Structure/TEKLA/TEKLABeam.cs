@@ -442,6 +442,7 @@ namespace ZenviNia.Structure.TEKLA
 			}
 			else
 			{
+				part.Select();
 				part.StartPointOffset = new Tekla.Structures.Model.Offset();
 				part.EndPointOffset = new Tekla.Structures.Model.Offset();
 				part.Modify();
