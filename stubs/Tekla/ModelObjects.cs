@@ -156,9 +156,10 @@ namespace Tekla.Structures.Model
         {
             return SetProperty(name, value);
         }
+        // As in Tekla, a user property can only be set on an object that is in the model.
         private bool SetProperty(string name, object value)
         {
-            if (string.IsNullOrEmpty(name) || value == null)
+            if (string.IsNullOrEmpty(name) || value == null || StoredIdentifier == null)
                 return false;
             mUserProperties[name] = value;
             return true;
