@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -65,6 +66,23 @@ namespace ZenviNia.Tests
             Assert.Equal(lines.Count, catalogue.Values.SelectMany(r => r.profileList.Values).Sum(f => f.mSectLib.Count));
             foreach (string[] f in lines)
                 Assert.Equal(double.Parse(f[4], System.Globalization.CultureInfo.InvariantCulture) / 1000, catalogue[f[0]].profileList[f[1]].mSectLib[f[2]].mDepth, 9);
+        }
+
+        [Fact]
+        public void GridCoordinatesKeepDecimalPointInAnyCulture()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                GridBuilder grid = new GridBuilder();
+                grid.CoordinatesX.AddRange(new[] { 0, 1.0625 });
+                Assert.Equal("0;1062.5;", grid.BuildGrid(null).CoordinateX);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

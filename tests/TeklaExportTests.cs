@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using Grasshopper.Kernel;
@@ -7,11 +10,14 @@ using Karamba.Geometry;
 using Karamba.GHopper.Models;
 using Karamba.Materials;
 using Karamba.Nodes;
+using Rhino.Geometry;
 using Tekla.Structures.Model;
 using Xunit;
 using ZenviNia.Ifc;
 using ZenviNia.Structure;
 using ZenviNia.Structure.TEKLA;
+using Line = Rhino.Geometry.Line;
+using Plane = Rhino.Geometry.Plane;
 
 namespace ZenviNia.Tests
 {
@@ -93,6 +99,60 @@ namespace ZenviNia.Tests
                 Assert.Equal(ends[3 * i + 1], part.GlobalPoints[i].Y, 6);
                 Assert.Equal(ends[3 * i + 2], part.GlobalPoints[i].Z, 6);
             }
+        }
+
+        [Fact]
+        public void ChannelBeamToIfcKeepsEndOffsetsBoltPlaneAndWeldWithoutProperties()
+        {
+            DatabaseIfc db = new DatabaseIfc(true, ReleaseVersion.IFC4);
+            IfcBuilding building = new IfcBuilding(db, "Building");
+            TeklaProfile upn = new TeklaProfile("UPN200", "S355", "", "", TEKLABeam.TeklaType.BEAM, TEKLAPart.CastUnitTypeEnum.CAST_IN_PLACE, IfcCardinalPointReference.DEFAULT);
+            // One bolt on a plane across the beam at x = 1, its normal along X.
+            Plane plane = new Plane(new Point3d(1, 0, 0.1), Vector3d.YAxis, Vector3d.ZAxis);
+            PlanarBoltGroup bolts = new PlanarBoltGroup(plane, new List<Point2d>() { new Point2d(0.05, 0.02) }, new TEKLABoltProperties("8.8", 0.02, 0.002, 0.03, false), null, null);
+            TEKLABeam beam = new TEKLABeam(Guid.NewGuid(), "C1", new Line(new Point3d(0, 0, 0), new Point3d(6, 0, 0)), upn, Vector3d.ZAxis, null, null, new List<TEKLABoltGroup>() { bolts });
+            beam.mAxisOffset = new[] { new Vector3d(0, 0, 0.1), new Vector3d(0, 0, 0.3) };
+            new TEKLAWeld(beam, beam, null);
+            IfcBeam ifc = beam.ToIfcBeam(building, new Dictionary<string, IfcMaterial>());
+            // The channel's axis is reversed: it starts at the beam's end, with the end offset.
+            AssertPoint(new Point3d(6, 0, 0.3), ifc.ObjectPlacement.GlobalPlane().Origin);
+            IfcMechanicalFastener fastener = building.mContainsElements[0].mRelatedElements.OfType<IfcMechanicalFastener>().Single();
+            IfcPolyline line = (IfcPolyline)((IfcGeometricCurveSet)fastener.Representation.Representations[0].Items.Single()).Elements.Single();
+            Point3d from = line.Points[0].Location, to = line.Points[1].Location;
+            from.Transform(fastener.fnx());
+            to.Transform(fastener.fnx());
+            AssertPoint(new Point3d(1, 0.05, 0.12), from);
+            AssertPoint(new Point3d(1.03, 0.05, 0.12), to);
+        }
+
+        private static void AssertPoint(Point3d expected, Point3d actual)
+        {
+            Assert.True(expected.DistanceTo(actual) < 1e-9, expected + " != " + actual);
+        }
+
+        [Fact]
+        public void WeldSettingsKeepAroundWeld()
+        {
+            Weld weld = new Weld();
+            new TEKLAWeld.TEKLAWeldProperties().ApplyWeldSettings(weld);
+            Assert.True(weld.AroundWeld);
+        }
+
+        [Fact]
+        public void ControlPlaneKeepsGuidAndControlLineWithoutTagIsUpdated()
+        {
+            Model model = new Model();
+            TEKLAControlPlane plane = new TEKLAControlPlane(Plane.WorldXY, "", false, 1, 1) { Uuid = Guid.NewGuid() };
+            Assert.True(plane.ApplyToModel(new TEKLAPart.GenerateOptions(model, true, 0.001)));
+            string guid = "";
+            Assert.True(model.Objects.OfType<ControlPlane>().Single().GetUserProperty("GUID", ref guid));
+            Assert.Equal(plane.Uuid.ToString(), guid);
+
+            TEKLAControlLine line = new TEKLAControlLine(new Line(new Point3d(0, 0, 0), new Point3d(1, 0, 0)), "", Color.Red, false, 0) { Uuid = Guid.NewGuid() };
+            line.ApplyToModel(new TEKLAPart.GenerateOptions(model, true, 0.001));
+            line.Segment = new Line(new Point3d(0, 0, 0), new Point3d(2, 0, 0));
+            line.ApplyToModel(new TEKLAPart.GenerateOptions(model, true, 0.001));
+            Assert.Equal(2000, model.Objects.OfType<ControlLine>().Single().GlobalPoints[1].X, 6);
         }
 
         [Fact]
