@@ -54,8 +54,8 @@ namespace ZenviNia
             StructureAnalysisModel sam = new StructureAnalysisModel();
             Tekla.Structures.Model.Model model = new Tekla.Structures.Model.Model();
             // The current work plane is saved and replaced by a default plane while parts are
-            // created. It is restored before commit, also when that fails, so the user's plane is
-            // unchanged.
+            // created. It is restored before commit, also when creating parts fails, so the user's
+            // plane is unchanged.
             Tekla.Structures.Model.TransformationPlane tp = model.GetWorkPlaneHandler().GetCurrentTransformationPlane();
             Tekla.Structures.Model.TransformationPlane tpLocal = new Tekla.Structures.Model.TransformationPlane();
             model.GetWorkPlaneHandler().SetCurrentTransformationPlane(tpLocal);
