@@ -34,7 +34,8 @@ namespace ZenviNia.Ifc
         public ReleaseVersion Release { get { return mRelease; } }
         public ModelView ModelView { get { return mModelView; } }
         public double Tolerance { get; set; } = 0.0001;
-        public double ToleranceAngleRadians { get; set; } = Math.PI / 1800;
+        internal const double DefaultToleranceAngleRadians = Math.PI / 1800;
+        public double ToleranceAngleRadians { get; set; } = DefaultToleranceAngleRadians;
         public double ScaleSI { get; set; } = 1;
         public FactoryIfc Factory { get { return mFactory; } }
         public IfcProject Project { get { return mProject; } internal set { mProject = value; } }

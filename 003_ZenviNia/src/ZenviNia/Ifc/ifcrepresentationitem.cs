@@ -479,7 +479,7 @@ namespace ZenviNia.Ifc
          // An item that generates no geometry yields an empty box.
          Rhino.Geometry.BoundingBox bb = Rhino.Geometry.BoundingBox.Empty;
          int last = 0;
-         List<Rhino.Geometry.GeometryBase> gbs = GenerateGeometryList(new GeometryGenerateOptions(tol,tol,(Database == null ? Math.PI / 1800 : Database.ToleranceAngleRadians)) { Precise = accurate }, ref last);
+         List<Rhino.Geometry.GeometryBase> gbs = GenerateGeometryList(new GeometryGenerateOptions(tol,tol,(Database == null ? DatabaseIfc.DefaultToleranceAngleRadians : Database.ToleranceAngleRadians)) { Precise = accurate }, ref last);
          if (gbs != null)
          {
             foreach (Rhino.Geometry.GeometryBase g in gbs)
@@ -490,7 +490,7 @@ namespace ZenviNia.Ifc
       public virtual Rhino.Geometry.BoundingBox GetBoundingBox(Rhino.Geometry.Plane plane, bool accurate, double tol)
       {
          int last = 0;
-         List<Rhino.Geometry.GeometryBase> gbs = GenerateGeometryList(new GeometryGenerateOptions(tol,tol,(Database == null ? Math.PI / 1800 : Database.ToleranceAngleRadians)) { Precise = accurate }, ref last);
+         List<Rhino.Geometry.GeometryBase> gbs = GenerateGeometryList(new GeometryGenerateOptions(tol,tol,(Database == null ? DatabaseIfc.DefaultToleranceAngleRadians : Database.ToleranceAngleRadians)) { Precise = accurate }, ref last);
          Rhino.Geometry.BoundingBox bb = Rhino.Geometry.BoundingBox.Empty;
          if (gbs != null && gbs.Count > 0)
          {
