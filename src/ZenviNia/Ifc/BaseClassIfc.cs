@@ -242,11 +242,11 @@ namespace ZenviNia.Ifc
     [Serializable]
     public class DuplicateOptions
     {
-        internal double ghj = 0.0001;
+        internal double mTolerance = 0.0001;
         public IfcOwnerHistory OwnerHistory { get; set; } = null;
         public bool DuplicateDownstream { get; set; } = true;
         public bool DuplicatePresentationStyling { get; set; } = true;
-        public DuplicateOptions(double tolerance) { ghj = tolerance; }
+        public DuplicateOptions(double tolerance) { mTolerance = tolerance; }
     }
 
     [Serializable]

@@ -233,7 +233,7 @@ namespace ZenviNia.Ifc
 			mlsu.Associate(this);
 			// The body sits at WorldXY in local coordinates; pln is carried only by the placement
 			// set at the end.
-			IfcExtrudedAreaSolid body1 = new IfcExtrudedAreaSolid(pd, Plane.WorldXY, ls.oom, genData);
+			IfcExtrudedAreaSolid body1 = new IfcExtrudedAreaSolid(pd, Plane.WorldXY, ls.TotalThickness, genData);
             if(clippings != null)
             {
                 if(clippings.Count > 0)
@@ -348,21 +348,21 @@ namespace ZenviNia.Ifc
             IfcStructuralMember.AnalysisLineResult ur = new IfcStructuralMember.AnalysisLineResult(this);
             if (b != null)
             {
-                Curve c = b.__n0f2d42860a1380dd685b84d7(tol);
+                Curve c = b.GenerateCurve(tol);
                 if (c != null)
                 {
                     c.Transform(t);
                     // Only the end points are kept, so a curved axis becomes its chord.
-                    ur.gzw = new Line(c.PointAtStart, c.PointAtEnd);
+                    ur.Line = new Line(c.PointAtStart, c.PointAtEnd);
                 }
             }
             // The swept solid is tried when the curve gave no valid line; the transform is passed
             // in here rather than applied afterwards.
-            if (!ur.gzw.IsValid && sas != null)
+            if (!ur.Line.IsValid && sas != null)
             {
-                Curve c = sas.__n3114c4ff5dc468eb97abec67(t, tol);
+                Curve c = sas.SweepAxis(t, tol);
                 if (c != null)
-                    ur.gzw = new Line(c.PointAtStart, c.PointAtEnd);
+                    ur.Line = new Line(c.PointAtStart, c.PointAtEnd);
             }
             return ur;
         }

@@ -26,19 +26,19 @@ namespace ZenviNia.Ifc
         
         internal TEKLAPart CreateTeklaPart(System.Guid guid, Transform transform, Model model, StructureModel structureModel, string profName, string role, bool flag, double value)
         {
-            return Outer.drg(structureModel, guid, transform, model, profName, role, flag, value);
+            return Outer.CreateTeklaPart(structureModel, guid, transform, model, profName, role, flag, value);
         }
 
         internal override IfcRepresentationItem ToTessellated(IfcRoot.RootContext context)
         {
             double tol = Database.Tolerance;
-            ReleaseVersion release = context.gko;
+            ReleaseVersion release = context.mRelease;
             // Tessellated output is only produced for IFC4 and later. Earlier releases return
             // null.
             if (release >= ReleaseVersion.IFC4)
             {
                 IfcClosedShell css = Outer;
-                IfcRepresentationItem tess = ConvertToTessellated(css.CfsFaces, IfcLogicalEnum.TRUE, context.gkq.ghj);
+                IfcRepresentationItem tess = ConvertToTessellated(css.CfsFaces, IfcLogicalEnum.TRUE, context.mOptions.mTolerance);
                 if (tess != null)
                 {
                     ReplaceDatabase(tess);
@@ -477,7 +477,7 @@ namespace ZenviNia.Ifc
             Mesh m = Outer.ToMesh(new MeshingParameters() { Tolerance = options.DeviationTolerance });
             if (m != null && m.IsValid)
             {
-                IEnumerable<IfcGeometricRepresentationItem> items = IfcSolidModel.gqy(Database, m, new IfcRepresentationItem.GeometryToIfcOptions(options.DeviationTolerance, Database), new List<int>());
+                IEnumerable<IfcGeometricRepresentationItem> items = IfcSolidModel.FromMesh(Database, m, new IfcRepresentationItem.GeometryToIfcOptions(options.DeviationTolerance, Database), new List<int>());
                 if (items != null && items.Count() > 0)
                     return items.Select<IfcGeometricRepresentationItem, IfcRepresentationItem>(x => x).ToList();
             }

@@ -159,7 +159,7 @@ namespace ZenviNia.Ifc
         internal List<IfcMaterialLayer> mMaterialLayers = new List<IfcMaterialLayer>();
         internal string mLayerSetName, mDescription;
         // Total thickness of the layers.
-        internal double oom { get { return mMaterialLayers.Sum(x => x.LayerThickness); } }
+        internal double TotalThickness { get { return mMaterialLayers.Sum(x => x.LayerThickness); } }
         internal IfcMaterialLayerSet() : base() { }
         internal IfcMaterialLayerSet(DatabaseIfc db, IfcMaterialLayerSet m, DuplicateOptions options) : base(db, m, options)
         {

@@ -320,8 +320,8 @@ namespace ZenviNia.Ifc
         protected IfcBoundedCurve() : base() { }
         protected IfcBoundedCurve(DatabaseIfc db, IfcBoundedCurve c, DuplicateOptions options) : base(db, c, options) { }
         protected IfcBoundedCurve(DatabaseIfc db) : base(db) { }
-        internal virtual Curve __n0f2d42860a1380dd685b84d7(double tol) { return null; }
-        internal override GeometryBase GenerateGeometry(GeometryGenerateOptions options) { return __n0f2d42860a1380dd685b84d7(options.Tolerance); }
+        internal virtual Curve GenerateCurve(double tol) { return null; }
+        internal override GeometryBase GenerateGeometry(GeometryGenerateOptions options) { return GenerateCurve(options.Tolerance); }
     }
     [Serializable]
     public class IfcPolyline : IfcBoundedCurve
@@ -342,7 +342,7 @@ namespace ZenviNia.Ifc
                 mPoints.Add(new IfcCartesianPoint(db, p, genData));
             genData?.Add(StepId);
         }
-        internal override Curve __n0f2d42860a1380dd685b84d7(double tol)
+        internal override Curve GenerateCurve(double tol)
         {
             if (mPoints.Count < 2)
                 return null;
@@ -377,7 +377,7 @@ namespace ZenviNia.Ifc
             mSelfIntersect = c.mSelfIntersect;
         }
         // The curve runs through the points in order; arc segments are taken as their chords.
-        internal override Curve __n0f2d42860a1380dd685b84d7(double tol)
+        internal override Curve GenerateCurve(double tol)
         {
             List<Point3d> pts = null;
             if (mPoints is IfcCartesianPointList3D list3d)

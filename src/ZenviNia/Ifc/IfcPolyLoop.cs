@@ -186,7 +186,7 @@ namespace ZenviNia.Ifc
                 mPolygon.Add(new IfcCartesianPoint(m, points[nn], lcs));
             lcs.Add(StepId);
         }
-		internal override System.Collections.Generic.List<Point3d> mGetPoints(double tol)
+		internal override System.Collections.Generic.List<Point3d> GetPoints(double tol)
 		{
 			// An empty loop yields null, which callers test for.
 			if(mPolygon.Count < 1)
@@ -198,7 +198,7 @@ namespace ZenviNia.Ifc
         /// </summary>
         internal override Polyline Polyline(double tol)
 		{
-			List<Point3d> pts = mGetPoints(tol);
+			List<Point3d> pts = GetPoints(tol);
 			if (pts == null)
 				return null;
 			Polyline res = new Polyline();
@@ -231,7 +231,7 @@ namespace ZenviNia.Ifc
                 return null;
             return new PolylineCurve(pl);
         }
-        internal override Curve[] mGetSegments(double tol)
+        internal override Curve[] GetSegments(double tol)
         {
             List<Curve> res = new List<Curve>(mPolygon.Count);
 			// Starting from the last corner includes the closing edge, so n corners give n lines,
@@ -389,9 +389,9 @@ namespace ZenviNia.Ifc
 			mPolygon.AddRange(lstPts);
 		}
 
-		internal override List<Line> mGetLines(double tol)
+		internal override List<Line> GetLines(double tol)
         {
-			List<Point3d> pts = mGetPoints(tol);
+			List<Point3d> pts = GetPoints(tol);
 			if (pts == null)
 				return new List<Line>();
 

@@ -88,7 +88,7 @@ namespace ZenviNia.Ifc
             if (!string.IsNullOrEmpty(mName))
                 xml.SetAttribute("Name", mName);
         }
-        internal class aak { }
+        internal class StyleOverrides { }
     }
     [Serializable]
     public class IfcPresentationLayerAssignment : BaseClassIfc

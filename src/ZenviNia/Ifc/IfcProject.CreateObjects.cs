@@ -38,7 +38,7 @@ namespace ZenviNia.Ifc
                 IfcMaterialProfileSetUsage usage;
                 IfcMaterialProfile materialProfile = findMaterialProfile(element, out usage);
                 string profile = materialProfile == null || materialProfile.Profile == null ? "" : materialProfile.Profile.Name;
-                if (axis == null || !axis.gzw.IsValid || string.IsNullOrEmpty(profile))
+                if (axis == null || !axis.Line.IsValid || string.IsNullOrEmpty(profile))
                 {
                     ggBasic.printMessage("No axis or profile for " + element.Name + " : " + element.GlobalId);
                     StructureModel.sCountFilteredComponents++;
@@ -57,7 +57,7 @@ namespace ZenviNia.Ifc
                     StructureModel.msmActive.mStructProps.Add(ps);
                 }
                 double scale = mDatabase.ScaleSI;
-                Line line = new Line(axis.gzw.From * scale, axis.gzw.To * scale);
+                Line line = new Line(axis.Line.From * scale, axis.Line.To * scale);
                 Vector3d orientation = element.ObjectPlacement == null ? Vector3d.Unset : element.ObjectPlacement.GlobalPlane().YAxis;
                 new TEKLABeam(element.Guid, element.Name, line, ps, orientation, null, null, null).CreateModelPart(options);
             }

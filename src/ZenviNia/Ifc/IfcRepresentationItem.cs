@@ -216,7 +216,7 @@ namespace ZenviNia.Ifc
                if (faces.Count == 1 && faces[0] is IfcAdvancedFace face)
                {
                   Rhino.Geometry.BoundingBox bb = face.GetBoundingBox(true, options.Tolerance);
-                  Rhino.Geometry.Cylinder pipe = face.dce(bb, options.DeviationTolerance);
+                  Rhino.Geometry.Cylinder pipe = face.GetCylinder(bb, options.DeviationTolerance);
                   if (pipe.IsValid)
                   {
                      list.Add(new IfcSurfaceOfLinearExtrusion(new IfcCircleProfileDef(Database, "", pipe.Radius), new IfcAxis2Placement3D(Database, pipe.BasePlane), pipe.TotalHeight));
@@ -632,7 +632,7 @@ namespace ZenviNia.Ifc
             if (mt != null)
                t *= mt.Transform();
             // The mapping target is replaced by a new operator rather than edited in place.
-            mapped.MappingTarget = IfcCartesianTransformationOperator3D.dqg(Database,t,new List<int>());
+            mapped.MappingTarget = IfcCartesianTransformationOperator3D.FromTransform(Database,t,new List<int>());
          }
          else if (this is IfcPlane plane)
          {
@@ -771,9 +771,9 @@ namespace ZenviNia.Ifc
          /// </summary>
          private bool mPrecise = true;
          private bool mFixAndImproveGeometry = false;
-         private IfcStyledItem.aak mStyleOverrides;
+         private IfcStyledItem.StyleOverrides mStyleOverrides;
          private bool mIgnoreUnsuccessfulBooleanDifference = false;
-         internal IfcStyledItem.aak StyleOverrides { get { return mStyleOverrides; } set { mStyleOverrides = value; } }
+         internal IfcStyledItem.StyleOverrides StyleOverrides { get { return mStyleOverrides; } set { mStyleOverrides = value; } }
          public bool ConnectedFaceSetsAsMesh { get { return mConnectedFaceSetsAsMesh; } set { mConnectedFaceSetsAsMesh=value; } }
          public bool Precise { get { return mPrecise; } set { mPrecise=value; } }
          public bool FixAndImproveGeometry { get { return mFixAndImproveGeometry; } set { mFixAndImproveGeometry=value; } }

@@ -88,9 +88,9 @@ namespace ZenviNia.Ifc
         /// </summary>
         public class RootContext
         {
-            internal ReleaseVersion gko;
-            internal DuplicateOptions gkq;
-            internal RootContext(ReleaseVersion release, DuplicateOptions options) { gko = release; gkq = options; }
+            internal ReleaseVersion mRelease;
+            internal DuplicateOptions mOptions;
+            internal RootContext(ReleaseVersion release, DuplicateOptions options) { mRelease = release; mOptions = options; }
         }
 
         protected override string BuildStringSTEP(ReleaseVersion release)

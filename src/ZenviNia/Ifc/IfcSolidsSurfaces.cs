@@ -16,7 +16,7 @@ namespace ZenviNia.Ifc
         protected IfcSolidModel(DatabaseIfc db, IfcSolidModel s, DuplicateOptions options) : base(db, s, options) { }
         protected IfcSolidModel(DatabaseIfc db) : base(db) { }
         // A closed mesh becomes a faceted brep of its merged planar faces; an open one gives none.
-        internal static IEnumerable<IfcGeometricRepresentationItem> gqy(DatabaseIfc db, Mesh mesh, GeometryToIfcOptions options, List<int> genData)
+        internal static IEnumerable<IfcGeometricRepresentationItem> FromMesh(DatabaseIfc db, Mesh mesh, GeometryToIfcOptions options, List<int> genData)
         {
             if (mesh == null || !mesh.IsClosed)
                 return null;
@@ -107,7 +107,7 @@ namespace ZenviNia.Ifc
         }
         protected IfcSweptAreaSolid(IfcProfileDef profile, IfcAxis2Placement3D position) : base(profile.Database) { mSweptArea = profile; mPosition = position; }
         // The sweep's axis through the profile origin, moved by t.
-        internal virtual Curve __n3114c4ff5dc468eb97abec67(Transform t, double tol) { return null; }
+        internal virtual Curve SweepAxis(Transform t, double tol) { return null; }
         protected override string BuildStringSTEP(ReleaseVersion release) { return ParserSTEP.LinkToString(mSweptArea) + "," + ParserSTEP.LinkToString(mPosition); }
         internal override void ReadStepAttributes(string str, ref int pos, ReleaseVersion release, int len, ConcurrentDictionary<int, BaseClassIfc> dictionary)
         {
@@ -132,7 +132,7 @@ namespace ZenviNia.Ifc
             mDepth = depth;
             genData?.Add(StepId);
         }
-        internal override Curve __n3114c4ff5dc468eb97abec67(Transform t, double tol)
+        internal override Curve SweepAxis(Transform t, double tol)
         {
             Plane plane = mPosition == null ? Plane.WorldXY : mPosition.Plane();
             Vector3d d = mExtrudedDirection == null ? Vector3d.ZAxis : mExtrudedDirection.Vector;
@@ -494,7 +494,7 @@ namespace ZenviNia.Ifc
         internal IfcCartesianTransformationOperator3D(DatabaseIfc db) : base(db) { }
         protected override Vector3d Axis3() { return mAxis3 == null ? base.Axis3() : mAxis3.Vector; }
         // The operator that maps the world axes as t does, with t's uniform scale.
-        internal static IfcCartesianTransformationOperator3D dqg(DatabaseIfc db, Transform t, List<int> genData)
+        internal static IfcCartesianTransformationOperator3D FromTransform(DatabaseIfc db, Transform t, List<int> genData)
         {
             Point3d o = Point3d.Origin, px = new Point3d(1, 0, 0), py = new Point3d(0, 1, 0), pz = new Point3d(0, 0, 1);
             o.Transform(t);

@@ -47,7 +47,7 @@ namespace ZenviNia.Ifc
         {
             Name = name;
             new IfcRelServicesBuildings(this, servicedBuilding);
-            mSharedPlacement = new IfcLocalPlacement((IfcAxis2Placement)Database.Factory.XYPlanePlacement);
+            mSharedPlacement = new IfcLocalPlacement(Database.Factory.XYPlanePlacement);
         }
         // Returns the connection of the model within tol of location, or a new one named by id.
         public IfcStructuralPointConnection FindOrCreatePoint(Point3d location, IfcBoundaryNodeCondition condition, double tol, int id)
@@ -164,15 +164,15 @@ namespace ZenviNia.Ifc
         protected IfcStructuralMember() : base() { }
         protected IfcStructuralMember(IfcStructuralAnalysisModel model, int id) : base(model, id) { }
 
-        // The analysis line of a physical element; gzw stays unset when none is found.
+        // The analysis line of a physical element; Line stays unset when none is found.
         public class AnalysisLineResult
         {
             internal IfcElement mElement;
-            public Line gzw { get; set; }
+            public Line Line { get; set; }
             public AnalysisLineResult(IfcElement element)
             {
                 mElement = element;
-                gzw = Line.Unset;
+                Line = Line.Unset;
             }
         }
     }

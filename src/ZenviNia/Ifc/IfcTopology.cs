@@ -24,10 +24,10 @@ namespace ZenviNia.Ifc
         internal IfcLoop(DatabaseIfc db, IfcLoop l, DuplicateOptions options) : base(db, l, options) { }
         internal IfcLoop(DatabaseIfc db) : base(db) { }
 
-        internal virtual List<Point3d> mGetPoints(double tol) { return null; }
+        internal virtual List<Point3d> GetPoints(double tol) { return null; }
         internal virtual Polyline Polyline(double tol)
         {
-            List<Point3d> pts = mGetPoints(tol);
+            List<Point3d> pts = GetPoints(tol);
             if (pts == null || pts.Count < 2)
                 return null;
             Polyline pl = new Polyline(pts);
@@ -39,10 +39,10 @@ namespace ZenviNia.Ifc
             Polyline pl = Polyline(tol);
             return pl == null ? null : new PolylineCurve(pl);
         }
-        internal virtual List<Line> mGetLines(double tol)
+        internal virtual List<Line> GetLines(double tol)
         {
             List<Line> lines = new List<Line>();
-            List<Point3d> pts = mGetPoints(tol);
+            List<Point3d> pts = GetPoints(tol);
             if (pts != null)
             {
                 for (int i = 0; i < pts.Count; i++)
@@ -50,10 +50,10 @@ namespace ZenviNia.Ifc
             }
             return lines;
         }
-        internal virtual Curve[] mGetSegments(double tol) { return mGetLines(tol).ConvertAll(x => (Curve)new LineCurve(x.From, x.To)).ToArray(); }
+        internal virtual Curve[] GetSegments(double tol) { return GetLines(tol).ConvertAll(x => (Curve)new LineCurve(x.From, x.To)).ToArray(); }
         internal virtual bool TryAddToMesh(Mesh mesh, NodeOctree octree, double tol)
         {
-            List<Point3d> pts = mGetPoints(tol);
+            List<Point3d> pts = GetPoints(tol);
             if (pts == null)
                 return false;
             List<int> ids = new List<int>();
@@ -86,7 +86,7 @@ namespace ZenviNia.Ifc
         public override BoundingBox GetBoundingBox(bool accurate, double tol)
         {
             BoundingBox box = BoundingBox.Empty;
-            List<Point3d> pts = mGetPoints(tol);
+            List<Point3d> pts = GetPoints(tol);
             if (pts != null)
             {
                 foreach (Point3d p in pts)
@@ -104,7 +104,7 @@ namespace ZenviNia.Ifc
         internal IfcEdgeLoop(DatabaseIfc db, IfcEdgeLoop l, DuplicateOptions options) : base(db, l, options) { mEdgeList.AddRange(l.mEdgeList.ConvertAll(x => db.Factory.Duplicate(x))); }
         public IfcEdgeLoop(List<IfcOrientedEdge> edges) : base(edges[0].Database) { mEdgeList.AddRange(edges); }
 
-        internal override List<Point3d> mGetPoints(double tol)
+        internal override List<Point3d> GetPoints(double tol)
         {
             List<Point3d> pts = new List<Point3d>();
             foreach (IfcOrientedEdge edge in mEdgeList)
@@ -115,7 +115,7 @@ namespace ZenviNia.Ifc
             }
             return pts.Count == 0 ? null : pts;
         }
-        internal override Curve[] mGetSegments(double tol)
+        internal override Curve[] GetSegments(double tol)
         {
             List<Curve> segments = new List<Curve>();
             foreach (IfcOrientedEdge edge in mEdgeList)
@@ -123,7 +123,7 @@ namespace ZenviNia.Ifc
                 IfcCartesianPoint start = (edge.EdgeStart as IfcVertexPoint)?.VertexGeometry as IfcCartesianPoint, end = (edge.EdgeEnd as IfcVertexPoint)?.VertexGeometry as IfcCartesianPoint;
                 if (start == null || end == null)
                     continue;
-                Curve c = ((edge.EdgeElement as IfcEdgeCurve)?.EdgeGeometry as IfcBoundedCurve)?.__n0f2d42860a1380dd685b84d7(tol);
+                Curve c = ((edge.EdgeElement as IfcEdgeCurve)?.EdgeGeometry as IfcBoundedCurve)?.GenerateCurve(tol);
                 if (c == null)
                     c = new LineCurve(start.Location, end.Location);
                 else if (c.PointAtStart.DistanceTo(start.Location) > c.PointAtEnd.DistanceTo(start.Location))
@@ -429,7 +429,7 @@ namespace ZenviNia.Ifc
         {
             foreach (IfcFaceBound bound in mBounds)
             {
-                List<Point3d> pts = bound.Bound?.mGetPoints(tol);
+                List<Point3d> pts = bound.Bound?.GetPoints(tol);
                 if (pts != null)
                 {
                     foreach (Point3d p in pts)
@@ -608,7 +608,7 @@ namespace ZenviNia.Ifc
         protected override string StepClassName(ReleaseVersion release) { return release < ReleaseVersion.IFC4 ? "IFCFACESURFACE" : base.StepClassName(release); }
         // The face is a cylinder when its surface is the linear extrusion of a circle; no other
         // surface of this toolkit is cylindrical, and those give an invalid cylinder.
-        internal Cylinder dce(BoundingBox box, double deviationTolerance)
+        internal Cylinder GetCylinder(BoundingBox box, double deviationTolerance)
         {
             IfcSurfaceOfLinearExtrusion extrusion = mFaceSurface as IfcSurfaceOfLinearExtrusion;
             IfcCircleProfileDef circle = extrusion?.SweptCurve as IfcCircleProfileDef;
@@ -627,7 +627,7 @@ namespace ZenviNia.Ifc
         internal IfcClosedShell(DatabaseIfc db, Mesh mesh, GeometryToIfcOptions options, List<int> genData) : base(db, mesh, options, genData) { }
         internal override Brep GenerateBrep(GeometryGenerateOptions options) { return GetBrepWithOptions(options, true); }
         // A part of the named profile and role at the corner of the shell's box, moved by transform.
-        internal Structure.TEKLA.TEKLAPart drg(Structure.StructureModel sm, Guid guid, Transform transform, Tekla.Structures.Model.Model model, string profName, string role, bool flag, double value)
+        internal Structure.TEKLA.TEKLAPart CreateTeklaPart(Structure.StructureModel sm, Guid guid, Transform transform, Tekla.Structures.Model.Model model, string profName, string role, bool flag, double value)
         {
             BoundingBox box = GetBoundingBox(false, Database.Tolerance);
             Point3d corner = box.Min;
