@@ -43,7 +43,7 @@ namespace ZenviNia.Geometry
         /// moved plane made orthonormal, and residual is what geometry described in the old plane
         /// still needs, in the new plane's coordinates.
         /// </summary>
-        internal static Plane axy(Plane plane, Transform transform, double angleTolerance, out Transform residual)
+        internal static Plane TransformPlane(Plane plane, Transform transform, double angleTolerance, out Transform residual)
         {
             Point3d origin = plane.Origin;
             origin.Transform(transform);

@@ -54,12 +54,12 @@ namespace ZenviNia.Geometry
     {
         internal int index;
         internal List<FaceLoop> loops = new List<FaceLoop>();
-        internal Vector3d Loc;
+        internal Vector3d Normal;
         // A record made with a topology is registered in it under index.
         internal BrepFaceRecord(BrepTopology data, int index, Vector3d normal)
         {
             this.index = index;
-            Loc = normal;
+            Normal = normal;
             if (data != null)
                 data.faces[index] = this;
         }
@@ -135,7 +135,7 @@ namespace ZenviNia.Geometry
         /// Faceted brep of this topology, with neighbouring faces that lie in one plane merged
         /// into one face.
         /// </summary>
-        internal List<IfcRepresentationItem> avh(DatabaseIfc db, IfcRepresentationItem.GeometryOptimizeOptions options)
+        internal List<IfcRepresentationItem> ToFacetedBrep(DatabaseIfc db, IfcRepresentationItem.GeometryOptimizeOptions options)
         {
             List<Point3d> points = new List<Point3d>();
             Dictionary<int, int> pointIndex = new Dictionary<int, int>();

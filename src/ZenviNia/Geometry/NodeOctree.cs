@@ -32,9 +32,9 @@ namespace ZenviNia.Geometry
         private readonly double mTolerance;
         private Cell mRoot;
 
-        // The highest tag added so far (-1 before the first), so Add(Empty + 1, p) numbers points
+        // The highest tag added so far (-1 before the first), so Add(HighestTag + 1, p) numbers points
         // in order.
-        public int Empty { get; set; } = -1;
+        public int HighestTag { get; set; } = -1;
 
         public NodeOctree(double tolerance)
         {
@@ -66,8 +66,8 @@ namespace ZenviNia.Geometry
         public TreeNode<int, PointLocation> Add(int tag, Point3d location)
         {
             TreeNode<int, PointLocation> node = new TreeNode<int, PointLocation>(tag, new PointLocation(location));
-            if (tag > Empty)
-                Empty = tag;
+            if (tag > HighestTag)
+                HighestTag = tag;
             if (!location.IsValid)
                 return node;
             if (mRoot == null)

@@ -326,7 +326,7 @@ namespace ZenviNia.Ifc
             {
                 foreach (BrepEdge e in b.Edges)
                 {
-                    Curve c = e as Curve;
+                    Curve c = e;
                     // Edges shorter than tol are skipped. Trims that refer to them find no entry
                     // and are left out of the loop.
                     if (c == null || c.GetLength() < tol)
@@ -899,8 +899,8 @@ namespace ZenviNia.Ifc
         {
             EdgeUse last = first;
             int n = block.Count;
-            // Example: with n=5, half=2, so pairs 0 and 1 use the nB-nptB diagonal and pairs 2 to
-            // 4 use pB-pptB.
+            // Example: with n=5, half=2, so pairs 0 and 1 use the nB-nSecond diagonal and pairs 2 to
+            // 4 use pB-pSecond.
             int half = n / 2;
             BrepFaceRecord host = new BrepFaceRecord(null, -1, Vector3d.Unset);
             for (int i = 0; i < n; i++)
@@ -910,37 +910,37 @@ namespace ZenviNia.Ifc
                 EdgeUse current = lastB;
                 TopologyVertex pB = firstForwards ? firstEdge.oEnd : firstEdge.oBegin;
                 TopologyVertex nB = firstForwards ? firstEdge.oBegin : firstEdge.oEnd;
-                TopologyVertex pptB = last2previous ? secondEdge.oEnd : secondEdge.oBegin;
-                TopologyVertex nptB = last2previous ? secondEdge.oBegin : secondEdge.oEnd;
+                TopologyVertex pSecond = last2previous ? secondEdge.oEnd : secondEdge.oBegin;
+                TopologyVertex nSecond = last2previous ? secondEdge.oBegin : secondEdge.oEnd;
                 // The last pair closes on lastB instead of on a new rung.
                 if (i + 1 < n)
-                    current = new EdgeUse(host, nB, pptB);
-                Plane pln = new Plane(pB.loc, nB.loc, pptB.loc);
+                    current = new EdgeUse(host, nB, pSecond);
+                Plane pln = new Plane(pB.loc, nB.loc, pSecond.loc);
                 Point3d ptCheck = Point3d.Unset;
-                pln.RemapToPlaneSpace(nptB.loc, out ptCheck);
+                pln.RemapToPlaneSpace(nSecond.loc, out ptCheck);
                 if (Math.Abs(ptCheck.Z) > tol)
                 {
                     if (i < half)
                     {
-                        EdgeUse diagonal = new EdgeUse(host, nB, nptB);
-                        BrepFaceRecord face1 = new BrepFaceRecord(data, data.faces.Count, new Plane(nB.loc, pptB.loc, nptB.loc).Normal);
-                        face1.loops.Add(new FaceLoop(face1, new List<TopologyVertex> { nB, pptB, nptB }, new List<EdgeUse> { last, secondEdge, diagonal }));
-                        BrepFaceRecord face2 = new BrepFaceRecord(data, data.faces.Count, new Plane(pB.loc, pptB.loc, nptB.loc).Normal);
-                        face2.loops.Add(new FaceLoop(face2, new List<TopologyVertex> { nptB, pB, nB }, new List<EdgeUse> { current, firstEdge, diagonal }));
+                        EdgeUse diagonal = new EdgeUse(host, nB, nSecond);
+                        BrepFaceRecord face1 = new BrepFaceRecord(data, data.faces.Count, new Plane(nB.loc, pSecond.loc, nSecond.loc).Normal);
+                        face1.loops.Add(new FaceLoop(face1, new List<TopologyVertex> { nB, pSecond, nSecond }, new List<EdgeUse> { last, secondEdge, diagonal }));
+                        BrepFaceRecord face2 = new BrepFaceRecord(data, data.faces.Count, new Plane(pB.loc, pSecond.loc, nSecond.loc).Normal);
+                        face2.loops.Add(new FaceLoop(face2, new List<TopologyVertex> { nSecond, pB, nB }, new List<EdgeUse> { current, firstEdge, diagonal }));
                     }
                     else
                     {
-                        EdgeUse diagonal = new EdgeUse(host, pB, pptB);
+                        EdgeUse diagonal = new EdgeUse(host, pB, pSecond);
                         BrepFaceRecord face1 = new BrepFaceRecord(data, data.faces.Count, pln.Normal);
-                        face1.loops.Add(new FaceLoop(face1, new List<TopologyVertex> { pB, nB, pptB }, new List<EdgeUse> { firstEdge, last, diagonal }));
-                        BrepFaceRecord face2 = new BrepFaceRecord(data, data.faces.Count, new Plane(pB.loc, pptB.loc, nptB.loc).Normal);
-                        face2.loops.Add(new FaceLoop(face2, new List<TopologyVertex> { pB, pptB, nptB }, new List<EdgeUse> { diagonal, secondEdge, current }));
+                        face1.loops.Add(new FaceLoop(face1, new List<TopologyVertex> { pB, nB, pSecond }, new List<EdgeUse> { firstEdge, last, diagonal }));
+                        BrepFaceRecord face2 = new BrepFaceRecord(data, data.faces.Count, new Plane(pB.loc, pSecond.loc, nSecond.loc).Normal);
+                        face2.loops.Add(new FaceLoop(face2, new List<TopologyVertex> { pB, pSecond, nSecond }, new List<EdgeUse> { diagonal, secondEdge, current }));
                     }
                 }
                 else
                 {
                     BrepFaceRecord face = new BrepFaceRecord(data, data.faces.Count, pln.Normal);
-                    face.loops.Add(new FaceLoop(face, new List<TopologyVertex> { pB, nB, pptB, nptB }, new List<EdgeUse> { firstEdge, last, secondEdge, current }));
+                    face.loops.Add(new FaceLoop(face, new List<TopologyVertex> { pB, nB, pSecond, nSecond }, new List<EdgeUse> { firstEdge, last, secondEdge, current }));
                 }
                 last = current;
             }
@@ -976,13 +976,13 @@ namespace ZenviNia.Ifc
         /// </summary>
         private static bool TorusBrep(BrepFace face, Torus torus, BrepTopology data, IfcRepresentationItem.GeometryOptions options, int okPossibility, Dictionary<int, List<EdgeUse>> existing)
         {
-            BrepTrimList btl = face.Loops[0].Trims;
-            if (btl.Count == 4)
+            BrepTrimList trims = face.Loops[0].Trims;
+            if (trims.Count == 4)
             {
                 double tol = options.Tolerance;
                 Plane basePlane = torus.Plane;
                 BrepFaceRecord pface = new BrepFaceRecord(null, -1, Vector3d.Unset);
-                BrepTrim t0 = btl[0], t1 = btl[1], t2 = btl[2], t3 = btl[3];
+                BrepTrim t0 = trims[0], t1 = trims[1], t2 = trims[2], t3 = trims[3];
                 if (t0.Edge == null || t1.Edge == null || t2.Edge == null || t3.Edge == null)
                     return false;
                 BoundingBox bb0 = t0.GetBoundingBox(basePlane);
@@ -991,10 +991,10 @@ namespace ZenviNia.Ifc
                 // normal.
                 if (bb1.Max.Z - bb1.Min.Z < bb0.Max.Z - bb0.Min.Z)
                 {
-                    t0 = btl[1];
-                    t1 = btl[2];
-                    t2 = btl[3];
-                    t3 = btl[0];
+                    t0 = trims[1];
+                    t1 = trims[2];
+                    t2 = trims[3];
+                    t3 = trims[0];
                 }
                 List<EdgeUse> edge0 = SetupLoop(t0.Edge, data, pface, options, okPossibility, existing);
                 if (edge0 == null || edge0.Count == 0)
@@ -1064,74 +1064,74 @@ namespace ZenviNia.Ifc
         }
 
         /// <summary>
-        /// Triangulates a curved face from its ordered sides bREs. isOuterLoop[i] gives the
+        /// Triangulates a curved face from its ordered sides. isOuterLoop[i] gives the
         /// direction of side i. Faces are cut off from the corner with the widest angle sum, planar
         /// quads where the next points allow one and triangles otherwise. It always returns true
         /// once a start corner is found.
         /// </summary>
-        private static bool FromBreps(List<List<EdgeUse>> bREs, Surface surface, BrepTopology data, List<bool> isOuterLoop, double tol)
+        private static bool FromBreps(List<List<EdgeUse>> sides, Surface surface, BrepTopology data, List<bool> isOuterLoop, double tol)
         {
-            if (bREs.Count == 4)
+            if (sides.Count == 4)
             {
                 // Each side of two segments is first collapsed with DividePlanarEdge. The opposite
                 // sides then lose their first and last segments, which those triangles now cover.
-                if (bREs[0].Count == 2 && bREs[2].Count == 2 && bREs[1].Count == bREs[3].Count)
+                if (sides[0].Count == 2 && sides[2].Count == 2 && sides[1].Count == sides[3].Count)
                 {
-                    EdgeUse ppi = bREs[0][isOuterLoop[0] ? 1 : 0];
-                    EdgeUse opi = bREs[0][isOuterLoop[0] ? 0 : 1];
-                    EdgeUse phi = bREs[3][isOuterLoop[3] ? 0 : bREs[3].Count - 1];
-                    EdgeUse ozi = bREs[1][isOuterLoop[1] ? bREs[1].Count - 1 : 0];
-                    TopologyVertex pph = isOuterLoop[3] ? phi.oEnd : phi.oBegin;
-                    TopologyVertex opi1 = isOuterLoop[0] ? ppi.oEnd : ppi.oBegin;
-                    TopologyVertex opi2 = isOuterLoop[0] ? ppi.oBegin : ppi.oEnd;
-                    TopologyVertex opi3 = isOuterLoop[0] ? opi.oBegin : opi.oEnd;
-                    TopologyVertex ooz = isOuterLoop[1] ? ozi.oBegin : ozi.oEnd;
-                    bREs[0] = new List<EdgeUse> { DividePlanarEdge(data, pph, opi1, opi2, opi3, ooz, phi, ppi, opi, ozi) };
+                    EdgeUse segment1 = sides[0][isOuterLoop[0] ? 1 : 0];
+                    EdgeUse segment2 = sides[0][isOuterLoop[0] ? 0 : 1];
+                    EdgeUse prevSideEdge = sides[3][isOuterLoop[3] ? 0 : sides[3].Count - 1];
+                    EdgeUse nextSideEdge = sides[1][isOuterLoop[1] ? sides[1].Count - 1 : 0];
+                    TopologyVertex preVertex = isOuterLoop[3] ? prevSideEdge.oEnd : prevSideEdge.oBegin;
+                    TopologyVertex vertex1 = isOuterLoop[0] ? segment1.oEnd : segment1.oBegin;
+                    TopologyVertex vertex2 = isOuterLoop[0] ? segment1.oBegin : segment1.oEnd;
+                    TopologyVertex vertex3 = isOuterLoop[0] ? segment2.oBegin : segment2.oEnd;
+                    TopologyVertex postVertex = isOuterLoop[1] ? nextSideEdge.oBegin : nextSideEdge.oEnd;
+                    sides[0] = new List<EdgeUse> { DividePlanarEdge(data, preVertex, vertex1, vertex2, vertex3, postVertex, prevSideEdge, segment1, segment2, nextSideEdge) };
                     isOuterLoop[0] = true;
-                    ppi = bREs[2][isOuterLoop[2] ? 1 : 0];
-                    opi = bREs[2][isOuterLoop[2] ? 0 : 1];
-                    phi = bREs[1][isOuterLoop[1] ? 0 : bREs[1].Count - 1];
-                    ozi = bREs[3][isOuterLoop[3] ? bREs[3].Count - 1 : 0];
-                    pph = isOuterLoop[1] ? phi.oEnd : phi.oBegin;
-                    opi1 = isOuterLoop[2] ? ppi.oEnd : ppi.oBegin;
-                    opi2 = isOuterLoop[2] ? ppi.oBegin : ppi.oEnd;
-                    opi3 = isOuterLoop[2] ? opi.oBegin : opi.oEnd;
-                    ooz = isOuterLoop[3] ? ozi.oBegin : ozi.oEnd;
-                    bREs[2] = new List<EdgeUse> { DividePlanarEdge(data, pph, opi1, opi2, opi3, ooz, phi, ppi, opi, ozi) };
+                    segment1 = sides[2][isOuterLoop[2] ? 1 : 0];
+                    segment2 = sides[2][isOuterLoop[2] ? 0 : 1];
+                    prevSideEdge = sides[1][isOuterLoop[1] ? 0 : sides[1].Count - 1];
+                    nextSideEdge = sides[3][isOuterLoop[3] ? sides[3].Count - 1 : 0];
+                    preVertex = isOuterLoop[1] ? prevSideEdge.oEnd : prevSideEdge.oBegin;
+                    vertex1 = isOuterLoop[2] ? segment1.oEnd : segment1.oBegin;
+                    vertex2 = isOuterLoop[2] ? segment1.oBegin : segment1.oEnd;
+                    vertex3 = isOuterLoop[2] ? segment2.oBegin : segment2.oEnd;
+                    postVertex = isOuterLoop[3] ? nextSideEdge.oBegin : nextSideEdge.oEnd;
+                    sides[2] = new List<EdgeUse> { DividePlanarEdge(data, preVertex, vertex1, vertex2, vertex3, postVertex, prevSideEdge, segment1, segment2, nextSideEdge) };
                     isOuterLoop[2] = true;
-                    bREs[1].RemoveAt(0);
-                    bREs[1].RemoveAt(bREs[1].Count - 1);
-                    bREs[3].RemoveAt(0);
-                    bREs[3].RemoveAt(bREs[3].Count - 1);
+                    sides[1].RemoveAt(0);
+                    sides[1].RemoveAt(sides[1].Count - 1);
+                    sides[3].RemoveAt(0);
+                    sides[3].RemoveAt(sides[3].Count - 1);
                 }
-                else if (bREs[1].Count == 2 && bREs[3].Count == 2 && bREs[0].Count == bREs[2].Count)
+                else if (sides[1].Count == 2 && sides[3].Count == 2 && sides[0].Count == sides[2].Count)
                 {
-                    EdgeUse ppi = bREs[1][isOuterLoop[1] ? 1 : 0];
-                    EdgeUse opi = bREs[1][isOuterLoop[1] ? 0 : 1];
-                    EdgeUse phi = bREs[0][isOuterLoop[0] ? 0 : bREs[0].Count - 1];
-                    EdgeUse ozi = bREs[2][isOuterLoop[2] ? bREs[2].Count - 1 : 0];
-                    TopologyVertex pph = isOuterLoop[0] ? phi.oEnd : phi.oBegin;
-                    TopologyVertex opi1 = isOuterLoop[1] ? ppi.oEnd : ppi.oBegin;
-                    TopologyVertex opi2 = isOuterLoop[1] ? ppi.oBegin : ppi.oEnd;
-                    TopologyVertex opi3 = isOuterLoop[1] ? opi.oBegin : opi.oEnd;
-                    TopologyVertex ooz = isOuterLoop[2] ? ozi.oBegin : ozi.oEnd;
-                    bREs[1] = new List<EdgeUse> { DividePlanarEdge(data, pph, opi1, opi2, opi3, ooz, phi, ppi, opi, ozi) };
+                    EdgeUse segment1 = sides[1][isOuterLoop[1] ? 1 : 0];
+                    EdgeUse segment2 = sides[1][isOuterLoop[1] ? 0 : 1];
+                    EdgeUse prevSideEdge = sides[0][isOuterLoop[0] ? 0 : sides[0].Count - 1];
+                    EdgeUse nextSideEdge = sides[2][isOuterLoop[2] ? sides[2].Count - 1 : 0];
+                    TopologyVertex preVertex = isOuterLoop[0] ? prevSideEdge.oEnd : prevSideEdge.oBegin;
+                    TopologyVertex vertex1 = isOuterLoop[1] ? segment1.oEnd : segment1.oBegin;
+                    TopologyVertex vertex2 = isOuterLoop[1] ? segment1.oBegin : segment1.oEnd;
+                    TopologyVertex vertex3 = isOuterLoop[1] ? segment2.oBegin : segment2.oEnd;
+                    TopologyVertex postVertex = isOuterLoop[2] ? nextSideEdge.oBegin : nextSideEdge.oEnd;
+                    sides[1] = new List<EdgeUse> { DividePlanarEdge(data, preVertex, vertex1, vertex2, vertex3, postVertex, prevSideEdge, segment1, segment2, nextSideEdge) };
                     isOuterLoop[1] = true;
-                    ppi = bREs[3][isOuterLoop[3] ? 1 : 0];
-                    opi = bREs[3][isOuterLoop[3] ? 0 : 1];
-                    phi = bREs[2][isOuterLoop[2] ? 0 : bREs[2].Count - 1];
-                    ozi = bREs[0][isOuterLoop[0] ? bREs[0].Count - 1 : 0];
-                    pph = isOuterLoop[2] ? phi.oEnd : phi.oBegin;
-                    opi1 = isOuterLoop[3] ? ppi.oEnd : ppi.oBegin;
-                    opi2 = isOuterLoop[3] ? ppi.oBegin : ppi.oEnd;
-                    opi3 = isOuterLoop[3] ? opi.oBegin : opi.oEnd;
-                    ooz = isOuterLoop[0] ? ozi.oBegin : ozi.oEnd;
-                    bREs[3] = new List<EdgeUse> { DividePlanarEdge(data, pph, opi1, opi2, opi3, ooz, phi, ppi, opi, ozi) };
+                    segment1 = sides[3][isOuterLoop[3] ? 1 : 0];
+                    segment2 = sides[3][isOuterLoop[3] ? 0 : 1];
+                    prevSideEdge = sides[2][isOuterLoop[2] ? 0 : sides[2].Count - 1];
+                    nextSideEdge = sides[0][isOuterLoop[0] ? sides[0].Count - 1 : 0];
+                    preVertex = isOuterLoop[2] ? prevSideEdge.oEnd : prevSideEdge.oBegin;
+                    vertex1 = isOuterLoop[3] ? segment1.oEnd : segment1.oBegin;
+                    vertex2 = isOuterLoop[3] ? segment1.oBegin : segment1.oEnd;
+                    vertex3 = isOuterLoop[3] ? segment2.oBegin : segment2.oEnd;
+                    postVertex = isOuterLoop[0] ? nextSideEdge.oBegin : nextSideEdge.oEnd;
+                    sides[3] = new List<EdgeUse> { DividePlanarEdge(data, preVertex, vertex1, vertex2, vertex3, postVertex, prevSideEdge, segment1, segment2, nextSideEdge) };
                     isOuterLoop[3] = true;
-                    bREs[0].RemoveAt(0);
-                    bREs[0].RemoveAt(bREs[0].Count - 1);
-                    bREs[2].RemoveAt(0);
-                    bREs[2].RemoveAt(bREs[2].Count - 1);
+                    sides[0].RemoveAt(0);
+                    sides[0].RemoveAt(sides[0].Count - 1);
+                    sides[2].RemoveAt(0);
+                    sides[2].RemoveAt(sides[2].Count - 1);
                 }
             }
             // first is always below zero here, so the widest-corner search always runs.
@@ -1139,32 +1139,32 @@ namespace ZenviNia.Ifc
             if (first < 0)
             {
                 double max = double.MinValue;
-                for (int i = 0; i < bREs.Count; i++)
+                for (int i = 0; i < sides.Count; i++)
                 {
-                    EdgeUse btl = bREs[i][0];
-                    int prevIndex = i == 0 ? bREs.Count - 1 : i - 1;
-                    int nxtIndex = i == bREs.Count - 1 ? 0 : i + 1;
-                    EdgeUse prevC = isOuterLoop[prevIndex] ? bREs[prevIndex][0] : bREs[prevIndex].Last();
-                    EdgeUse nxtC = isOuterLoop[nxtIndex] ? bREs[nxtIndex].Last() : bREs[nxtIndex][0];
+                    EdgeUse cornerEdge = sides[i][0];
+                    int prevIndex = i == 0 ? sides.Count - 1 : i - 1;
+                    int nxtIndex = i == sides.Count - 1 ? 0 : i + 1;
+                    EdgeUse prevC = isOuterLoop[prevIndex] ? sides[prevIndex][0] : sides[prevIndex].Last();
+                    EdgeUse nextC = isOuterLoop[nxtIndex] ? sides[nxtIndex].Last() : sides[nxtIndex][0];
                     bool forwards = isOuterLoop[i];
-                    if (bREs[i].Count > 1)
+                    if (sides[i].Count > 1)
                     {
                         if (forwards)
                         {
-                            btl = bREs[i].Last();
-                            nxtC = bREs[i][bREs[i].Count - 2];
+                            cornerEdge = sides[i].Last();
+                            nextC = sides[i][sides[i].Count - 2];
                             nxtIndex = i;
                         }
                         else
                         {
-                            nxtC = bREs[i][1];
+                            nextC = sides[i][1];
                             nxtIndex = i;
                         }
                     }
                     bool outerPrev = isOuterLoop[prevIndex]; bool outerNext = isOuterLoop[nxtIndex];
                     Vector3d v1 = (outerPrev ? prevC.oBegin.loc - prevC.oEnd.loc : prevC.oEnd.loc - prevC.oBegin.loc);
-                    Vector3d v2 = (outerNext ? nxtC.oBegin.loc - nxtC.oEnd.loc : nxtC.oEnd.loc - nxtC.oBegin.loc);
-                    Vector3d v3 = (forwards ? btl.oBegin.loc - btl.oEnd.loc : btl.oEnd.loc - btl.oBegin.loc);
+                    Vector3d v2 = (outerNext ? nextC.oBegin.loc - nextC.oEnd.loc : nextC.oEnd.loc - nextC.oBegin.loc);
+                    Vector3d v3 = (forwards ? cornerEdge.oBegin.loc - cornerEdge.oEnd.loc : cornerEdge.oEnd.loc - cornerEdge.oBegin.loc);
                     Vector3d cross1 = Vector3d.CrossProduct(v1, v3); Vector3d cross2 = Vector3d.CrossProduct(v3, v2);
                     double ang1 = BasicOpenNurbs.calcAngleBetweenVectors(cross1, v1, v3), ang2 = BasicOpenNurbs.calcAngleBetweenVectors(cross2, v3, v2);
                     double tot = ang1 + ang2;
@@ -1177,23 +1177,23 @@ namespace ZenviNia.Ifc
             }
             if (first < 0)
                 return false;
-            EdgeUse loopS = bREs[first][0];
-            if (isOuterLoop[first] && bREs.Count > 1)
+            EdgeUse loopS = sides[first][0];
+            if (isOuterLoop[first] && sides.Count > 1)
             {
-                loopS = bREs[first].Last();
-                bREs[first].RemoveAt(bREs[first].Count - 1);
+                loopS = sides[first].Last();
+                sides[first].RemoveAt(sides[first].Count - 1);
             }
             else
             {
-                bREs[first].RemoveAt(0);
+                sides[first].RemoveAt(0);
             }
             bool isOuter = isOuterLoop[first];
             // The neighbour lists are walked inward from both sides of the start edge. prevL and
             // nextL advance onto the next side whenever one is used up.
-            int prev = (isOuter && bREs[first].Count > 0) ? first : (first == 0 ? bREs.Count - 1 : first - 1);
-            int next = (!isOuter && bREs[first].Count > 0) ? first : (first == bREs.Count - 1 ? 0 : first + 1);
-            List<EdgeUse> prevL = new List<EdgeUse>(bREs[prev]);
-            List<EdgeUse> nextL = new List<EdgeUse>(bREs[next]);
+            int prev = (isOuter && sides[first].Count > 0) ? first : (first == 0 ? sides.Count - 1 : first - 1);
+            int next = (!isOuter && sides[first].Count > 0) ? first : (first == sides.Count - 1 ? 0 : first + 1);
+            List<EdgeUse> prevL = new List<EdgeUse>(sides[prev]);
+            List<EdgeUse> nextL = new List<EdgeUse>(sides[next]);
             bool prevE = isOuterLoop[prev];
             bool nextE = isOuterLoop[next];
             while (prevL.Count + nextL.Count > 0)
@@ -1229,7 +1229,7 @@ namespace ZenviNia.Ifc
                         bool remPrev = false;
                         if (prevL.Count <= 1)
                         {
-                            prev = prev == 0 ? bREs.Count - 1 : prev - 1;
+                            prev = prev == 0 ? sides.Count - 1 : prev - 1;
                             // When prev wraps round onto next or first, the walk has met itself,
                             // so the list is cleared to end the loop.
                             if (prev == next || prev == first)
@@ -1243,7 +1243,7 @@ namespace ZenviNia.Ifc
                             }
                             else
                             {
-                                prevL = new List<EdgeUse>(bREs[prev]);
+                                prevL = new List<EdgeUse>(sides[prev]);
                                 prevE = isOuterLoop[prev];
                             }
                         }
@@ -1258,7 +1258,7 @@ namespace ZenviNia.Ifc
                         {
                             if (nextL.Count <= 1)
                             {
-                                next = next == bREs.Count - 1 ? 0 : next + 1;
+                                next = next == sides.Count - 1 ? 0 : next + 1;
                                 if (next == prev || next == first)
                                 {
                                     nextL = new List<EdgeUse>();
@@ -1269,7 +1269,7 @@ namespace ZenviNia.Ifc
                                 }
                                 else
                                 {
-                                    nextL = new List<EdgeUse>(bREs[next]);
+                                    nextL = new List<EdgeUse>(sides[next]);
                                     nextE = isOuterLoop[next];
                                 }
                             }
@@ -1290,16 +1290,16 @@ namespace ZenviNia.Ifc
                 }
                 Point3d pC = prevPt == null ? Point3d.Unset : (loopS.oBegin.loc + loopS.oEnd.loc + prevE2) / 3.0;
                 Point3d nC = nextPt == null ? Point3d.Unset : (loopS.oBegin.loc + loopS.oEnd.loc + nextS2) / 3.0;
-                double dpC = double.MaxValue, dnC = double.MaxValue;
+                double prevDistance = double.MaxValue, nextDistance = double.MaxValue;
                 double u, v;
                 if (pC.IsValid && surface.ClosestPoint(pC, out u, out v))
-                    dpC = surface.PointAt(u, v).DistanceTo(pC);
+                    prevDistance = surface.PointAt(u, v).DistanceTo(pC);
                 if (nC.IsValid && surface.ClosestPoint(nC, out u, out v))
-                    dnC = surface.PointAt(u, v).DistanceTo(nC);
+                    nextDistance = surface.PointAt(u, v).DistanceTo(nC);
                 // With no quad possible, the triangle whose centroid lies closer to the surface is
                 // chosen. Example: if the prev centroid is 0.2 off and the next centroid is 0.5
                 // off, the prev side is taken.
-                if ((nextPt == null) || dpC < dnC)
+                if ((nextPt == null) || prevDistance < nextDistance)
                 {
                     Plane planeA = new Plane(isOuter ? loopS.oEnd.loc : loopS.oBegin.loc, isOuter ? loopS.oBegin.loc : loopS.oEnd.loc, prevE ? prevPt.oEnd.loc : prevPt.oBegin.loc);
                     innerFace = new BrepFaceRecord(data, data.faces.Count, planeA.Normal);
@@ -1310,7 +1310,7 @@ namespace ZenviNia.Ifc
                     prevPt.next = innerFace;
                     if (prevL.Count <= 1)
                     {
-                        prev = prev == 0 ? bREs.Count - 1 : prev - 1;
+                        prev = prev == 0 ? sides.Count - 1 : prev - 1;
                         if (prev == next || prev == first)
                         {
                             prevL = new List<EdgeUse>();
@@ -1321,7 +1321,7 @@ namespace ZenviNia.Ifc
                         }
                         else
                         {
-                            prevL = new List<EdgeUse>(bREs[prev]);
+                            prevL = new List<EdgeUse>(sides[prev]);
                             prevE = isOuterLoop[prev];
                         }
                     }
@@ -1344,7 +1344,7 @@ namespace ZenviNia.Ifc
                     nextPt.next = innerFace;
                     if (nextL.Count <= 1)
                     {
-                        next = next == bREs.Count - 1 ? 0 : next + 1;
+                        next = next == sides.Count - 1 ? 0 : next + 1;
                         if (next == prev || next == first)
                         {
                             nextL = new List<EdgeUse>();
@@ -1355,7 +1355,7 @@ namespace ZenviNia.Ifc
                         }
                         else
                         {
-                            nextL = new List<EdgeUse>(bREs[next]);
+                            nextL = new List<EdgeUse>(sides[next]);
                             nextE = isOuterLoop[next];
                         }
                     }
@@ -1393,24 +1393,24 @@ namespace ZenviNia.Ifc
                 return edgeRE;
             }
             edgeRE = new List<EdgeUse>();
-            Curve iaC = edge as Curve;
-            if (iaC == null)
+            Curve curve = edge;
+            if (curve == null)
                 return null;
             // Returns null here, which rejects the whole curved face, rather than returning an
             // empty list.
-            if (CurveApproximator.ShortLineLength(iaC, tol) < options.ShortLineLength)
+            if (CurveApproximator.ShortLineLength(curve, tol) < options.ShortLineLength)
                 return null;
             // The split uses half the deviation tolerance, which leaves room for the later
             // projection onto the face plane.
-            Polyline pl = CurveApproximator.SplitIntoLines(iaC, deviationTol / 2, tol, options.ShortLineLength, okPossibility, options.AngleTolerance);
+            Polyline pl = CurveApproximator.SplitIntoLines(curve, deviationTol / 2, tol, options.ShortLineLength, okPossibility, options.AngleTolerance);
             if (pl == null)
                 return null;
             Point3d prev = pl[0];
             TopologyVertex oStart = data.vertices[s_i];
             // For a planar host, every polyline point and both end vertices are projected onto the
             // plane through the first point. This keeps the resulting face loop flat within
-            // tolerance. Curved hosts have an Unset Loc, so points stay unchanged.
-            Plane plnC = planeHost.Loc.IsValid ? new Plane(prev, planeHost.Loc) : Plane.Unset;
+            // tolerance. Curved hosts have an Unset Normal, so points stay unchanged.
+            Plane plnC = planeHost.Normal.IsValid ? new Plane(prev, planeHost.Normal) : Plane.Unset;
             if (plnC.IsValid)
                 oStart.loc = plnC.ClosestPoint(oStart.loc);
             for (int i = 1; i < pl.Count - 1; i++)
@@ -1425,10 +1425,10 @@ namespace ZenviNia.Ifc
                 edgeRE.Add(new EdgeUse(planeHost, oStart, newPt));
                 oStart = newPt;
             }
-            TopologyVertex oMid = data.vertices[e_i];
+            TopologyVertex oEnd = data.vertices[e_i];
             if (plnC.IsValid)
-                oMid.loc = plnC.ClosestPoint(oMid.loc);
-            edgeRE.Add(new EdgeUse(planeHost, oStart, oMid));
+                oEnd.loc = plnC.ClosestPoint(oEnd.loc);
+            edgeRE.Add(new EdgeUse(planeHost, oStart, oEnd));
             return edgeRE;
         }
         /// <summary>
@@ -1920,10 +1920,10 @@ namespace ZenviNia.Ifc
         {
             double tol = options.Tolerance;
             Mesh mesh = new Mesh();
-            // Empty starts at -1 and is used as the running vertex counter. Each new point takes
-            // Empty + 1, and the add is expected to advance Empty to match, so Empty then equals
+            // HighestTag starts at -1 and is used as the running vertex counter. Each new point takes
+            // HighestTag + 1, and the add is expected to advance HighestTag to match, so HighestTag then equals
             // the new mesh index.
-            NodeOctree ocTree = new NodeOctree(tol) { Empty = -1 };
+            NodeOctree ocTree = new NodeOctree(tol) { HighestTag = -1 };
             foreach (IfcFace face in CfsFaces)
             {
                 List<IfcFaceBound> bounds = face.GetBounds();
@@ -1955,9 +1955,9 @@ namespace ZenviNia.Ifc
                                 addMesh.Add(tn.Index);
                             else
                             {
-                                ocTree.Add(ocTree.Empty + 1, p);
+                                ocTree.Add(ocTree.HighestTag + 1, p);
                                 mesh.Vertices.Add(p);
-                                addMesh.Add(ocTree.Empty);
+                                addMesh.Add(ocTree.HighestTag);
                             }
                         }
                         if (addMesh.Count == 3)

@@ -31,14 +31,11 @@ namespace ZenviNia.Ifc
 
         internal override IfcRepresentationItem ToTessellated(IfcRoot.RootContext context)
         {
-            double tol = Database.Tolerance;
-            ReleaseVersion release = context.mRelease;
             // Tessellated output is only produced for IFC4 and later. Earlier releases return
             // null.
-            if (release >= ReleaseVersion.IFC4)
+            if (context.mRelease >= ReleaseVersion.IFC4)
             {
-                IfcClosedShell css = Outer;
-                IfcRepresentationItem tess = ConvertToTessellated(css.CfsFaces, IfcLogicalEnum.TRUE, context.mOptions.mTolerance);
+                IfcRepresentationItem tess = ConvertToTessellated(Outer.CfsFaces, IfcLogicalEnum.TRUE, context.mOptions.mTolerance);
                 if (tess != null)
                 {
                     ReplaceDatabase(tess);
@@ -83,12 +80,11 @@ namespace ZenviNia.Ifc
         }
         private Brep CreateBrepFromFaces(IfcRepresentationItem.GeometryGenerateOptions options)
         {
-            IfcClosedShell css = Outer;
             try
             {
                 double devTolerance = options.DeviationTolerance;
                 double tolerance = options.Tolerance;
-                List<IfcFace> faces = css.CfsFaces.ToList();
+                List<IfcFace> faces = Outer.CfsFaces.ToList();
 
                 Dictionary<int, Point3d> uniquePts = new Dictionary<int, Point3d>();
                 NodeOctree octree = new NodeOctree(devTolerance);
@@ -353,10 +349,10 @@ namespace ZenviNia.Ifc
                         {
                             Polyline pl = new Polyline(pts);
                             pl.Add(pts[0]);
-                            Brep[] planarTRp = BrepBuilder.CreatePlanarBreps(new PolylineCurve(pl), tolerance);
-                            if (planarTRp == null || planarTRp.Length != 1)
+                            Brep[] planarBreps = BrepBuilder.CreatePlanarBreps(new PolylineCurve(pl), tolerance);
+                            if (planarBreps == null || planarBreps.Length != 1)
                                 return null;
-                            brep = planarTRp[0];
+                            brep = planarBreps[0];
                         }
                     }
                     else
@@ -402,10 +398,9 @@ namespace ZenviNia.Ifc
         
         internal override GeometryBase GenerateGeometry(IfcRepresentationItem.GeometryGenerateOptions options)
         {
-            IfcClosedShell css = Outer;
             // The mesh path is used when it is asked for, or when the face count exceeds the
             // limit. A limit of zero or less never forces a mesh.
-            if (options.ConnectedFaceSetsAsMesh || (options.MaxFacesFacetedAsBrep > 0 && css.CfsFaces.Count > options.MaxFacesFacetedAsBrep))
+            if (options.ConnectedFaceSetsAsMesh || (options.MaxFacesFacetedAsBrep > 0 && Outer.CfsFaces.Count > options.MaxFacesFacetedAsBrep))
             {
                 Mesh mesh = Outer.GenerateMesh(options);
                 if (mesh != null && mesh.IsValid)
@@ -482,7 +477,7 @@ namespace ZenviNia.Ifc
                     return items.Select<IfcGeometricRepresentationItem, IfcRepresentationItem>(x => x).ToList();
             }
             Outer.OptimizeGeometry(options);
-            return (new BrepTopology(Outer)).avh(Database, options);
+            return (new BrepTopology(Outer)).ToFacetedBrep(Database, options);
         }
         public void RemoveDegenerate(double tol)
         {
@@ -655,14 +650,14 @@ namespace ZenviNia.Ifc
         /// </summary>
         private void RemoveDuplicateFace(IfcFace face, IfcPolyLoop pl, IfcConnectedFaceSet css, Dictionary<string, IfcFace> defs)
         {
-            Point3d remove = pl.Polygon[0].Location;
-            double distance = remove.DistanceTo(Point3d.Origin);
+            Point3d location = pl.Polygon[0].Location;
+            double distance = location.DistanceTo(Point3d.Origin);
             List<IfcCartesianPoint> low = new List<IfcCartesianPoint>();
             List<IfcCartesianPoint> high = new List<IfcCartesianPoint>() { pl.Polygon[0] };
             foreach(IfcCartesianPoint cp in pl.Polygon.Skip(1))
             {
-                remove = cp.Location;
-                double dist = remove.DistanceTo(Point3d.Origin);
+                location = cp.Location;
+                double dist = location.DistanceTo(Point3d.Origin);
                 if (dist < distance)
                 {
                     low.AddRange(high);

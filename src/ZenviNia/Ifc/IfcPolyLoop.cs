@@ -159,8 +159,7 @@ namespace ZenviNia.Ifc
 					Polygon.Add(cp);
 				}
 			}
-			Point3d p1 = p[nn];
-			if (p1.DistanceTo(p[0]) > Database.Tolerance)
+			if (p[nn].DistanceTo(p[0]) > Database.Tolerance)
 			{
 				Point3d pt = p[nn];
 				var t = octree.FindEqual(pt);

@@ -452,7 +452,7 @@ namespace ZenviNia.Ifc
          Rhino.Geometry.Brep brep = GetBrep(opts);
          if (brep == null)
             return null;
-         return MeshBuilder.apo(Rhino.Geometry.Mesh.CreateFromBrep(brep, parameters));
+         return MeshBuilder.CombineMeshes(Rhino.Geometry.Mesh.CreateFromBrep(brep, parameters));
       }
       public Rhino.Geometry.BoundingBox GetBoundingBox(bool accurate)
       {
@@ -570,7 +570,7 @@ namespace ZenviNia.Ifc
                // The placement is rebuilt as a new entity. The transform returned in tp becomes
                // the one applied to the profile, and when tp is not valid the profile is left
                // unchanged.
-               Rhino.Geometry.Plane pln = ZenviNia.Geometry.BasicOpenNurbs.axy(p3d.Plane(),transformer.transformation,tol,out tp);
+               Rhino.Geometry.Plane pln = ZenviNia.Geometry.BasicOpenNurbs.TransformPlane(p3d.Plane(),transformer.transformation,tol,out tp);
                extruded.Position = new IfcAxis2Placement3D(Database, pln);
                t= tp.IsValid ? tp : Rhino.Geometry.Transform.Unset;
             }
@@ -588,7 +588,7 @@ namespace ZenviNia.Ifc
                      return;
                   Rhino.Geometry.Plane pln = a2d.Plane();
                   tp = Rhino.Geometry.Transform.Unset;
-                  Rhino.Geometry.Plane pln2 = ZenviNia.Geometry.BasicOpenNurbs.axy(pln, t, tol, out tp);
+                  Rhino.Geometry.Plane pln2 = ZenviNia.Geometry.BasicOpenNurbs.TransformPlane(pln, t, tol, out tp);
                   // Only the origin and X axis of the result are kept; their Z components are
                   // dropped.
                   parameterized.Position = new IfcAxis2Placement2D(Database, new Rhino.Geometry.Point2d(pln2.Origin.X, pln2.Origin.Y), new Rhino.Geometry.Vector2d(pln2.XAxis.X, pln2.XAxis.Y));
@@ -637,7 +637,7 @@ namespace ZenviNia.Ifc
          else if (this is IfcPlane plane)
          {
             Rhino.Geometry.Transform tp = Rhino.Geometry.Transform.Unset;
-            Rhino.Geometry.Plane pln = ZenviNia.Geometry.BasicOpenNurbs.axy(plane.Position.Plane(), transformer.transformation, tol, out tp);
+            Rhino.Geometry.Plane pln = ZenviNia.Geometry.BasicOpenNurbs.TransformPlane(plane.Position.Plane(), transformer.transformation, tol, out tp);
             plane.Position = new IfcAxis2Placement3D(Database, pln);
          }
          else if (this is IfcPolyline polyline)

@@ -30,7 +30,7 @@ namespace ZenviNia.Ifc
         }
 
         // One mesh of several, sharing nothing.
-        internal static Mesh apo(Mesh[] meshes)
+        internal static Mesh CombineMeshes(Mesh[] meshes)
         {
             if (meshes == null)
                 return null;
