@@ -112,7 +112,7 @@ internal class PlanarBoltGroup : TEKLABoltGroup
             curves.Add(line);
         }
         IfcGeometricCurveSet gcs = new IfcGeometricCurveSet(curves);
-        IfcMechanicalFastener fasten =  new IfcMechanicalFastener(product, new IfcLocalPlacement(new IfcAxis2Placement3D(db, WorkPlane)), IfcProductDefinitionShape.fpe(gcs, new List<int>()));
+        IfcMechanicalFastener fasten =  new IfcMechanicalFastener(product, new IfcLocalPlacement(new IfcAxis2Placement3D(db, WorkPlane)), IfcProductDefinitionShape.FromItem(gcs, new List<int>()));
         fasten.setRelatingType(bxm.byq);
         return true;
     }

@@ -119,8 +119,8 @@ namespace ZenviNia.Tests
             IfcMechanicalFastener fastener = building.mContainsElements[0].mRelatedElements.OfType<IfcMechanicalFastener>().Single();
             IfcPolyline line = (IfcPolyline)((IfcGeometricCurveSet)fastener.Representation.Representations[0].Items.Single()).Elements.Single();
             Point3d from = line.Points[0].Location, to = line.Points[1].Location;
-            from.Transform(fastener.fnx());
-            to.Transform(fastener.fnx());
+            from.Transform(fastener.LocalToGlobal());
+            to.Transform(fastener.LocalToGlobal());
             AssertPoint(new Point3d(1, 0.05, 0.12), from);
             AssertPoint(new Point3d(1.03, 0.05, 0.12), to);
         }

@@ -10,7 +10,7 @@ namespace ZenviNia.Ifc
     {
         protected IfcBuiltElement() : base() { }
         public IfcBuiltElement(DatabaseIfc db) : base(db) { }
-        protected IfcBuiltElement(DatabaseIfc db, IfcBuiltElement e, DuplicateOptions options) : base(db, (IfcElement)e, options) { }
+        protected IfcBuiltElement(DatabaseIfc db, IfcBuiltElement e, DuplicateOptions options) : base(db, e, options) { }
         public IfcBuiltElement(IfcObjectDefinition host, IfcObjectPlacement p, IfcProductDefinitionShape r) : base(host, p, r) { }
         public IfcBuiltElement(IfcProduct host, IfcMaterialProfileSetUsage profile, IfcAxis2Placement3D placement, double length) : base(host, profile, placement, length) { }
         public IfcBuiltElement(IfcProduct host, IfcMaterialProfileSetUsage profile, IfcAxis2Placement3D placement, Tuple<double, double> arcOrigin, double arcAngle) : base(host, profile, placement, arcOrigin, arcAngle) { }
@@ -24,25 +24,25 @@ namespace ZenviNia.Ifc
             if (beam != null || this is IfcMember || this is IfcColumn || this is IfcPile)
             {
                 Plane pln = Plane.Unset;
-                IfcSweptAreaSolid sas = null;
-                List<IfcBooleanOperand> ibo = new List<IfcBooleanOperand>();
-                // fny fills pln and sas from the current representation; an extruded solid takes
-                // the first branch and nothing is rebuilt for it.
-                fny(ref pln, ref sas, ibo);
-                IfcExtrudedAreaSolid eas = sas as IfcExtrudedAreaSolid;
-                if (eas != null)
+                IfcSweptAreaSolid sweptSolid = null;
+                List<IfcBooleanOperand> operands = new List<IfcBooleanOperand>();
+                // FindAxisAndSolid fills pln and sweptSolid from the current representation; an
+                // extruded solid takes the first branch and nothing is rebuilt for it.
+                FindAxisAndSolid(ref pln, ref sweptSolid, operands);
+                IfcExtrudedAreaSolid extrusion = sweptSolid as IfcExtrudedAreaSolid;
+                if (extrusion != null)
                 {
-                    IfcArbitraryClosedProfileDef acpd = eas.SweptArea as IfcArbitraryClosedProfileDef;
-                    if (acpd != null)
+                    IfcArbitraryClosedProfileDef closedProfile = extrusion.SweptArea as IfcArbitraryClosedProfileDef;
+                    if (closedProfile != null)
                     {
-                        string name = acpd.Name;
+                        string name = closedProfile.Name;
                         if (string.IsNullOrEmpty(name))
                         {
-                            foreach (IfcPropertySingleValue psv in Extract<IfcPropertySingleValue>())
+                            foreach (IfcPropertySingleValue property in Extract<IfcPropertySingleValue>())
                             {
-                                if (string.Compare(psv.Name, "STRUCTURAL SECTION DESCRIPTION", true) == 0)
+                                if (string.Compare(property.Name, "STRUCTURAL SECTION DESCRIPTION", true) == 0)
                                 {
-                                    name = psv.NominalValue.Value.ToString();
+                                    name = property.NominalValue.Value.ToString();
                                     break;
                                 }
                             }
@@ -51,51 +51,51 @@ namespace ZenviNia.Ifc
                 }
                 else
                 {
-                    foreach (IfcShapeModel ism in Representation.Representations)
+                    foreach (IfcShapeModel shapeModel in Representation.Representations)
                     {
-                        List<IfcFacetedBrep> lifb = new List<IfcFacetedBrep>(ism.Items.Count);
-                        foreach (IfcRepresentationItem iri in ism.Items)
+                        List<IfcFacetedBrep> breps = new List<IfcFacetedBrep>(shapeModel.Items.Count);
+                        foreach (IfcRepresentationItem item in shapeModel.Items)
                         {
-                            IfcFacetedBrep fb = iri as IfcFacetedBrep;
+                            IfcFacetedBrep fb = item as IfcFacetedBrep;
                             if (fb != null)
-                                lifb.Add(fb);
+                                breps.Add(fb);
                         }
                         // A representation is rebuilt only when all of its items are faceted
                         // breps; an empty or mixed item list is skipped.
-                        if (lifb.Count > 0 && lifb.Count == ism.Items.Count)
+                        if (breps.Count > 0 && breps.Count == shapeModel.Items.Count)
                         {
                             string name = "";
                             // The first property whose name matches case-insensitively wins; with
                             // no match the name stays empty and the representation is left as is.
-                            foreach (IfcPropertySingleValue psv in Extract<IfcPropertySingleValue>())
+                            foreach (IfcPropertySingleValue property in Extract<IfcPropertySingleValue>())
                             {
-                                if (string.Compare(psv.Name, "STRUCTURAL SECTION DESCRIPTION", true) == 0)
+                                if (string.Compare(property.Name, "STRUCTURAL SECTION DESCRIPTION", true) == 0)
                                 {
-                                    name = psv.NominalValue.Value.ToString();
+                                    name = property.NominalValue.Value.ToString();
                                     break;
                                 }
                             }
                             if (!string.IsNullOrEmpty(name))
                             {
-                                IfcRepresentationItem.GeometryOptimizeOptions gor = new IfcRepresentationItem.GeometryOptimizeOptions(Database);
+                                IfcRepresentationItem.GeometryOptimizeOptions optimizeOptions = new IfcRepresentationItem.GeometryOptimizeOptions(Database);
                                 // A name not found in the catalogue still goes ahead, just without
                                 // a nominated profile.
-                                ZenviNia.Structure.Props.StructBaseProperties ssd = ZenviNia.Structure.StructureModel.mCatalogue.azm(name);
-                                if (ssd != null)
-                                    gor.NominatedProfile = ssd.__nd22ac7780c3e6822dc147a2d(Database, name, Database.ScaleSI, new List<int>());
+                                ZenviNia.Structure.Props.StructBaseProperties sectionProperties = ZenviNia.Structure.StructureModel.mCatalogue.azm(name);
+                                if (sectionProperties != null)
+                                    optimizeOptions.NominatedProfile = sectionProperties.__nd22ac7780c3e6822dc147a2d(Database, name, Database.ScaleSI, new List<int>());
                                 // Only a single brep is replaced, and only by the first optimized
                                 // item when that item is a geometric representation item.
-                                if (lifb.Count == 1)
+                                if (breps.Count == 1)
                                 {
-                                    List<IfcRepresentationItem> bv = lifb[0].Outer.OptimizeGeometry(gor);
-                                    if (bv != null && bv.Count > 0)
+                                    List<IfcRepresentationItem> optimized = breps[0].Outer.OptimizeGeometry(optimizeOptions);
+                                    if (optimized != null && optimized.Count > 0)
                                     {
-                                        IfcGeometricRepresentationItem igri = bv[0] as IfcGeometricRepresentationItem;
-                                        if (igri != null)
-                                            fns(igri, true);
+                                        IfcGeometricRepresentationItem geometricItem = optimized[0] as IfcGeometricRepresentationItem;
+                                        if (geometricItem != null)
+                                            ReplaceBody(geometricItem, true);
                                     }
                                 }
-                                else if (lifb.Count == 2)
+                                else if (breps.Count == 2)
                                 {
                                     // Two breps on a section whose name starts with "Circular"
                                     // pass silently; other names, and three or more breps, only
@@ -127,7 +127,7 @@ namespace ZenviNia.Ifc
 			// the exception.
 			if (face.Faces.Count != 1)
 				throw new Exception(nature + " must be Brep with one face only");
-			IfcProfileDef ipd = IfcArbitraryClosedProfileDef.dkh(db, name, face, tol, angTol, guidance, genData, out pln);
+			IfcProfileDef profile = IfcArbitraryClosedProfileDef.FromPlanarFace(db, name, face, tol, angTol, guidance, genData, out pln);
 			// An offset within tol is ignored. Otherwise the plane moves along its unit normal,
 			// e.g. offset 0.2 with normal (0,0,2) moves the origin by (0,0,0.2).
 			if (Math.Abs(offset) > tol)
@@ -136,16 +136,15 @@ namespace ZenviNia.Ifc
 				v.Unitize();
 				pln = new Plane(pln.Origin + offset * v, pln.XAxis, pln.YAxis);
 			}
-			IfcProduct host = efj();
-			// With a host from efj the placement comes from its fob; otherwise a new local
-			// placement sits at pln.
-			ObjectPlacement = host == null ? new IfcLocalPlacement(new IfcAxis2Placement3D(db, pln, genData), genData) : host.fob(pln, genData);
-			return ipd;
+			IfcProduct host = HostProduct();
+			// With a host product the placement is made relative to its placement; otherwise a new
+			// local placement sits at pln.
+			ObjectPlacement = host == null ? new IfcLocalPlacement(new IfcAxis2Placement3D(db, pln, genData), genData) : host.LocalPlacementAt(pln, genData);
+			return profile;
 		}
 		protected IfcProfileDef getAreaProfile(DatabaseIfc db, string name, Polyline p, double offset, bool forceUp, Vector3d guidance, List<int> genData, ref Plane pln)
 		{
-			Plane v = CurveApproximator.GetPlane(p, Database.Tolerance);
-            pln = v;
+			pln = CurveApproximator.GetPlane(p, Database.Tolerance);
             // Only a mostly downward normal is flipped: (0,0,-1) becomes (0,0,1), but (0.9,0,-0.4)
             // stays because its Z is within 0.5. Negating Y reverses the normal while keeping X.
             if (forceUp)
@@ -171,8 +170,8 @@ namespace ZenviNia.Ifc
 				v1.Unitize();
 				pln = new Plane(pln.Origin + offset * v1, pln.XAxis, pln.YAxis);
 			}
-			IfcProduct ip = efj();
-			ObjectPlacement = ip == null ? new IfcLocalPlacement(new IfcAxis2Placement3D(db, pln, genData), genData) : ip.fob(pln, genData);
+			IfcProduct host = HostProduct();
+			ObjectPlacement = host == null ? new IfcLocalPlacement(new IfcAxis2Placement3D(db, pln, genData), genData) : host.LocalPlacementAt(pln, genData);
 			return new IfcArbitraryClosedProfileDef(db, name, pl, genData);
 		}
 		protected IfcProfileDef getAreaProfile(DatabaseIfc db, string name, Curve c, double offset, string nature, double tol, List<int> genData, ref Plane pln)
@@ -195,9 +194,9 @@ namespace ZenviNia.Ifc
                 v.Unitize();
                 pln = new Plane(pln.Origin + offset * v, pln.XAxis, pln.YAxis);
             }
-            IfcProduct host = efj();
-            ObjectPlacement = host == null ? new IfcLocalPlacement(new IfcAxis2Placement3D(db, pln, genData), genData) : host.fob(pln, genData);
-            return IfcProfileDef.frg(db, name, c1, tol, tol, genData);
+            IfcProduct host = HostProduct();
+            ObjectPlacement = host == null ? new IfcLocalPlacement(new IfcAxis2Placement3D(db, pln, genData), genData) : host.LocalPlacementAt(pln, genData);
+            return IfcProfileDef.FromCurve(db, name, c1, tol, tol, genData);
 		}
 		/// <summary>
 		/// Takes the first material association on the type whose material is a layer set, and
@@ -205,32 +204,32 @@ namespace ZenviNia.Ifc
 		/// </summary>
 		protected void setStandardCaseAreaExtrusion(IfcProfileDef pd, IfcBuiltElementType type, double offset, bool positive, Plane pln, List<Plane> clippings, List<int> genData)
 		{
-			IfcMaterialLayerSet ils = null;
-			while(ils == null)
+			IfcMaterialLayerSet layerSet = null;
+			while(layerSet == null)
 			{
                 foreach(IfcRelAssociates ra in type.mHasAssociations)
                 {
-					IfcRelAssociatesMaterial ram = ra as IfcRelAssociatesMaterial;
-					if (ram == null)
+					IfcRelAssociatesMaterial materialAssociation = ra as IfcRelAssociatesMaterial;
+					if (materialAssociation == null)
 						continue;
-					ils = ram.RelatingMaterial as IfcMaterialLayerSet;
-					if(ils != null)
+					layerSet = materialAssociation.RelatingMaterial as IfcMaterialLayerSet;
+					if(layerSet != null)
 						break;
                 }
 				break;
 			}
-			if(ils == null)
+			if(layerSet == null)
 				throw new Exception("setStandardCaseAreaExtrusion found no IfcMaterialLayerSet for type " + type);
-			setStandardCase(pd, ils, offset, positive, pln, clippings, genData);
+			setStandardCase(pd, layerSet, offset, positive, pln, clippings, genData);
 		}
 		protected void setStandardCase(IfcProfileDef pd, IfcMaterialLayerSet ls, double offset, bool positive, Plane pln, List<Plane> clippings, List<int> genData)
 		{
 			// Layers stack along AXIS3, with the sense taken from positive and offset as the
 			// offset from the reference.
-			IfcMaterialLayerSetUsage mlsu = new IfcMaterialLayerSetUsage(ls, IfcLayerSetDirectionEnum.AXIS3, positive ? IfcDirectionSenseEnum.POSITIVE : IfcDirectionSenseEnum.NEGATIVE, offset);
+			IfcMaterialLayerSetUsage layerSetUsage = new IfcMaterialLayerSetUsage(ls, IfcLayerSetDirectionEnum.AXIS3, positive ? IfcDirectionSenseEnum.POSITIVE : IfcDirectionSenseEnum.NEGATIVE, offset);
             // Every created entity's StepId is appended to genData in creation order.
-            genData.Add(mlsu.StepId);
-			mlsu.Associate(this);
+            genData.Add(layerSetUsage.StepId);
+			layerSetUsage.Associate(this);
 			// The body sits at WorldXY in local coordinates; pln is carried only by the placement
 			// set at the end.
 			IfcExtrudedAreaSolid body1 = new IfcExtrudedAreaSolid(pd, Plane.WorldXY, ls.TotalThickness, genData);
@@ -285,28 +284,28 @@ namespace ZenviNia.Ifc
 				Representation = new IfcProductDefinitionShape(sr);
 				genData.Add(Representation.StepId);
 			}
-			IfcObjectPlacement iop = ObjectPlacement;
-			if (iop != null)
+			IfcObjectPlacement oldPlacement = ObjectPlacement;
+			if (oldPlacement != null)
 			{
 				// The old placement stops listing this element before it is disposed and replaced.
-				iop.mPlacesObject.Remove(this);
-				iop.Dispose(true);
+				oldPlacement.mPlacesObject.Remove(this);
+				oldPlacement.Dispose(true);
 			}
-			IfcProduct host = efj();
-			ObjectPlacement = host == null ? new IfcLocalPlacement(new IfcAxis2Placement3D(Database, pln, genData), genData) : host.fob(pln, genData);
+			IfcProduct host = HostProduct();
+			ObjectPlacement = host == null ? new IfcLocalPlacement(new IfcAxis2Placement3D(Database, pln, genData), genData) : host.LocalPlacementAt(pln, genData);
 		}
 		protected void setStandardCase(IfcProfileDef pd, IfcBuiltElementType type, double offset, bool positive, Plane pln, List<Plane> clippings, List<int> genData)
 		{
-			IfcMaterialLayerSet ils = null;
-			while(ils == null)
+			IfcMaterialLayerSet layerSet = null;
+			while(layerSet == null)
 			{
                 foreach(IfcRelAssociates ra in type.mHasAssociations)
                 {
-					IfcRelAssociatesMaterial ram = ra as IfcRelAssociatesMaterial;
-					if (ram == null)
+					IfcRelAssociatesMaterial materialAssociation = ra as IfcRelAssociatesMaterial;
+					if (materialAssociation == null)
 						continue;
-					ils = ram.RelatingMaterial as IfcMaterialLayerSet;
-					if(ils != null)
+					layerSet = materialAssociation.RelatingMaterial as IfcMaterialLayerSet;
+					if(layerSet != null)
 						break;
                 }
 				// The relating type is set before the check below, so it stays set even when the
@@ -314,38 +313,37 @@ namespace ZenviNia.Ifc
 				setRelatingType(type);
 				break;
 			}
-			if(ils == null)
+			if(layerSet == null)
 				throw new Exception("setStandardCase found no IfcMaterialLayerSet for type " + type);
-			setStandardCase(pd, ils, offset, positive, pln, clippings, genData);
+			setStandardCase(pd, layerSet, offset, positive, pln, clippings, genData);
 		}
         /// <summary>
         /// Returns null when neither a bounded curve nor a swept solid can be found.
         /// </summary>
         internal IfcStructuralMember.AnalysisLineResult GetAnalysisLine(double tol)
         {
-            Plane pl = Plane.Unset;
-            Plane pln = pl;
-            IfcSweptAreaSolid sas = null;
-            List<IfcBooleanOperand> ibo = new List<IfcBooleanOperand>();
-            IfcBoundedCurve b = fny(ref pln, ref sas, ibo);
-            IfcColumn ic = this as IfcColumn;
-            if(ic != null)
+            Plane pln = Plane.Unset;
+            IfcSweptAreaSolid sweptSolid = null;
+            List<IfcBooleanOperand> operands = new List<IfcBooleanOperand>();
+            IfcBoundedCurve b = FindAxisAndSolid(ref pln, ref sweptSolid, operands);
+            IfcColumn column = this as IfcColumn;
+            if(column != null)
             {
-                // Only columns get a second attempt, after fpf optimizes the representation.
-                if (b == null && sas == null)
+                // Only columns get a second attempt, after OptimizeItems optimizes the representation.
+                if (b == null && sweptSolid == null)
                 {
-                    IfcProductDefinitionShape ipds = Representation;
-                    if (ipds != null)
+                    IfcProductDefinitionShape shape = Representation;
+                    if (shape != null)
                     {
-                        ipds.fpf(new IfcRepresentationItem.GeometryOptimizeOptions(Database.Tolerance, Database.Tolerance, Database.ToleranceAngleRadians) { ExtrusionFaceBased = oou });
-                        b = fny(ref pln, ref sas, ibo);
+                        shape.OptimizeItems(new IfcRepresentationItem.GeometryOptimizeOptions(Database.Tolerance, Database.Tolerance, Database.ToleranceAngleRadians) { ExtrusionFaceBased = mExtrusionFaceBased });
+                        b = FindAxisAndSolid(ref pln, ref sweptSolid, operands);
                     }
                 }
             }
-            if (b == null && sas == null)
+            if (b == null && sweptSolid == null)
                 return null;
-            Transform t = fnx();
-            IfcStructuralMember.AnalysisLineResult ur = new IfcStructuralMember.AnalysisLineResult(this);
+            Transform t = LocalToGlobal();
+            IfcStructuralMember.AnalysisLineResult result = new IfcStructuralMember.AnalysisLineResult(this);
             if (b != null)
             {
                 Curve c = b.GenerateCurve(tol);
@@ -353,18 +351,18 @@ namespace ZenviNia.Ifc
                 {
                     c.Transform(t);
                     // Only the end points are kept, so a curved axis becomes its chord.
-                    ur.Line = new Line(c.PointAtStart, c.PointAtEnd);
+                    result.Line = new Line(c.PointAtStart, c.PointAtEnd);
                 }
             }
             // The swept solid is tried when the curve gave no valid line; the transform is passed
             // in here rather than applied afterwards.
-            if (!ur.Line.IsValid && sas != null)
+            if (!result.Line.IsValid && sweptSolid != null)
             {
-                Curve c = sas.SweepAxis(t, tol);
+                Curve c = sweptSolid.SweepAxis(t, tol);
                 if (c != null)
-                    ur.Line = new Line(c.PointAtStart, c.PointAtEnd);
+                    result.Line = new Line(c.PointAtStart, c.PointAtEnd);
             }
-            return ur;
+            return result;
         }
     }
 }

@@ -13,7 +13,7 @@ namespace ZenviNia.Ifc
     public abstract class IfcElement : IfcProduct
     {
         internal string mTag = null;
-        internal bool oou = false;
+        internal bool mExtrusionFaceBased = false;
         public string Tag { get { return mTag; } set { mTag = value; } }
 
         protected IfcElement() : base() { }
@@ -75,7 +75,7 @@ namespace ZenviNia.Ifc
         private static IfcObjectPlacement placementAt(IfcObjectDefinition host, Plane plane, List<int> genData)
         {
             IfcProduct product = host as IfcProduct;
-            return product != null ? product.fob(plane, genData) : new IfcLocalPlacement(new IfcAxis2Placement3D(host.Database, plane, genData), genData);
+            return product != null ? product.LocalPlacementAt(plane, genData) : new IfcLocalPlacement(new IfcAxis2Placement3D(host.Database, plane, genData), genData);
         }
         /// <summary>
         /// Z along the first segment; Y is the orientation made normal to it, or world Z (world Y
@@ -169,7 +169,7 @@ namespace ZenviNia.Ifc
         /// solid, unwrapping clipping results whose cutting operands are collected; the plane is
         /// the solid's position.
         /// </summary>
-        internal IfcBoundedCurve fny(ref Plane plane, ref IfcSweptAreaSolid solid, List<IfcBooleanOperand> operands)
+        internal IfcBoundedCurve FindAxisAndSolid(ref Plane plane, ref IfcSweptAreaSolid solid, List<IfcBooleanOperand> operands)
         {
             IfcBoundedCurve curve = null;
             if (mRepresentation == null)
@@ -204,7 +204,7 @@ namespace ZenviNia.Ifc
         /// Replaces the items of the body representation by the given item; with dispose set the
         /// old items no longer used elsewhere are disposed.
         /// </summary>
-        internal void fns(IfcGeometricRepresentationItem item, bool dispose)
+        internal void ReplaceBody(IfcGeometricRepresentationItem item, bool dispose)
         {
             IfcShapeModel body = mRepresentation == null ? null : (mRepresentation.Representations.FirstOrDefault(x => x.RepresentationIdentifier == "Body") ?? mRepresentation.Representations.FirstOrDefault());
             if (body == null)

@@ -64,7 +64,7 @@ namespace ZenviNia.Ifc
         /// <summary>
         /// The product this one is contained in or is a part of, or null.
         /// </summary>
-        internal IfcProduct efj()
+        internal IfcProduct HostProduct()
         {
             if (mContainedInStructure != null)
                 return mContainedInStructure.mRelatingStructure;
@@ -73,7 +73,7 @@ namespace ZenviNia.Ifc
         /// <summary>
         /// A placement at the global plane, relative to this product's placement.
         /// </summary>
-        internal IfcObjectPlacement fob(Plane plane, List<int> genData)
+        internal IfcObjectPlacement LocalPlacementAt(Plane plane, List<int> genData)
         {
             if (mObjectPlacement == null)
                 return new IfcLocalPlacement(new IfcAxis2Placement3D(mDatabase, plane, genData), genData);
@@ -83,7 +83,7 @@ namespace ZenviNia.Ifc
         /// <summary>
         /// From the product's local coordinates to global ones.
         /// </summary>
-        internal Transform fnx()
+        internal Transform LocalToGlobal()
         {
             return mObjectPlacement == null ? Transform.Identity : Transform.ChangeBasis(mObjectPlacement.GlobalPlane(), Plane.WorldXY);
         }
@@ -246,7 +246,7 @@ namespace ZenviNia.Ifc
             mRepresentations.AddRange(s.mRepresentations.Select(x => db.Factory.Duplicate(x, options)));
         }
         public IfcProductDefinitionShape(IfcShapeModel representation) : base(representation.Database) { mRepresentations.Add(representation); }
-        internal static IfcProductDefinitionShape fpe(IfcGeometricRepresentationItem item, List<int> genData)
+        internal static IfcProductDefinitionShape FromItem(IfcGeometricRepresentationItem item, List<int> genData)
         {
             IfcShapeRepresentation representation = new IfcShapeRepresentation(item);
             genData?.Add(representation.StepId);
@@ -257,7 +257,7 @@ namespace ZenviNia.Ifc
         /// <summary>
         /// Each item that optimizes is replaced by its results; true when anything changed.
         /// </summary>
-        internal bool fpf(IfcRepresentationItem.GeometryOptimizeOptions options)
+        internal bool OptimizeItems(IfcRepresentationItem.GeometryOptimizeOptions options)
         {
             bool changed = false;
             foreach (IfcShapeModel model in mRepresentations)

@@ -19,7 +19,7 @@ namespace ZenviNia.Ifc
         internal IfcProfileDef(DatabaseIfc db, IfcProfileDef p, DuplicateOptions options) : base(db, p) { mProfileType = p.mProfileType; mProfileName = p.mProfileName; }
 
         // A closed planar curve lying in the XY plane becomes an arbitrary closed profile.
-        internal static IfcProfileDef frg(DatabaseIfc db, string name, Curve curve, double tol, double deviationTol, List<int> genData)
+        internal static IfcProfileDef FromCurve(DatabaseIfc db, string name, Curve curve, double tol, double deviationTol, List<int> genData)
         {
             IfcCurve outer = IfcCurve.getCurve(db, curve, new IfcRepresentationItem.CurveContext(tol, deviationTol, db.ToleranceAngleRadians), genData);
             IfcArbitraryClosedProfileDef profile = new IfcArbitraryClosedProfileDef(db, name, outer);
@@ -53,7 +53,7 @@ namespace ZenviNia.Ifc
         }
         // The profile of a single planar face, in the face's plane; the plane is flipped when its
         // normal points away from a valid guidance vector.
-        internal static IfcProfileDef dkh(DatabaseIfc db, string name, Brep face, double tol, double angTol, Vector3d guidance, List<int> genData, out Plane plane)
+        internal static IfcProfileDef FromPlanarFace(DatabaseIfc db, string name, Brep face, double tol, double angTol, Vector3d guidance, List<int> genData, out Plane plane)
         {
             BrepFace bf = face.Faces[0];
             plane = BrepBuilder.GetSurfacePlane(bf, tol);

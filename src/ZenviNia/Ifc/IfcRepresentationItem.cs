@@ -132,9 +132,9 @@ namespace ZenviNia.Ifc
             // ignored.
             if (string.Compare(sName, ResourceStringLoader.Lookup(43452)) == 0)
             {
-               foreach (System.Xml.XmlNode sub3 in xmlNode.ChildNodes)
+               foreach (System.Xml.XmlNode layerNode in xmlNode.ChildNodes)
                {
-                  IfcPresentationLayerAssignment i = Database.ParseXml<IfcPresentationLayerAssignment>(sub3 as System.Xml.XmlElement);
+                  IfcPresentationLayerAssignment i = Database.ParseXml<IfcPresentationLayerAssignment>(layerNode as System.Xml.XmlElement);
                   if (i != null)
                      i.AssignedItems.Add(this);
                }
@@ -142,10 +142,10 @@ namespace ZenviNia.Ifc
             }
             if (string.Compare(sName, ResourceStringLoader.Lookup(43395)) == 0)
             {
-               foreach (System.Xml.XmlNode sub4 in xmlNode.ChildNodes)
+               foreach (System.Xml.XmlNode styleNode in xmlNode.ChildNodes)
                {
                   // Each styled child links itself to this item through its Item property.
-                  IfcStyledItem styled = Database.ParseXml<IfcStyledItem>(sub4 as System.Xml.XmlElement);
+                  IfcStyledItem styled = Database.ParseXml<IfcStyledItem>(styleNode as System.Xml.XmlElement);
                   if (styled != null)
                      styled.Item = this;
                }
@@ -156,8 +156,7 @@ namespace ZenviNia.Ifc
       internal override void WriteXml(System.Xml.XmlElement xmlElement,BaseClassIfc host,Dictionary<string, System.Xml.XmlElement> dict)
       {
          base.WriteXml(xmlElement, host, dict);
-         IfcPresentationLayerAssignment layer = mLayerAssignment;
-         if (layer != null)
+         if (mLayerAssignment != null)
          {
             // The assignment is written inside its own wrapper element, with this item as host.
             System.Xml.XmlElement xmlPresentationLayerAssignments = xmlElement.OwnerDocument.CreateElement(ResourceStringLoader.Lookup(43452), Database.mXmlNamespace);
@@ -195,7 +194,7 @@ namespace ZenviNia.Ifc
       /// <summary>
       /// The count of failed items is discarded.
       /// </summary>
-      public List<Rhino.Geometry.GeometryBase> GetGeometry(GeometryGenerateOptions options) {  int last = 0; return GenerateGeometryList(options, ref last); }
+      public List<Rhino.Geometry.GeometryBase> GetGeometry(GeometryGenerateOptions options) {  int failures = 0; return GenerateGeometryList(options, ref failures); }
 
       /// <summary>
       /// Returns replacement items, or null when nothing simpler is found. Every result gets a copy
@@ -207,9 +206,9 @@ namespace ZenviNia.Ifc
          // A shell model with exactly one shell holding exactly one advanced face is tested
          // against a cylinder within DeviationTolerance. A valid fit becomes a circle profile of
          // the cylinder's radius, extruded by its total height.
-         if(this is IfcShellBasedSurfaceModel sbsm)
+         if(this is IfcShellBasedSurfaceModel shellModel)
          {
-            List<IfcShell> shells = sbsm.SbsmBoundary.ToList();
+            List<IfcShell> shells = shellModel.SbsmBoundary.ToList();
             if (shells.Count == 1)
             {
                List<IfcFace> faces = shells[0].CfsFaces.ToList();
@@ -478,23 +477,23 @@ namespace ZenviNia.Ifc
       {
          // An item that generates no geometry yields an empty box.
          Rhino.Geometry.BoundingBox bb = Rhino.Geometry.BoundingBox.Empty;
-         int last = 0;
-         List<Rhino.Geometry.GeometryBase> gbs = GenerateGeometryList(new GeometryGenerateOptions(tol,tol,(Database == null ? DatabaseIfc.DefaultToleranceAngleRadians : Database.ToleranceAngleRadians)) { Precise = accurate }, ref last);
-         if (gbs != null)
+         int failures = 0;
+         List<Rhino.Geometry.GeometryBase> geometries = GenerateGeometryList(new GeometryGenerateOptions(tol,tol,(Database == null ? DatabaseIfc.DefaultToleranceAngleRadians : Database.ToleranceAngleRadians)) { Precise = accurate }, ref failures);
+         if (geometries != null)
          {
-            foreach (Rhino.Geometry.GeometryBase g in gbs)
+            foreach (Rhino.Geometry.GeometryBase g in geometries)
                bb.Union(g.GetBoundingBox(accurate));
          }
          return bb;
       }
       public virtual Rhino.Geometry.BoundingBox GetBoundingBox(Rhino.Geometry.Plane plane, bool accurate, double tol)
       {
-         int last = 0;
-         List<Rhino.Geometry.GeometryBase> gbs = GenerateGeometryList(new GeometryGenerateOptions(tol,tol,(Database == null ? DatabaseIfc.DefaultToleranceAngleRadians : Database.ToleranceAngleRadians)) { Precise = accurate }, ref last);
+         int failures = 0;
+         List<Rhino.Geometry.GeometryBase> geometries = GenerateGeometryList(new GeometryGenerateOptions(tol,tol,(Database == null ? DatabaseIfc.DefaultToleranceAngleRadians : Database.ToleranceAngleRadians)) { Precise = accurate }, ref failures);
          Rhino.Geometry.BoundingBox bb = Rhino.Geometry.BoundingBox.Empty;
-         if (gbs != null && gbs.Count > 0)
+         if (geometries != null && geometries.Count > 0)
          {
-            foreach (Rhino.Geometry.GeometryBase g in gbs)
+            foreach (Rhino.Geometry.GeometryBase g in geometries)
                bb.Union(g.GetBoundingBox(plane));
          }
          return bb;
@@ -507,7 +506,7 @@ namespace ZenviNia.Ifc
       internal void ApplyTransform(PointTransformer transformer)
       {
          // Angular tolerance in radians, 0.1 degrees, handed to the plane conversions below.
-         double tol = 0.0017453292519943296;
+         double angTol = DatabaseIfc.DefaultToleranceAngleRadians;
          // Both operands use the same transformer, so points they share are moved only once.
          if (this is IfcBooleanClippingResult clipping)
          {
@@ -570,7 +569,7 @@ namespace ZenviNia.Ifc
                // The placement is rebuilt as a new entity. The transform returned in tp becomes
                // the one applied to the profile, and when tp is not valid the profile is left
                // unchanged.
-               Rhino.Geometry.Plane pln = ZenviNia.Geometry.BasicOpenNurbs.TransformPlane(p3d.Plane(),transformer.transformation,tol,out tp);
+               Rhino.Geometry.Plane pln = ZenviNia.Geometry.BasicOpenNurbs.TransformPlane(p3d.Plane(),transformer.transformation,angTol,out tp);
                extruded.Position = new IfcAxis2Placement3D(Database, pln);
                t= tp.IsValid ? tp : Rhino.Geometry.Transform.Unset;
             }
@@ -588,7 +587,7 @@ namespace ZenviNia.Ifc
                      return;
                   Rhino.Geometry.Plane pln = a2d.Plane();
                   tp = Rhino.Geometry.Transform.Unset;
-                  Rhino.Geometry.Plane pln2 = ZenviNia.Geometry.BasicOpenNurbs.TransformPlane(pln, t, tol, out tp);
+                  Rhino.Geometry.Plane pln2 = ZenviNia.Geometry.BasicOpenNurbs.TransformPlane(pln, t, angTol, out tp);
                   // Only the origin and X axis of the result are kept; their Z components are
                   // dropped.
                   parameterized.Position = new IfcAxis2Placement2D(Database, new Rhino.Geometry.Point2d(pln2.Origin.X, pln2.Origin.Y), new Rhino.Geometry.Vector2d(pln2.XAxis.X, pln2.XAxis.Y));
@@ -637,7 +636,7 @@ namespace ZenviNia.Ifc
          else if (this is IfcPlane plane)
          {
             Rhino.Geometry.Transform tp = Rhino.Geometry.Transform.Unset;
-            Rhino.Geometry.Plane pln = ZenviNia.Geometry.BasicOpenNurbs.TransformPlane(plane.Position.Plane(), transformer.transformation, tol, out tp);
+            Rhino.Geometry.Plane pln = ZenviNia.Geometry.BasicOpenNurbs.TransformPlane(plane.Position.Plane(), transformer.transformation, angTol, out tp);
             plane.Position = new IfcAxis2Placement3D(Database, pln);
          }
          else if (this is IfcPolyline polyline)
@@ -647,7 +646,7 @@ namespace ZenviNia.Ifc
          }
          else if (this is IfcTessellatedFaceSet tessellated)
          {
-            transformer.TransformPointList(tessellated.Coordinates as IfcCartesianPointList3D);
+            transformer.TransformPointList(tessellated.Coordinates);
          }
          else
             throw new NotImplementedException(ResourceStringLoader.Lookup(43686)); 
@@ -678,7 +677,7 @@ namespace ZenviNia.Ifc
          /// <summary>
          /// 0.1 degrees in radians.
          /// </summary>
-         private double mAngleTolerance = 0.0017453292519943296;
+         private double mAngleTolerance = DatabaseIfc.DefaultToleranceAngleRadians;
          private bool mExtrusionFaceBased = false;
          protected bool mPermanentChange = false;
          private IfcProfileDef mNominatedProfile = null;
@@ -821,8 +820,8 @@ namespace ZenviNia.Ifc
          /// Without a database, this uses 0.000001, 0.1 degrees and no model view, so advanced
          /// breps stay off.
          /// </summary>
-         public GeometryToIfcOptions(double deviationTolerance, DatabaseIfc db) : this(deviationTolerance, (db == null ? 0.000001 : db.Tolerance), (db== null? 0.0017453292519943296:db.ToleranceAngleRadians), (db == null ? ModelView.Ifc4NotAssigned : db.ModelView)) { }
-         public GeometryToIfcOptions(double deviationTolerance, Rhino.Geometry.MeshingParameters meshingParameters, DatabaseIfc db) : base(deviationTolerance, (db==null? 0.000001 : db.Tolerance), (db == null ? 0.0017453292519943296 : db.ToleranceAngleRadians))
+         public GeometryToIfcOptions(double deviationTolerance, DatabaseIfc db) : this(deviationTolerance, (db == null ? 0.000001 : db.Tolerance), (db== null? DatabaseIfc.DefaultToleranceAngleRadians:db.ToleranceAngleRadians), (db == null ? ModelView.Ifc4NotAssigned : db.ModelView)) { }
+         public GeometryToIfcOptions(double deviationTolerance, Rhino.Geometry.MeshingParameters meshingParameters, DatabaseIfc db) : base(deviationTolerance, (db==null? 0.000001 : db.Tolerance), (db == null ? DatabaseIfc.DefaultToleranceAngleRadians : db.ToleranceAngleRadians))
          {
             MeshingParameters = meshingParameters;
             if (db != null)
