@@ -26,8 +26,8 @@ internal class PlanarBoltGroup : TEKLABoltGroup
     internal Plane WorkPlane;
     internal List<Point2d> Points = new List<Point2d>();
     public PlanarBoltGroup() : base() { }
-    internal PlanarBoltGroup(Plane centre, List<Point2d> pts0, TEKLABoltProperties prop, TEKLABoltActive active, List<TEKLAPart> mems) : base(prop,active, mems) { WorkPlane = centre; Points = pts0; }
-    internal override TSM.BoltGroup __n5af0acca57065538ce20fc86(TSM.Part connectedPart, TEKLAPart.GenerateOptions opt)
+    internal PlanarBoltGroup(Plane centre, List<Point2d> points, TEKLABoltProperties prop, TEKLABoltActive active, List<TEKLAPart> members) : base(prop,active, members) { WorkPlane = centre; Points = points; }
+    internal override TSM.BoltGroup CreateBoltGroup(TSM.Part connectedPart, TEKLAPart.GenerateOptions opt)
     {
         Point3d o = WorkPlane.Origin;
         // Only the origin is scaled by 1000; the axis vectors are directions, so their length does
@@ -37,14 +37,14 @@ internal class PlanarBoltGroup : TEKLABoltGroup
         Vector3d x = WorkPlane.XAxis;
         Vector3d y = WorkPlane.YAxis;
         TSM.BoltXYList boltList = new TSM.BoltXYList();
-        if (bxl != null)
-            bxl.byc(boltList);
+        if (Active != null)
+            Active.ApplyTo(boltList);
 
-        bxr(boltList, connectedPart, opt);
+        ApplyToBoltGroup(boltList, connectedPart, opt);
         // The handler is first set back to the global plane, and the new plane is then given in
         // global coordinates, so the origin and axes are read in world space.
-        opt.ccp.GetWorkPlaneHandler().SetCurrentTransformationPlane(new TSM.TransformationPlane());
-        bool set = opt.ccp.GetWorkPlaneHandler().SetCurrentTransformationPlane(new TSM.TransformationPlane(new TSG.Point(o.X, o.Y, o.Z), new TSG.Vector(x.X, x.Y, x.Z), new TSG.Vector(y.X, y.Y, y.Z)));
+        opt.Model.GetWorkPlaneHandler().SetCurrentTransformationPlane(new TSM.TransformationPlane());
+        bool set = opt.Model.GetWorkPlaneHandler().SetCurrentTransformationPlane(new TSM.TransformationPlane(new TSG.Point(o.X, o.Y, o.Z), new TSG.Vector(x.X, x.Y, x.Z), new TSG.Vector(y.X, y.Y, y.Z)));
         if (!set)
             ggBasic.printMessage("Transform not set for boltGroup: "+ o.ToString() + " " +x.ToString() + " "+ y.ToString());
         // In the local plane the group runs from the origin along +X, so each point's X and Y
@@ -59,10 +59,10 @@ internal class PlanarBoltGroup : TEKLABoltGroup
         }
         // The success and failure counters are kept on StructureModel, so every bolt group that is
         // tried adds to exactly one of them.
-        if (!boltList.Insert()) { ggBasic.printMessage("Failed to insert BoltGroup"); StructureModel.bdm++; }
-        else StructureModel.bdl++;
+        if (!boltList.Insert()) { ggBasic.printMessage("Failed to insert BoltGroup"); StructureModel.sCountFailedBoltGroups++; }
+        else StructureModel.sCountBoltGroups++;
 
-        if (bxm != null && bxm.byp)
+        if (Properties != null && Properties.TrueColor)
         {
             if (!boltList.SetUserProperty("TrueColor", "5000000"))
                 ggBasic.printMessage("Failed to set boltGroup UDA" );
@@ -79,17 +79,17 @@ internal class PlanarBoltGroup : TEKLABoltGroup
     internal override List<Mesh> CreateSphereMeshes()
     {
         List<Mesh> meshes = new List<Mesh>();
-        if (bxm != null)
+        if (Properties != null)
         {
-            // The radius is half of byg after scaling to CAD units, so byg is taken as a diameter.
-            double r = bxm.byg * ZenviNia.GGRhino.GGRhino.mScaleToCAD/2;
+            // The radius is half of Diameter after scaling to CAD units, so Diameter is taken as a diameter.
+            double r = Properties.Diameter * ZenviNia.GGRhino.GGRhino.mScaleToCAD/2;
             for (int i = 0; i < Points.Count; i++)
             {
                 // Markers are built in the design model's space and then moved by the CAD
                 // transform, unlike the insert path, which only scales by 1000.
-                Point3d ppp = WorkPlane.PointAt(Points[i].X, Points[i].Y);
-                ppp.Transform(ZenviNia.GGRhino.GGRhino.mXformToCAD);
-                meshes.Add(Mesh.CreateFromSphere(new Sphere(ppp, r), 6, 6));
+                Point3d position = WorkPlane.PointAt(Points[i].X, Points[i].Y);
+                position.Transform(ZenviNia.GGRhino.GGRhino.mXformToCAD);
+                meshes.Add(Mesh.CreateFromSphere(new Sphere(position, r), 6, 6));
             }
         }
         return meshes;
@@ -100,20 +100,20 @@ internal class PlanarBoltGroup : TEKLABoltGroup
         base.ExportFastenerToIfc(product, el);
         DatabaseIfc db = el.Database;
         List<IfcGeometricSetSelect> curves = new List<IfcGeometricSetSelect>();
-        // bxm is read here without a null check, unlike in the other members, so export needs bolt
+        // Properties is read here without a null check, unlike in the other members, so export needs bolt
         // properties to be set.
-        double z = bxm.byi;
+        double z = Properties.Length;
         for (int i = 0; i < Points.Count; i++)
         {
             Point2d p = Points[i];
-            // Each bolt becomes a line from the plane to height byi along its normal, drawn at its
+            // Each bolt becomes a line from the plane to height Length along its normal, drawn at its
             // 2D offset in WorkPlane, which is the placement of the fastener.
             IfcPolyline line = new IfcPolyline(db, new Line(new Point3d(p.X, p.Y, 0), new Point3d(p.X, p.Y, z)), new List<int>());
             curves.Add(line);
         }
-        IfcGeometricCurveSet gcs = new IfcGeometricCurveSet(curves);
-        IfcMechanicalFastener fasten =  new IfcMechanicalFastener(product, new IfcLocalPlacement(new IfcAxis2Placement3D(db, WorkPlane)), IfcProductDefinitionShape.FromItem(gcs, new List<int>()));
-        fasten.setRelatingType(bxm.byq);
+        IfcGeometricCurveSet curveSet = new IfcGeometricCurveSet(curves);
+        IfcMechanicalFastener fasten =  new IfcMechanicalFastener(product, new IfcLocalPlacement(new IfcAxis2Placement3D(db, WorkPlane)), IfcProductDefinitionShape.FromItem(curveSet, new List<int>()));
+        fasten.setRelatingType(Properties.FastenerType);
         return true;
     }
 }

@@ -22,7 +22,7 @@ internal class TEKLAAssembly : StructObj
     /// <summary>
     /// Each assembly gets id 0 and a fresh Guid, so only the Guid tells instances apart.
     /// </summary>
-    internal TEKLAAssembly(string name, TEKLAPart crane) : base(0, name) { this.Part = crane; this.uuid = Guid.NewGuid(); }
+    internal TEKLAAssembly(string name, TEKLAPart part) : base(0, name) { this.Part = part; this.uuid = Guid.NewGuid(); }
     internal bool IsValid() { return true; }
     public override string ToString()
     {

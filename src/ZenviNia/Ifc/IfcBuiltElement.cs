@@ -80,9 +80,9 @@ namespace ZenviNia.Ifc
                                 IfcRepresentationItem.GeometryOptimizeOptions optimizeOptions = new IfcRepresentationItem.GeometryOptimizeOptions(Database);
                                 // A name not found in the catalogue still goes ahead, just without
                                 // a nominated profile.
-                                ZenviNia.Structure.Props.StructBaseProperties sectionProperties = ZenviNia.Structure.StructureModel.mCatalogue.azm(name);
+                                ZenviNia.Structure.Props.StructBaseProperties sectionProperties = ZenviNia.Structure.StructureModel.mCatalogue.findSection(name);
                                 if (sectionProperties != null)
-                                    optimizeOptions.NominatedProfile = sectionProperties.__nd22ac7780c3e6822dc147a2d(Database, name, Database.ScaleSI, new List<int>());
+                                    optimizeOptions.NominatedProfile = sectionProperties.createIfcProfile(Database, name, Database.ScaleSI, new List<int>());
                                 // Only a single brep is replaced, and only by the first optimized
                                 // item when that item is a geometric representation item.
                                 if (breps.Count == 1)

@@ -27,8 +27,7 @@ namespace ZenviNia.SectionCatalogue
             {
                 // Lazy load: the catalogue is filled only on first access, then the field is
                 // returned.
-                SortedDictionary<String, StructRegCollection> _Catalogue = this._catalogue;
-                if (_Catalogue == null)
+                if (this._catalogue == null)
                 {
                     fillCatalogueCollection();
                 }

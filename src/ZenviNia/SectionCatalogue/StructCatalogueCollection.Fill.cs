@@ -71,7 +71,7 @@ namespace ZenviNia.SectionCatalogue
         }
 
         // Found by designation, ignoring case and spaces ("ipe 200" finds IPE200); null when absent.
-        internal StructBaseProperties azm(string sectionName)
+        internal StructBaseProperties findSection(string sectionName)
         {
             if (string.IsNullOrEmpty(sectionName))
                 return null;

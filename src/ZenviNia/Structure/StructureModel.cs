@@ -41,8 +41,8 @@ namespace ZenviNia.Structure
         internal static SectionCatalogue.StructCatalogueCollection mCatalogue = new SectionCatalogue.StructCatalogueCollection();
         internal static int sCountFilteredComponents = 0;
         internal static int sCountModelEntities = 0;
-        internal static int bdm = 0;
-        internal static int bdl = 0;
+        internal static int sCountFailedBoltGroups = 0;
+        internal static int sCountBoltGroups = 0;
         internal StructSectionTable mStructProps = new StructSectionTable();
         internal ObjectAttributes mDrawModel = new ObjectAttributes();
     }

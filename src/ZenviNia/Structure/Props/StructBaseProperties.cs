@@ -29,7 +29,7 @@ namespace ZenviNia.Structure.Props
         // Closed loops, the outer one first and then the holes, moved by offset.
         internal abstract List<Polyline> getOutlines(Vector3d offset);
         // The IFC profile in the database's length unit (scaleSI metres a unit).
-        internal abstract IfcProfileDef __nd22ac7780c3e6822dc147a2d(DatabaseIfc db, string name, double scaleSI, List<int> genData);
+        internal abstract IfcProfileDef createIfcProfile(DatabaseIfc db, string name, double scaleSI, List<int> genData);
 
         protected static Polyline loop(Vector3d offset, params double[] xy)
         {
@@ -66,7 +66,7 @@ namespace ZenviNia.Structure.Props
             double h = mDepth / 2, b = mWidth / 2, w = mWebThickness / 2, f = h - mFlangeThickness;
             return new List<Polyline>() { loop(offset, -b, -h, b, -h, b, -f, w, -f, w, f, b, f, b, h, -b, h, -b, f, -w, f, -w, -f, -b, -f) };
         }
-        internal override IfcProfileDef __nd22ac7780c3e6822dc147a2d(DatabaseIfc db, string name, double scaleSI, List<int> genData)
+        internal override IfcProfileDef createIfcProfile(DatabaseIfc db, string name, double scaleSI, List<int> genData)
         {
             IfcIShapeProfileDef profile = new IfcIShapeProfileDef(db, name, mWidth / scaleSI, mDepth / scaleSI, mWebThickness / scaleSI, mFlangeThickness / scaleSI) { FilletRadius = mRadius / scaleSI };
             genData.Add(profile.StepId);
@@ -91,7 +91,7 @@ namespace ZenviNia.Structure.Props
             return new List<Polyline>() { loop(offset, -b, -h, b, -h, b, -f, w, -f, w, f, b, f, b, h, -b, h) };
         }
         // IFC profiles here have no channel shape, so the outline is written as it is.
-        internal override IfcProfileDef __nd22ac7780c3e6822dc147a2d(DatabaseIfc db, string name, double scaleSI, List<int> genData)
+        internal override IfcProfileDef createIfcProfile(DatabaseIfc db, string name, double scaleSI, List<int> genData)
         {
             Polyline outline = getOutlines(Vector3d.Zero)[0];
             IfcProfileDef profile = new IfcArbitraryClosedProfileDef(db, name, new Polyline(outline.Select(p => new Point3d(p.X / scaleSI, p.Y / scaleSI, 0))), genData);
@@ -111,7 +111,7 @@ namespace ZenviNia.Structure.Props
             double h = mDepth / 2, b = mWidth / 2, hi = h - mThickness, bi = b - mThickness;
             return new List<Polyline>() { loop(offset, -b, -h, b, -h, b, h, -b, h), loop(offset, -bi, -hi, -bi, hi, bi, hi, bi, -hi) };
         }
-        internal override IfcProfileDef __nd22ac7780c3e6822dc147a2d(DatabaseIfc db, string name, double scaleSI, List<int> genData)
+        internal override IfcProfileDef createIfcProfile(DatabaseIfc db, string name, double scaleSI, List<int> genData)
         {
             IfcProfileDef profile = new IfcRectangleHollowProfileDef(db, name, mWidth / scaleSI, mDepth / scaleSI, mThickness / scaleSI);
             genData.Add(profile.StepId);
@@ -132,7 +132,7 @@ namespace ZenviNia.Structure.Props
             inner.Reverse();
             return new List<Polyline>() { circle(offset, mDepth / 2), inner };
         }
-        internal override IfcProfileDef __nd22ac7780c3e6822dc147a2d(DatabaseIfc db, string name, double scaleSI, List<int> genData)
+        internal override IfcProfileDef createIfcProfile(DatabaseIfc db, string name, double scaleSI, List<int> genData)
         {
             IfcProfileDef profile = new IfcCircleHollowProfileDef(db, name, mDepth / 2 / scaleSI, mThickness / scaleSI);
             genData.Add(profile.StepId);

@@ -32,7 +32,7 @@ namespace ZenviNia.Structure.Props
         {
             mName = name;
             mMaterialName = material;
-            mShape = StructureModel.mCatalogue.azm(name);
+            mShape = StructureModel.mCatalogue.findSection(name);
         }
 
         internal bool mHasReferenceLine { get { return mRefLineSet; } }
@@ -57,7 +57,7 @@ namespace ZenviNia.Structure.Props
             IfcMaterial material;
             if (!materials.TryGetValue(mMaterialName, out material))
                 materials[mMaterialName] = material = new IfcMaterial(db, mMaterialName);
-            IfcProfileDef profile = mShape != null ? mShape.__nd22ac7780c3e6822dc147a2d(db, mName, db.ScaleSI, genData) : new IfcProfileDef(db, mName);
+            IfcProfileDef profile = mShape != null ? mShape.createIfcProfile(db, mName, db.ScaleSI, genData) : new IfcProfileDef(db, mName);
             mElement = new IfcBeamType(mName, new IfcMaterialProfile(mName, material, profile), IfcBeamTypeEnum.BEAM);
         }
 

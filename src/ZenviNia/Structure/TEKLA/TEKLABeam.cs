@@ -50,9 +50,9 @@ namespace ZenviNia.Structure.TEKLA
         {
 			// The part's coordinate system is read in global coordinates first; only then is the
 			// work plane switched to it, so later reads are in part-local values.
-			bool version = m.GetWorkPlaneHandler().SetCurrentTransformationPlane(new Tekla.Structures.Model.TransformationPlane());
+			bool success = m.GetWorkPlaneHandler().SetCurrentTransformationPlane(new Tekla.Structures.Model.TransformationPlane());
 			TS.Geometry3d.CoordinateSystem csys = b.GetCoordinateSystem();
-			version = m.GetWorkPlaneHandler().SetCurrentTransformationPlane(new Tekla.Structures.Model.TransformationPlane(csys));
+			success = m.GetWorkPlaneHandler().SetCurrentTransformationPlane(new Tekla.Structures.Model.TransformationPlane(csys));
 			// An unknown profile string is added to the property list with a new hashed id, so
 			// every part read this way has a section id.
 			Props.StructPropSec section = model.mStructProps.getByName(b.Profile.ProfileString);
@@ -78,7 +78,7 @@ namespace ZenviNia.Structure.TEKLA
 		{
 			// Global work plane again so the coordinate system comes back in world terms for
 			// building the change of basis.
-			bool version = m.GetWorkPlaneHandler().SetCurrentTransformationPlane(new Tekla.Structures.Model.TransformationPlane());
+			bool success = m.GetWorkPlaneHandler().SetCurrentTransformationPlane(new Tekla.Structures.Model.TransformationPlane());
 			TS.Geometry3d.CoordinateSystem csys = b.GetCoordinateSystem();
 			GeomVector3d x1 = new GeomVector3d(csys.AxisX.X, csys.AxisX.Y, csys.AxisX.Z);
 			GeomVector3d y1 = new GeomVector3d(csys.AxisY.X, csys.AxisY.Y, csys.AxisY.Z);
@@ -87,7 +87,7 @@ namespace ZenviNia.Structure.TEKLA
 			mOrientation = y1;
 			GeomPlane wp = new GeomPlane(new GeomPoint3d(csys.Origin.X, csys.Origin.Y, csys.Origin.Z), x1, y1);
 			Rhino.Geometry.Transform transformation = Rhino.Geometry.Transform.ChangeBasis(wp, GeomPlane.WorldXY);
-			version = m.GetWorkPlaneHandler().SetCurrentTransformationPlane(new Tekla.Structures.Model.TransformationPlane(csys));
+			success = m.GetWorkPlaneHandler().SetCurrentTransformationPlane(new Tekla.Structures.Model.TransformationPlane(csys));
 			b.Select();
 			TS.Geometry3d.Point a = b.StartPoint;
 			TS.Geometry3d.Point c = b.EndPoint;
@@ -98,24 +98,24 @@ namespace ZenviNia.Structure.TEKLA
 			// Tekla coordinates are in millimetres and the axis is stored in metres, hence the
 			// 0.001 factor; 0.001 * start also works as a point scale.
 			mAxisCurve = new GeomLineCurve(0.001 * start, 0.001 * end);
-			string positionReferenceLine = "";
+			string haunchText = "";
 			b.Select();
 			// The HAUNCH report text must be longer than 10 characters: index 9 picks the bending
 			// plane and everything after it is parsed as a value in millimetres.
-			if (b.GetReportProperty("HAUNCH", ref positionReferenceLine) && !string.IsNullOrEmpty(positionReferenceLine) && positionReferenceLine.Length > 10)
+			if (b.GetReportProperty("HAUNCH", ref haunchText) && !string.IsNullOrEmpty(haunchText) && haunchText.Length > 10)
 			{
 				double heightHaunch = 0.0;
 				GeomPoint3d midPt = 0.001 * start;
 				// Values within 1 mm of zero are treated as no haunch and the axis is left as a
 				// straight line.
-				if (double.TryParse(positionReferenceLine.Substring(10), out heightHaunch) && Math.Abs(heightHaunch) > 1)
+				if (double.TryParse(haunchText.Substring(10), out heightHaunch) && Math.Abs(heightHaunch) > 1)
 				{
 					heightHaunch = heightHaunch / 1000;
 					GeomPlane planeHaunch;
 					// A '1' bends the member in its local XZ plane, so the width is the section
 					// size across it; any other character bends it in the XY plane and uses the
 					// depth.
-					if (positionReferenceLine[9] == '1')
+					if (haunchText[9] == '1')
 					{
 						planeHaunch = new GeomPlane(midPt, wp.XAxis, wp.ZAxis);
 						if (mReferenceLine != Ifc.IfcCardinalPointReference.MID)
@@ -175,12 +175,12 @@ namespace ZenviNia.Structure.TEKLA
 			getBolts(b, model, m, Rhino.Geometry.Transform.Scale(Rhino.Geometry.Point3d.Origin, 0.001) * transformation);
 			// End offsets are read in the global plane so they stay in world directions; offsets
 			// under 0.1 mm at both ends are dropped and mAxisOffset stays null.
-			version = m.GetWorkPlaneHandler().SetCurrentTransformationPlane(new Tekla.Structures.Model.TransformationPlane());
+			success = m.GetWorkPlaneHandler().SetCurrentTransformationPlane(new Tekla.Structures.Model.TransformationPlane());
 			b.Select();
-			Tekla.Structures.Model.Offset pt2 = b.StartPointOffset;
-			GeomVector3d deltaStart = new GeomVector3d(0.001 * pt2.Dx, 0.001 * pt2.Dy,0.001 * pt2.Dz);
-			pt2 = b.EndPointOffset;
-			GeomVector3d deltaEnd = new GeomVector3d(0.001 * pt2.Dx, 0.001 * pt2.Dy,0.001 * pt2.Dz);
+			Tekla.Structures.Model.Offset offset = b.StartPointOffset;
+			GeomVector3d deltaStart = new GeomVector3d(0.001 * offset.Dx, 0.001 * offset.Dy,0.001 * offset.Dz);
+			offset = b.EndPointOffset;
+			GeomVector3d deltaEnd = new GeomVector3d(0.001 * offset.Dx, 0.001 * offset.Dy,0.001 * offset.Dz);
 			if (deltaStart.Length > 0.0001 || deltaEnd.Length > 0.0001)
 				mAxisOffset = new GeomVector3d[2] { deltaStart, deltaEnd };
 		}
@@ -214,8 +214,7 @@ namespace ZenviNia.Structure.TEKLA
 				}
 				else
 				{
-					Rhino.Geometry.Curve c = mAxisCurve;
-					b = ps.getSweep(c, mAxisCurve.PointAtStart + vZero + baseVec, 0, absoluteTolerance, mCardinalPoint, true);
+					b = ps.getSweep(mAxisCurve, mAxisCurve.PointAtStart + vZero + baseVec, 0, absoluteTolerance, mCardinalPoint, true);
 					if (b == null)
 						return Guid.Empty;
 					// The faces are duplicated and joined again so a swept curved member comes
@@ -288,21 +287,21 @@ namespace ZenviNia.Structure.TEKLA
 				return null;
 			}
 			TS.Geometry3d.Point startPoint = new TS.Geometry3d.Point(pt.X, pt.Y, pt.Z);
-			GeomPlane pwp = OrientationPlane();
+			GeomPlane partPlane = OrientationPlane();
 			if (mCurveSteps > 0)
 			{
 				GeomVector3d xVec = ptEnd - pt;
 				// For curved parts the local X axis runs along the chord, with Y built from the
 				// orientation plane's Z axis, so the Tekla part lies flat on the chord line.
-				pwp = new GeomPlane(pwp.Origin, xVec, GeomVector3d.CrossProduct(pwp.ZAxis, xVec));
+				partPlane = new GeomPlane(partPlane.Origin, xVec, GeomVector3d.CrossProduct(partPlane.ZAxis, xVec));
 			}
-			if (!pwp.IsValid)
+			if (!partPlane.IsValid)
 			{
 				ggBasic.printMessage("Invalid reference plane==>" + ToString());
 				return null;
 			}
-			GeomVector3d vec3 = pwp.XAxis * 1000;
-			GeomVector3d vec4 = pwp.YAxis * 1000;
+			GeomVector3d vec3 = partPlane.XAxis * 1000;
+			GeomVector3d vec4 = partPlane.YAxis * 1000;
 			string modelGuid = mGuidModel.ToString();
 			TS.Geometry3d.Vector x = new TS.Geometry3d.Vector(vec3.X, vec3.Y, vec3.Z);
 			TS.Geometry3d.Vector y = new TS.Geometry3d.Vector(vec4.X, vec4.Y, vec4.Z);
@@ -311,11 +310,11 @@ namespace ZenviNia.Structure.TEKLA
 			// scaled by 1000 into millimetres.
 			Tekla.Structures.Model.TransformationPlane tPln = new Tekla.Structures.Model.TransformationPlane(startPoint, x, y);
 
-			bool version = generateOptions.model.GetWorkPlaneHandler().SetCurrentTransformationPlane(new Tekla.Structures.Model.TransformationPlane());
-			if (!version)
+			bool success = generateOptions.model.GetWorkPlaneHandler().SetCurrentTransformationPlane(new Tekla.Structures.Model.TransformationPlane());
+			if (!success)
 				ggBasic.printMessage("Unable to set TPlane");
-			version = generateOptions.model.GetWorkPlaneHandler().SetCurrentTransformationPlane(tPln);
-			if (!version)
+			success = generateOptions.model.GetWorkPlaneHandler().SetCurrentTransformationPlane(tPln);
+			if (!success)
 				ggBasic.printMessage("Unable to set TPlane: " + startPoint.ToString() + " x= " + vec3.ToString() + " y= " + vec4.ToString());
 			TeklaBeam part = null;
 			bool hasModelGuid = false;
@@ -371,7 +370,7 @@ namespace ZenviNia.Structure.TEKLA
 				// model GUID on later updates.
 				if (mGuidModel != Guid.Empty)
 				{
-					version = part.SetUserProperty("XGUID", mGuidModel.ToString());
+					success = part.SetUserProperty("XGUID", mGuidModel.ToString());
 				}
 			}
 			mPartR = part;
@@ -389,8 +388,8 @@ namespace ZenviNia.Structure.TEKLA
 				{
 					// The curve is set through the Part_Modify dialog; the arc plane decides
 					// whether it is bent about the local or the global Z axis.
-					string plnChoice = (curve.Arc.Plane.Normal.IsParallelTo(pwp.YAxis) == 0 ? "Local Z Axis" : "Global Z Axis");
-					var macroBuilder10 = new TeklaMacroBuilder.MacroBuilder()
+					string plnChoice = (curve.Arc.Plane.Normal.IsParallelTo(partPlane.YAxis) == 0 ? "Local Z Axis" : "Global Z Axis");
+					var macroBuilder = new TeklaMacroBuilder.MacroBuilder()
 											.Callback("acmacro.drawInteractive", "", "Part_Modify")
 											.TabChange("Part_Modify", "Tab1", "ButtonSystem1_scroll")
 											.ValueChange("Part_Modify", "od_rad", radius.ToString())
@@ -398,13 +397,13 @@ namespace ZenviNia.Structure.TEKLA
 											.ValueChange("Part_Modify", "input_5", mCurveSteps.ToString())
 											.PushButton("buttonModifyOtherIssiues", "Part_Modify")
 											.PushButton("okButton", "Part_Modify");
-					macroBuilder10.Run();
+					macroBuilder.Run();
 				}
 			}
 			// Offsets are given in global coordinates, so the work plane is reset to global before
 			// they are applied.
-			version = generateOptions.model.GetWorkPlaneHandler().SetCurrentTransformationPlane(new Tekla.Structures.Model.TransformationPlane());
-			if (!version)
+			success = generateOptions.model.GetWorkPlaneHandler().SetCurrentTransformationPlane(new Tekla.Structures.Model.TransformationPlane());
+			if (!success)
 				ggBasic.printMessage("Unable to set TPlane");
 			if (mAxisOffset != null && ((mAxisOffset[0].IsValid && !mAxisOffset[0].IsZero) || (mAxisOffset[1].IsValid && !mAxisOffset[1].IsZero)))
 			{
@@ -436,8 +435,8 @@ namespace ZenviNia.Structure.TEKLA
 					else
 						part.EndPointOffset = new Tekla.Structures.Model.Offset() { Dx = 1000 * v.X, Dy = 1000 * v.Y, Dz = 1000 * v.Z };
 				}
-				version = part.Modify();
-				if (!version)
+				success = part.Modify();
+				if (!success)
 					ggBasic.printMessage("Unable to apply offsets");
 			}
 			else

@@ -12,8 +12,8 @@ namespace ZenviNia.Structure.TEKLA
     /// </summary>
     public abstract class TEKLABoltGroup
     {
-        internal TEKLABoltActive bxl = null;
-        internal TEKLABoltProperties bxm = null;
+        internal TEKLABoltActive Active = null;
+        internal TEKLABoltProperties Properties = null;
         internal List<TEKLAPart> Members = new List<TEKLAPart>();
 
         protected TEKLABoltGroup()
@@ -21,19 +21,19 @@ namespace ZenviNia.Structure.TEKLA
         }
         protected TEKLABoltGroup(TEKLABoltProperties prop, TEKLABoltActive active, List<TEKLAPart> members)
         {
-            bxm = prop;
-            bxl = active;
+            Properties = prop;
+            Active = active;
             if (members != null)
                 Members.AddRange(members);
         }
         // The bolts go to the connected part and through the model parts of the members; size,
         // standard and hole tolerance go from metres to millimetres.
-        internal void bxr(TSM.BoltGroup bg, TSM.Part connectedPart, TEKLAPart.GenerateOptions options)
+        internal void ApplyToBoltGroup(TSM.BoltGroup bg, TSM.Part connectedPart, TEKLAPart.GenerateOptions options)
         {
             bg.PartToBoltTo = connectedPart;
             foreach (TEKLAPart member in Members)
             {
-                TSM.Part part = member.__nffdd50dda2e596e1a951fe52(options);
+                TSM.Part part = member.GetModelPart(options);
                 if (part == null || part == connectedPart)
                     continue;
                 if (bg.PartToBeBolted == null)
@@ -41,50 +41,50 @@ namespace ZenviNia.Structure.TEKLA
                 else
                     bg.AddOtherPartToBolt(part);
             }
-            if (bxm != null)
+            if (Properties != null)
             {
-                bg.BoltStandard = bxm.Standard;
-                bg.BoltSize = bxm.byg * 1000;
-                bg.Tolerance = bxm.Tolerance * 1000;
+                bg.BoltStandard = Properties.Standard;
+                bg.BoltSize = Properties.Diameter * 1000;
+                bg.Tolerance = Properties.Tolerance * 1000;
             }
         }
-        internal abstract TSM.BoltGroup __n5af0acca57065538ce20fc86(TSM.Part connectedPart, TEKLAPart.GenerateOptions options);
+        internal abstract TSM.BoltGroup CreateBoltGroup(TSM.Part connectedPart, TEKLAPart.GenerateOptions options);
         internal abstract List<Mesh> CreateSphereMeshes();
         // The fastener type shared by the groups of these bolt properties.
         internal virtual bool ExportFastenerToIfc(Ifc.IfcProduct product, Ifc.IfcElement el)
         {
-            if (bxm != null)
-                bxm.AddIfcFastenerType(el.Database);
+            if (Properties != null)
+                Properties.AddIfcFastenerType(el.Database);
             return true;
         }
     }
 
     /// <summary>
-    /// Bolt standard and sizes in metres: byg the diameter, byi the length drawn in IFC; byp asks
+    /// Bolt standard and sizes in metres: Diameter the diameter, Length the length drawn in IFC; TrueColor asks
     /// for the true-colour display of the group.
     /// </summary>
     public class TEKLABoltProperties
     {
         internal string Standard = "";
-        internal double byg;
+        internal double Diameter;
         internal double Tolerance;
-        internal double byi;
-        internal bool byp;
-        internal Ifc.IfcFastenerType byq = null;
+        internal double Length;
+        internal bool TrueColor;
+        internal Ifc.IfcFastenerType FastenerType = null;
 
         internal TEKLABoltProperties(string standard, double diameter, double tolerance, double length, bool trueColor)
         {
             Standard = standard ?? "";
-            byg = diameter;
+            Diameter = diameter;
             Tolerance = tolerance;
-            byi = length;
-            byp = trueColor;
+            Length = length;
+            TrueColor = trueColor;
         }
         // Made once for these properties; the first call fixes its database.
         internal void AddIfcFastenerType(Ifc.DatabaseIfc db)
         {
-            if (byq == null)
-                byq = new Ifc.IfcFastenerType(db, "TEKLA Bolt " + Standard + " " + (byg * 1000).ToString(ggBasic.ni), Ifc.IfcFastenerTypeEnum.USERDEFINED);
+            if (FastenerType == null)
+                FastenerType = new Ifc.IfcFastenerType(db, "TEKLA Bolt " + Standard + " " + (Diameter * 1000).ToString(ggBasic.ni), Ifc.IfcFastenerTypeEnum.USERDEFINED);
         }
     }
 
@@ -104,7 +104,7 @@ namespace ZenviNia.Structure.TEKLA
             Nut1 = nut1;
             Nut2 = nut2;
         }
-        internal void byc(TSM.BoltGroup bg)
+        internal void ApplyTo(TSM.BoltGroup bg)
         {
             bg.Bolt = Bolt;
             bg.Washer1 = Washer1;

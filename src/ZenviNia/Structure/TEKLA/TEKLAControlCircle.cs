@@ -28,7 +28,7 @@ namespace ZenviNia.Structure.TEKLA
             Tekla.Structures.Geometry3d.Point pt3 = new Tekla.Structures.Geometry3d.Point(p.X, p.Y, p.Z);
             // A circle already in the lookup is modified; otherwise a new one is inserted under
             // the uuid identifier.
-            if (!op.ccr.bdd.ContainsKey(uuid))
+            if (!op.controlObjects.Circles.ContainsKey(uuid))
             {
                 cc = new ControlCircle();
                 cc.Identifier = new Tekla.Structures.Identifier(uuid);
@@ -43,7 +43,7 @@ namespace ZenviNia.Structure.TEKLA
             }
             else
             {
-                cc = op.ccr.bdd[uuid];
+                cc = op.controlObjects.Circles[uuid];
                 cc.Point1 = pt1; cc.Point2 = pt2; cc.Point3 = pt3;
                 // On update an empty name keeps the existing identifier rather than overwriting
                 // it.

@@ -20,22 +20,22 @@ namespace ZenviNia.Structure.TEKLA
         internal override bool ApplyToModel(TEKLAPart.GenerateOptions op)
         {
             string s = uuid.ToString();
-            Tekla.Structures.Model.Plane pts = new Tekla.Structures.Model.Plane();
+            Tekla.Structures.Model.Plane teklaPlane = new Tekla.Structures.Model.Plane();
             Rhino.Geometry.Point3d p = Plane.Origin * 1000;
-            pts.Origin = new Tekla.Structures.Geometry3d.Point(p.X, p.Y, p.Z);
+            teklaPlane.Origin = new Tekla.Structures.Geometry3d.Point(p.X, p.Y, p.Z);
 
             // Axis lengths carry the scale factors as well as the metre-to-millimetre factor, so
             // ScaleX = 2 turns a unit X axis into a 2000 mm vector.
             Rhino.Geometry.Vector3d v = ScaleX * 1000 * Plane.XAxis;
-            pts.AxisX = new Tekla.Structures.Geometry3d.Vector(v.X, v.Y, v.Z);
+            teklaPlane.AxisX = new Tekla.Structures.Geometry3d.Vector(v.X, v.Y, v.Z);
             v = ScaleY * 1000 * Plane.YAxis;
-            pts.AxisY = new Tekla.Structures.Geometry3d.Vector(v.X, v.Y, v.Z);
+            teklaPlane.AxisY = new Tekla.Structures.Geometry3d.Vector(v.X, v.Y, v.Z);
             // A plane is inserted when its uuid is not found in the lookup; otherwise the existing
             // plane is updated in place.
-            if (!op.ccr.bdf.ContainsKey(uuid))
+            if (!op.controlObjects.Planes.ContainsKey(uuid))
             {
                 ControlPlane cc = new ControlPlane();
-                cc.Plane = pts;
+                cc.Plane = teklaPlane;
                 cc.Identifier = new Tekla.Structures.Identifier(uuid);
                 cc.IsMagnetic = IsMagnetic;
                 cc.Insert();
@@ -45,8 +45,8 @@ namespace ZenviNia.Structure.TEKLA
             }
             else
             {
-                ControlPlane cc = op.ccr.bdf[uuid];
-                cc.Plane = pts;
+                ControlPlane cc = op.controlObjects.Planes[uuid];
+                cc.Plane = teklaPlane;
                 // An empty name keeps the current identifier on update.
                 if (!string.IsNullOrEmpty(name))
                     cc.Identifier = new Tekla.Structures.Identifier(name);

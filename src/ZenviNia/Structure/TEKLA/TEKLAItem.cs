@@ -26,12 +26,12 @@ namespace ZenviNia.Structure.TEKLA
             this.material = material;
             this.Location = location;
         }
-        internal override Part CreatePart(GenerateOptions a)
+        internal override Part CreatePart(GenerateOptions options)
         {
             Tekla.Structures.Model.Brep brep = new Tekla.Structures.Model.Brep();
             // The global plane is set first so that the location below is read in global
             // coordinates.
-            if (!a.model.GetWorkPlaneHandler().SetCurrentTransformationPlane(new TransformationPlane()))
+            if (!options.model.GetWorkPlaneHandler().SetCurrentTransformationPlane(new TransformationPlane()))
                 ggBasic.printMessage("An error exists with the current transformation plane");
 
             // The origin is scaled by 1000, so for example (1.2, 0, 0) becomes (1200, 0, 0).
@@ -41,7 +41,7 @@ namespace ZenviNia.Structure.TEKLA
             Vector3d vec2 = this.Location.YAxis * 1000;
             Tekla.Structures.Geometry3d.Vector ktVec1 = new Tekla.Structures.Geometry3d.Vector(vec1.X, vec1.Y, vec1.Z);
             Tekla.Structures.Geometry3d.Vector ktVec2 = new Tekla.Structures.Geometry3d.Vector(vec2.X, vec2.Y, vec2.Z);
-            if (!a.model.GetWorkPlaneHandler().SetCurrentTransformationPlane(new TransformationPlane(p1, ktVec1, ktVec2)))
+            if (!options.model.GetWorkPlaneHandler().SetCurrentTransformationPlane(new TransformationPlane(p1, ktVec1, ktVec2)))
                 ggBasic.printMessage("An error exists with the current transformation plane");
             brep.StartPoint = new Tekla.Structures.Geometry3d.Point(0,0,0);
             // An end point 1000 along local X orients the part along the plane's X axis.
@@ -49,11 +49,11 @@ namespace ZenviNia.Structure.TEKLA
             this.setPartAttributes(brep);
             // The part is inserted before its user properties and phase are set.
             brep.Insert();
-            this.setUserProperties(brep, a);
-            this.setPhase(brep, a);
+            this.setUserProperties(brep, options);
+            this.setPhase(brep, options);
             // The global plane is restored so that later parts are not created in this local
             // plane.
-            if (!a.model.GetWorkPlaneHandler().SetCurrentTransformationPlane(new TransformationPlane()))
+            if (!options.model.GetWorkPlaneHandler().SetCurrentTransformationPlane(new TransformationPlane()))
                 ggBasic.printMessage("An error exists with the current transformation plane");
             return brep;
         }

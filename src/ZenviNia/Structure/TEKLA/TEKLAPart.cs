@@ -31,7 +31,7 @@ namespace ZenviNia.Structure.TEKLA
         public class GenerateOptions
         {
             internal TSM.Model model;
-            internal ControlObjects ccr = new ControlObjects();
+            internal ControlObjects controlObjects = new ControlObjects();
             internal ExistingData existingData = new ExistingData();
             internal Dictionary<string, string> mMapping = null;
             internal double modelTolerance;
@@ -51,12 +51,12 @@ namespace ZenviNia.Structure.TEKLA
                     if (beam != null && beam.GetUserProperty("XGUID", ref xguid) && !string.IsNullOrEmpty(xguid))
                         existingData.Beams[xguid] = beam;
                 }
-                collect(TSM.ModelObject.ModelObjectEnum.CONTROL_POINT, ccr.bdc);
-                collect(TSM.ModelObject.ModelObjectEnum.CONTROL_CIRCLE, ccr.bdd);
-                collect(TSM.ModelObject.ModelObjectEnum.CONTROL_LINE, ccr.bde);
-                collect(TSM.ModelObject.ModelObjectEnum.CONTROL_PLANE, ccr.bdf);
+                collect(TSM.ModelObject.ModelObjectEnum.CONTROL_POINT, controlObjects.Points);
+                collect(TSM.ModelObject.ModelObjectEnum.CONTROL_CIRCLE, controlObjects.Circles);
+                collect(TSM.ModelObject.ModelObjectEnum.CONTROL_LINE, controlObjects.Lines);
+                collect(TSM.ModelObject.ModelObjectEnum.CONTROL_PLANE, controlObjects.Planes);
             }
-            internal TSM.Model ccp { get { return model; } }
+            internal TSM.Model Model { get { return model; } }
 
             private void collect<T>(TSM.ModelObject.ModelObjectEnum type, Dictionary<Guid, T> found) where T : TSM.ModelObject
             {
@@ -72,10 +72,10 @@ namespace ZenviNia.Structure.TEKLA
         // Control objects already in the model, by the uuid they were inserted with.
         internal class ControlObjects
         {
-            internal Dictionary<Guid, TSM.ControlPoint> bdc = new Dictionary<Guid, TSM.ControlPoint>();
-            internal Dictionary<Guid, TSM.ControlCircle> bdd = new Dictionary<Guid, TSM.ControlCircle>();
-            internal Dictionary<Guid, TSM.ControlLine> bde = new Dictionary<Guid, TSM.ControlLine>();
-            internal Dictionary<Guid, TSM.ControlPlane> bdf = new Dictionary<Guid, TSM.ControlPlane>();
+            internal Dictionary<Guid, TSM.ControlPoint> Points = new Dictionary<Guid, TSM.ControlPoint>();
+            internal Dictionary<Guid, TSM.ControlCircle> Circles = new Dictionary<Guid, TSM.ControlCircle>();
+            internal Dictionary<Guid, TSM.ControlLine> Lines = new Dictionary<Guid, TSM.ControlLine>();
+            internal Dictionary<Guid, TSM.ControlPlane> Planes = new Dictionary<Guid, TSM.ControlPlane>();
         }
         // Beams already in the model, by their XGUID user property.
         internal class ExistingData
@@ -86,7 +86,7 @@ namespace ZenviNia.Structure.TEKLA
         // Tekla classes 1 to 7 and the colours they show in.
         private static readonly Color[] sClassColours = { Color.Gray, Color.Red, Color.Lime, Color.Blue, Color.Cyan, Color.Yellow, Color.Magenta };
 
-        internal List<TEKLAWeld> cbu = new List<TEKLAWeld>();
+        internal List<TEKLAWeld> mWelds = new List<TEKLAWeld>();
         internal string mSectionName = "";
         internal string mMaterialName = "";
         internal string mClass = "";
@@ -176,7 +176,7 @@ namespace ZenviNia.Structure.TEKLA
         }
 
         // The model part of this part, made on first use; welds and connections attach to it.
-        internal TSM.Part __nffdd50dda2e596e1a951fe52(GenerateOptions options)
+        internal TSM.Part GetModelPart(GenerateOptions options)
         {
             return CreateModelPart(options);
         }
@@ -384,7 +384,7 @@ namespace ZenviNia.Structure.TEKLA
                 element.Guid = mGuidModel;
             foreach (TEKLABoltGroup bg in mBoltGroups)
                 bg.ExportFastenerToIfc(building, element);
-            foreach (TEKLAWeld weld in cbu)
+            foreach (TEKLAWeld weld in mWelds)
                 weld.AddIfcClassification(building, element);
         }
     }

@@ -19,7 +19,7 @@ using ZenviNia.Ifc;
 namespace ZenviNia.Structure.TEKLA
 {
     /// <summary>
-    /// A weld between two parts. The constructor registers the weld in the primary part's cbu list,
+    /// A weld between two parts. The constructor registers the weld in the primary part's mWelds list,
     /// and Detach takes it out again, so both must be called in pairs.
     /// </summary>
     public class TEKLAWeld
@@ -33,26 +33,25 @@ namespace ZenviNia.Structure.TEKLA
             this.PrimaryPart = primary;
             // The primary part must not be null here, or the constructor throws before any field
             // after it is set.
-            this.PrimaryPart.cbu.Add(this);
+            this.PrimaryPart.mWelds.Add(this);
             this.SecondaryPart = secondary;
             this.prop = prop;
         }
         internal void Detach()
         {
-            PrimaryPart.cbu.Remove(this);
+            PrimaryPart.mWelds.Remove(this);
         }
         internal void CreateWeld(TEKLAPart.GenerateOptions options)
         {
             TSM.Weld weld = new TSM.Weld();
             if (prop != null)
             {
-                TEKLAWeldProperties p = prop;
-                p.ApplyWeldSettings(weld);
+                prop.ApplyWeldSettings(weld);
             }
             // Both parts are resolved through the same options, so they refer to objects of the
             // same generation pass.
-            weld.MainObject = PrimaryPart.__nffdd50dda2e596e1a951fe52(options);
-            weld.SecondaryObject = SecondaryPart.__nffdd50dda2e596e1a951fe52(options);
+            weld.MainObject = PrimaryPart.GetModelPart(options);
+            weld.SecondaryObject = SecondaryPart.GetModelPart(options);
             if(!weld.Insert())
             {
                 ggBasic.printMessage("Failed to insert Weld");
@@ -315,9 +314,9 @@ namespace ZenviNia.Structure.TEKLA
         internal int Number;
         internal string AttributesFile = "";
         public TEKLAConnection() { }
-        internal TEKLAConnection(string name, int number, TEKLAPart p1,  List<TEKLAPart> list2) : base(0, name)
+        internal TEKLAConnection(string name, int number, TEKLAPart primary,  List<TEKLAPart> secondaries) : base(0, name)
         {
-            this.PrimaryPart = p1;  this.SecondaryParts = list2; this.Number = number;
+            this.PrimaryPart = primary;  this.SecondaryParts = secondaries; this.Number = number;
         }
 
         internal void CreateConnection(TEKLAPart.GenerateOptions options)
@@ -327,13 +326,13 @@ namespace ZenviNia.Structure.TEKLA
             connection.Number = Number;
             if (!string.IsNullOrEmpty(AttributesFile))
                 connection.LoadAttributesFromFile(AttributesFile);
-            connection.SetPrimaryObject(PrimaryPart.__nffdd50dda2e596e1a951fe52(options));
+            connection.SetPrimaryObject(PrimaryPart.GetModelPart(options));
             // A single secondary part uses the single-object setter. Any other count, including
             // zero, goes through the list setter.
             if (SecondaryParts.Count == 1)
-                connection.SetSecondaryObject(SecondaryParts[0].__nffdd50dda2e596e1a951fe52(options));
+                connection.SetSecondaryObject(SecondaryParts[0].GetModelPart(options));
             else
-                connection.SetSecondaryObjects(new ArrayList(SecondaryParts.ConvertAll<TSM.Part>(delegate (TEKLAPart part) { return part.__nffdd50dda2e596e1a951fe52(options); })));
+                connection.SetSecondaryObjects(new ArrayList(SecondaryParts.ConvertAll<TSM.Part>(delegate (TEKLAPart part) { return part.GetModelPart(options); })));
             connection.Insert();
             connection.Modify();
         }
@@ -362,11 +361,11 @@ namespace ZenviNia.Structure.TEKLA
         internal override bool ApplyToModel(TEKLAPart.GenerateOptions options)
         {
             string id = uuid.ToString();
-            // Points already in the model, found by uuid in bdc, are moved in place. New ones are
+            // Points already in the model, found by uuid in controlObjects.Points, are moved in place. New ones are
             // inserted with the uuid both as their identifier and as a user property.
-            if (options.ccr.bdc.ContainsKey(uuid))
+            if (options.controlObjects.Points.ContainsKey(uuid))
             {
-                TSM.ControlPoint cp = options.ccr.bdc[uuid];
+                TSM.ControlPoint cp = options.controlObjects.Points[uuid];
                 // Coordinates are multiplied by 1000 when passed on, e.g. 1.5 becomes 1500.
                 cp.Point = new TSG.Point(Location.X * 1000, Location.Y * 1000, Location.Z * 1000);
                 cp.Modify();
@@ -399,11 +398,11 @@ namespace ZenviNia.Structure.TEKLA
         internal override bool ApplyToModel(TEKLAPart.GenerateOptions options)
         {
             string id = uuid.ToString();
-            // An existing line, looked up by uuid in bde, is updated. Otherwise a new one is
+            // An existing line, looked up by uuid in controlObjects.Lines, is updated. Otherwise a new one is
             // created with the uuid as its identifier.
-            if (options.ccr.bde.ContainsKey(uuid))
+            if (options.controlObjects.Lines.ContainsKey(uuid))
             {
-                TSM.ControlLine controlLine = options.ccr.bde[uuid];
+                TSM.ControlLine controlLine = options.controlObjects.Lines[uuid];
                 controlLine.Line = new TSG.LineSegment(new TSG.Point(Segment.FromX * 1000, Segment.FromY * 1000, Segment.FromZ * 1000),
                     new TSG.Point(Segment.ToX * 1000, Segment.ToY * 1000, Segment.ToZ * 1000));
                 // An empty name keeps the current identifier on update.
