@@ -10,7 +10,7 @@ internal static partial class CurveApproximator
   private const int DeviationSamples = 16 ;
 
   // Largest distance between the two curves, sampled along both.
-  internal static double alx( Curve a , Curve b , double tolerance )
+  internal static double MaxDeviation( Curve a , Curve b , double tolerance )
   {
     return Math.Max( CurveApproximator.OneWayDeviation( a , b ) , CurveApproximator.OneWayDeviation( b , a ) ) ;
   }
@@ -40,7 +40,7 @@ internal static partial class CurveApproximator
   /// within tolerance of the curve or gets shorter than minimumLength. The point at t0 is taken
   /// to be in target already.
   /// </summary>
-  internal static void aku( Curve curve , Polyline target , double tolerance , double minimumLength , double angleTolerance , double t0 , double t1 , Point3d start , Point3d end )
+  internal static void AppendPolylinePoints( Curve curve , Polyline target , double tolerance , double minimumLength , double angleTolerance , double t0 , double t1 , Point3d start , Point3d end )
   {
     var split = false ;
     if ( t1 - t0 > curve.Domain.Length * 1e-6 && ( start.DistanceTo( end ) > minimumLength || start.DistanceTo( end ) <= tolerance ) )
@@ -58,8 +58,8 @@ internal static partial class CurveApproximator
     }
     var midParameter = ( t0 + t1 ) / 2 ;
     var midPoint = curve.PointAt( midParameter ) ;
-    CurveApproximator.aku( curve , target , tolerance , minimumLength , angleTolerance , t0 , midParameter , start , midPoint ) ;
-    CurveApproximator.aku( curve , target , tolerance , minimumLength , angleTolerance , midParameter , t1 , midPoint , end ) ;
+    CurveApproximator.AppendPolylinePoints( curve , target , tolerance , minimumLength , angleTolerance , t0 , midParameter , start , midPoint ) ;
+    CurveApproximator.AppendPolylinePoints( curve , target , tolerance , minimumLength , angleTolerance , midParameter , t1 , midPoint , end ) ;
   }
 
   internal static bool TryFitArc( Curve curve , double tolerance , out Arc arc )
@@ -112,7 +112,7 @@ internal static partial class CurveApproximator
 
   // Used where an arc would exceed maxRadius: the curve as lines within tolerance, unless it is
   // itself an arc no larger than maxRadius.
-  internal static PolyCurve akj( Curve curve , double tolerance , double maxRadius )
+  internal static PolyCurve ApproximateWithinMaxRadius( Curve curve , double tolerance , double maxRadius )
   {
     var result = new PolyCurve ( ) ;
     if ( CurveApproximator.TryFitArc( curve , tolerance , out var arc ) && arc.Radius <= maxRadius )
@@ -122,7 +122,7 @@ internal static partial class CurveApproximator
     }
     var polyline = new Polyline ( ) ;
     polyline.Add( curve.PointAtStart ) ;
-    CurveApproximator.aku( curve , polyline , tolerance , 0 , Math.PI , curve.Domain.Min , curve.Domain.Max , curve.PointAtStart , curve.PointAtEnd ) ;
+    CurveApproximator.AppendPolylinePoints( curve , polyline , tolerance , 0 , Math.PI , curve.Domain.Min , curve.Domain.Max , curve.PointAtStart , curve.PointAtEnd ) ;
     for ( var index = 0 ; index + 1 < polyline.Count ; index++ )
       result.Append( new Line ( polyline[ index ] , polyline[ index + 1 ] ) ) ;
     return result ;
@@ -130,7 +130,7 @@ internal static partial class CurveApproximator
 
   // A flat copy of the segments; optionally without segments shorter than tolerance and with
   // consecutive lines in one direction joined.
-  internal static PolyCurve amf( PolyCurve curve , bool dropShort , bool joinLines , double tolerance , double angleTolerance )
+  internal static PolyCurve FlattenSegments( PolyCurve curve , bool dropShort , bool joinLines , double tolerance , double angleTolerance )
   {
     var copy = curve.DuplicatePolyCurve( ) ;
     copy.RemoveNesting( ) ;
@@ -177,10 +177,10 @@ internal static partial class CurveApproximator
   }
 
   // Whether point lies inside the closed outline or within tolerance of it.
-  internal static bool alg( Polyline closed , Point3d point , double tolerance )
+  internal static bool IsInsideOutline( Polyline closed , Point3d point , double tolerance )
   {
     double position ;
-    if ( CurveApproximator.akn( closed , point , tolerance , out position ) || closed.Any( x => x.DistanceTo( point ) <= tolerance ) )
+    if ( CurveApproximator.IsOnEdge( closed , point , tolerance , out position ) || closed.Any( x => x.DistanceTo( point ) <= tolerance ) )
       return true ;
     var points = CurveApproximator.DistinctPoints( closed , tolerance ) ;
     if ( points.Count < 3 )
@@ -203,7 +203,7 @@ internal static partial class CurveApproximator
   // Whether point lies within tolerance of a segment of the polyline away from its corners (a
   // point at a corner gives false); position is the polyline parameter (segment index plus the
   // fraction along it), so its ceiling is the index of the next corner.
-  internal static bool akn( Polyline polyline , Point3d point , double tolerance , out double position )
+  internal static bool IsOnEdge( Polyline polyline , Point3d point , double tolerance , out double position )
   {
     position = double.NaN ;
     var best = double.MaxValue ;
@@ -234,7 +234,7 @@ internal static partial class CurveApproximator
     {
       polyline = new Polyline ( ) ;
       polyline.Add( curve.PointAtStart ) ;
-      CurveApproximator.aku( curve , polyline , deviationTolerance , tolerance , angleTolerance , curve.Domain.Min , curve.Domain.Max , curve.PointAtStart , curve.PointAtEnd ) ;
+      CurveApproximator.AppendPolylinePoints( curve , polyline , deviationTolerance , tolerance , angleTolerance , curve.Domain.Min , curve.Domain.Max , curve.PointAtStart , curve.PointAtEnd ) ;
     }
     if ( polyline == null || polyline.Count < 2 )
       return null ;

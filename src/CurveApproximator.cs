@@ -43,15 +43,14 @@ internal static partial class CurveApproximator
       var start = curve.PointAtStart ;
       var end = curve.PointAtEnd ;
       var chord = new Line( start , end ) ;
-      Curve arc = curve ;
       // For arcs, the sagitta at the middle parameter is checked first. If it exceeds tolerance,
       // the arc is not treated as linear.
-      Point3d midPoint = arc.PointAt( arc.Domain.Mid ) ;
+      Point3d midPoint = curve.PointAt( curve.Domain.Mid ) ;
       var closest = chord.ClosestPoint( midPoint , true ) ;
       if ( closest.DistanceTo( midPoint ) > tolerance )
         return false ;
     }
-    return CurveApproximator.alx( curve , new LineCurve ( curve.PointAtStart , curve.PointAtEnd ) , tolerance ) < tolerance ;
+    return CurveApproximator.MaxDeviation( curve , new LineCurve ( curve.PointAtStart , curve.PointAtEnd ) , tolerance ) < tolerance ;
   }
 
   private static Curve ApproximateCurve( Curve curve , double tolerance , double minimumLength , double angleTolerance , Point3d startPoint , bool polylineOnly , double maxRadius )
@@ -72,7 +71,7 @@ internal static partial class CurveApproximator
             continue ;
           var segmentPolyline = new Polyline ( ) ;
           segmentPolyline.Add( segment.PointAtStart );
-          CurveApproximator.aku( segment , segmentPolyline , tolerance , minimumLength , angleTolerance , segment.Domain.Min , segment.Domain.Max , segment.PointAtStart , segment.PointAtEnd ) ;
+          CurveApproximator.AppendPolylinePoints( segment , segmentPolyline , tolerance , minimumLength , angleTolerance , segment.Domain.Min , segment.Domain.Max , segment.PointAtStart , segment.PointAtEnd ) ;
           if ( segmentPolyline.Count <= 1 )
             continue ;
           // Skip(1) avoids repeating the point shared with the previous segment.
@@ -80,13 +79,13 @@ internal static partial class CurveApproximator
         }
         return new PolylineCurve ( polyline ) ;
       }
-      CurveApproximator.aku( curve , polyline , tolerance , minimumLength , angleTolerance , curve.Domain.Min , curve.Domain.Max , curve.PointAtStart , curve.PointAtEnd ) ;
+      CurveApproximator.AppendPolylinePoints( curve , polyline , tolerance , minimumLength , angleTolerance , curve.Domain.Min , curve.Domain.Max , curve.PointAtStart , curve.PointAtEnd ) ;
       return new PolylineCurve ( polyline ) ;
     }
     if ( CurveApproximator.TryFitArc( curve , tolerance , out var fittedArc ) )
     {
       if ( !double.IsNaN( maxRadius ) && fittedArc.Radius > maxRadius )
-        return CurveApproximator.akj( curve , tolerance , maxRadius ) ;
+        return CurveApproximator.ApproximateWithinMaxRadius( curve , tolerance , maxRadius ) ;
       return new ArcCurve ( fittedArc ) ;
     }
     var result = curve as PolyCurve ;
@@ -107,7 +106,7 @@ internal static partial class CurveApproximator
           currentPoint = segment.PointAtEnd ;
           continue ;
         }
-        if ( CurveApproximator.alx( new LineCurve ( currentPoint , segment.PointAtEnd ) , segment , tolerance ) < tolerance )
+        if ( CurveApproximator.MaxDeviation( new LineCurve ( currentPoint , segment.PointAtEnd ) , segment , tolerance ) < tolerance )
         {
           pieces.Add( new LineCurve ( currentPoint , segment.PointAtEnd ) ) ;
           currentPoint = segment.PointAtEnd ;
@@ -117,7 +116,7 @@ internal static partial class CurveApproximator
         {
           var arc = new Arc ( currentPoint , segment.PointAt( segment.Domain.Mid ) , segment.PointAtEnd ) ;
           if ( !double.IsNaN( maxRadius ) && arc.Radius > maxRadius )
-            pieces.AddRange( CurveApproximator.akj( segment , tolerance , maxRadius ).Explode( ) ) ;
+            pieces.AddRange( CurveApproximator.ApproximateWithinMaxRadius( segment , tolerance , maxRadius ).Explode( ) ) ;
           else
             pieces.Add( new ArcCurve ( arc ) ) ;
           currentPoint = segment.PointAtEnd ;
@@ -159,7 +158,7 @@ internal static partial class CurveApproximator
         var arc = new Arc ( curve.PointAtStart , curve.PointAt( curve.Domain.Mid ) , curve.PointAtEnd ) ;
         if ( !double.IsNaN( maxRadius ) && arc.Radius > maxRadius )
         {
-          var limited = CurveApproximator.akj( curve , tolerance , maxRadius ) ;
+          var limited = CurveApproximator.ApproximateWithinMaxRadius( curve , tolerance , maxRadius ) ;
           for ( var index = 0 ; index < limited.SegmentCount ; index++ )
             result.Append( limited.SegmentCurve( index ) ) ;
         }
@@ -260,7 +259,7 @@ internal static partial class CurveApproximator
           result.Append( new LineCurve ( chord ) ) ;
         return t1 ;
       }
-      if ( CurveApproximator.alx( new LineCurve ( chord ) , trimmed , tolerance ) < tolerance )
+      if ( CurveApproximator.MaxDeviation( new LineCurve ( chord ) , trimmed , tolerance ) < tolerance )
       {
         result.Append( chord ) ;
         return t1 ;
@@ -285,7 +284,7 @@ internal static partial class CurveApproximator
       {
         if ( !double.IsNaN( maxRadius ) && arc.Radius > maxRadius )
         {
-          var limited = CurveApproximator.akj( arc , tolerance , maxRadius ) ;
+          var limited = CurveApproximator.ApproximateWithinMaxRadius( arc , tolerance , maxRadius ) ;
           for ( var index = 0 ; index < limited.SegmentCount ; index++ )
             result.Append( limited.SegmentCurve( index ) ) ;
         }
@@ -300,7 +299,7 @@ internal static partial class CurveApproximator
     if ( tangent.IsParallelTo( trimmed.TangentAtStart , angleTolerance ) == 1 )
     {
       tangent = arc.TangentAtEnd ;
-      if ( tangent.IsParallelTo( trimmed.TangentAtEnd , angleTolerance ) == 1 && CurveApproximator.alx( arc , trimmed , tolerance ) < tolerance )
+      if ( tangent.IsParallelTo( trimmed.TangentAtEnd , angleTolerance ) == 1 && CurveApproximator.MaxDeviation( arc , trimmed , tolerance ) < tolerance )
       {
         if ( result.SegmentCount > 0 )
         {
@@ -313,7 +312,7 @@ internal static partial class CurveApproximator
         {
           if ( !double.IsNaN( maxRadius ) && arc.Radius > maxRadius )
           {
-            var limited = CurveApproximator.akj( arc , tolerance , maxRadius ) ;
+            var limited = CurveApproximator.ApproximateWithinMaxRadius( arc , tolerance , maxRadius ) ;
             for ( var index = 0 ; index < limited.SegmentCount ; index++ )
               result.Append( limited.SegmentCurve( index ) ) ;
           }
@@ -471,10 +470,10 @@ internal static partial class CurveApproximator
   internal static PolyCurve ReplaceShortSegmentsWithArcs( PolyCurve polyCurve , double tolerance , double angleTolerance )
   {
     var result = new PolyCurve ( ) ;
-    var segments = CurveApproximator.amf( polyCurve , false , false , tolerance , angleTolerance ).Explode( ) ;
+    var segments = CurveApproximator.FlattenSegments( polyCurve , false , false , tolerance , angleTolerance ).Explode( ) ;
     // The running point starts at the polycurve's end point. For a closed curve, that is also
     // where the first segment begins.
-    var currentPoint = ((Curve)polyCurve).PointAtEnd ;
+    var currentPoint = polyCurve.PointAtEnd ;
     var index = 0 ;
     // The last segment is left out of the loop and appended afterwards. This keeps segments[next]
     // in range on the first look-ahead.
@@ -509,7 +508,7 @@ internal static partial class CurveApproximator
 
             // The merge stops at the first arc whose addition pulls the single replacement arc out
             // of tolerance.
-            if(CurveApproximator.alx(arcCurve, arcChain, tolerance) >= tolerance)
+            if(CurveApproximator.MaxDeviation(arcCurve, arcChain, tolerance) >= tolerance)
               break;
 
             mergedArc = arcCurve;

@@ -123,30 +123,30 @@ namespace ZenviNia
                 }
                 // Candidate install paths are tried in order. The first existing file wins, and an
                 // empty string means none was found.
-                string gha = Path.Combine(Rhino.ApplicationSettings.FileSettings.InstallFolder.FullName, "Plug-ins", "Karamba", "Karamba.gha");
-                if (!File.Exists(gha))
+                string ghaPath = Path.Combine(Rhino.ApplicationSettings.FileSettings.InstallFolder.FullName, "Plug-ins", "Karamba", "Karamba.gha");
+                if (!File.Exists(ghaPath))
                 {
-                    gha = Path.Combine(Rhino.ApplicationSettings.FileSettings.InstallFolder.FullName, "Plug-ins", "Karamba.gha");
-                    if (!File.Exists(gha))
+                    ghaPath = Path.Combine(Rhino.ApplicationSettings.FileSettings.InstallFolder.FullName, "Plug-ins", "Karamba.gha");
+                    if (!File.Exists(ghaPath))
                     {
-                        gha = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Grasshopper", "Libraries", "Karamba.gha");
-                        if (!File.Exists(gha))
+                        ghaPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Grasshopper", "Libraries", "Karamba.gha");
+                        if (!File.Exists(ghaPath))
                         {
-                            gha = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Grasshopper", "Libraries", "Karamba.gha");
-                            if (!File.Exists(gha))
-                                gha = "";
+                            ghaPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Grasshopper", "Libraries", "Karamba.gha");
+                            if (!File.Exists(ghaPath))
+                                ghaPath = "";
                         }
                     }
                 }
-                if (!string.IsNullOrEmpty(gha))
+                if (!string.IsNullOrEmpty(ghaPath))
                 {
-                    string version = System.Diagnostics.FileVersionInfo.GetVersionInfo(gha).FileVersion;
+                    string version = System.Diagnostics.FileVersionInfo.GetVersionInfo(ghaPath).FileVersion;
                     if (version.StartsWith("1.15"))
                     {
                         // File size is the only thing that splits 1.15 builds here. Files over
                         // 2,000,000 bytes count as v1_15_Geb and anything else as v1_15_Dneg, so
                         // v1_15_Ungeb can never come from this path.
-                        if (new FileInfo(gha).Length > 2000000)
+                        if (new FileInfo(ghaPath).Length > 2000000)
                             return KarambaVersion.v1_15_Geb;
                         else
                             return KarambaVersion.v1_15_Dneg;

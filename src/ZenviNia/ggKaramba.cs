@@ -51,7 +51,7 @@ namespace ZenviNia
             }
             // A non-compliant IFC model is built first, and then parts are generated from it.
             DatabaseIfc m = exportKaramba(karambaModel, new ExportOptions() { Compliant = false });
-            StructureAnalysisModel sam = new StructureAnalysisModel();
+            StructureAnalysisModel analysisModel = new StructureAnalysisModel();
             Tekla.Structures.Model.Model model = new Tekla.Structures.Model.Model();
             // The current work plane is saved and replaced by a default plane while parts are
             // created. It is restored before commit, also when creating parts fails, so the user's
@@ -93,14 +93,14 @@ namespace ZenviNia
                 mOptions = options;
             }
 
-            private IfcStructuralLoadCase FindLoadCase(IfcStructuralAnalysisModel sam, Karamba.Loads.Load load)
+            private IfcStructuralLoadCase FindLoadCase(IfcStructuralAnalysisModel analysisModel, Karamba.Loads.Load load)
             {
                 string lc = load.LcName;
                 // Load cases are cached by name, so every load with the same case name attaches to
                 // one IFC load case.
                 if (mLCDictionary.TryGetValue(lc, out IfcStructuralLoadCase lc1))
                 return lc1;
-                lc1 = new IfcStructuralLoadCase(sam, lc);
+                lc1 = new IfcStructuralLoadCase(analysisModel, lc);
                 mLCDictionary[lc] = lc1;
                 return lc1;
             }
@@ -117,7 +117,7 @@ namespace ZenviNia
                 double tol = m.Tolerance;
                 // This reads the angle tolerance of the active Rhino document, so a document must
                 // be open.
-                double dot_tol = Rhino.RhinoDoc.ActiveDoc.ModelAngleToleranceRadians;
+                double angle_tol = Rhino.RhinoDoc.ActiveDoc.ModelAngleToleranceRadians;
                 double min_tol = 1e-6;
                 IfcBuilding b = new IfcBuilding(m, "Karamba Building");
                 // The "unit_system" setting is preferred, and "unit system" is used only when the
@@ -163,7 +163,7 @@ namespace ZenviNia
                 else
                 p = new IfcProject(b, "Karamba Project", IfcUnitAssignment.Length.Metre);
 
-                IfcStructuralAnalysisModel sam = b.CreateOrFindStructAnalysisModel();
+                IfcStructuralAnalysisModel analysisModel = b.CreateOrFindStructAnalysisModel();
 
                 // The model is read through reflection from the Model property. A missing property
                 // throws, and a different type gives null here.
@@ -173,7 +173,7 @@ namespace ZenviNia
                 // Gravity sets the self-weight vector of its load case, creating the case if it is
                 // new.
                 foreach(Karamba.Loads.GravityLoad load in  km.gravities.Values)
-                    FindLoadCase(sam, load).SelfWeightVector = new Vector3d(load.force.X, load.force.Y, load.force.Z);
+                    FindLoadCase(analysisModel, load).SelfWeightVector = new Vector3d(load.force.X, load.force.Y, load.force.Z);
                 
                 foreach (Karamba.Materials.FemMaterial fem in km.materials)
                 {
@@ -183,7 +183,7 @@ namespace ZenviNia
                     double g = fem.G3(0);
                     double d = fem.gamma();
                     double t = fem.alphaT(0);
-                    double rupt = 0;
+                    double ruptureStress = 0;
                     // The conversion factors must match the units declared for the project above.
                     // Changing one without the other makes the material values inconsistent.
                     if(imperial)
@@ -192,19 +192,19 @@ namespace ZenviNia
                         g *= 0.00694444;
                         t /= 1.8;
                         d *= 31.080997078386275;
-                        rupt *= 0.00694444;
+                        ruptureStress *= 0.00694444;
                     }
                     else
                     {
                         E *= 1000;
                         g *= 1000;
                         d *= 101.97838058331635;
-                        rupt *= 1000;
+                        ruptureStress *= 1000;
                     }
                     // Steel properties are written only when the rupture value exceeds tol.
                     // Otherwise only mechanical properties are set.
-                    if (Math.Abs(rupt) > tol )
-                        mat.SetSteel(0, E, g, poisson, t, d, rupt, 0, 0, 0, 0, 0, new List<int>());
+                    if (Math.Abs(ruptureStress) > tol )
+                        mat.SetSteel(0, E, g, poisson, t, d, ruptureStress, 0, 0, 0, 0, 0, new List<int>());
                     else
                         mat.SetMechanical(0, E, g, poisson, t, d, new List<int>());
                     materialDictionary[fem.guid] = mat;
@@ -222,11 +222,11 @@ namespace ZenviNia
                     // exported as I-profiles.
                     if(cs is Karamba.CrossSections.CroSec_I)
                     {
-                        Karamba.CrossSections.CroSec_Box csB = cs as Karamba.CrossSections.CroSec_Box;
-                        if(csB == null)
+                        Karamba.CrossSections.CroSec_Box csBox = cs as Karamba.CrossSections.CroSec_Box;
+                        if(csBox == null)
                         {
-                            Karamba.CrossSections.CroSec_Trapezoid csT = cs as Karamba.CrossSections.CroSec_Trapezoid;
-                            if (csT == null)
+                            Karamba.CrossSections.CroSec_Trapezoid csTrapezoid = cs as Karamba.CrossSections.CroSec_Trapezoid;
+                            if (csTrapezoid == null)
                             {
                                 prof = new IfcIShapeProfileDef(m, string.IsNullOrEmpty(csName) ? "H" + (cs as Karamba.CrossSections.CroSec_I)._height.ToString() + "x" + (cs as Karamba.CrossSections.CroSec_I).uf_width.ToString() + "x" + (cs as Karamba.CrossSections.CroSec_I).w_thick.ToString() + "x" + (cs as Karamba.CrossSections.CroSec_I).uf_thick.ToString() : csName, (cs as Karamba.CrossSections.CroSec_I).uf_width, (cs as Karamba.CrossSections.CroSec_I)._height, (cs as Karamba.CrossSections.CroSec_I).w_thick, (cs as Karamba.CrossSections.CroSec_I).uf_thick) { FilletRadius = (cs as Karamba.CrossSections.CroSec_I).fillet_r };
                             }
@@ -235,23 +235,23 @@ namespace ZenviNia
                                 // Equal flange widths within tol give a rectangle. Releases up to
                                 // IFC2x3 get a plain named profile without dimensions, and later
                                 // releases get a trapezium.
-                                if( Math.Abs(csT.lf_width - csT.uf_width)< tol)
-                                    prof = new IfcRectangleProfileDef(m, string.IsNullOrEmpty(csName) ? csT._height.ToString() + "x" + csT.uf_width.ToString() : csName, csT.lf_width, csT._height);
+                                if( Math.Abs(csTrapezoid.lf_width - csTrapezoid.uf_width)< tol)
+                                    prof = new IfcRectangleProfileDef(m, string.IsNullOrEmpty(csName) ? csTrapezoid._height.ToString() + "x" + csTrapezoid.uf_width.ToString() : csName, csTrapezoid.lf_width, csTrapezoid._height);
                                 else if(m.Release <= ReleaseVersion.IFC2x3)
-                                    prof = new IfcProfileDef(m, string.IsNullOrEmpty(csName) ? "T" + csT._height.ToString() + "x" + csT.uf_width.ToString() + "x" + csT.lf_width.ToString() : csName); 
+                                    prof = new IfcProfileDef(m, string.IsNullOrEmpty(csName) ? "T" + csTrapezoid._height.ToString() + "x" + csTrapezoid.uf_width.ToString() + "x" + csTrapezoid.lf_width.ToString() : csName); 
                                 else
-                                    prof = new IfcTrapeziumProfileDef(m, string.IsNullOrEmpty(csName) ? "t" + csT._height.ToString() + "x" + csT.uf_width.ToString() + "x" + csT.lf_width.ToString() : csName, csT.lf_width, csT.uf_width, csT._height, 0);
+                                    prof = new IfcTrapeziumProfileDef(m, string.IsNullOrEmpty(csName) ? "t" + csTrapezoid._height.ToString() + "x" + csTrapezoid.uf_width.ToString() + "x" + csTrapezoid.lf_width.ToString() : csName, csTrapezoid.lf_width, csTrapezoid.uf_width, csTrapezoid._height, 0);
                             }
                         }
                         else
-                            prof = new IfcRectangleHollowProfileDef(m, string.IsNullOrEmpty(csName) ? "Box" + csB._height.ToString() + "x" + csB.uf_width.ToString() + "x" + csB.uf_thick.ToString() : csName, csB.uf_width, csB._height, csB.uf_thick);
+                            prof = new IfcRectangleHollowProfileDef(m, string.IsNullOrEmpty(csName) ? "Box" + csBox._height.ToString() + "x" + csBox.uf_width.ToString() + "x" + csBox.uf_thick.ToString() : csName, csBox.uf_width, csBox._height, csBox.uf_thick);
 
                     }
                     else if(cs is Karamba.CrossSections.CroSec_Circle)
                     {
-                        Karamba.CrossSections.CroSec_Circle csO = cs as Karamba.CrossSections.CroSec_Circle;
-                        double w = csO.getHeight();
-                        double th = csO.getThickness();
+                        Karamba.CrossSections.CroSec_Circle csCircle = cs as Karamba.CrossSections.CroSec_Circle;
+                        double w = csCircle.getHeight();
+                        double th = csCircle.getThickness();
                         // A wall thickness above the model tolerance gives a hollow pipe, and
                         // anything thinner gives a solid circle. Both use half the height as
                         // radius.
@@ -266,12 +266,12 @@ namespace ZenviNia
                     {
                         List<ZenviNia.Ifc.IfcProperty> props = new List<ZenviNia.Ifc.IfcProperty>();
                         props.Add(new ZenviNia.Ifc.IfcPropertySingleValue(m, "Name", new ZenviNia.Ifc.IfcLabel(cs.name)));
-                        Karamba.CrossSections.CroSec_Spring csS = cs as Karamba.CrossSections.CroSec_Spring;
+                        Karamba.CrossSections.CroSec_Spring csSpring = cs as Karamba.CrossSections.CroSec_Spring;
                         // Each non-null entry in the spring props adds one stiffness property,
                         // with indices 0 to 2 translational and 3 to 5 rotational.
-                        if (csS.props!=null)
+                        if (csSpring.props!=null)
                         {
-                            double?[] vals = csS.props;
+                            double?[] vals = csSpring.props;
                             if (vals[0] != null)
                                 props.Add(new ZenviNia.Ifc.IfcPropertySingleValue(m, "LinearStiffnessX", new ZenviNia.Ifc.IfcLinearStiffnessMeasure((double)vals[0])));
                             if (vals[1] != null)
@@ -285,7 +285,7 @@ namespace ZenviNia
                             if (vals[5] != null)
                                 props.Add(new ZenviNia.Ifc.IfcPropertySingleValue(m, "RotationalStiffnessZ", new ZenviNia.Ifc.IfcRotationalStiffnessMeasure((double)vals[5])));
                         }
-                        springDictionary[csS.guid] = new IfcPropertySet("PSpring", props);
+                        springDictionary[csSpring.guid] = new IfcPropertySet("PSpring", props);
                     }
                     // Only sections that produced a profile are registered, so members look up
                     // profiles by cross-section guid here.
@@ -308,7 +308,7 @@ namespace ZenviNia
                 Dictionary<int, Point3d> nodeDictionary = new Dictionary<int,Point3d>();
                 // The point connection array is indexed by the same 1-based node number, and an
                 // empty slot means the point has not been created yet.
-                StructureArray<IfcStructuralPointConnection> pointConnectionArray = new StructureArray<IfcStructuralPointConnection>((StructureModel)null, 1);
+                StructureArray<IfcStructuralPointConnection> pointConnectionArray = new StructureArray<IfcStructuralPointConnection>(null, 1);
                 foreach (Karamba.Nodes.Node node in km.nodes)
                 {
                     if (node != null)
@@ -324,9 +324,9 @@ namespace ZenviNia
                         int index = pl.node_ind + 1;
                         IfcStructuralPointConnection pc = pointConnectionArray[index];
                         if(pc == null)
-                            pointConnectionArray[index] = pc = sam.FindOrCreatePoint(nodeDictionary[index], null, tol, index);
+                            pointConnectionArray[index] = pc = analysisModel.FindOrCreatePoint(nodeDictionary[index], null, tol, index);
                         if(pc != null)
-                            new IfcStructuralPointAction(FindLoadCase(sam, pl), pc, new IfcStructuralLoadSingleForce(m) { Force = new Vector3d(pl.force.X, pl.force.Y, pl.force.Z) * (imperial ? 1 : 1000) }, true);
+                            new IfcStructuralPointAction(FindLoadCase(analysisModel, pl), pc, new IfcStructuralLoadSingleForce(m) { Force = new Vector3d(pl.force.X, pl.force.Y, pl.force.Z) * (imperial ? 1 : 1000) }, true);
                     }
                 }
 
@@ -335,7 +335,7 @@ namespace ZenviNia
                     int index = ss.node_ind + 1;
                     IfcStructuralPointConnection pc = pointConnectionArray[index];
                     if (pc == null)
-                        pointConnectionArray[index] = pc = sam.FindOrCreatePoint(nodeDictionary[index], null, m.Tolerance, index);
+                        pointConnectionArray[index] = pc = analysisModel.FindOrCreatePoint(nodeDictionary[index], null, m.Tolerance, index);
                     if (pc != null)
                     {
                         IfcTranslationalStiffnessSelect tx = new IfcTranslationalStiffnessSelect(ss.Condition[0]);
@@ -365,7 +365,7 @@ namespace ZenviNia
                         // or Y axis is not parallel to the global axis, within the document angle
                         // tolerance. Supports aligned with the global axes keep the default
                         // system.
-                        if(plane2.IsValid && (plane2.XAxis.IsParallelTo(Rhino.Geometry.Vector3d.XAxis, dot_tol) == 0 || plane2.YAxis.IsParallelTo(Rhino.Geometry.Vector3d.YAxis, dot_tol) == 0))
+                        if(plane2.IsValid && (plane2.XAxis.IsParallelTo(Rhino.Geometry.Vector3d.XAxis, angle_tol) == 0 || plane2.YAxis.IsParallelTo(Rhino.Geometry.Vector3d.YAxis, angle_tol) == 0))
                             pc.ConditionCoordinateSystem = new IfcAxis2Placement3D(m, plane2);
                     }
                 }
@@ -428,19 +428,19 @@ namespace ZenviNia
                                 if (pca == null)
                                 {
                                     Point3d origin = new Point3d(n0.x(), n0.y(), n0.z());
-                                    pointConnectionArray[inda] = pca = sam.FindOrCreatePoint(origin, null, m.Tolerance, inda);
+                                    pointConnectionArray[inda] = pca = analysisModel.FindOrCreatePoint(origin, null, m.Tolerance, inda);
                                 }
                                 IfcStructuralPointConnection pcb = pointConnectionArray[indb];
                                 if (pcb == null)
                                 {
                                     Point3d pointb = new Point3d(n1.x(), n1.y(), n1.z());
-                                    pointConnectionArray[indb] = pcb = sam.FindOrCreatePoint(pointb, null, m.Tolerance, indb);
+                                    pointConnectionArray[indb] = pcb = analysisModel.FindOrCreatePoint(pointb, null, m.Tolerance, indb);
                                 }
                                 IfcStructuralPointConnection pcc = pointConnectionArray[indc];
                                 if (pcc == null)
                                 {
                                     Point3d pointa = new Point3d(n2.x(), n2.y(), n2.z());
-                                    pointConnectionArray[indc] = pcc = sam.FindOrCreatePoint(pointa, null, m.Tolerance, indc);
+                                    pointConnectionArray[indc] = pcc = analysisModel.FindOrCreatePoint(pointa, null, m.Tolerance, indc);
                                 }
                                 // Two corners can resolve to the same point connection, either
                                 // from one mesh node or because FindOrCreatePoint merged points
@@ -451,7 +451,7 @@ namespace ZenviNia
                                 else
                                 {
                                     IfcFace ifcf = new IfcFace(new IfcFaceOuterBound(new IfcPolyLoop(new List<IfcCartesianPoint>() { pca.Vertex.VertexGeometry as IfcCartesianPoint, pcb.Vertex.VertexGeometry as IfcCartesianPoint, pcc.Vertex.VertexGeometry as IfcCartesianPoint }), true));
-                                    new IfcStructuralSurfaceMember(sam, sam.SharedPlacement, ifcf, IfcStructuralSurfaceMemberTypeEnum.SHELL, ml, shell.ind);
+                                    new IfcStructuralSurfaceMember(analysisModel, analysisModel.SharedPlacement, ifcf, IfcStructuralSurfaceMemberTypeEnum.SHELL, ml, shell.ind);
                                 }
                             }
                         }
@@ -519,7 +519,7 @@ namespace ZenviNia
                             // set with its own point list. Nodes are not shared with the analysis
                             // point connections.
                             IfcTriangulatedFaceSet tms = new IfcTriangulatedFaceSet(new IfcCartesianPointList3D(m, nodes), triFaces);
-                            new IfcStructuralSurfaceMember(sam, tms, IfcStructuralSurfaceMemberTypeEnum.SHELL, ml, shell.ind);
+                            new IfcStructuralSurfaceMember(analysisModel, tms, IfcStructuralSurfaceMemberTypeEnum.SHELL, ml, shell.ind);
                         }
                     }
                     else if (e.node_inds.Count == 2)
@@ -527,13 +527,13 @@ namespace ZenviNia
                         // Two-node elements are shifted to the same 1-based numbering as the node
                         // dictionary.
                         int nodeIndexA = e.node_inds[0] + 1, nodeIndexB = e.node_inds[1] + 1;
-                        IfcStructuralPointConnection pm = pointConnectionArray[nodeIndexA];
-                        IfcStructuralPointConnection pq = pointConnectionArray[nodeIndexB];
-                        if(pm == null)
+                        IfcStructuralPointConnection connectionA = pointConnectionArray[nodeIndexA];
+                        IfcStructuralPointConnection connectionB = pointConnectionArray[nodeIndexB];
+                        if(connectionA == null)
                         {
                             Point3d ip;
                             if(nodeDictionary.TryGetValue(nodeIndexA, out ip))
-                                pointConnectionArray[nodeIndexA] = pm = sam.FindOrCreatePoint(ip, null, m.Tolerance, nodeIndexA);
+                                pointConnectionArray[nodeIndexA] = connectionA = analysisModel.FindOrCreatePoint(ip, null, m.Tolerance, nodeIndexA);
                             else
                             {
                                 // When a node position is unknown, the message is printed and the
@@ -542,11 +542,11 @@ namespace ZenviNia
                                 continue;
                             }                            
                         }
-                        if(pq == null)
+                        if(connectionB == null)
                         {
                             Point3d ip;
                             if(nodeDictionary.TryGetValue(nodeIndexB, out ip))
-                                pointConnectionArray[nodeIndexB] = pq = sam.FindOrCreatePoint(ip, null, m.Tolerance, nodeIndexB);
+                                pointConnectionArray[nodeIndexB] = connectionB = analysisModel.FindOrCreatePoint(ip, null, m.Tolerance, nodeIndexB);
                             else
                             {
                                 ggBasic.printMessage("Spring element E" + e.id + " Reference node #" + nodeIndexB);                                
@@ -554,8 +554,8 @@ namespace ZenviNia
                             }                            
                         }
                         IfcStructuralCurveMember.ExtremityAttributes ex0 = new IfcStructuralCurveMember.ExtremityAttributes(), ex1 = new IfcStructuralCurveMember.ExtremityAttributes();
-                        IfcStructuralCurveMember scm = null;
-                        IfcStructuralCurveMemberTypeEnum smc = IfcStructuralCurveMemberTypeEnum.RIGID_JOINED_MEMBER;
+                        IfcStructuralCurveMember curveMember = null;
+                        IfcStructuralCurveMemberTypeEnum memberType = IfcStructuralCurveMemberTypeEnum.RIGID_JOINED_MEMBER;
                         Vector3d eccen = Vector3d.Zero;
                         Karamba.Geometry.Vector3 veccen = e.ecce_loc;
                         // A local eccentricity is only tested for being tiny and is not exported.
@@ -574,7 +574,7 @@ namespace ZenviNia
                         // The contour runs between the two node positions plus any global
                         // eccentricity. For example, nodes (0,0,0) and (0,0,3) with eccentricity
                         // (0.1,0,0) give a line from (0.1,0,0) to (0.1,0,3).
-                        Line contour = new Line(pm.Coordinates + eccen, pq.Coordinates + eccen);
+                        Line contour = new Line(connectionA.Coordinates + eccen, connectionB.Coordinates + eccen);
                         Karamba.Geometry.Point3 rpi = e.referencePointOnZAxis(km);
                         // The reference direction is the vector from the contour start to the
                         // element's z-axis reference point. It orients both the physical member
@@ -610,11 +610,11 @@ namespace ZenviNia
                                         IfcRotationalStiffnessSelect rx = x_r == null ? new IfcRotationalStiffnessSelect(true) : (Math.Abs((double)x_r) < max_stiff ? new IfcRotationalStiffnessSelect(false) : new IfcRotationalStiffnessSelect((double)x_r));
                                         IfcRotationalStiffnessSelect ry = y_r == null ? new IfcRotationalStiffnessSelect(true) : (Math.Abs((double)y_r) < max_stiff ? new IfcRotationalStiffnessSelect(false) : new IfcRotationalStiffnessSelect((double)y_r));
                                         IfcRotationalStiffnessSelect rz = z_r == null ? new IfcRotationalStiffnessSelect(true) : (Math.Abs((double)z_r) < max_stiff ? new IfcRotationalStiffnessSelect(false) : new IfcRotationalStiffnessSelect((double)z_r));
-                                        IfcBoundaryNodeCondition bnc = m.Factory.FindOrCreateBoundaryNodeCondition(false, new Triple<IfcTranslationalStiffnessSelect>(tx, ty, tz), new Triple<IfcRotationalStiffnessSelect>(rx, ry, rz));
+                                        IfcBoundaryNodeCondition boundaryCondition = m.Factory.FindOrCreateBoundaryNodeCondition(false, new Triple<IfcTranslationalStiffnessSelect>(tx, ty, tz), new Triple<IfcRotationalStiffnessSelect>(rx, ry, rz));
                                         if(i == 0)
-                                            ex0.BoundaryCondition = bnc;
+                                            ex0.BoundaryCondition = boundaryCondition;
                                         else
-                                            ex1.BoundaryCondition = bnc;
+                                            ex1.BoundaryCondition = boundaryCondition;
                                     }
                                 }
                             }
@@ -622,18 +622,18 @@ namespace ZenviNia
                         else if(e is Karamba.Elements.ModelTruss)
                         {
                             // Truss ends use the fixed pattern given here for both extremities.
-                            smc = IfcStructuralCurveMemberTypeEnum.PIN_JOINED_MEMBER;
+                            memberType = IfcStructuralCurveMemberTypeEnum.PIN_JOINED_MEMBER;
                             ex0.BoundaryCondition = ex1.BoundaryCondition = m.Factory.FindOrCreateBoundaryNodeCondition(false, true, false, false, false, false, false);
                         }
                         else if(e is Karamba.Elements.ModelSpring)
                         {
-                            smc = IfcStructuralCurveMemberTypeEnum.USERDEFINED;
+                            memberType = IfcStructuralCurveMemberTypeEnum.USERDEFINED;
                             // Springs become user-defined curve members with no type, physical
                             // element or element loads. The continue skips all of those.
-                            scm = new IfcStructuralCurveMember(sam, pm, pq, new IfcDirection(m, reference), e.ind) { PredefinedType = smc, ObjectType = "Spring" };
+                            curveMember = new IfcStructuralCurveMember(analysisModel, connectionA, connectionB, new IfcDirection(m, reference), e.ind) { PredefinedType = memberType, ObjectType = "Spring" };
                             IfcPropertySet ps = springDictionary[csGuid];
                             if (ps != null)
-                                ps.RelateObjectDefinition(scm);
+                                ps.RelateObjectDefinition(curveMember);
                             continue;
                         }
                         IfcMaterialProfile mp = null;
@@ -641,40 +641,40 @@ namespace ZenviNia
                         // vertical columns are requested. All others become beams.
                         if (mOptions.GenerateVerticalColumns && Vector3d.ZAxis.IsParallelTo(contour.To - contour.From, Math.PI / 180) != 0)
                         {
-                            IfcColumnType colT = null;
+                            IfcColumnType columnType = null;
                             // Types are shared per material and cross-section pair. A reused type
                             // supplies its first material profile, so members of one type share
                             // it.
-                            if (!columnTypes.TryGetValue(processMaterial, out colT))
+                            if (!columnTypes.TryGetValue(processMaterial, out columnType))
                             {
                                 mp = new IfcMaterialProfile(csName, materialDictionary[matGuid], profileDictionary[csGuid]);
-                                colT = columnTypes[processMaterial] = new IfcColumnType(csName, mp, IfcColumnTypeEnum.COLUMN);
-                                p.AddDeclared(colT);
+                                columnType = columnTypes[processMaterial] = new IfcColumnType(csName, mp, IfcColumnTypeEnum.COLUMN);
+                                p.AddDeclared(columnType);
                             }
                             else
-                                mp = colT.getMaterialProfileSet().MaterialProfiles[0];
-                            IfcColumnStandardCase c = new IfcColumnStandardCase(b, colT, contour, reference);
-                            scm = new IfcStructuralCurveMember(sam, pm, ex0, pq, ex1, mp, reference, e.ind) { PredefinedType = smc };
-                            c.AddMember(scm);
+                                mp = columnType.getMaterialProfileSet().MaterialProfiles[0];
+                            IfcColumnStandardCase c = new IfcColumnStandardCase(b, columnType, contour, reference);
+                            curveMember = new IfcStructuralCurveMember(analysisModel, connectionA, ex0, connectionB, ex1, mp, reference, e.ind) { PredefinedType = memberType };
+                            c.AddMember(curveMember);
                         }
                         else
                         {
-                            IfcBeamType beamT = null;
-                            if (!beamTypes.TryGetValue(processMaterial, out beamT))
+                            IfcBeamType beamType = null;
+                            if (!beamTypes.TryGetValue(processMaterial, out beamType))
                             {
                                 mp = new IfcMaterialProfile(csName, materialDictionary[matGuid], profileDictionary[csGuid]);
-                                beamT = beamTypes[processMaterial] = new IfcBeamType(csName, mp, IfcBeamTypeEnum.BEAM);
-                                p.AddDeclared(beamT);
+                                beamType = beamTypes[processMaterial] = new IfcBeamType(csName, mp, IfcBeamTypeEnum.BEAM);
+                                p.AddDeclared(beamType);
                             }
                             else
-                                mp = beamT.getMaterialProfileSet().MaterialProfiles[0];
-                            IfcBeamStandardCase b1 = new IfcBeamStandardCase(b, beamT, contour, reference);
-                            scm = new IfcStructuralCurveMember(sam, pm, ex0, pq, ex1, mp, reference, e.ind) { PredefinedType = smc };
-                            b1.AddMember(scm);
+                                mp = beamType.getMaterialProfileSet().MaterialProfiles[0];
+                            IfcBeamStandardCase b1 = new IfcBeamStandardCase(b, beamType, contour, reference);
+                            curveMember = new IfcStructuralCurveMember(analysisModel, connectionA, ex0, connectionB, ex1, mp, reference, e.ind) { PredefinedType = memberType };
+                            b1.AddMember(curveMember);
                         }                            
                         foreach (Karamba.Loads.ElementLoad eload in e.Elem_loads.ToList())
                         {
-                            IfcStructuralLoadCase loadCase = FindLoadCase(sam, eload);
+                            IfcStructuralLoadCase loadCase = FindLoadCase(analysisModel, eload);
                             if (loadCase != null)
                             {
                                 if(eload is Karamba.Loads.Beam.DistributedLoad)
@@ -716,7 +716,7 @@ namespace ZenviNia
                                                 {
                                                     Karamba.Geometry.Vector3 vec = dl.Direction;
                                                     IfcStructuralLoadLinearForce ldf = new IfcStructuralLoadLinearForce(m) { LinearForce = new Rhino.Geometry.Vector3d(vec.X, vec.Y, vec.Z) * (imperial ? 1 : 1000)* v1};
-                                                    new IfcStructuralCurveAction(loadCase, scm, ldf, dl.LoadOrientation == Karamba.Loads.LoadOrientation.global, dl.LoadOrientation == Karamba.Loads.LoadOrientation.proj, IfcStructuralCurveActivityTypeEnum.CONST);
+                                                    new IfcStructuralCurveAction(loadCase, curveMember, ldf, dl.LoadOrientation == Karamba.Loads.LoadOrientation.global, dl.LoadOrientation == Karamba.Loads.LoadOrientation.proj, IfcStructuralCurveActivityTypeEnum.CONST);
                                                 }
                                             }
                                         }
@@ -731,7 +731,7 @@ namespace ZenviNia
                                         if (load.Length >= min_tol)
                                         {
                                             IfcStructuralLoadLinearForce ldf = new IfcStructuralLoadLinearForce(m) { LinearForce = new Vector3d(dl.Load.X, dl.Load.Y, dl.Load.Z) * (imperial ? 1 : 1000) };//kNpm
-                                            new IfcStructuralCurveAction(loadCase, scm, ldf, dl.LoadOrientation == Karamba.Loads.LoadOrientation.global, dl.LoadOrientation == Karamba.Loads.LoadOrientation.proj, IfcStructuralCurveActivityTypeEnum.CONST);
+                                            new IfcStructuralCurveAction(loadCase, curveMember, ldf, dl.LoadOrientation == Karamba.Loads.LoadOrientation.global, dl.LoadOrientation == Karamba.Loads.LoadOrientation.proj, IfcStructuralCurveActivityTypeEnum.CONST);
                                         }
                                     }
                                 }

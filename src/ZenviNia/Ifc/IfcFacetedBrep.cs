@@ -273,9 +273,9 @@ namespace ZenviNia.Ifc
                             // whole conversion fails.
                             Point3d pt_1 = (ptHigh + pt1 + ptI) / 3;
                             Point3d pt_2 = (ptI + pt2 + ptLow) / 3;
-                            if (!CurveApproximator.alg(pl, pt_1, tolerance))
+                            if (!CurveApproximator.IsInsideOutline(pl, pt_1, tolerance))
                                 return null;
-                            if (!CurveApproximator.alg(pl, pt_2, tolerance))
+                            if (!CurveApproximator.IsInsideOutline(pl, pt_2, tolerance))
                                 return null;
                             planarDefs.Add(new PlanarFace(new List<int>() { faceDef[removeHigh2], faceDef[removeHigh], faceDef[index] }, Plane.Unset));
                             planarDefs.Add(new PlanarFace(new List<int>() { faceDef[index], faceDef[removeLow], faceDef[removeLow2] }, Plane.Unset));
@@ -311,7 +311,7 @@ namespace ZenviNia.Ifc
                         else
                         {
                             Point3d ptNew = (ptI + pt1 + pt2) / 3;
-                            if (!CurveApproximator.alg(pl, ptNew, tolerance))
+                            if (!CurveApproximator.IsInsideOutline(pl, ptNew, tolerance))
                                 return null;
                             planarDefs.Add(new PlanarFace(new List<int>() { faceDef[removeHigh], faceDef[index], faceDef[removeLow] }, Plane.Unset));
                             faceDef.RemoveAt(index);
@@ -556,9 +556,9 @@ namespace ZenviNia.Ifc
                         IfcCartesianPoint fromCp = null, toCp = null;
                         // from and to are positions along ply. Ceiling turns a position into the
                         // polygon index that follows it.
-                        if (CurveApproximator.akn(ply, ln.From, tol, out from))
+                        if (CurveApproximator.IsOnEdge(ply, ln.From, tol, out from))
                             fromCp = points[octree.FindEqual(ln.From).Index];
-                        if (CurveApproximator.akn(ply, ln.To, tol, out to))
+                        if (CurveApproximator.IsOnEdge(ply, ln.To, tol, out to))
                             toCp = points[octree.FindEqual(ln.To).Index];
                         if (fromCp != null)
                         {
