@@ -81,7 +81,7 @@ internal class PlanarBoltGroup : TEKLABoltGroup
         List<Mesh> meshes = new List<Mesh>();
         if (Properties != null)
         {
-            // The radius is half of Diameter after scaling to CAD units, so Diameter is taken as a diameter.
+            // The radius is half of Diameter after scaling to CAD units.
             double r = Properties.Diameter * ZenviNia.GGRhino.GGRhino.mScaleToCAD/2;
             for (int i = 0; i < Points.Count; i++)
             {

@@ -60,8 +60,8 @@ namespace ZenviNia.Structure.TEKLA
     }
 
     /// <summary>
-    /// Bolt standard and sizes in metres: Diameter the diameter, Length the length drawn in IFC; TrueColor asks
-    /// for the true-colour display of the group.
+    /// Bolt standard and sizes in metres, Length being the length drawn in IFC; TrueColor asks for
+    /// the true-colour display of the group.
     /// </summary>
     public class TEKLABoltProperties
     {
